@@ -1,0 +1,834 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+
+using AdsInformation;
+using CaptionInformation;
+using CompCommunication;
+using ConfigInformation;
+using DeviceManagement;
+using InstallerUtils;
+using JobManagement;
+using LDAPManager;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using PixAuthenticationComm;
+using PixAuthenticationHandler;
+using PixConfigSynchronization;
+using ZalneRen;
+using PrinterInformation;
+using PrinterInstaller;
+using ZalnoNix;
+using ProxyConnection;
+using ServerCommunication;
+using SimpleLog;
+using StatisticalManager;
+using Spooler;
+using TaskManagement;
+using UpgradeManager;
+using UserInformation;
+using WebServerService;
+using static UICommunication.UIComm;
+
+namespace WindowsService
+{
+    internal static class PixWindowsClient
+    {
+        public class StartUpEvent
+        {
+            public enum StartUpEventID
+            {
+                ClientConnect,
+                ClientDisConnect,
+                Init,
+                Continue,
+                // Messages from / to UI
+                LoginRsp,
+                GetUserSettings,
+                GetUploadPrintersReq,
+                StartServers,
+                Stopping,
+                BeginInstall,
+                DoneInstall,
+                CancelInstall,
+                InstallerDone,
+                Timeout
+            }
+
+            public const int noUIHandle = -1;
+            public StartUpEventID ID { get; set; }
+            public Int32 handle { get; set; }
+            public String JSON { get; set; }
+
+            public StartUpEvent(StartUpEventID _ID, Int32 _handle=0, String _JSON = null)
+            {
+                ID = _ID;
+                handle = _handle;
+                JSON = _JSON;
+            }
+        }
+
+        // For now, we hardcode the tenant
+
+        private static string replaceTenantID = "00000000-0000-0000-0000-000000000000~aveANewNuclearWarToDealWithOrDidIReallyMeanWorldWar";
+        private static string replaceTenantName = "sampletenant.example~ OVER THE LAZY DOG'S BACK 1234567890";
+
+        private static string testTenantID = 'W'+ "eHaveToFindAndReplaceThisOrElseWellHaveANewNuclearWarToDealWithOrDidIReallyMeanWorldWar";
+        private static string testTenantName = 'T' + "HE QUICK BROWN FOX JUMPED OVER THE LAZY DOG'S BACK 1234567890";
+
+        public static void SetupEnvironment(string forcedTenantID = null)
+        {
+            String TenantId = null;
+            String TenantName = null;
+
+            StatMgr.setWSId(DefaultValues.getWSinRegistry());
+            StatMgr.setNetworkId(DefaultValues.getNetworkinRegistry());
+
+            string[] res;
+
+            // True once the placeholder has been replaced.
+            if (!replaceTenantID.Equals(testTenantID))
+            {
+                res = replaceTenantID.Split('~');
+                if (res.Count() > 1)
+                {
+                    TenantId = res[0];
+                }
+            }
+
+            // Only for desperate test persons ...
+            else if (forcedTenantID != null)
+            {
+                TenantId = forcedTenantID;
+            }
+            
+            // Default test tenant, used to test deployment.
+            else
+            {
+                TenantId = "00000000-0000-0000-0000-000000000000";
+            }
+
+            // True once the placeholder has been replaced.
+            if (!replaceTenantName.Equals(testTenantName))
+            {
+                res = replaceTenantName.Split('~');
+                if (res.Count() > 1)
+                {
+                    TenantName = res[0];
+                }
+            }
+            else
+            {
+                TenantName = "Demo.example Test Client";
+            }
+            
+            // Handle tenant.. especially if the placeholders were not replaced
+            RegistryKey regTenant = Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "Tenant", true);
+            if (regTenant == null)
+            {
+                regTenant = Registry.LocalMachine.CreateSubKey(DefaultValues.RegPath + "Tenant");
+                if (regTenant == null)
+                    Log.Error("DorbeDex: Not able to create tenant in registry");
+            }
+            if (regTenant != null)
+            {
+                string tenantInReg = (string) regTenant.GetValue("TenantId");
+
+                // We have a tenant difference - needs to clean up
+                if (tenantInReg == null || !tenantInReg.Equals(TenantId))
+                {
+                    Log.Debug("DorbeDex: Clearing WS");
+                    DefaultValues.setWSAndNetworkinRegistry(String.Empty, String.Empty);
+                    regTenant.SetValue("TenantId",TenantId);
+                    StatMgr.setWSId(DefaultValues.getWSinRegistry());
+                    StatMgr.setNetworkId(DefaultValues.getNetworkinRegistry());
+                }
+                
+                regTenant.Close();
+            }
+
+            DefaultValues.TenantID = TenantId;
+            DefaultValues.TenantName = TenantName;
+
+            // Remote verification of certificates
+            ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
+
+            // Set the TLS protocol
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+
+            ServicePointManager.DefaultConnectionLimit = Int32.MaxValue;
+
+            int processors = Environment.ProcessorCount;
+            ThreadPool.SetMaxThreads(10 * processors, 10 * processors);
+            ThreadPool.SetMinThreads(2 * processors, 2 * processors);
+        }
+
+        public static Boolean ValidateServerCertificate(
+            object sender,
+            X509Certificate certificate,
+            X509Chain chain,
+            System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        {
+            Log.Info("ValidateCertificate: Policy = {0}", sslPolicyErrors);
+
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
+            {
+                return true;
+            }
+
+            // We recognize 2 known errors/policies - we need many variations of errors to fine tune this ( I think ) 
+            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch
+                || (sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
+            {
+                // We verify the subject as signed when creating 
+                if (sender.GetType() == typeof(HttpWebRequest))
+                {
+                    HttpWebRequest req = (HttpWebRequest)sender;
+
+                    // This is the verification of the Redirector
+                    Log.Debug("ValidateCertificate: 1");
+                    if (req.RequestUri.Port == DefaultValues.RedirectorPort && certificate.Subject.EndsWith(CompCommHeader.RedirSubject))
+                    {
+                        return true;
+                    }
+
+                    // This is the verification of the task management endpoint .. endpoint to be called ?!?
+                    Log.Debug("ValidateCertificate: 2");
+                    if (req.RequestUri.Port == DefaultValues.taskManagementPort && certificate.Subject.EndsWith(CompCommHeader.subject))
+                    {
+                        return true;
+                    }
+
+                    // Clients with no UI cannot be verified for their printserver port
+                    Log.Debug("ValidateCertificate: 4");
+                    if (req.ContentType == "application/ipp")
+                    {
+                        return true;
+                    }
+                    
+                    return false;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            Log.Error("ValidateCertificate: SSL validation failed");
+            return false;
+        }
+
+        private static bool stopping = false;
+        private static EventQueue<StartUpEvent> EvtQ = new EventQueue<StartUpEvent>();
+        private static AutoResetEvent _awaitLogin = new AutoResetEvent(false);
+
+        public static Boolean InstallationDone = false;
+
+        private static ServerComm _ServerComm = null;
+        private static WebSrv _WebServer = null;
+        private static WSProperties.WSManager _WSManager = null;
+        private static DeviceManager _DevManager = null;
+        private static JobManager _JobManager = null;
+        private static Spool _Spooler = null;
+        private static CompCommServer _CompCommServer = null;
+        private static ConfigSync _ConfigSync = null;
+        private static Proxy _Proxy = null;
+        private static LDAPmgr _LDAPManager = null;
+        private static Probe _Probe = null;
+        private static TaskManager _TaskManager = null;
+        private static UpgradeMgr _UpgradeMgr = null;
+
+        private static Thread ServiceThread = null;
+
+        public static void StartService(Boolean _cmdline)
+        {
+            ServiceThread = new Thread(ClientMain);
+            ServiceThread.Name = "Start Service Thread";
+            ServiceThread.Start();
+        }
+
+        public static Boolean SendMessage(Int32 handle, Int32 cmd, Byte[] data)
+        {
+            Log.Info("ServiceUI[{0}]: Sending {1}, data = {2}", handle, (UItasks)cmd, (data!= null)? data.Length:0);
+            
+            return _CompCommServer.SendMessage(handle, cmd, data);
+        }
+
+        public static Boolean messageFromClient(Int32 handle, Int32 cmd, Byte[] data)
+        {
+            Log.Debug("ServiceUI: Received {0}, data = {1}", (UItasks)cmd, (data != null) ? data.Length : 0);
+
+            string JSON = String.Empty;
+
+            UserInfo userInfo = null;
+
+            switch ((UItasks)cmd)
+            {
+                case UItasks.Init:
+                    InstallationDone = false;
+                    break;
+
+                case UItasks.GetTenantIdReq:
+                    SendMessage(handle, (int)UItasks.GetTenantIdRsp, Encoding.UTF8.GetBytes(DefaultValues.TenantID));
+                    break;
+
+                case UItasks.GetUserSettingsReq:
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.GetUserSettings, handle));
+                    break;
+
+                case UItasks.GetConfigurationReq:
+                    JSON = ConfigInfoUtils.ReadConfigInfo();
+                    SendMessage(handle, (int)UItasks.GetConfigurationRsp, Encoding.UTF8.GetBytes(JSON));
+                    break;
+
+                case UItasks.GetCaptionsInfoReq:
+                    JSON = CaptionInfoUtils.ReadCaptionInfo();
+                    SendMessage(handle, (int)UItasks.GetCaptionsInfoRsp, Encoding.UTF8.GetBytes(JSON));
+                    break;
+
+                case UItasks.SetAdsInformationInd:
+                    JSON = Encoding.UTF8.GetString(data);
+                    if (!String.IsNullOrEmpty(JSON))
+                    {
+                        AdsInfoUtils.SaveAds(JSON);
+                    }
+                    break;
+
+                case UItasks.SetUserSettingsInd:
+                    JSON = Encoding.UTF8.GetString(data);
+                    userInfo = JsonConvert.DeserializeObject<UserInfo>(JSON);
+                    UserInfoUtil.setUserInfo(_CompCommServer.getUserName(handle), userInfo);
+                    break;
+
+                case UItasks.Continue:
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.Continue, handle));
+                    break;
+
+                case UItasks.GetPrinterReq:
+                    JSON = PrinterInfoUtils.getPrintersStr();
+                    SendMessage(handle, (int)UItasks.GetPrinterRsp, Encoding.UTF8.GetBytes(JSON));
+                    break;
+
+                case UItasks.GetInstalledPrintersReq:
+                    List<PrinterInfo> answer = new List<PrinterInfo>();
+                    foreach (PrinterInfo printer in PrinterInfoUtils.getInstalledPrinters())
+                    {
+                        PrinterInfo info = null;
+                        if ((info = PrinterInfoUtils.GetPrinterInfoBySignId(printer.ID)) != null)
+                        {
+                            answer.Add(info);
+                        }
+                    }
+                    JSON = JsonConvert.SerializeObject(answer);
+                    SendMessage(handle, (int)UItasks.GetInstalledPrintersRsp, Encoding.UTF8.GetBytes(JSON));
+                    break;
+
+                case UItasks.AskForPrintMethodDone:
+                    _WebServer.askForPrintMethodDone(data);
+                    break;
+
+                // HTML Client communication
+                case UItasks.StatusReq:
+                    JSON = StatMgr.getStatData();
+                    SendMessage(handle, (int)UItasks.StatusRsp, Encoding.UTF8.GetBytes(JSON));
+                    break;
+
+                // Printer Installer
+                case UItasks.StartInstall:
+                    break;
+                case UItasks.StartInstallPrinter:
+                    break;
+                case UItasks.InstallProgress:
+                    break;
+                case UItasks.DoneInstall:
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.DoneInstall, handle));
+                    break;
+
+                case UItasks.BeginInstall:
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.BeginInstall, handle, Encoding.UTF8.GetString(data)));
+                    break;
+
+                case UItasks.InstallCancel:
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.CancelInstall, handle));
+                    break;
+            }
+            return true;
+        }
+
+        private static void LoginResponse(object sender, WebSrv.AuthEventArgs e)
+        {
+            string JSON = JsonConvert.SerializeObject(e);
+            EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.LoginRsp, -1, JSON));
+        }
+
+        private static Boolean restartUI(string versionName = null)
+        {
+            Int32 handle;
+            if ((handle = _CompCommServer.getFirstHandle()) != -1)
+            {
+                SendMessage(handle, (int)UItasks.RestartUI, Encoding.UTF8.GetBytes(versionName));
+                Thread.Sleep(1000);
+                return true;
+            }
+            return false;
+        }
+
+        private static Boolean ConfigChanged()
+        {
+            SendMessage(-1, (int)UItasks.ConfigurationChanged, null);
+            return true;
+        }
+        private static Boolean PrintersChanged()
+        {
+            SendMessage(-1, (int)UItasks.PrintersChanged, null);
+            return true;
+        }
+
+        public static Boolean UIConnectionEvent(Int32 handle, Boolean connected)
+        {
+            if (connected)
+            {
+                EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.ClientConnect, handle));
+            }
+            else
+            {
+                EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.ClientDisConnect, handle));
+            }
+            return true;
+        }
+
+        public static void Progress(int handle, Installer.instAction action, String JSON)
+        {
+            SendMessage(handle, (int)UItasks.InstallProgress, Encoding.UTF8.GetBytes(JSON));
+        }
+        public static void Done(int handle, Installer.instAction action, String JSON)
+        {
+            if (action == Installer.instAction.install)
+            {
+                EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.InstallerDone, handle, JSON));
+            }
+        }
+
+        public static Boolean loginUI(string userName)
+        {
+            Int32 handle = -1;
+
+            // No User is Waiting login
+            if ((handle = _CompCommServer.getHandle(userName)) == -1)
+            {
+                return false;
+            }
+
+            if (SendMessage(handle, (int)UItasks.Login, null))
+            {
+                // Check to see if the login thread is not the service thread
+                if (Thread.CurrentThread.ManagedThreadId == ServiceThread.ManagedThreadId)
+                {
+                    return false;
+                }
+                else
+                {
+                    // login thread - so we are OK to block
+                    _awaitLogin.WaitOne();
+                }
+            }
+            return true;
+        }
+
+        private static void ClientMain()
+        {
+            Boolean serviceUp = false;
+            bool loop = true;
+            bool serversStarted = false;
+            bool userInfoInProgress = false;
+            WebSrv.AuthEventArgs info = null;
+            Installer PrinterSetup = null;
+            PrinterDetails[] printers = null;
+
+            // Setup statistics
+            StatMgr.setTorrarioVersion(Application.ProductVersion);
+            StatMgr.setTorrarioTenant(DefaultValues.TenantID, DefaultValues.TenantName);
+
+            // Startup
+            Log.SetFileListener(Path.Combine(DefaultValues.LogPath, "DorbeDex.log"));
+            Log.Info("-------------------------------------------------------------------------");
+            Log.Info("                  DorbeDex starting");
+            Log.Info("                  TenantName     : [{0}]", DefaultValues.TenantName);
+            Log.Info("                  TenantId       : [{0}]", DefaultValues.TenantID);
+            Log.Info("                  Service version: [{0}]", Application.ProductVersion);
+            Log.Info("-------------------------------------------------------------------------");
+
+            string execPath = Path.GetDirectoryName(Application.ExecutablePath);
+
+            //
+            // Cleanup module executable
+            //
+            foreach (var fileinfo in Directory.GetFiles(execPath))
+            {
+                try
+                {
+                    string filename = Path.GetFileName(fileinfo);
+
+                    // The upgrade procedure will name files with .$$<multiple upgrade #> - we delete them here
+                    if (Path.GetExtension(filename).Contains("$$"))
+                    {
+                        Log.Debug("Service: Startup, Removing file {0}", fileinfo);
+                        File.Delete(fileinfo);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Error("Service: Cleanup not allowed, {0}", e.Message);
+                }
+            }
+
+            // Make sure UI starts after login
+            RegistryKey regRun = Registry.LocalMachine.OpenSubKey(DefaultValues.RunPath, true);
+            if (regRun != null)
+            {
+                string auto = "\"" + Application.ExecutablePath.Replace("DorbeDex.exe", "BelneZa.exe") + "\"";
+                auto += " -console";
+                regRun.SetValue("PixWindowsUI", auto);
+                regRun.Close();
+            }
+            else
+            {
+                Log.Debug("Not able to access RUN in HKLM");
+            }
+
+            _CompCommServer = new CompCommServer();
+            _WSManager = new WSProperties.WSManager();
+
+            // Provide call back to UI for acquire user 
+            AuthenticationComm.setCallback(loginUI);
+
+            // Start Communication server
+            _CompCommServer.Start(DefaultValues.pipePort, false, UIConnectionEvent, messageFromClient);
+
+            _WebServer = new WebSrv(null, _CompCommServer);
+            _WebServer.Start(DefaultValues.IppPrintPort, 5, false);
+
+            // Check for login response from UI
+            WebSrv.AuthEvent += LoginResponse;
+
+            PixAuthHandler.AuthHandlerInit();
+
+            // We try to be able to use registered settings (for testing pupose)
+            Boolean NeedConfig = true;
+
+            // See if we have a tenant and a configuration file
+            if (ConfigSync.LoadSetup(false))
+            {
+                if (ConfigInfoUtils.getConfiguration().Printers != null && ConfigInfoUtils.getConfiguration().Printers.ToString().Contains(DefaultValues.TenantID))
+                {
+                    NeedConfig = false;
+                }
+            }
+            // Try to load any printers without server/ports
+            ConfigSync.LoadPrinterSetup(false, false, false);
+
+            // If we dont have a valid configuration - we wait for one     
+            // We do NOT set the printers on - not until after login .. waiting for userdata.
+            if (NeedConfig)
+            {
+                do
+                {
+                    serviceUp = ConfigSync.GetSetup();
+                    if (!serviceUp)
+                    {
+                        Log.Info("Service: Waiting for initial configuration");
+                        Thread.Sleep(10000);
+                    }
+                } while (!serviceUp && !stopping);
+
+
+                if (stopping)
+                {
+                    // release queue and return
+                    EvtQ.Dispose(true);
+                    Log.Info("Service: Stopped");
+                    return;
+                }
+            }
+
+            // This one ensures we actually try the credentials for the user
+            if (AuthenticationComm.TestCredentials(PixAuthenticationHandler.PixAuthHandler.Auth.AuthUser, null, -1))
+            {
+                //  and this one for the client login
+                if (AuthenticationComm.TestCredentials(PixAuthenticationHandler.PixAuthHandler.Auth.AuthClient, null, -1))
+                {
+                    // We got a client - but also a printserver
+                    ConfigSync.GetPrinters(_WSManager.isServer(), true, false);
+
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.StartServers));
+                }
+                else
+                {
+                    _WSManager.testWS();
+                }
+            }
+    
+            // Main loop
+            do
+            {
+                try
+                {
+                    StartUpEvent evt = EvtQ.DeqEvent();
+                    if (evt == null)
+                    {
+                        continue;
+                    }
+                    
+                    Log.Info("Service[{0}]: got event: {1}", EvtQ.EventCount(), evt.ID);
+
+                    switch (evt.ID)
+                    {
+                        case StartUpEvent.StartUpEventID.ClientConnect:
+                            Log.Debug("Sending Init to Client");
+                            SendMessage(evt.handle, (int)UItasks.Init, null);
+                            break;
+
+                        case StartUpEvent.StartUpEventID.Continue:
+                            EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.StartServers));
+                            SendMessage(evt.handle, (int)UItasks.Continue, null);
+                            break;
+
+                        case StartUpEvent.StartUpEventID.LoginRsp:
+                            info = JsonConvert.DeserializeObject<WebSrv.AuthEventArgs>(evt.JSON);
+                            Log.Info("Service: Received login Rsp, user = {0}, token.length = {1}", info.user, info.token.Length);
+
+                            Int32 handle = _CompCommServer.getHandle(info.user);
+                            try
+                            {
+                                if (AuthenticationComm.GetToken(info.token, "http://localhost:21339/oauth/authorize", false, PixAuthHandler.Auth.AuthUser, info.user))
+                                {
+                                    _awaitLogin.Set();
+
+                                    SendMessage(handle, (int)UItasks.LoginSucceeded, null);
+                                    if (!userInfoInProgress)
+                                    {
+                                        userInfoInProgress = true;
+                                        BackgroundWorker backgroundWorker = new BackgroundWorker();
+                                        backgroundWorker.DoWork += (sender, eventArgs) =>
+                                        {
+                                            Log.Info("Service: Trying to get UserInfo from server");
+                                            getAndSendUserInfoToClient(handle, info.user);
+                                            userInfoInProgress = false;                                
+                                        };
+                                        backgroundWorker.RunWorkerAsync();
+                                    }
+
+                                    _WSManager.updateWS();
+                                }
+                            }
+                            catch (AuthenticationComm.authException ex)
+                            {
+                                Log.Info("Service: Received login Rsp, user = {0}, Ex = {1}", info.user, ex.StatusCode);
+                                SendMessage(handle, (int)UItasks.Login, null);
+                            }
+                            break;
+
+                        case StartUpEvent.StartUpEventID.GetUserSettings:
+                            {
+                                string username = _CompCommServer.getUserName(evt.handle);
+
+                                if (String.IsNullOrEmpty(username))
+                                {
+                                    Log.Error("Service: ERROR, userName Empty. Skipping request");
+                                    break;
+                                }
+
+                                if (! AuthenticationComm.TestCredentials(PixAuthHandler.Auth.AuthUser, username, 20000))
+                                {
+                                    // Dont even try if we did not have a token
+                                    if (String.IsNullOrEmpty(PixAuthHandler.GetRT(PixAuthHandler.Auth.AuthUser, username)))
+                                    {
+                                        SendMessage(evt.handle, (int)UItasks.Login, null);
+                                    }
+                                    break;
+                                }
+
+                                if (!getAndSendUserInfoToClient(evt.handle, username))
+                                {
+                                    SendMessage(evt.handle, (int)UItasks.Login, null);
+                                }
+                                break;
+                            }
+
+                        case StartUpEvent.StartUpEventID.StartServers:
+                            if (!serversStarted)
+                            {
+                                Log.Info("Starting Services");
+                                serversStarted = true;
+
+                                _WSManager.Start();
+
+                                _DevManager = new DeviceManager();
+                                _Spooler = new Spool();
+                                _JobManager = new JobManager(_Spooler);
+
+                                _WebServer.setJobManager(_JobManager);
+
+                                _ConfigSync = new ConfigSync(_WSManager.isServer(), ConfigChanged, PrintersChanged);
+                                _WSManager.setConfigSynch(_ConfigSync);
+
+                                _ServerComm = new ServerComm();
+
+                                _Proxy = new Proxy(_WSManager);
+                                _LDAPManager = new LDAPmgr();
+
+                                _UpgradeMgr = new UpgradeMgr(restartUI);
+                                _Probe = new Probe();
+
+                                _TaskManager = new TaskManager(_Proxy, _JobManager, _DevManager, _LDAPManager, _Probe, _ConfigSync, _WSManager, _UpgradeMgr, SendMessage);
+
+                                _ConfigSync.Start();
+                                _Spooler.Start();
+                                _JobManager.Start();
+                                _Proxy.Start();
+                                _UpgradeMgr.Start();
+                                _TaskManager.Start();
+
+                                // We needed Proxy up and PrinterSetup done before starting.
+                                EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.GetUploadPrintersReq, -1));
+                            }
+                            break;
+
+                        case StartUpEvent.StartUpEventID.Stopping:
+                            loop = false;
+
+                            SendMessage(-1, (int)UItasks.Stopping, null);
+                            Thread.Sleep(500);
+
+                            if (_CompCommServer != null) { _CompCommServer.Stop(); }
+                            if (_WebServer != null) { _WebServer.Stop(); }
+                            if (_WSManager != null) { _WSManager.Stop(); }
+                            if (_Spooler != null) { _Spooler.Stop(); }
+                            if (_JobManager != null) { _JobManager.Stop(); }
+                            if (_ConfigSync != null) { _ConfigSync.Stop(); }
+                            if (_Proxy != null) { _Proxy.Stop(); }
+                            if (_UpgradeMgr != null) { _UpgradeMgr.Stop(); }
+                            if (_TaskManager != null) { _TaskManager.Stop(); }
+                            break;
+
+                        // 
+                        // Printer handling ( install of printers is this thread.
+                        //
+                        case StartUpEvent.StartUpEventID.BeginInstall:
+                            PrinterSetup = new Installer(evt.handle);
+                            PrinterSetup.ProgressMessage += Progress;
+                            PrinterSetup.DoneMessage += Done;
+                            printers = JsonConvert.DeserializeObject<PrinterDetails[]>(evt.JSON);
+                            PrinterSetup.BeginInstall(Installer.instAction.install, printers);
+                            break;
+
+                        case StartUpEvent.StartUpEventID.CancelInstall:
+                            if (PrinterSetup != null) { PrinterSetup.CancelInstallation(); }
+                            break;
+                        case StartUpEvent.StartUpEventID.DoneInstall:
+                            PrinterSetup = null;
+                            InstallationDone = true;
+                            break;
+
+                        case StartUpEvent.StartUpEventID.InstallerDone:
+                            SendMessage(evt.handle, (int)UItasks.InstallerDone, Encoding.UTF8.GetBytes(evt.JSON));
+                            if (PrinterSetup != null)
+                            {
+                                PrinterSetup.ProgressMessage -= Progress;
+                                PrinterSetup.DoneMessage -= Done;
+                            }
+                            PrinterSetup = null;
+                            break;
+
+                        case StartUpEvent.StartUpEventID.GetUploadPrintersReq:
+                            {
+                                BackgroundWorker backgroundWorker = new BackgroundWorker();
+                                backgroundWorker.DoWork += (sender, eventArgs) =>
+                                {
+                                    if (AuthenticationComm.TestCredentials(PixAuthHandler.Auth.AuthClient, String.Empty, 1000))
+                                    {
+                                        UploadDrivers.UploadDriver uploadDriver = new UploadDrivers.UploadDriver();
+                                        uploadDriver.getUploadDrivers();
+                                    }
+                                    else
+                                    {
+                                        Log.Info("Service: Upload drivers delayed while waiting for user to login");
+                                        Thread.Sleep(20000);
+                                        EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.GetUploadPrintersReq, -1));
+                                    }
+                                };
+                                backgroundWorker.RunWorkerAsync();
+                                break;
+                            }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("ClientMain: Exception", ex);
+                }
+            }
+            // We will never go negative on this LOOOOP
+            while (loop);
+
+            Log.Debug("ClientMain: Stopped");
+        }
+
+        // Get the user object from a user, and send it to the client
+        private static bool getAndSendUserInfoToClient(Int32 handle, string username)
+        {
+            // Call the configuration URL
+            ServerComm.srvResponse res = null;
+            string JSON = String.Empty;
+
+            UserInfo userInfo = UserInfoUtil.getUserInfo(username);
+
+            res = ServerComm.srvComm(DefaultValues.ConfigURL, false, true, username, String.Empty, true, "GET", false);
+            if (res.StatusCode == HttpStatusCode.NotFound)
+            {
+                return false;
+            }
+            JSON = res.JSON;
+
+            // Search the links and find the one I need
+            string UserQuotaURL = ConfigInfoUtils.findCurrentUser(JSON);
+
+            // Just a sanity
+            if (!String.IsNullOrEmpty(UserQuotaURL))
+            {
+                // Now - get the user
+                res = ServerComm.srvComm(UserQuotaURL, false, true, username, String.Empty, true, "GET", false);
+                JSON = res.JSON;
+                // set and fetch it as a user object
+                if (!String.IsNullOrEmpty(JSON))
+                {
+                    userInfo = UserInfoUtil.getAndSetUserInfoFromServer(JSON, username, UserQuotaURL);
+                }
+            }
+
+            // did we find one ?
+            if (userInfo != null)
+            {
+                // Send it to the UI
+                JSON = JsonConvert.SerializeObject(userInfo);
+                SendMessage(handle, (int)UItasks.SetUserSettingsInd, Encoding.UTF8.GetBytes(JSON));
+            }
+            else
+            {
+                Log.Error("GetCurrentUser: Not able to get data from server");
+            }
+            return true;
+        }
+
+        public static void StopWorkers()
+        {
+            stopping = true;
+            EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.Stopping));
+        }
+    }
+}
