@@ -7,6 +7,7 @@ using System.Text;
 using SimpleLog;
 using Newtonsoft.Json;
 using InstallerUtils;
+using NetworkUtils;
 using ZalneRen;
 using System.Security.Principal;
 

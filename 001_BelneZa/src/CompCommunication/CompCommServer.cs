@@ -13,7 +13,6 @@ namespace CompCommunication
 	using System.Text;
 	using Newtonsoft.Json;
 	using System.Linq;
-	using Security.Cryptography;
 
 	public class CompCommServer
 	{
@@ -78,26 +77,11 @@ namespace CompCommunication
 
 		public static X509Certificate2 Create2048RsaCertificate( string name )
 		{
-			var cp = new CngKeyCreationParameters
-			{
-				ExportPolicy = CngExportPolicies.AllowExport,
-				KeyCreationOptions = CngKeyCreationOptions.None,
-				KeyUsage = CngKeyUsages.AllUsages,
-				Provider = CngProvider.MicrosoftSoftwareKeyStorageProvider
-			};
-
-			int rsaKeyLength = 2048;
-			cp.Parameters.Add( 
-				new CngProperty( 	"Length", 
-									BitConverter.GetBytes( rsaKeyLength ),
-									CngPropertyOptions.None)
-				);
-
 		 	byte[] certData = null;
-			using( CngKey key = CngKey.Create( CngAlgorithm2.Rsa, null, cp ))
+			using( RSA key = RSA.Create( 2048 ))
 			{
-				X509Certificate2 cert = key.CreateSelfSignedCertificate(
-					new X500DistinguishedName( String.Format( "CN={0}", name )) );
+				var req = new CertificateRequest( String.Format( "CN={0}", name ), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1 );
+				X509Certificate2 cert = req.CreateSelfSigned( DateTimeOffset.Now.AddDays( -1 ), DateTimeOffset.Now.AddYears( 10 ));
 
 				certData = cert.Export( X509ContentType.Pfx,"" );
 			}
@@ -220,7 +204,7 @@ namespace CompCommunication
 						stream = new SslStream( client.GetStream(), false );
 						try
 						{
-							stream.AuthenticateAsServer(cert, false, SslProtocols.Tls, true );
+							stream.AuthenticateAsServer(cert, false, SslProtocols.None, true );
 
 							SimpleLog.Log.Debug("CompCommServer[{0}]: Can read: {1}, write {2}, timeout {3}", port, stream.CanRead, stream.CanWrite, stream.CanTimeout );
 						}

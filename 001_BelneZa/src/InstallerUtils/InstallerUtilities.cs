@@ -21,6 +21,7 @@ using System.Web;
 using System.Xml;
 
 using InstallerUtils;
+using NetworkUtils;
 
 namespace InstallerUtils
 {

@@ -26,24 +26,6 @@ namespace PrinterInformation
         Fax = 16384,
         TS = 32768
     }
-    public enum PrinterStatus
-    {
-        NOT_INSTALLED,
-        INSTALLED,
-        ALREADY_INSTALLED,
-        ALREADY_INSTALLED_NATIVE,
-        FAILED_DOWNLOAD,
-        FAILED_UPLOAD,
-        FAILED_EXTRACT,
-        FAILED_DRIVER_INSTALL,
-        FAILED_PRINTER_INSTALL,
-        FAILED_UNKNOWN_ERROR,
-        FAILED_PRINTER_NOT_IN_INF,
-        UPLOADED,
-        DRIVERS_FOUND,
-        NO_APPLICABLE_DRIVERS,
-        NO_DRIVERS
-    }
     /// <summary>
     /// StringEnumConverter writes member names, so renaming a member changes the JSON text.
     /// </summary>
