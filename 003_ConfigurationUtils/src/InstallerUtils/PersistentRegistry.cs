@@ -1,4 +1,6 @@
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using ZalneRen;

@@ -172,6 +172,9 @@ namespace SimpleLog
 
         private static void setFileAccess(string logfile)
         {
+            // Access lists are a Windows matter; elsewhere the file keeps the mode it was made with.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             FileInfo FI = new FileInfo(logfile);
             var SID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             NTAccount NT = SID.Translate(typeof(NTAccount)) as NTAccount;

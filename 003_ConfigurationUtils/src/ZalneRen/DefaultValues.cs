@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 
 namespace ZalneRen
 {
@@ -26,6 +28,10 @@ namespace ZalneRen
         public static string TenantID = null;
         public static string TenantName = null;
         public static string CurrentSessName = null;
+        public static string WSId = null;
+        public static string WSNetwork = null;
+        public static int configSyncRetry = 300000;
+        public static int taskManagerRetry = 30000;
         public static VDITypes VDIType = VDITypes.VDI_DISABLED;
         public static bool runningAsVDI = false;
         public static bool WebServerSecure = false;
@@ -66,12 +72,14 @@ namespace ZalneRen
         /// </summary>
         public static string RegUserRTPath = @"SOFTWARE\torrario.net\Torrario Client\Users\{0}\RT";
         public static string RegUserSettPath = @"SOFTWARE\torrario.net\Torrario Client\Users\{0}\Settings";
+        public static string RegUserNamePath = @"SOFTWARE\torrario.net\Torrario Client\Users\{0}\";
         public static string RegUninstPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{CFA22547-4465-4382-B960-B4ADF6819041}_is1";
         public static string RegPoliciesPath = @"SOFTWARE\Policies\torrario.net\Torrario Client\";
         public static string RegUserMess = @"SOFTWARE\torrario.net\Torrario Client\Users\{0}";
         public static string RegUILaunch = @"SOFTWARE\torrario.net\Torrario Client\Users\LaunchUI\";
         public const string RunToken = "PixWindowsUI";
         public const string WSToken = "WSId";
+        public const string NetworkToken = "WSNetwork";
         public const string WSGroups = "WSGroups";
         public const string WSCertRenewal = "WSCertRenewal";
         public const string WSRootCertHash = "WSRootCertHash";
@@ -118,6 +126,7 @@ namespace ZalneRen
         public static int JobforwardPort = 21335;
         public static int RedirectorPort = 21336;
         public static int pipePort = 21338;
+        public static int taskManagementPort = 21337;
         public static int IppPrintPort = 21339;
         /// <summary>
         /// Must stay equal to the port in AuthCbURL, where the OAuth redirect comes back.
@@ -156,6 +165,7 @@ namespace ZalneRen
         public static string NetworkURL = "";
         public static string PrinterDrvQueryURL = "/internal/printerinfo/advertiseDrivers";
         public static string TaskURL = "/internal/tasks?workstation={0}";
+        public static string JobStatusURL = "command/printjob/state";
         public static string TaskTestURL = "/internal/tasks/{0}/acquireExclusiveAccess";
         public static string TaskDoneURL = "/internal/tasks/{0}/completed";
         public static string TaskProgressURL = "/internal/tasks/{0}/progress";
@@ -184,6 +194,10 @@ namespace ZalneRen
         /// Fixed to localhost on port 21339; not rebuilt by buildURLs.
         /// </summary>
         public const string AuthCbURL = "http://localhost:21339/oauth/authorize";
+        /// <summary>
+        /// The OAuth redirect the UI gives; the service sends it to the UI (UItasks.AuthCbURL).
+        /// </summary>
+        public static string BelneZaAuthCbURL = AuthCbURL;
         public const string TransferURL = "https://{0}:{1}/file/{2}";
 
         public const string psDir = "ps";
@@ -199,6 +213,25 @@ namespace ZalneRen
         public const string RedirectorName = "TorrarioRedirector";
         public const string ServiceExe = "DorbeDex.exe";
         public const string ClientExe = "BelneZa.exe";
+        /// <summary>
+        /// Folder of the client's notification images (NotifyIcon.png, Information.png, ...).
+        /// </summary>
+        public static string ImagesPath = ClientRootPath + "\\Images";
+        public const string LogFileMaxSize = "LogFileMaxSize";
+        public const string LogFileMaxNumber = "LogFileMaxNumber";
+
+        public enum JobMessages
+        {
+            OK
+        }
+
+        /// <summary>
+        /// The owner of this process; a Windows service runs as SYSTEM.
+        /// </summary>
+        public static string UserName()
+        {
+            return Environment.UserName;
+        }
         public const string RedirectorExe = "TorrarioRedirector.exe";
         public const string RicohInstExe = @"TorrarioGoRicohInstaller\TorrarioGoRicohInstaller.exe";
         public const string UnInsPortsExe = "uninsports.exe";
@@ -1007,6 +1040,117 @@ namespace ZalneRen
             else
                 val = 10;
             return val;
+        }
+
+        /// <summary>
+        /// Bytes of one log file before it rotates; 0 when not set.
+        /// </summary>
+        public static int getLogFileMaxSize()
+        {
+            object setting = getRegistry(RegPath, LogFileMaxSize, false);
+            return setting == null ? 0 : (int)setting;
+        }
+
+        /// <summary>
+        /// Number of log files kept by the rotation; 0 when not set.
+        /// </summary>
+        public static int getLogFileMaxNumber()
+        {
+            object setting = getRegistry(RegPath, LogFileMaxNumber, false);
+            return setting == null ? 0 : (int)setting;
+        }
+
+        /// <summary>
+        /// Reads a value under CurrentVersion without write access. A missing key gives
+        /// String.Empty, but a missing value gives null. A value that is not a string makes the
+        /// cast throw. The key is closed in every case.
+        /// </summary>
+        public static string doGetCVRegistry(string keyName)
+        {
+            RegistryKey key = null;
+            string sessVal = String.Empty;
+            try
+            {
+                key = Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "CurrentVersion", false);
+                if (key==null)
+                    SimpleLog.Log.Error("CurrentVersion: Not able to open directory");
+                else
+                    sessVal = (string)key.GetValue(keyName);
+                SimpleLog.Log.Info("Registry: {0} = {1}", keyName, sessVal);
+            }
+            finally
+            {
+                if (key != null)
+                    key.Close();
+            }
+            return sessVal;
+        }
+
+        // ==========
+        // Methods to access Workstation values from Registry
+        // ==========
+        private static string doGetWSinRegistry(string item)
+        {
+            RegistryKey pKey = Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "WS", true);
+            if (pKey == null)
+            {
+                pKey = Registry.LocalMachine.CreateSubKey(DefaultValues.RegPath + "WS");
+                if (pKey == null)
+                {
+                    SimpleLog.Log.Error("getWSinRegistry: Not able to create WS in registry");
+                    return String.Empty;
+                }
+            }
+            string pVal = (string)pKey.GetValue(item);
+            // A missing value is returned as String.Empty, so callers never get null from this
+            // path.
+            if (pVal == null)
+                pVal = String.Empty;
+            pKey.Close();
+
+            return pVal;
+        }
+
+        /// <summary>
+        /// Also caches the id in WSId. The cached id is "" when nothing is stored.
+        /// </summary>
+        public static string getWSinRegistry()
+        {
+            DefaultValues.WSId = doGetWSinRegistry(DefaultValues.WSToken);
+            SimpleLog.Log.Info("getWSinRegistry: WSId: {0}", DefaultValues.WSId);
+            return DefaultValues.WSId;
+        }
+
+        public static string getNetworkinRegistry()
+        {
+            DefaultValues.WSNetwork = doGetWSinRegistry(DefaultValues.NetworkToken);
+            SimpleLog.Log.Info("getNetworkinRegistry: Network: {0}", DefaultValues.WSNetwork);
+            return DefaultValues.WSNetwork;
+        }
+
+        /// <summary>
+        /// Writes both registry values before updating the cached fields. If SetValue throws, the
+        /// fields keep their old values. If the key cannot be opened or created, nothing changes.
+        /// </summary>
+        public static void setWSAndNetworkinRegistry(string wsId, string wsNetwork)
+        {
+            RegistryKey pKey = Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "WS", true);
+            if (pKey == null)
+            {
+                pKey = Registry.LocalMachine.CreateSubKey(DefaultValues.RegPath + "WS");
+                if (pKey == null)
+                {
+                    SimpleLog.Log.Error("setWSinRegistry: Not able to create WS in registry");
+                    return;
+                }
+            }
+            pKey.SetValue(DefaultValues.WSToken, wsId);
+            pKey.SetValue(DefaultValues.NetworkToken, wsNetwork);
+            DefaultValues.WSId = wsId;
+            DefaultValues.WSNetwork = wsNetwork;
+            SimpleLog.Log.Info("setWSinRegistry: WSId: {0}, network: {1}", DefaultValues.WSId, DefaultValues.WSNetwork);
+            pKey.Close();
+            return;
         }
     }
 }

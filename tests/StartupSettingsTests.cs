@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using PixRegistryAccess;
+using SimpleLog;
+using Xunit;
+using ZalneRen;
+
+public class StartupSettingsTests
+{
+    static string ReadShared(string file)
+    {
+        using (var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var r = new StreamReader(s))
+            return r.ReadToEnd();
+    }
+
+    [Fact]
+    public void FirstStepsOfAStartTakeDataDirAndEnvironmentFromTheStore()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "pc-data-" + Guid.NewGuid().ToString("N"));
+        RegistryKey cv = Registry.LocalMachine.CreateSubKey(DefaultValues.RegCurrPath);
+        cv.SetValue("DataDir", data);
+        cv.SetValue(DefaultValues.environment, "devenv");
+        cv.Close();
+
+        DefaultValues.SetRootPath(DefaultValues.getRootDataDir(DefaultValues.RegPath));
+        string logFile = Path.Combine(DefaultValues.LogPath, "DorbeDex.log");
+        Log.SetFileListener(logFile, 1024 * 1024, 2, true);
+        Log.Info("first step logged");
+        DefaultValues.getAndSetDefaultURLs(DefaultValues.RegCurrPath);
+
+        foreach (string sub in new[] { "Logs", "Configuration", "Jobs" })
+            Assert.True(Directory.Exists(Path.Combine(data, sub)), sub);
+        Assert.Contains("first step logged", ReadShared(logFile));
+        Assert.Equal("api.devenv.torrario.net", DefaultValues.ApiServer);
+    }
+
+    [Fact]
+    public void StoreKeepsValueKindsAndMatchesNamesWithoutCase()
+    {
+        RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Kinds");
+        k.SetValue("n", 5);
+        k.SetValue("q", 7L, Microsoft.Win32.RegistryValueKind.QWord);
+        k.SetValue("m", new[] { "a", "b" });
+        k.Close();
+
+        RegistryKey r = Registry.LocalMachine.OpenSubKey(@"software\KINDS");
+        Assert.Equal(5, r.GetValue("N"));
+        Assert.Equal(7L, r.GetValue("q"));
+        Assert.Equal(new[] { "a", "b" }, r.GetValue("m"));
+        Assert.Equal("x", r.GetValue("missing", "x"));
+        Assert.Throws<UnauthorizedAccessException>(() => r.SetValue("n", 1));
+        Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Nothing"));
+    }
+}
