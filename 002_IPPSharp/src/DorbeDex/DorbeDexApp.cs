@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
 using System.Text;
@@ -171,7 +172,7 @@ namespace DorbeDex
 
                 Log.SetFileListener(Path.Combine(DefaultValues.LogPath, "DorbeDex.log"), maxSize, maxNumber, true);
 
-                Log.SetLogLevel(LogLevel.Debug);
+                Log.SetLogLevel(LogLevel.DEBUG);
                 Log.SetUnhandledExceptionLogging(true);
 
                 Log.Info("-------------------------------------------------------------------------");
@@ -310,9 +311,12 @@ namespace DorbeDex
                 }
 
                 // Real start of the service
-                if (OperatingSystem.IsMacOS())
+                if (!OperatingSystem.IsWindows())
                 {
                     Log.Info("DorbeDex: Starting service");
+                    // Ctrl+C and SIGTERM end the main loop
+                    Console.CancelKeyPress += (sender, a) => { a.Cancel = true; _quit.Set(); };
+                    using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; _quit.Set(); });
                     // Blocks on _quit until it is set, then stops the workers on this same thread.
                     DorbeDexCore.StartService();
 

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 using AdsInformation;
 using CaptionInformation;
@@ -17,7 +18,7 @@ using DeviceManagement;
 using InstallerUtils;
 using JobManagement;
 using LDAPManager;
-using Microsoft.Win32;
+using PixRegistryAccess;
 using Newtonsoft.Json;
 using PixAuthenticationComm;
 using PixAuthenticationHandler;
@@ -37,9 +38,9 @@ using UserInformation;
 using WebServerService;
 using static UICommunication.UIComm;
 
-namespace WindowsService
+namespace DorbeDex
 {
-    internal static class PixWindowsClient
+    internal static class DorbeDexCore
     {
         public class StartUpEvent
         {
@@ -83,10 +84,14 @@ namespace WindowsService
         private static string testTenantID = 'W'+ "eHaveToFindAndReplaceThisOrElseWellHaveANewNuclearWarToDealWithOrDidIReallyMeanWorldWar";
         private static string testTenantName = 'T' + "HE QUICK BROWN FOX JUMPED OVER THE LAZY DOG'S BACK 1234567890";
 
-        public static void SetupEnvironment(string forcedTenantID = null)
+        /// <summary>
+        /// Finds the tenant this package was made for. With setup, also records it in the
+        /// registry and DefaultValues and prepares the web settings, once at start.
+        /// </summary>
+        public static bool testPackage(out string TenantId, out string TenantName, bool setup, string forcedTenantID = null)
         {
-            String TenantId = null;
-            String TenantName = null;
+            TenantId = null;
+            TenantName = null;
 
             StatMgr.setWSId(DefaultValues.getWSinRegistry());
             StatMgr.setNetworkId(DefaultValues.getNetworkinRegistry());
@@ -129,6 +134,11 @@ namespace WindowsService
                 TenantName = "Demo.example Test Client";
             }
             
+            if (!setup)
+            {
+                return true;
+            }
+
             // Handle tenant.. especially if the placeholders were not replaced
             RegistryKey regTenant = Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "Tenant", true);
             if (regTenant == null)
@@ -160,14 +170,15 @@ namespace WindowsService
             // Remote verification of certificates
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
 
-            // Set the TLS protocol
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+            // The TLS protocols are the ones the system allows
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
 
             ServicePointManager.DefaultConnectionLimit = Int32.MaxValue;
 
             int processors = Environment.ProcessorCount;
             ThreadPool.SetMaxThreads(10 * processors, 10 * processors);
             ThreadPool.SetMinThreads(2 * processors, 2 * processors);
+            return true;
         }
 
         public static Boolean ValidateServerCertificate(
@@ -246,7 +257,7 @@ namespace WindowsService
 
         private static Thread ServiceThread = null;
 
-        public static void StartService(Boolean _cmdline)
+        public static void StartService(Boolean _cmdline = false)
         {
             ServiceThread = new Thread(ClientMain);
             ServiceThread.Name = "Start Service Thread";
@@ -452,7 +463,8 @@ namespace WindowsService
             PrinterDetails[] printers = null;
 
             // Setup statistics
-            StatMgr.setTorrarioVersion(Application.ProductVersion);
+            string productVersion = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
+            StatMgr.setTorrarioVersion(productVersion);
             StatMgr.setTorrarioTenant(DefaultValues.TenantID, DefaultValues.TenantName);
 
             // Startup
@@ -461,10 +473,11 @@ namespace WindowsService
             Log.Info("                  DorbeDex starting");
             Log.Info("                  TenantName     : [{0}]", DefaultValues.TenantName);
             Log.Info("                  TenantId       : [{0}]", DefaultValues.TenantID);
-            Log.Info("                  Service version: [{0}]", Application.ProductVersion);
+            Log.Info("                  Service version: [{0}]", productVersion);
             Log.Info("-------------------------------------------------------------------------");
 
-            string execPath = Path.GetDirectoryName(Application.ExecutablePath);
+            string executablePath = Process.GetCurrentProcess().MainModule.FileName;
+            string execPath = Path.GetDirectoryName(executablePath);
 
             //
             // Cleanup module executable
@@ -492,7 +505,7 @@ namespace WindowsService
             RegistryKey regRun = Registry.LocalMachine.OpenSubKey(DefaultValues.RunPath, true);
             if (regRun != null)
             {
-                string auto = "\"" + Application.ExecutablePath.Replace("DorbeDex.exe", "BelneZa.exe") + "\"";
+                string auto = "\"" + executablePath.Replace("DorbeDex.exe", "BelneZa.exe") + "\"";
                 auto += " -console";
                 regRun.SetValue("PixWindowsUI", auto);
                 regRun.Close();
@@ -829,6 +842,23 @@ namespace WindowsService
         {
             stopping = true;
             EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.Stopping));
+        }
+
+        public static void OnSleepModeStart()
+        {
+            Log.Info("Service: Computer enters sleep mode");
+        }
+
+        /// <summary>
+        /// After sleep the network may be another one, so the workstation is updated.
+        /// </summary>
+        public static void OnSleepModeEnd()
+        {
+            Log.Info("Service: Computer leaves sleep mode");
+            if (_WSManager != null)
+            {
+                _WSManager.updateWS();
+            }
         }
     }
 }

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace HttpProxyInformation
+{
+    /// <summary>
+    /// The HTTP proxy the service uses, as given with DorbeDex -p.
+    /// </summary>
+    public class HttpProxyInfo
+    {
+        public class Credential
+        {
+            public string UserName;
+            public string Password;
+            public string Domain;
+        }
+
+        public string ProxyServerUrl;
+        public bool BypassProxyOnLocal;
+        public bool UseDefaultCredentials = true;
+        public Credential CustomCredential = new Credential();
+        public string[] BypassList = new string[0];
+    }
+
+    public static class HttpProxyInfoUtils
+    {
+        /// <summary>
+        /// The settings file, in the machine's common application data folder (.Torrario.net),
+        /// which only administrators may write.
+        /// </summary>
+        public static string HttpProxyInfoFile
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".Torrario.net", "HttpProxyInfo.json"); }
+        }
+
+        public static void SetHttpProxyInfo(HttpProxyInfo proxy)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(HttpProxyInfoFile));
+            File.WriteAllText(HttpProxyInfoFile, JsonConvert.SerializeObject(proxy, Formatting.Indented));
+            SimpleLog.Log.Info("HttpProxyInfo: stored in {0}", HttpProxyInfoFile);
+        }
+    }
+}
