@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Text;
 using System.Diagnostics;
 using System.Web;
+using NetworkUtils;
 
 namespace InstallerUtils
 {

@@ -3,6 +3,7 @@ using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using System.Collections;
 using System.Collections.Generic;
+using NetworkUtils;
 
 namespace InstallerUtils
 {

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Web;
 using ZalneRen;
+using NetworkUtils;
 
 namespace InstallerUtils {
     public static class serverAvailable {

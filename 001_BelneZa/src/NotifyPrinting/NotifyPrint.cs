@@ -2,10 +2,7 @@ using System.ServiceModel;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Microsoft.Win32;
-using TorrarioB = TorrarioBasic;
-using LocDB = TorrarioBasic.LocalSqlDB;
 using UiC = UICommunication.UIComm;
-using Utils = TorrarioBasic.Utils;
 
 namespace NotifyPrinting
 {

@@ -204,22 +204,22 @@ namespace PrinterInformation
             return IPList;
         }
 
-        public static List<InstallerUtils.NetworkAddress> getPrinterAddresses()
+        public static List<NetworkUtils.NetworkAddress> getPrinterAddresses()
         {
-            List<InstallerUtils.NetworkAddress> AddressList = new List<InstallerUtils.NetworkAddress>();
+            List<NetworkUtils.NetworkAddress> AddressList = new List<NetworkUtils.NetworkAddress>();
             lock (Printers)
             {
                 foreach (PrinterInfo info in getNetworkPrts())
                 {
                     if (info.type != printerType.VIRTUAL && info.type != printerType.FREEDOM)
                     {
-                        var add = new InstallerUtils.NetworkAddress();
-                        var tmp = InstallerUtils.NetworkAddress.Parse(info.ipAddress, false);
+                        var add = new NetworkUtils.NetworkAddress();
+                        var tmp = NetworkUtils.NetworkAddress.Parse(info.ipAddress, false);
 
                         foreach (var ip in tmp.getIPs())
                         {
                             // Every address is given a /24 mask regardless of the real network.
-                            add.addIPAndSubnet(new InstallerUtils.IPAndSubnet(ip, IPAddress.Parse("255.255.255.0")));
+                            add.addIPAndSubnet(new NetworkUtils.IPAndSubnet(ip, IPAddress.Parse("255.255.255.0")));
                             AddressList.Add(add);
                         }
                     }
@@ -262,7 +262,7 @@ namespace PrinterInformation
             String url = null;
             try
             {
-                var tcc = InstallerUtils.NetworkAddress.Parse(tmp[0], false);
+                var tcc = NetworkUtils.NetworkAddress.Parse(tmp[0], false);
 
                 String IP = tcc.ToString(false);
                 // IPv6 literals are bracketed so the colon is not read as the port separator.
@@ -441,7 +441,7 @@ namespace PrinterInformation
 
         private static List<PrinterDriverInfo> getDriverInfo(String driverName)
         {
-            string OSversion = InstallerUtils.Win32Utils.GetOSVersion();
+            string OSversion = NetworkUtils.Win32Utils.GetOSVersion();
             // The OS version is normalised to both bitness variants. For example, "X_64" gives
             // "X_32" for x86 drivers and "X_64" for x64 drivers.
             String OSstring = OSversion.EndsWith("_32") ? OSversion : OSversion.Replace("_64", "_32");
@@ -930,7 +930,7 @@ namespace PrinterInformation
                                 // Get ipaddress and port
                                 int tmpPort;
                                 int tmpSnmp;
-                                prt.ipAddress = InstallerUtils.NetworkAddress.parseIPWithPorts(
+                                prt.ipAddress = NetworkUtils.NetworkAddress.parseIPWithPorts(
                                    printer.ipAddress,out tmpPort,out tmpSnmp);
                                 prt.printPort = tmpPort;
                                 prt.snmpPort = tmpSnmp;

@@ -3,9 +3,6 @@ using System.Security.Cryptography;
 using System.Management;
 using System;
 using System.Collections.Generic;
-using PIXMessages = PrinterManagement;
-using LocDB = TorrarioBasic.LocalSqlDB;
-using PDFium = PDFProcess;
 
 namespace PrinterInformation
 {

@@ -211,23 +211,23 @@ namespace ConfigInformation
                     switch (kvp.Key)
                     {
                         case "px:printers":
-                            localConfig.Printers = path;
+                            localConfig.Printers = path.ToString();
                             ZalneRen.DefaultValues.PrinterURL = path.ToString();
                             break;
                         case "px:workstations":
-                            localConfig.WS = path;
+                            localConfig.WS = path.ToString();
                             ZalneRen.DefaultValues.WSURL = path.ToString();
                             break;
                         case "px:printjobs":
-                            localConfig.Jobs = path;
+                            localConfig.Jobs = path.ToString();
                             ZalneRen.DefaultValues.JobURL = path.ToString();
                             break;
                         case "px:tenantusers":
-                            localConfig.Users = path;
+                            localConfig.Users = path.ToString();
                             ZalneRen.DefaultValues.UserURL = path.ToString();
                             break;
                         case "px:printerDrivers":
-                            localConfig.PrinterDrivers = path;
+                            localConfig.PrinterDrivers = path.ToString();
                             ZalneRen.DefaultValues.PrinterDrvUploadURL = path.ToString();
                             break;
                     }

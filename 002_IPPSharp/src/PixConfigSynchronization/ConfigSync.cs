@@ -260,10 +260,10 @@ namespace PixConfigSynchronization {
             if (loadFromServer) {
                 string url = null;
                 if (string.IsNullOrEmpty(DefaultValues.WSNetwork)) {
-                    url = DefaultValues.PrinterURL + string.Format("?os={0}&embed=drivers", InstallerUtils.Win32Utils.GetOSVersion());
+                    url = DefaultValues.PrinterURL + string.Format("?os={0}&embed=drivers", NetworkUtils.Win32Utils.GetOSVersion());
                 }
                 else {
-                    url = DefaultValues.PrinterURL + string.Format("?os={0}&embed=drivers&network={1}", InstallerUtils.Win32Utils.GetOSVersion(), DefaultValues.getResourceID(DefaultValues.WSNetwork));
+                    url = DefaultValues.PrinterURL + string.Format("?os={0}&embed=drivers&network={1}", NetworkUtils.Win32Utils.GetOSVersion(), DefaultValues.getResourceID(DefaultValues.WSNetwork));
                 }
                 response = ServerComm.srvComm(url, false, false, string.Empty, string.Empty, true, "GET", false);
 

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Generic;
 using System;
+using NetworkUtils;
 
 namespace PrinterInformation
 {

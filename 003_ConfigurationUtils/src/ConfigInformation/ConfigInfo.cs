@@ -14,6 +14,27 @@ namespace ConfigInformation
         public bool userManaged;
     }
 
+    public class productsFeatures
+    {
+        public Dictionary<string, pfStatus> features = new Dictionary<string, pfStatus>();
+        public Dictionary<string, pfStatus> products = new Dictionary<string, pfStatus>();
+    }
+
+    public class tenantProducts
+    {
+        public productsFeatures productsAndFeatures;
+    }
+
+    public class tenantStatus
+    {
+        public bool active { get; set; } = true;
+    }
+
+    public class printLaterConfig
+    {
+        public bool forcePrintLater;
+    }
+
     /// <summary>
     /// One tenant group from the embedded groups list; Id is the resource ID taken from the group's
     /// self link, and any missing text attribute is an empty string.
@@ -111,6 +132,13 @@ namespace ConfigInformation
         public string AuditEvents { get; set; }
         public string Scanner { get; set; }
         public Boolean allowPrintingBetweenNetworks { get; set; }
+        // Read by the service's workers (ConfigInformation.ConfigInfoUtils of 002).
+        public tenantStatus status { get; set; }
+        public string defaultlanguage { get; set; }
+        public bool forcePrintLater { get; set; }
+        public bool isFreedomProduct;
+        public tenantProducts _embedded;
+        public List<String> jobServers { get; set; } = new List<string>();
 
         /// <summary>
         /// Defaults apply to any field the service or the cached file leaves out.
