@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.ServiceProcess;
-using System.Configuration.Install;
 using System.Runtime.InteropServices;
 using System.Net;
 using System.Text;
@@ -515,7 +514,7 @@ namespace WebServerService {
         /// <param name="Secure">Secure port to use</param>
         private void doStart(Int32 port, Int32 pendingAccepts, bool Secure) {
             LogFilter lf = new LogFilter();
-            lf.AddNameSpace("HttpServer.Headers.Parsers", LogLevel.Trace);
+            lf.AddNameSpace("HttpServer.Headers.Parsers", HttpServer.Logging.LogLevel.Trace);
             LogFactory.Assign(new ConsoleLogFactory(lf));
 
             Log.Info("Starting WebServer");
