@@ -12,6 +12,7 @@ using InstallerUtils;
 using System.ComponentModel;
 using PrinterInformation;
 using ErrorCodes = ZalneRen.DefaultValues.ErrorCodes;
+using NetworkUtils;
 
 namespace DeviceManagement
 {

@@ -10,7 +10,6 @@ using ConfigInformation;
 using ZalneRen;
 using ServerCommunication;
 using StatisticalManager;
-using FilterInformation;
 using CaptionInformation;
 using AdsInformation;
 

@@ -18,7 +18,6 @@ using System.ServiceModel;
 using InstallerUtils;
 using static InstallerUtils.InstallerUtilities;
 using ZalneRen;
-using NetworkConnector;
 using Windowsspool;
 using Newtonsoft.Json;
 using PrinterInformation;
@@ -26,8 +25,7 @@ using PrinterInformation;
 using SimpleLog;
 using static SimpleLog.Log;
 using PrinterInstaller;
-using PixWin32;
-using PrintingUtils;
+using NetworkUtils;
 
 namespace PrinterInstaller
 {

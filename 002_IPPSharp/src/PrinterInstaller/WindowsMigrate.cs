@@ -8,8 +8,8 @@ using System.Security.Principal;
 using Microsoft.Win32;
 using PrinterInformation;
 using InstallerUtils;
-using ResourceLib;
 using Windowsspool;
+using NetworkUtils;
 
 namespace PrinterInstaller
 {

@@ -29,6 +29,7 @@ using System.ComponentModel;
 using System.Net.NetworkInformation;
 using SharpCompress.Common;
 using SharpCompress.Writer;
+using NetworkUtils;
 
 namespace TaskManagement
 {

@@ -15,6 +15,7 @@ using Decompression;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using ZalneRen;
+using NetworkUtils;
 using Microsoft.Win32;
 
 namespace UpgradeManager

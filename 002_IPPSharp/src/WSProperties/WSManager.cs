@@ -17,6 +17,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using HalClient.Net.Parser;
 using PixConfigSynchronization;
+using NetworkUtils;
 
 namespace WSProperties
 {

@@ -20,6 +20,7 @@ using IPPSharp;
 using InstallerUtils;
 using System.Threading;
 using System.Security.Cryptography;
+using NetworkUtils;
 
 namespace WebServerService {
     public class WebSrv :  HttpServer.Authentication.IAuthenticator, HttpServer.Headers.IHeader, HttpServer.Authentication.IAuthenticationUser {

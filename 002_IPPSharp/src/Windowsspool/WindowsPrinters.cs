@@ -6,6 +6,7 @@ using PrinterInformation;
 using Microsoft.Win32;
 using InstallerUtils;
 using System.Threading;
+using NetworkUtils;
 
 namespace Windowsspool
 {

@@ -19,6 +19,7 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using Windowsspool;
 using PrinterInformation;
+using NetworkUtils;
 
 namespace ZalnoNix
 { 
