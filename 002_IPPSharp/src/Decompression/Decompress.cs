@@ -1,7 +1,7 @@
 namespace Decompression
 {
-    using SharpCompress.Archive;
-    using SharpCompress.Reader;
+    using SharpCompress.Archives;
+    using SharpCompress.Readers;
     using System;
     using System.IO;
 
@@ -28,7 +28,7 @@ namespace Decompression
                 {
                     // The full path is resolved, so entries using ".." or rooted paths are caught
                     // by the prefix test.
-                    string folder = System.IO.Path.GetFullPath(System.IO.Path.Combine(extractpath, reader.Entry.FilePath));
+                    string folder = System.IO.Path.GetFullPath(System.IO.Path.Combine(extractpath, reader.Entry.Key));
                     //Only entries that resolve inside the extract folder are written.
                     if (!folder.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                     {

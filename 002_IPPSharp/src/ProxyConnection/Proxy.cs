@@ -152,7 +152,7 @@ namespace ProxyConnection{
 
         private ZalneRen.DefaultValues.ErrorCodes proxyConnect(ProxyEvent evt) {
             webSocketClient = new WebSocket4Net.WebSocket(evt.Uri, "", m_Version);
-            webSocketClient.AllowUnstrustedCertificate = false;
+            webSocketClient.Security.AllowUnstrustedCertificate = false;
             webSocketClient.AutoSendPingInterval = 60;
             webSocketClient.EnableAutoSendPing = true; // true
             webSocketClient.Opened += new EventHandler(proxyOpened);
