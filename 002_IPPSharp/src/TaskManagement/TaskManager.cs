@@ -28,7 +28,7 @@ using UpgradeManager;
 using System.ComponentModel;
 using System.Net.NetworkInformation;
 using SharpCompress.Common;
-using SharpCompress.Writer;
+using SharpCompress.Writers;
 
 namespace TaskManagement
 {

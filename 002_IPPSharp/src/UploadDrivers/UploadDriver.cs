@@ -4,7 +4,7 @@ using ZalneRen;
 using PrinterInformation;
 using ServerCommunication;
 using SharpCompress.Common;
-using SharpCompress.Writer;
+using SharpCompress.Writers;
 using SimpleLog;
 using System;
 using System.Collections.Generic;
