@@ -132,7 +132,7 @@ namespace PixAuthenticationComm
 
                     req = (HttpWebRequest)WebRequest.Create(myUri);
                     req.Method = "POST";
-                    req.UserAgent = "Torrario Client (" + Application.ProductVersion + ")";
+                    req.UserAgent = "Torrario Client (" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion + ")";
                     req.ContentType = "application/x-www-form-urlencoded";
                     string bearer = String.Format("Bearer {0}", userToken);
                     req.Headers[HttpRequestHeader.Authorization] = bearer;
@@ -366,7 +366,7 @@ namespace PixAuthenticationComm
 
                     req = (HttpWebRequest)WebRequest.Create(myUri);
                     req.Method = "POST";
-                    req.UserAgent = "Torrario Client (" + Application.ProductVersion + ")";
+                    req.UserAgent = "Torrario Client (" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion + ")";
                     req.ContentType = "application/x-www-form-urlencoded";
                     req.ContentLength = post_data.Length;
                     reqStream = req.GetRequestStream();

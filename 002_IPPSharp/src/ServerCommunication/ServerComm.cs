@@ -61,7 +61,36 @@ namespace ServerCommunication
             return true;
         }
 
-        public static srvResponse srvComm(string resourceURL, bool isRelativeURL, bool isUser, string userName, string resourceContent, bool doAuth = true, string method = "POST", bool secondTime = false)
+        /// <summary>
+        /// The named-parameter form: a relative URL ("/internal/...") goes to the tenant's API
+        /// with the client's token, an absolute one is called as it is, without a token.
+        /// checkOnline false sends even while the server is taken as unavailable; traceActive,
+        /// printURL and response choose what is logged.
+        /// </summary>
+        public static srvResponse srvComm(string url, string json = null, string method = "GET", bool traceActive = false, bool checkOnline = true, bool printURL = true, bool response = false)
+        {
+            bool relative = !Uri.IsWellFormedUriString(url, UriKind.Absolute);
+            if (printURL)
+            {
+                Log.Debug("SrvComm: {0} {1}", method, url);
+            }
+            if (traceActive && !string.IsNullOrEmpty(json))
+            {
+                Log.Debug("SrvComm: content: {0}", json);
+            }
+            srvResponse rsp = srvComm(url, relative, false, string.Empty, json, relative, method, false, checkOnline);
+            if (traceActive)
+            {
+                Log.Debug("SrvComm: {0} {1} answered {2}", method, url, rsp.StatusCode);
+            }
+            if (response)
+            {
+                Log.Debug("SrvComm: answer: {0}", rsp.JSON);
+            }
+            return rsp;
+        }
+
+        public static srvResponse srvComm(string resourceURL, bool isRelativeURL, bool isUser, string userName, string resourceContent, bool doAuth = true, string method = "POST", bool secondTime = false, bool checkOnline = true)
         {
             srvResponse status = null;
             HttpWebResponse response = null;
@@ -74,7 +103,7 @@ namespace ServerCommunication
             System.Diagnostics.Stopwatch sendTimer = new System.Diagnostics.Stopwatch();
 
             // Check if Service Tray is ready to communicate with Torrario Server.
-            if (!isServerRunning)
+            if (checkOnline && !isServerRunning)
             {
                 // While a server outage is being tested, every call fails at once with 500 and
                 // makes no request. Only serverAvailableCB sets the flag back.
@@ -158,7 +187,7 @@ namespace ServerCommunication
                     req.Headers[HttpRequestHeader.Authorization] = auth_header;
                 }
 
-                req.UserAgent = "Torrario Client (" + Application.ProductVersion + ")";
+                req.UserAgent = "Torrario Client (" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion + ")";
 
                 if (!method.Equals("GET"))
                 {
@@ -247,7 +276,7 @@ namespace ServerCommunication
                         {
                             // The retry reuses userName, which may already have been replaced by
                             // the getAnyUserAT result above.
-                            return srvComm(resourceURL, isRelativeURL, isUser, userName, resourceContent, doAuth, method, true);
+                            return srvComm(resourceURL, isRelativeURL, isUser, userName, resourceContent, doAuth, method, true, checkOnline);
                         } else
                         {
                             return new srvResponse(null, statusCode);
@@ -283,7 +312,7 @@ namespace ServerCommunication
 
             // Exceptions anywhere in the try block also land here as 500 and start the
             // availability wait.
-            if (statusCode == HttpStatusCode.InternalServerError)
+            if (checkOnline && statusCode == HttpStatusCode.InternalServerError)
             {
                 // Start a test for server up
                 InstallerUtils.serverAvailable.waitForServerAvailability("api.torrario.net", serverAvailableCB);
@@ -295,6 +324,19 @@ namespace ServerCommunication
         /// Unlike srvComm, this does not check the server-running flag, does not retry on 401 and
         /// never starts the availability wait. The token is read with an empty user name.
         /// </summary>
+        /// <summary>
+        /// The named-parameter form: posts content with the client's token.
+        /// </summary>
+        public static srvResponse srvCommMultiPart(string URL, Dictionary<string, object> content, bool traceActive = false)
+        {
+            srvResponse rsp = srvCommMultiPart(URL, false, content);
+            if (traceActive)
+            {
+                Log.Debug("SrvCommMultiPart: POST {0} answered {1}", URL, rsp.StatusCode);
+            }
+            return rsp;
+        }
+
         public static srvResponse srvCommMultiPart(string URL, bool isUser, Dictionary<string, object> parameters, string method = "POST")
         {
             srvResponse status;
@@ -318,7 +360,7 @@ namespace ServerCommunication
                 byte[] boundarybytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
 
                 var req = (HttpWebRequest)WebRequest.Create(URL);
-                req.UserAgent = "Torrario Client (" + Application.ProductVersion + ")";
+                req.UserAgent = "Torrario Client (" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion + ")";
                 req.ContentType = "multipart/form-data; boundary=" + boundary;
                 req.Method = method;
                 req.KeepAlive = true;

@@ -392,9 +392,9 @@ namespace UpgradeManager
 
 					ver = JsonConvert.DeserializeObject<versionInfo>(Encoding.UTF8.GetString(json));
 
-					Log.Info("UpgradeManager: Current version: {0}, server version: {1}", Application.ProductVersion, ver.version);
+					Log.Info("UpgradeManager: Current version: {0}, server version: {1}", FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion, ver.version);
 
-					if (InstallerUtilities.compareVersions(Application.ProductVersion, ver.version) <= 0)
+					if (InstallerUtilities.compareVersions(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion, ver.version) <= 0)
 					{
 						return;
 					}
@@ -544,7 +544,7 @@ namespace UpgradeManager
 			{
 				return false;
 			}
-			string current = Path.GetDirectoryName(Application.ExecutablePath);
+			string current = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
 			Log.Debug("UpgradeManager: Tmpdir: {0}, current:{1}", tmpdir, current);
 			try
@@ -601,11 +601,11 @@ namespace UpgradeManager
 		/// </summary>
 		public void AddFileSecurity(string fileName, SecurityIdentifier secId, FileSystemRights rights, AccessControlType controlType)
 		{
-			var fSecurity = File.GetAccessControl(fileName);
+			var fSecurity = new FileInfo(fileName).GetAccessControl();
 
 			fSecurity.AddAccessRule(new FileSystemAccessRule(secId, rights, controlType));
 
-			File.SetAccessControl(fileName, fSecurity);
+			new FileInfo(fileName).SetAccessControl(fSecurity);
 
 		}
 

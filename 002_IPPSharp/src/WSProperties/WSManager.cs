@@ -151,11 +151,12 @@ namespace WSProperties
         {
             _data.operatingSystem = Win32Utils.GetOSVersion();
             Log.Info("WSManager: using OS string: {0}", _data.operatingSystem);
-            Log.Info("WSManager: Running Client version: {0}", System.Windows.Forms.Application.ProductVersion);
+            Log.Info("WSManager: Running Client version: {0}", FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion);
 
             _data.taskManagementPort = DefaultValues.taskManagementPort;
 
-            System.Windows.Forms.PowerLineStatus pls = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus;
+            bool onPowerLine, hasBattery;
+            Win32Utils.GetPowerStatus(out onPowerLine, out hasBattery);
             // The OS string is tested by substring, so any name containing one of these values
             // counts as a server and is always treated as mains powered.
             if (ServerVersions.Any(s => _data.operatingSystem.Contains(s)))
@@ -163,7 +164,7 @@ namespace WSProperties
                 _data.type = WSData.WSType.SERVER;
                 _data.powerState = WSData.PowerState.POWER;
             }
-            else if (System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus == System.Windows.Forms.BatteryChargeStatus.NoSystemBattery)
+            else if (!hasBattery)
             {
                 _data.type = WSData.WSType.DESKTOP;
                 _data.powerState = WSData.PowerState.POWER;
@@ -182,8 +183,9 @@ namespace WSProperties
             if (_data.type == WSData.WSType.LAPTOP)
             {
                 // Laptop can change state
-                System.Windows.Forms.PowerLineStatus s = System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus;
-                if (s == System.Windows.Forms.PowerLineStatus.Online)
+                bool onPowerLine, hasBattery;
+                Win32Utils.GetPowerStatus(out onPowerLine, out hasBattery);
+                if (onPowerLine)
                 {
                     _data.powerState = WSData.PowerState.POWER;
                 }
@@ -827,7 +829,7 @@ namespace WSProperties
 
             lock (_data)
             {
-                _data.clientVersion = System.Windows.Forms.Application.ProductVersion;
+                _data.clientVersion = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion;
                 if (!string.IsNullOrEmpty(DefaultValues.WSId))
                 {
                     jLD = WSData.WSDataPatchJSON(_data);

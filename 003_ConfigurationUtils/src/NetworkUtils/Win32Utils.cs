@@ -57,6 +57,49 @@ namespace NetworkUtils
         [DllImport("ntdll.dll")]
         private static extern int NtQueryInformationProcess(IntPtr processHandle, int processInformationClass, ref PROCESS_BASIC_INFORMATION info, int length, out int returnLength);
 
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SYSTEM_POWER_STATUS
+        {
+            public byte ACLineStatus;
+            public byte BatteryFlag;
+            public byte BatteryLifePercent;
+            public byte SystemStatusFlag;
+            public int BatteryLifeTime;
+            public int BatteryFullLifeTime;
+        }
+
+        [DllImport("kernel32.dll")]
+        private static extern bool GetSystemPowerStatus(out SYSTEM_POWER_STATUS status);
+
+        /// <summary>
+        /// Whether the computer runs on the power line, and whether it has a battery at all.
+        /// Off Windows the power supplies under /sys/class/power_supply tell.
+        /// </summary>
+        public static void GetPowerStatus(out bool onPowerLine, out bool hasBattery)
+        {
+            if (IsWindows)
+            {
+                SYSTEM_POWER_STATUS status;
+                GetSystemPowerStatus(out status);
+                onPowerLine = status.ACLineStatus != 0;
+                hasBattery = (status.BatteryFlag & 128) == 0;
+                return;
+            }
+            onPowerLine = true;
+            hasBattery = false;
+            const string supplies = "/sys/class/power_supply";
+            if (!System.IO.Directory.Exists(supplies))
+                return;
+            foreach (string supply in System.IO.Directory.GetDirectories(supplies))
+            {
+                string type = System.IO.File.Exists(supply + "/type") ? System.IO.File.ReadAllText(supply + "/type").Trim() : "";
+                if (type == "Battery")
+                    hasBattery = true;
+                else if (type == "Mains" && System.IO.File.Exists(supply + "/online"))
+                    onPowerLine = System.IO.File.ReadAllText(supply + "/online").Trim() == "1";
+            }
+        }
+
         private static bool IsWindows
         {
             get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }
