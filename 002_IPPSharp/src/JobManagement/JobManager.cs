@@ -10,7 +10,6 @@ using System.Threading;
 using System.Timers;
 using InstallerUtils;
 using ZalneRen;
-using ZalneRen.AppConfig;
 using PixAuthenticationComm;
 using PixAuthenticationHandler;
 

@@ -178,7 +178,7 @@ namespace WebServerService {
                                     }
 
                                     bool doPrintLater = ConfigInformation.ConfigInfoUtils.getConfiguration().enablePrintLater;
-                                    req2jobinfo.mode = (doPrintLater && ui.printLater || prt.type == PrinterInformation.printerType.FREEDOM) ? JobInformation.ModeType.LATERPRINT : JobInformation.ModeType.NORMAL;
+                                    req2jobinfo.mode = (doPrintLater && ui.printLater || prt.type == PrinterInformation.printerType.FREEDOM) ? JobInformation.ModeType.LATER : JobInformation.ModeType.NOW;
                                 } else {
                                     req2jobinfo.mode = JobInformation.ModeType.LATER;
                                 }
