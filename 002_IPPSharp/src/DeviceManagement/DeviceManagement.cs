@@ -5,10 +5,8 @@ namespace DeviceManagement
     using Lextm.SharpSnmpLib.Messaging;
     using System.Collections.Generic;
     using ZalneRen;
-    using System.ServiceModel.Web;
     using System.ServiceModel;
     using System.ServiceProcess;
-    using DorbeDex;
     using Newtonsoft.Json;
 
     /// <summary>

@@ -429,7 +429,7 @@ namespace DeviceManagement
             return Results;
         }
 
-        private string doFunction(string fn, snmpData value)
+        internal string doFunction(string fn, snmpData value)
         {
             string myStr = value.objString.ToLower();
 
