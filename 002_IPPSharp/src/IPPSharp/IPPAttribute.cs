@@ -242,11 +242,11 @@ namespace IPPSharp
                     case IPPAttributeType.RangeOfInteger:
                         // Z.B. 0-65535
                         MemoryStream stream_range = new MemoryStream();
-                        // Value must be an enumerable of ints here; each is written with
-                        // BitConverter in host byte order, four bytes per int.
+                        // Value must be an enumerable of ints here; each is written as four
+                        // bytes in network byte order.
                         foreach (object item in Value as IEnumerable) // #AssumingUsingIntList
                         {
-                            byte[] intList = BitConverter.GetBytes((int)item); // Converte der int als byte
+                            byte[] intList = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)item)); // Converte der int als byte
                             stream_range.Write(intList, 0, intList.Length);
                         }
                         encodedValue = stream_range.ToArray();
@@ -568,7 +568,7 @@ namespace IPPSharp
                     return IPPAttributeType.URI;
 
                 case "printer-state":
-                    return IPPAttributeType.Keyword;
+                    return IPPAttributeType.Enum;
 
                 case "printer-state-reasons":
                     return IPPAttributeType.Keyword;

@@ -35,7 +35,7 @@ namespace IPPSharp
             { "ipp-versions-supported", "1.1" },
             { "uri-security-supported", "none" },
             { "uri-authentication-supported", "none" },
-            { "printer-state", IPPPrinterState.Idle.ToString() },
+            { "printer-state", IPPPrinterState.Idle },
             { "printer-state-reasons", "none" },
             { "printer-is-accepting-jobs", true },
             { "queued-job-count", 0 },

@@ -225,9 +225,9 @@ namespace IPPSharp
                 }
             }
 
-            // An EndOfAttributes tag is always written here, in addition to any EndOfAttributes
-            // group already present in Groups.
-            aStream.WriteByte((Byte)IPPGroupType.EndOfAttributes);
+            // The EndOfAttributes tag is written here unless Groups already ends with it.
+            if (Groups.Count == 0 || Groups[Groups.Count - 1].Type != IPPGroupType.EndOfAttributes)
+                aStream.WriteByte((Byte)IPPGroupType.EndOfAttributes);
         }
     }
 
