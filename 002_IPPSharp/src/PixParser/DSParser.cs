@@ -466,12 +466,12 @@ namespace PixParser
                 {
                     if (pData.state == DS.stateT.PARSER_STOP)
                     {
-                        // At end of input after Stop, the parser thread signals Stop and aborts
-                        // itself. The ThreadAbortException unwinds through every sub-parser up to
-                        // ParserRun. This is the only way the parse loops end.
+                        // At end of input after Stop, the parser thread signals Stop and ends
+                        // itself. The ThreadInterruptedException unwinds through every sub-parser up
+                        // to ParserRun. This is the only way the parse loops end.
                         Thread thread = pData.parser;
                         pData.EndEvent.Set();
-                        thread.Abort();
+                        throw new ThreadInterruptedException();
                     }
                     do
                     {
@@ -497,7 +497,9 @@ namespace PixParser
                 // Peeks at the next byte without advancing ReadP, waiting while the ring is empty.
                 if (pData.WriteP == pData.ReadP)
                 {
+                    pData.ReadWait = 1;
                     pData.ReadEvent.WaitOne();
+                    pData.ReadWait = 0;
                 }
             } while (pData.WriteP == pData.ReadP && pData.state == DS.stateT.PARSER_RUN);
 
@@ -1136,7 +1138,7 @@ namespace PixParser
 
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 Log.Debug("Parser Thread ended");
             }
@@ -1458,7 +1460,7 @@ namespace PixParser
                     }
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
@@ -1490,6 +1492,7 @@ namespace PixParser
             // A line that fills the whole buffer is dropped, and the creator stays as before.
             if (i == data.Length) // buffer overflow
                 return;
+            data[i - 1] = 0;
             var found = pData.creator.Where(p => strcmp(p.Data, data) == 0);
 
             if (found.Any())
@@ -1533,7 +1536,7 @@ namespace PixParser
                 var val = vals[i];
                 // Each known prefix is checked, and the first one contained in the line sets the
                 // target device.
-                if (data.ToString().Contains(val.Data.ToString()))
+                if (Encoding.ASCII.GetString(data).Contains(Encoding.ASCII.GetString(val.Data)))
                 {
                     pData.TargetDevice = val.Type;
                     break;
@@ -2239,7 +2242,7 @@ namespace PixParser
                     GetFifo();
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
@@ -2266,7 +2269,7 @@ namespace PixParser
                     GetFifo();
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
@@ -2293,7 +2296,7 @@ namespace PixParser
                     GetFifo();
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
@@ -2445,7 +2448,7 @@ namespace PixParser
                     }
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
@@ -2803,7 +2806,7 @@ namespace PixParser
                     }
                 }
             }
-            catch (ThreadAbortException)
+            catch (ThreadInterruptedException)
             {
                 throw;
             }
