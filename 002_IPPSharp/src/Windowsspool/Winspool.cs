@@ -12,6 +12,8 @@ using System.Threading;
 using System.Security.Permissions;
 using System.Security;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 
 namespace Windowsspool
 {
@@ -1351,7 +1353,7 @@ namespace Windowsspool
             
             string rundll32fullpath = null;
             
-            if (InstallerUtils.Win32Utils.Is64BitProcess)
+            if (NetworkUtils.Win32Utils.Is64BitProcess)
             {
                 rundll32fullpath = "c:\\Windows\\sysWow64\\rundll32.exe";
             }
@@ -2273,7 +2275,7 @@ namespace Windowsspool
             string OSEverEyoneFullControl = "D:(A;;LCSWDTSDRCWDWO;;;AU)(A;OICIIO;GA;;;AU)(A;OIIO;GA;;;CO)(A;OIIO;GA;;;AC)(A;;SWRC;;;WD)(A;CIIO;GX;;;WD)(A;;SWRC;;;AC)(A;CIIO;GX;;;AC)(A;;LCSWDTSDRCWDWO;;;BA)(A;OICIIO;GA;;;BA)";
             string OSWin7FullControl = "O:SYG:SYD:(A;;LCSWSDRCWDWO;;;LA)(A;OIIO;RPWPSDRCWDWO;;;LA)(A;OIIO;GA;;;CO)(A;;SWRC;;;WD)(A;CIIO;GX;;;WD)(A;;LCSWSDRCWDWO;;;BA)(A;OICIIO;GA;;;BA)";
 
-            string OSVersion = InstallerUtils.Win32Utils.GetOSVersion();
+            string OSVersion = NetworkUtils.Win32Utils.GetOSVersion();
             string strSecurityDescriptor = OSEverEyoneFullControl;
 
             if (OSVersion.Contains("WIN_7") || OSVersion.Contains("WIN_2008R2"))
