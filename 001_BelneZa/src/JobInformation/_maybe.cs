@@ -229,6 +229,7 @@ namespace PrinterInformation
         NO_APPLICABLE_DRIVERS = 16,
         NO_DRIVERS = 17,
         ALREADY_INSTALLED_NATIVE = 18,
+        UNKNOWN = 19,
     }
 }
 

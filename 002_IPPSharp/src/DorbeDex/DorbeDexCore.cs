@@ -35,6 +35,7 @@ using Spooler;
 using TaskManagement;
 using UpgradeManager;
 using UserInformation;
+using UserInfoUtil = ConfigurationUtils.UserInfoUtil;
 using WebServerService;
 using static UICommunication.UIComm;
 
@@ -383,7 +384,7 @@ namespace DorbeDex
             Int32 handle;
             if ((handle = _CompCommServer.getFirstHandle()) != -1)
             {
-                SendMessage(handle, (int)UItasks.RestartUI, Encoding.UTF8.GetBytes(versionName));
+                SendMessage(handle, (int)UItasks.StartNewVersion, Encoding.UTF8.GetBytes(versionName));
                 Thread.Sleep(1000);
                 return true;
             }
@@ -436,7 +437,7 @@ namespace DorbeDex
                 return false;
             }
 
-            if (SendMessage(handle, (int)UItasks.Login, null))
+            if (SendMessage(handle, (int)UItasks.LoginReq, null))
             {
                 // Check to see if the login thread is not the service thread
                 if (Thread.CurrentThread.ManagedThreadId == ServiceThread.ManagedThreadId)
@@ -623,7 +624,7 @@ namespace DorbeDex
                                 {
                                     _awaitLogin.Set();
 
-                                    SendMessage(handle, (int)UItasks.LoginSucceeded, null);
+                                    SendMessage(handle, (int)UItasks.LoginContinue, null);
                                     if (!userInfoInProgress)
                                     {
                                         userInfoInProgress = true;
@@ -643,7 +644,7 @@ namespace DorbeDex
                             catch (AuthenticationComm.authException ex)
                             {
                                 Log.Info("Service: Received login Rsp, user = {0}, Ex = {1}", info.user, ex.StatusCode);
-                                SendMessage(handle, (int)UItasks.Login, null);
+                                SendMessage(handle, (int)UItasks.LoginReq, null);
                             }
                             break;
 
@@ -662,14 +663,14 @@ namespace DorbeDex
                                     // Dont even try if we did not have a token
                                     if (String.IsNullOrEmpty(PixAuthHandler.GetRT(PixAuthHandler.Auth.AuthUser, username)))
                                     {
-                                        SendMessage(evt.handle, (int)UItasks.Login, null);
+                                        SendMessage(evt.handle, (int)UItasks.LoginReq, null);
                                     }
                                     break;
                                 }
 
                                 if (!getAndSendUserInfoToClient(evt.handle, username))
                                 {
-                                    SendMessage(evt.handle, (int)UItasks.Login, null);
+                                    SendMessage(evt.handle, (int)UItasks.LoginReq, null);
                                 }
                                 break;
                             }
@@ -716,7 +717,7 @@ namespace DorbeDex
                         case StartUpEvent.StartUpEventID.Stopping:
                             loop = false;
 
-                            SendMessage(-1, (int)UItasks.Stopping, null);
+                            SendMessage(-1, (int)UItasks.Quit, null);
                             Thread.Sleep(500);
 
                             if (_CompCommServer != null) { _CompCommServer.Stop(); }
@@ -750,7 +751,7 @@ namespace DorbeDex
                             break;
 
                         case StartUpEvent.StartUpEventID.InstallerDone:
-                            SendMessage(evt.handle, (int)UItasks.InstallerDone, Encoding.UTF8.GetBytes(evt.JSON));
+                            SendMessage(evt.handle, (int)UItasks.InstallDone, Encoding.UTF8.GetBytes(evt.JSON));
                             if (PrinterSetup != null)
                             {
                                 PrinterSetup.ProgressMessage -= Progress;
@@ -820,7 +821,7 @@ namespace DorbeDex
                 // set and fetch it as a user object
                 if (!String.IsNullOrEmpty(JSON))
                 {
-                    userInfo = UserInfoUtil.getAndSetUserInfoFromServer(JSON, username, UserQuotaURL);
+                    userInfo = UserInfoUtil.formatUserInfoFromServer(JSON, username);
                 }
             }
 

@@ -1023,7 +1023,7 @@ namespace JobManagement
                     prts[0].selected = true;
                     prts[0].status = PrinterStatus.NOT_INSTALLED;
 
-                    prts = pi.InstallPrinters(prts);
+                    prts = pi.InstallPrinters(prts, null);
 
                     if ( prts[0].status != PrinterStatus.INSTALLED)
                     {

@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using NetworkUtils;
 
 namespace UploadDrivers
 {

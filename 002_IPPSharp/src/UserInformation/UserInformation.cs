@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Security.Principal;
 using System.Management;
 using System.Runtime.Serialization.Json;
@@ -58,6 +60,19 @@ namespace UserInformation
         public string Uri;
         public bool isAdmin;
         public bool ShowCloseDialog;
+        public Int64 version;
+        public string email;
+        public List<string> groups = new List<string>();
+        public List<externalIDs> extIDs = new List<externalIDs>();
+    }
+
+    /// <summary>
+    /// The user's id at an outside identity provider (source).
+    /// </summary>
+    public class externalIDs
+    {
+        public string id;
+        public string source;
     }
 
     public class UserInfoDetails {

@@ -374,7 +374,7 @@ namespace ZalnoNix
                 // own id.
                 uint requestId = state.jobIndex;
 
-                IPPOperation operation = IPPOperation.getPrinterAttributes;
+                IPPOperation operation = IPPOperation.GetPrinterAttributes;
 
                 List<IPPGroup> groups = new List<IPPGroup>() { new IPPGroup(IPPGroupType.OperationAttributes, new List<IPPAttribute>() {
                 new IPPAttribute("attributes-charset","utf-8"),

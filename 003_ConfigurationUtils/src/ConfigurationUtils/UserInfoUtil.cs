@@ -155,7 +155,7 @@ namespace ConfigurationUtils
         public static UserInfo getUserInfo(string userName)
         {
             UserInfo retVal = new UserInfo();
-            Microsoft.Win32.RegistryKey rk1 = null;
+            PixRegistryAccess.RegistryKey rk1 = null;
 
             if (String.IsNullOrEmpty(userName))
             {
@@ -174,7 +174,7 @@ namespace ConfigurationUtils
                     }
 
                     String regPath = String.Format(DefaultValues.RegUserSettPath, userName);
-                    rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath, true);
+                    rk1 = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(regPath, true);
 
                     // When the settings key is missing, an older layout may be renamed into place
                     // before giving up.
@@ -269,7 +269,7 @@ namespace ConfigurationUtils
                 Log.Error("setUserInfo: user name = {0}, ui = {1}", userName, ui);
                 return;
             }
-            Microsoft.Win32.RegistryKey rk1 = null;
+            PixRegistryAccess.RegistryKey rk1 = null;
             try
             {
                 if (mutex.WaitOne())
@@ -280,13 +280,13 @@ namespace ConfigurationUtils
 
                     String regPath = string.Format(DefaultValues.RegUserSettPath, userName);
                     // Falls back first to renaming an older layout, then to creating the key.
-                    rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    rk1 = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                     if (rk1 == null)
                     {
                         rk1 = testForSettingsSettings(userName);
                         if (rk1 == null)
                         {
-                            rk1 = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(regPath);
+                            rk1 = PixRegistryAccess.Registry.LocalMachine.CreateSubKey(regPath);
                             if (rk1 == null)
                             {
                                 Log.Debug("UserInfo: Set user info to registry failed. user: {0}", userName);
@@ -413,11 +413,11 @@ namespace ConfigurationUtils
         /// Checks whether a key named with the settings path plus "Settings" exists; if so, renames
         /// the "SettingsSettings" subkey to "Settings" and opens the settings path read-only.
         /// </summary>
-        private static Microsoft.Win32.RegistryKey testForSettingsSettings(String userName)
+        private static PixRegistryAccess.RegistryKey testForSettingsSettings(String userName)
         {
-            Microsoft.Win32.RegistryKey rk1 = null;
+            PixRegistryAccess.RegistryKey rk1 = null;
             String regPath = string.Format(DefaultValues.RegUserSettPath, userName) + "Settings";
-            rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath);
+            rk1 = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(regPath);
             if (rk1 != null)
             {
                 try
@@ -425,7 +425,7 @@ namespace ConfigurationUtils
                     rk1.Close();
                     rk1 = null;
                     regPath = string.Format(DefaultValues.RegUserMess, userName);
-                    rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    rk1 = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                     if (rk1 != null)
                     {
                         InstallerUtils.PersistentRegistry.RenameSubKey(rk1, "SettingsSettings", "Settings", userName);
@@ -434,7 +434,7 @@ namespace ConfigurationUtils
                     rk1 = null;
 
                     regPath = string.Format(DefaultValues.RegUserSettPath, userName);
-                    rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath);
+                    rk1 = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(regPath);
                     return rk1;
                 }
 
