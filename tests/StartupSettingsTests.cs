@@ -5,6 +5,7 @@ using SimpleLog;
 using Xunit;
 using ZalneRen;
 
+[Collection("service state")]
 public class StartupSettingsTests
 {
     static string ReadShared(string file)

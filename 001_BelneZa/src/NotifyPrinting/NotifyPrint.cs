@@ -2,6 +2,8 @@ using System.ServiceModel;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using UiC = UICommunication.UIComm;
 
 namespace NotifyPrinting

@@ -5,6 +5,8 @@ using System.Text;
 using Newtonsoft.Json;
 using SimpleLog;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using System.Net;
 using System.Web;
 using ZalneRen;

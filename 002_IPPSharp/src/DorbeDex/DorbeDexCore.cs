@@ -564,8 +564,11 @@ namespace DorbeDex
 
                 if (stopping)
                 {
-                    // release queue and return
-                    EvtQ.Dispose(true);
+                    // stop the servers started above, release queue and return (this thread is its
+                    // only consumer, so nobody is left to signal)
+                    _CompCommServer.Stop();
+                    _WebServer.Stop();
+                    EvtQ.Dispose();
                     Log.Info("Service: Stopped");
                     return;
                 }

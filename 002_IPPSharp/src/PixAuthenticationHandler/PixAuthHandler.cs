@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
@@ -47,6 +49,10 @@ namespace PixAuthenticationHandler
         /// inherited by subkeys and values.
         /// </summary>
         static private void setRegistryAccess(RegistryKey key) {
+            // Access lists are a Windows matter; elsewhere the key keeps its store's permissions.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+                return;
+            }
             RegistrySecurity keySecurity = new RegistrySecurity();
             // Protects the ACL from inheritance and drops the inherited rules, so only the two
             // rules added below remain in force.

@@ -12,6 +12,8 @@ using System.Management;
 using System.Xml.Linq;
 using System.Diagnostics;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using System.Security.Permissions;
 using System.ServiceModel;
 

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Management;
 using System.Security.Principal;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using PrinterInformation;
 using InstallerUtils;
 using Windowsspool;

@@ -17,6 +17,8 @@ using System.Security.Principal;
 using ZalneRen;
 using NetworkUtils;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 
 namespace UpgradeManager
 {
@@ -54,10 +56,10 @@ namespace UpgradeManager
 
 			try
 			{ 
-				rKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "CurrentVersion", true);
+				rKey = PixRegistryAccess.Registry.LocalMachine.OpenSubKey(DefaultValues.RegPath + "CurrentVersion", true);
 				if (rKey == null)
 				{
-					rKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DefaultValues.RegPath + "CurrentVersion");
+					rKey = PixRegistryAccess.Registry.LocalMachine.CreateSubKey(DefaultValues.RegPath + "CurrentVersion");
 				
 					if (rKey == null)
 					{

@@ -10,6 +10,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using InstallerUtils;
 using ZalneRen;
 using SimpleLog;

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Management;
 using PrinterInformation;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using InstallerUtils;
 using System.Threading;
 using NetworkUtils;

@@ -302,6 +302,11 @@ namespace PixRegistryAccess
             get { return win != null ? win.ValueCount : GetValueNames().Length; }
         }
 
+        public void SetAccessControl(System.Security.AccessControl.RegistrySecurity registrySecurity)
+        {
+            win.SetAccessControl(registrySecurity);
+        }
+
         public void Flush()
         {
             if (win != null)

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using CompCommunication;
+using DorbeDex;
+using PixRegistryAccess;
+using UICommunication;
+using Xunit;
+using ZalneRen;
+
+[Collection("service state")]
+public class ServiceStartTests
+{
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "pc-service-" + Guid.NewGuid().ToString("N"));
+        RegistryKey cv = Registry.LocalMachine.CreateSubKey(DefaultValues.RegCurrPath);
+        cv.SetValue("DataDir", data);
+        cv.Close();
+        DefaultValues.SetRootPath(DefaultValues.getRootDataDir(DefaultValues.RegPath));
+        DorbeDexCore.testPackage(out string tenantId, out string tenantName, true);
+        // a cached configuration of this tenant lets the service go on without the cloud
+        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), "{\"Printers\":\"https://api.test/v1/tenants/" + tenantId + "/printers\"}");
+        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
+        DefaultValues.pipePort = FreePort();
+        DefaultValues.IppPrintPort = FreePort();
+        DefaultValues.CurrentSessName = "bob";
+
+        DorbeDexCore.StartService();
+        try
+        {
+            var client = new CompCommClient();
+            Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
+            Assert.True(client.Read(out int cmd, out byte[] payload));
+            Assert.Equal((int)UIComm.UItasks.Init, cmd);
+
+            using (var http = new HttpClient())
+            {
+                var rsp = http.GetAsync("http://127.0.0.1:" + DefaultValues.IppPrintPort + "/oauth/authorize?code=x&state=bob").Result;
+                Assert.Equal(HttpStatusCode.OK, rsp.StatusCode);
+            }
+            client.disConnect();
+        }
+        finally
+        {
+            DorbeDexCore.StopWorkers();
+        }
+    }
+}
