@@ -725,7 +725,8 @@ namespace DorbeDex
 
                             if (_CompCommServer != null) { _CompCommServer.Stop(); }
                             if (_WebServer != null) { _WebServer.Stop(); }
-                            if (_WSManager != null) { _WSManager.Stop(); }
+                            // WSManager runs only once the servers started; stopping it waits for its thread
+                            if (_WSManager != null && serversStarted) { _WSManager.Stop(); }
                             if (_Spooler != null) { _Spooler.Stop(); }
                             if (_JobManager != null) { _JobManager.Stop(); }
                             if (_ConfigSync != null) { _ConfigSync.Stop(); }

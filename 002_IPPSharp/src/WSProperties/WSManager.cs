@@ -74,7 +74,7 @@ namespace WSProperties
             hystTimer.Elapsed += new ElapsedEventHandler(hystTimeoutEvent);
 
             Log.Info("WSManager: Listening for IP address / Powermode changes.");
-            Microsoft.Win32.SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(PowerModeCallback);
+            powerModeEvents(true);
             NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
 
             // Queues a first notification without newIPConfig so the computer is registered or
@@ -136,7 +136,7 @@ namespace WSProperties
             Log.Info("WSManager: Stop timer, remove Listening for IP address / Powermode changes.");
             // Removing with a new delegate works because delegates of the same method and target
             // compare equal.
-            Microsoft.Win32.SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(PowerModeCallback);
+            powerModeEvents(false);
             NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(AddressChangedCallback);
             updateTimer.Elapsed -= new ElapsedEventHandler(TimeEvent);
             updateTimer.Stop();
@@ -635,6 +635,17 @@ namespace WSProperties
                 // newIPConfig and forces a new location test.
                 hystRestart(true);
             }
+        }
+
+        // Power mode events come from Windows' SystemEvents, which only Windows has.
+        private void powerModeEvents(bool subscribe)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
+            if (subscribe)
+                Microsoft.Win32.SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(PowerModeCallback);
+            else
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(PowerModeCallback);
         }
 
         private void PowerModeCallback(object sender, PowerModeChangedEventArgs e)
