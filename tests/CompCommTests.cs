@@ -10,7 +10,7 @@ using ZalneRen;
 
 public class CompCommTests
 {
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

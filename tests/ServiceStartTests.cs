@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using CompCommunication;
 using DorbeDex;
 using PixRegistryAccess;
@@ -13,15 +12,6 @@ using ZalneRen;
 [Collection("service state")]
 public class ServiceStartTests
 {
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
     {
@@ -34,8 +24,8 @@ public class ServiceStartTests
         // a cached configuration of this tenant lets the service go on without the cloud
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), "{\"Printers\":\"https://api.test/v1/tenants/" + tenantId + "/printers\"}");
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
-        DefaultValues.pipePort = FreePort();
-        DefaultValues.IppPrintPort = FreePort();
+        DefaultValues.pipePort = CompCommTests.FreePort();
+        DefaultValues.IppPrintPort = CompCommTests.FreePort();
         DefaultValues.CurrentSessName = "bob";
 
         DorbeDexCore.StartService();
