@@ -413,6 +413,9 @@ namespace InstallerUtils
 
         public static void RestartSpooler()
         {
+            // The spooler runs as a Windows service only; elsewhere its stand-in needs no restart.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             ServiceController ctl = new ServiceController("Spooler");
 
             if (ctl.Status == ServiceControllerStatus.Running)
@@ -447,6 +450,9 @@ namespace InstallerUtils
 
         public static void RestartSpoolerIfNeeded()
         {
+            // The spooler runs as a Windows service only; elsewhere its stand-in needs no restart.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             ServiceController ctl = new ServiceController("Spooler");
 
             // Only a fully stopped spooler is restarted; pending states are left alone.

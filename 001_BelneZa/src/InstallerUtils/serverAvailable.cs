@@ -58,7 +58,7 @@ namespace InstallerUtils {
 
                             HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(serverUri);
                             request.Method = "GET";
-                            request.UserAgent = "BelneZa (" + Application.ProductVersion + ")";
+                            request.UserAgent = "BelneZa (" + System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion + ")";
 
                             response = (HttpWebResponse)request.GetResponse();
 

@@ -308,60 +308,12 @@ namespace PrinterInformation
             }
         }
 
-        private static System.Printing.PrintQueueCollection getPrinterQueues(bool includeShared = false)
+        private static Windowsspool.Winspool.PRINTER_INFO_2W[] getPrinterQueues(bool includeShared = false)
         {
-            System.Printing.LocalPrintServer server = null;
-            System.Printing.PrintQueueCollection printQueuesOnLocalServer = null;
-
-            // This retries every 2 seconds with no limit, so the caller blocks until the spooler
-            // answers.
-            while (true)
-            {
-                try
-                {
-                    server = new System.Printing.LocalPrintServer();
-                }
-                catch (Exception e)
-                {
-                    Log.Debug("PrinterUtil: Get printserver exception {0}", e.Message);
-                    System.Threading.Thread.Sleep(2000);
-                    continue;
-                }
-                break;
-            }
-
-            // Enumeration retries the same way. A failure while adding shared queues also repeats
-            // the local enumeration.
-            while (true)
-            {
-                try
-                {
-                    System.Printing.EnumeratedPrintQueueTypes[] enumerationFlags = { System.Printing.EnumeratedPrintQueueTypes.Local };
-                    printQueuesOnLocalServer = server.GetPrintQueues(enumerationFlags);
-
-                    if (includeShared)
-                    {
-                        System.Printing.EnumeratedPrintQueueTypes[] enumerationFlags2 = { System.Printing.EnumeratedPrintQueueTypes.Shared };
-                        System.Printing.PrintQueueCollection moreQueues = null;
-                        moreQueues = server.GetPrintQueues(enumerationFlags2);
-                        foreach (var queue in moreQueues)
-                        {
-                            // Shared queues are appended to the local collection, so a queue that
-                            // is both local and shared can appear twice.
-                            printQueuesOnLocalServer.Add(queue);
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    Log.Debug("PrinterUtil: Get printQueues exception {0}", e.Message);
-                    System.Threading.Thread.Sleep(2000);
-                    continue;
-                }
-                break;
-            }
-
-            return printQueuesOnLocalServer;
+            // The spooler's own list (winspool), which answers off Windows too; with includeShared
+            // the printer connections are listed as well.
+            uint flags = (uint)(Windowsspool.Winspool.PRINTER_ENUM_LOCAL | (includeShared ? Windowsspool.Winspool.PRINTER_ENUM_CONNECTIONS : 0));
+            return Windowsspool.Winspool.EnumPrinters(flags, string.Empty) ?? new Windowsspool.Winspool.PRINTER_INFO_2W[0];
         }
 
         public static void getPrintersCount(out int conf, out int total, out int torrario)
@@ -374,14 +326,14 @@ namespace PrinterInformation
             {
                 var printQueuesOnLocalServer = getPrinterQueues();
 
-                foreach (System.Printing.PrintQueue printer in printQueuesOnLocalServer)
+                foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
                 {
-                    System.Printing.PrintPort port = printer.QueuePort;
+                    string portName = printer.pPortName;
 
                     total += 1;
 
                     // Find Torrario virtual printers
-                    if (port.Name.Contains(":" + DefaultValues.IppPrintPort + "/ipp/"))
+                    if (portName.Contains(":" + DefaultValues.IppPrintPort + "/ipp/"))
                     {
                         torrario += 1;
                     }
@@ -524,12 +476,12 @@ namespace PrinterInformation
 
             var printQueuesOnLocalServer = getPrinterQueues(includeShared);
 
-            foreach (System.Printing.PrintQueue printer in printQueuesOnLocalServer)
+            foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
             {
-                System.Printing.PrintPort port = printer.QueuePort;
+                string portName = printer.pPortName;
                 // The last "/" segment of any port name is treated as a sign id. For non-IPP ports
                 // this usually finds no match, and the model stays unset.
-                string[] tmp = port.Name.Split(new[] { '/' });
+                string[] tmp = portName.Split(new[] { '/' });
                 string tmpsignid = tmp.Last();
                 var printInfo = GetPrinterInfoBySignId(tmpsignid);
                 PrinterInfo newPrinter = new PrinterInfo();
@@ -537,13 +489,13 @@ namespace PrinterInformation
                 {
                     newPrinter.model = printInfo.model;
                 }
-                newPrinter.name = printer.FullName;
-                newPrinter.serverName = printer.HostingPrintServer.Name;
+                newPrinter.name = printer.pPrinterName;
+                newPrinter.serverName = printer.pServerName;
 
-                newPrinter.portName = printer.QueuePort.Name;
-                newPrinter.driverInfo = getDriverInfo(printer.QueueDriver.Name);
+                newPrinter.portName = printer.pPortName;
+                newPrinter.driverInfo = getDriverInfo(printer.pDriverName);
 
-                newPrinter.location = printer.Location;
+                newPrinter.location = printer.pLocation;
 
                 newPrinter.active = true;
                 ret.Add(newPrinter);
@@ -558,14 +510,14 @@ namespace PrinterInformation
 
             var printQueuesOnLocalServer = getPrinterQueues();
 
-            foreach (System.Printing.PrintQueue printer in printQueuesOnLocalServer)
+            foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
             {
-                System.Printing.PrintPort port = printer.QueuePort;
+                string portName = printer.pPortName;
 
                 // Find Torrario virtual printers
-                if (port.Name.Contains(":" + DefaultValues.IppPrintPort + "/ipp/"))
+                if (portName.Contains(":" + DefaultValues.IppPrintPort + "/ipp/"))
                 {
-                    string[] tmp = port.Name.Split(new[] { '/' });
+                    string[] tmp = portName.Split(new[] { '/' });
                     string tmpsignid = tmp.Last();
                     var printInfo = GetPrinterInfoBySignId(tmpsignid);
 
@@ -581,13 +533,13 @@ namespace PrinterInformation
                         newPrinter = (PrinterInfo)printInfo.Clone();
                     }
 
-                    newPrinter.name = printer.FullName;
-                    newPrinter.serverName = printer.HostingPrintServer.Name;
+                    newPrinter.name = printer.pPrinterName;
+                    newPrinter.serverName = printer.pServerName;
 
-                    newPrinter.portName = printer.QueuePort.Name;
-                    newPrinter.driverInfo = getDriverInfo(printer.QueueDriver.Name);
+                    newPrinter.portName = printer.pPortName;
+                    newPrinter.driverInfo = getDriverInfo(printer.pDriverName);
 
-                    newPrinter.location = printer.Location;
+                    newPrinter.location = printer.pLocation;
 
                     // The sign id always comes from the port, even when no stored printer matched
                     // it.

@@ -588,6 +588,8 @@ namespace DorbeDex
                 else
                 {
                     _WSManager.testWS();
+                    // the workstation now exists, so the workers can get the client's credentials
+                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.StartServers));
                 }
             }
     
@@ -642,6 +644,8 @@ namespace DorbeDex
                                     }
 
                                     _WSManager.updateWS();
+                                    // A signed-in user lets the workers start (once), as at start-up
+                                    EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.StartServers));
                                 }
                             }
                             catch (AuthenticationComm.authException ex)
