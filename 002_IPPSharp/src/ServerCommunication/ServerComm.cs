@@ -237,7 +237,8 @@ namespace ServerCommunication
                         statusCode = ((HttpWebResponse)webException.Response).StatusCode;
                         respstream = webException.Response.GetResponseStream();
                         streamR = new StreamReader(respstream);
-                        Log.Debug("SrvComm Exception: Status: {0}, URL: {1},\nContent {2}", statusCode, fullURL, streamR.ReadToEnd());
+                        responseStr = streamR.ReadToEnd();
+                        Log.Debug("SrvComm Exception: Status: {0}, URL: {1},\nContent {2}", statusCode, fullURL, responseStr);
                         streamR.Close();
                         respstream.Close();
                     }
@@ -259,6 +260,10 @@ namespace ServerCommunication
                         respstream.Close();
                         // This counts characters of the decoded text, not bytes received.
                         StatMgr.setDataRecv(responseStr.Length);
+                        return new srvResponse(responseStr, statusCode);
+
+                    case HttpStatusCode.Conflict: // 409: the body names the resource that exists
+                        StatMgr.setDataRecv(responseStr == null ? 0 : responseStr.Length);
                         return new srvResponse(responseStr, statusCode);
 
                     case HttpStatusCode.NoContent: // 204
