@@ -272,6 +272,7 @@ namespace ConfigInformation
                 ZalneRen.DefaultValues.WSURL = Configuration.WS != null ? Configuration.WS.ToString() : null;
                 ZalneRen.DefaultValues.JobURL = Configuration.Jobs != null ? Configuration.Jobs.ToString() : null;
                 ZalneRen.DefaultValues.UserURL = Configuration.Users != null ? Configuration.Users.ToString() : null;
+                ZalneRen.DefaultValues.PrinterDrvUploadURL = Configuration.PrinterDrivers != null ? Configuration.PrinterDrivers.ToString() : ZalneRen.DefaultValues.PrinterDrvUploadURL;
                 // Unlike WriteConfigInfo, these copy the stored intervals even when they are zero.
                 ZalneRen.DefaultValues.configSyncRetry = Configuration.clientConfigSyncInterval;
                 ZalneRen.DefaultValues.taskManagerRetry = Configuration.clientTaskPollTimeInterval;
