@@ -570,6 +570,9 @@ namespace PrinterInstaller
 
             try
             {
+                // WMI is Windows only; elsewhere the spooler's own port monitor makes the same raw port
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    return Winspool.AddTCPPort(portName, ipAddr, 9100) == 0;
                 ManagementClass portObj = new ManagementClass("Win32_TCPIPPrinterPort");
                 ManagementObject mo = portObj.CreateInstance();
 
@@ -652,6 +655,19 @@ namespace PrinterInstaller
             RegistryKey k = null;
             try
             {
+                // off Windows the spooler keeps its own settings: the port is set through it
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    IntPtr h, buf;
+                    if (!Natives.OpenPrinter(printerName, out h, IntPtr.Zero)) return false;
+                    Winspool.PRINTER_INFO_2W pi = Winspool.GetPrinter(h, out buf);
+                    pi.pPortName = newPort;
+                    pi.pSecurityDescriptor = IntPtr.Zero;
+                    bool ok = Natives.SetPrinterW(h, 2, ref pi, 0);
+                    Natives.ClosePrinter(h);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(buf);
+                    return ok;
+                }
                 // we are hacking the ipp port into place, which then kills http port 
                 // as the port stored in the driver is a local port! This makes driver 
                 // version mismatch forcing a reinstall. We wont use http, its just display

@@ -1859,6 +1859,9 @@ namespace Windowsspool
         /// <param name="location"></param>
         public static void SetPrinterLocation(string printerName, string location)
         {
+            // WMI is Windows only; elsewhere the location stays unset
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             // A fixed five-second wait before the WMI query.
             Thread.Sleep(5000);
             ManagementScope objScope = new ManagementScope(ManagementPath.DefaultPath);
