@@ -59,11 +59,12 @@ namespace InstallerUtils
             }
             try
             {
-                foreach (string _a in a.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
+                // build metadata after a '+' (1.0.0+<hash>) takes no part in the compare
+                foreach (string _a in a.Split('+')[0].Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     itemsInA.Add(int.Parse(_a));
                 }
-                foreach (string _b in b.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string _b in b.Split('+')[0].Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     itemsInB.Add(int.Parse(_b));
                 }

@@ -1178,8 +1178,8 @@ namespace JobManagement
         private void JMServerDocTrack(JobManager.JobEvent evt)
         {
             // Server documents are tracked with fixed values (0 pages, 1 copy, unknown paper
-            // size), since nothing about the downloaded file is read.
-            JobInformation.JobData jd = AllJobs.Find(j => j.JobID.Contains(evt.JobID));
+            // size), since nothing about the downloaded file is read. The event carries the job's tracking id only.
+            JobInformation.JobData jd = AllJobs.Find(j => !String.IsNullOrEmpty(j.JobTrkID) && j.JobTrkID.Contains(evt.jobTrkId));
             if( jd != null)
             {
                 jd.serverActions.Add(JobInformation.JobServerActions.TRACK_JOB);

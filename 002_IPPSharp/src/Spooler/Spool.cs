@@ -32,9 +32,10 @@ namespace Spooler
     public delegate void SpoolerEventHandler(object sender, SpoolerEventArgs e);
 
     /// <summary>
-    /// Prints the service's job files, one at a time on its own thread: a file is decrypted and written RAW through
-    /// the Windows spooler to the queue that reaches the printer, and SpoolerEvt tells when the spooler has sent the
-    /// job (JobDone), failed to send it (JobInError) or the printer's queue could not take it (PrinterError).
+    /// Prints the service's job files, one at a time on its own thread: a file is decrypted (a server document, which
+    /// has no job id, is taken as downloaded) and written RAW through the Windows spooler to the queue that reaches the
+    /// printer, and SpoolerEvt tells when the spooler has sent the job (JobDone), failed to send it (JobInError) or the
+    /// printer's queue could not take it (PrinterError).
     /// </summary>
     public class Spool
     {
@@ -97,7 +98,7 @@ namespace Spooler
             try
             {
                 using (Stream fileCipherStream = File.OpenRead(job.file))
-                using (Stream fileClearStream = Crypt.AES_PrepareDecrypt(fileCipherStream, DefaultValues.TenantID))
+                using (Stream fileClearStream = string.IsNullOrEmpty(job.jobId) ? fileCipherStream : Crypt.AES_PrepareDecrypt(fileCipherStream, DefaultValues.TenantID))
                 {
                     job2 = Winspool.PrintRAW(queue, Path.GetFileName(job.file), Environment.UserName, fileClearStream);
                 }
