@@ -7,6 +7,7 @@ namespace JobInformation
     [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public enum JobPDL
     {
+        NONE = 0,
         PCL5 = 1,
         PCLXL = 2,
         POSTSCRIPT = 3,
@@ -14,6 +15,7 @@ namespace JobInformation
         PDF = 5,
         TEXT = 6,
         UNKNOWN = 7,
+        IMAGE = 8,
     }
 
     [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]

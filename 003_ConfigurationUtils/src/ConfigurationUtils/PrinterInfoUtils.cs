@@ -1,6 +1,9 @@
 using HalClient.Net.Parser;
+using InstallerUtils;
 using JobInformation;
 using Microsoft.Win32;
+using Registry = PixRegistryAccess.Registry;
+using RegistryKey = PixRegistryAccess.RegistryKey;
 using Newtonsoft.Json;
 using NetworkUtils;
 using ZalneRen;
@@ -1254,7 +1257,7 @@ namespace ConfigurationUtils
             string regKeyPath = DefaultValues.RegWinProviders;
             try
             {
-                regPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                regPath = Registry.LocalMachine.OpenSubKey(regKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // Provider subkeys are named after the port, so the key is renamed to match the
                 // converted port string.
                 var newValue = value.Replace(from, to);
@@ -3021,7 +3024,7 @@ namespace ConfigurationUtils
             {
 
                 // OK lets go, from edge of knowledge keep old on one side
-                var oldResources = NetworkUtils.InstallerUtilities.DeepClone<QandP>(resources);
+                var oldResources = InstallerUtilities.DeepClone<QandP>(resources);
                 foreach (var queue in oldResources.Queues)
                 {
                     // The deep clone does not carry the printer links the way matching needs them,

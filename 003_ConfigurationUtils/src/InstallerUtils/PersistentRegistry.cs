@@ -311,7 +311,7 @@ namespace InstallerUtils {
 				}
 			}
 		}
-		public static void SetValue(RegistryKey key, string item, object value, RegistryValueKind format, string _userName) {
+		public static void SetValue(RegistryKey key, string item, object value, RegistryValueKind format, string _userName = null) {
 			byte[] registryData = new byte[0];
 			//Always set value at client as well
 			key.SetValue(item, value, format);
@@ -371,7 +371,7 @@ namespace InstallerUtils {
 				sendToClient(_userName, JsonConvert.SerializeObject(_newData));
 			}
 		}
-		public static void DeleteSubKeyTreeService(RegistryKey key, string signId, bool deleteRegistry, string _userName) {
+		public static void DeleteSubKeyTreeService(RegistryKey key, string signId, bool deleteRegistry, string _userName = null) {
 			if (deleteRegistry) {
 				key.DeleteSubKeyTree(signId);
 			}
@@ -391,7 +391,7 @@ namespace InstallerUtils {
 				sendToClient(_userName, JsonConvert.SerializeObject(_newData));
 			}
 		}
-		public static void DeleteSubKeyService(RegistryKey key, string signId, string _userName) {
+		public static void DeleteSubKeyService(RegistryKey key, string signId, string _userName = null) {
 			key.DeleteSubKey(signId);
 			//Find out if this was a Key or a tree...
 			DeleteSubKeyTreeService(key, signId, false, _userName);
