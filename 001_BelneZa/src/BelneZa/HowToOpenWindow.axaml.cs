@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using BelneZa.ViewModels;
 using System.Diagnostics;
 using SimpleLog;
 using CaptionInformation;

@@ -41,6 +41,7 @@ public interface IPlatformSpecificCalls
     /// mode.
     /// </summary>
     [SupportedOSPlatform("macos")]
+    [SupportedOSPlatform("linux")]
     public void SubscribeToSleepModeChanges(Action onEnterSleepMode, Action onLeaveSleepMode);
 
     [SupportedOSPlatform("macos")]

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using PixUIFolder.UISupport;
-using static JobInformation;
+using JobInformation;
 
 namespace BelneZa;
 

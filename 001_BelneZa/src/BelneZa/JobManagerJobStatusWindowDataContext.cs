@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using JobInfo;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

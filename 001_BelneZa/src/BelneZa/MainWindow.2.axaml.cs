@@ -11,19 +11,20 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using BelneZa.ViewModels;
 using AnimatedImage.Avalonia;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json.Linq;
 using Avalonia.Interactivity;
-using BelneZa.Services.Actions;
 using System.Net.Http;
 
 namespace BelneZa;
 
 public partial class MainWindow : Window
 {
+    internal TextBox InstallTab_SearchTextBox;
+    internal ListBox InstallTab_PrintersListBox;
+
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -32,11 +33,9 @@ public partial class MainWindow : Window
         Height = 552;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         CanResize = false;
-        this[!TopmostProperty] = new Binding("IsTopmost");
-        this[!IsVisibleProperty] = new Binding("IsWindowVisible");
-        this[!ShowInTaskbarProperty] = new Binding("IsWindowVisible");
-        this[!IconProperty] = new Binding("WindowIcon");
-        this[!TitleProperty] = new Binding("WindowTitle");
+        this[!TopmostProperty] = new Binding("IsTopMost");
+        this[!IconProperty] = new Binding("Icon");
+        this[!TitleProperty] = new Binding("Title");
         Closing += OnClosing;
         Name = "OwnerWindow";
         nameScope.Register("OwnerWindow", this);
@@ -55,18 +54,18 @@ public partial class MainWindow : Window
 
         var customLogo = new Image();
         customLogo[!Image.SourceProperty] = new Binding("CustomLogo");
-        customLogo[!IsVisibleProperty] = new Binding("HasCustomLogo");
+        customLogo[!IsVisibleProperty] = new Binding("UseCustomLogo");
         header.Children.Add(customLogo);
 
         var defaultLogo = new Image();
         defaultLogo[!Image.SourceProperty] = new DynamicResourceExtension("TorrarioLogo");
-        defaultLogo[!IsVisibleProperty] = new Binding("!HasCustomLogo");
+        defaultLogo[!IsVisibleProperty] = new Binding("!UseCustomLogo");
         header.Children.Add(defaultLogo);
 
         var tabs = new TabControl { Name = "Tabs" };
         DockPanel.SetDock(tabs, Dock.Top);
         nameScope.Register("Tabs", tabs);
-        tabs[!TabControl.SelectedIndexProperty] = new Binding("SelectedTabIndex");
+        tabs[!TabControl.SelectedIndexProperty] = new Binding("SelectedTab");
         root.Children.Add(tabs);
 
         tabs.Items.Add(CreateStatusTab(nameScope));
@@ -100,7 +99,7 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(statusText, Dock.Top);
         nameScope.Register("StatusText", statusText);
-        statusText[!TextBlock.TextProperty] = new Binding("StatusText");
+        statusText[!TextBlock.TextProperty] = new Binding("StatusTab_InformationalText");
         panel.Children.Add(statusText);
 
         var helpButton = CreateHelpButton(VerticalAlignment.Bottom, OnClick_StatusTab_Help);
@@ -126,7 +125,7 @@ public partial class MainWindow : Window
         // Printer selection
         var selectionPanel = new DockPanel { LastChildFill = true };
         Grid.SetRow(selectionPanel, 0);
-        selectionPanel[!IsVisibleProperty] = new Binding("IsPrinterSelectionVisible");
+        selectionPanel[!IsVisibleProperty] = new Binding("InstallTab_ShowPrinterList");
         grid.Children.Add(selectionPanel);
 
         var description = new TextBlock
@@ -135,7 +134,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.WrapWithOverflow
         };
         DockPanel.SetDock(description, Dock.Top);
-        description[!TextBlock.TextProperty] = new Binding("InstallDescription");
+        description[!TextBlock.TextProperty] = new Binding("InstallTab_SelectPrinterToAdd");
         selectionPanel.Children.Add(description);
 
         var searchTextBox = new TextBox
@@ -144,9 +143,9 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 10)
         };
         DockPanel.SetDock(searchTextBox, Dock.Top);
-        searchTextBox[!TextBox.WatermarkProperty] = new Binding("SearchWatermark");
+        searchTextBox[!TextBox.WatermarkProperty] = new Binding("InstallTab_SearchForPrinter");
         nameScope.Register("InstallTab_SearchTextBox", searchTextBox);
-        searchTextBox[!IsEnabledProperty] = new Binding("!IsInstalling");
+        searchTextBox[!IsEnabledProperty] = new Binding("!InstallTab_IsInstallationStarted");
         searchTextBox.TextChanged += OnTextChanged_InstallTab_SearchTextBox;
         var searchImage = new Image
         {
@@ -157,6 +156,7 @@ public partial class MainWindow : Window
         };
         searchImage[!Image.SourceProperty] = new DynamicResourceExtension("ImageSearch");
         searchTextBox.InnerLeftContent = searchImage;
+        InstallTab_SearchTextBox = searchTextBox;
         selectionPanel.Children.Add(searchTextBox);
 
         var printersListBox = new ListBox
@@ -166,13 +166,13 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(printersListBox, Dock.Top);
         nameScope.Register("InstallTab_PrintersListBox", printersListBox);
-        printersListBox[!ItemsControl.ItemsSourceProperty] = new Binding("AvailablePrinters");
+        printersListBox[!ItemsControl.ItemsSourceProperty] = new Binding("InstallTab_FilteredPrinterList");
         printersListBox[!TemplatedControl.BorderBrushProperty] = new DynamicResourceExtension("TextControlBorderBrush");
         printersListBox.BorderThickness = new Thickness(1);
         printersListBox.CornerRadius = new CornerRadius(0);
         printersListBox.Background = new ImmutableSolidColorBrush(0x00FFFFFF);
         printersListBox.SelectionChanged += OnSelectionChanged_InstallTab_PrintersListBox;
-        printersListBox[!IsEnabledProperty] = new Binding("!IsInstalling");
+        printersListBox[!IsEnabledProperty] = new Binding("!InstallTab_IsInstallationStarted");
         Grid.SetIsSharedSizeScope(printersListBox, true);
         printersListBox.Margin = new Thickness(0, 0, 0, 15);
         printersListBox.Styles.Add(CreatePrinterItemStyle());
@@ -181,12 +181,13 @@ public partial class MainWindow : Window
             TemplatedControl.BackgroundProperty, "SystemListLowColor"));
         AddPrinterItemHoverStyles(printersListBox);
         printersListBox.ItemTemplate = CreateAvailablePrinterTemplate();
+        InstallTab_PrintersListBox = printersListBox;
         selectionPanel.Children.Add(printersListBox);
 
         // Install result
         var resultPanel = new DockPanel { LastChildFill = true };
         Grid.SetRow(resultPanel, 0);
-        resultPanel[!IsVisibleProperty] = new Binding("IsInstallResultVisible");
+        resultPanel[!IsVisibleProperty] = new Binding("InstallTab_ShowInstallationResults");
         grid.Children.Add(resultPanel);
 
         var resultText = new TextBlock
@@ -197,12 +198,12 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.WrapWithOverflow
         };
         DockPanel.SetDock(resultText, Dock.Top);
-        resultText[!TextBlock.TextProperty] = new Binding("InstallResultText");
+        resultText[!TextBlock.TextProperty] = new Binding("InstallTab_PrinterInstallationStatus");
         resultPanel.Children.Add(resultText);
 
         var installedListBox = new ListBox { SelectionMode = SelectionMode.Single };
         DockPanel.SetDock(installedListBox, Dock.Top);
-        installedListBox[!ItemsControl.ItemsSourceProperty] = new Binding("InstalledPrinters");
+        installedListBox[!ItemsControl.ItemsSourceProperty] = new Binding("InstallTab_InstallationResults");
         installedListBox[!TemplatedControl.BorderBrushProperty] = new DynamicResourceExtension("TextControlBorderBrush");
         installedListBox.BorderThickness = new Thickness(1);
         installedListBox.CornerRadius = new CornerRadius(0);
@@ -240,7 +241,7 @@ public partial class MainWindow : Window
         };
         Grid.SetRow(progressBorder, 0);
         progressBorder[!Border.BorderBrushProperty] = new DynamicResourceExtension("TextControlBorderBrush");
-        progressBorder[!IsVisibleProperty] = new Binding("IsInstallProgressVisible");
+        progressBorder[!IsVisibleProperty] = new Binding("InstallTab_ShowNoPrinters");
         grid.Children.Add(progressBorder);
 
         var progressPanel = new DockPanel { LastChildFill = true };
@@ -254,7 +255,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.Bold
         };
         DockPanel.SetDock(progressText, Dock.Top);
-        progressText[!TextBlock.TextProperty] = new Binding("InstallProgressText");
+        progressText[!TextBlock.TextProperty] = new Binding("InstallTab_NoPrintersText1");
         progressPanel.Children.Add(progressText);
 
         var detailText = new TextBlock
@@ -264,8 +265,8 @@ public partial class MainWindow : Window
             FontSize = 13
         };
         DockPanel.SetDock(detailText, Dock.Top);
-        detailText[!IsVisibleProperty] = new Binding("IsInstallDetailVisible");
-        detailText[!TextBlock.TextProperty] = new Binding("InstallDetailText");
+        detailText[!IsVisibleProperty] = new Binding("InstallTab_IsVisible_NoPrintersText2");
+        detailText[!TextBlock.TextProperty] = new Binding("InstallTab_NoPrintersText2");
         progressPanel.Children.Add(detailText);
 
         // Progress bar and buttons
@@ -279,21 +280,21 @@ public partial class MainWindow : Window
             Height = 22
         };
         Grid.SetRow(progressBar, 0);
-        progressBar[!ProgressBar.ValueProperty] = new Binding("InstallProgress");
-        progressBar[!ProgressBar.ShowProgressTextProperty] = new Binding("IsInstalling");
+        progressBar[!ProgressBar.ValueProperty] = new Binding("InstallTab_ProgressPercentage");
+        progressBar[!ProgressBar.ShowProgressTextProperty] = new Binding("InstallTab_IsInstallationStarted");
         footer.Children.Add(progressBar);
 
         var helpButton = CreateHelpButton(VerticalAlignment.Center, OnClick_InstallTab_Help);
         Grid.SetRow(helpButton, 1);
         footer.Children.Add(helpButton);
 
-        var addButton = CreateActionButton("IsAddVisible", "AddButtonText", OnClick_InstallTab_Add);
-        addButton[!IsEnabledProperty] = new Binding("CanAdd");
+        var addButton = CreateActionButton("InstallTab_IsVisible_Add", "InstallTab_Add", OnClick_InstallTab_Add);
+        addButton[!IsEnabledProperty] = new Binding("InstallTab_IsEnabled_Add");
         footer.Children.Add(addButton);
 
-        footer.Children.Add(CreateActionButton("IsCancelVisible", "CancelButtonText", OnClick_InstallTab_Cancel));
+        footer.Children.Add(CreateActionButton("InstallTab_IsVisible_Cancel", "InstallTab_Cancel", OnClick_InstallTab_Cancel));
 
-        footer.Children.Add(CreateActionButton("IsInstallResultVisible", "FinishButtonText", OnClick_InstallTab_Finish));
+        footer.Children.Add(CreateActionButton("InstallTab_ShowInstallationResults", "InstallTab_Finish", OnClick_InstallTab_Finish));
 
         return tab;
     }
@@ -374,14 +375,14 @@ public partial class MainWindow : Window
         Grid.SetColumnSpan(title, 2);
         title[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextControlForeground");
         title.FontWeight = FontWeight.Bold;
-        title[!TextBlock.TextProperty] = new Binding("DriverConfigTitle");
+        title[!TextBlock.TextProperty] = new Binding("DriverConfigurationTab_Header");
         grid.Children.Add(title);
 
-        AddDriverConfigStep(grid, 1, "Step1InProgress", "Step1Done", "Step1Text");
-        AddDriverConfigStep(grid, 2, "Step2InProgress", "Step2Done", "Step2Text");
-        AddDriverConfigStep(grid, 3, "Step3InProgress", "Step3Done", "Step3Text");
-        AddDriverConfigStep(grid, 4, "Step4InProgress", "Step4Done", "Step4Text");
-        AddDriverConfigStep(grid, 5, "Step5InProgress", "Step5Done", "Step5Text");
+        AddDriverConfigStep(grid, 1, "DriverConfigurationTab_Step1_InProgress", "DriverConfigurationTab_Step1_Done", "DriverConfigurationTab_Step1_Text");
+        AddDriverConfigStep(grid, 2, "DriverConfigurationTab_Step2_InProgress", "DriverConfigurationTab_Step2_Done", "DriverConfigurationTab_Step2_Text");
+        AddDriverConfigStep(grid, 3, "DriverConfigurationTab_Step3_InProgress", "DriverConfigurationTab_Step3_Done", "DriverConfigurationTab_Step3_Text");
+        AddDriverConfigStep(grid, 4, "DriverConfigurationTab_Step4_InProgress", "DriverConfigurationTab_Step4_Done", "DriverConfigurationTab_Step4_Text");
+        AddDriverConfigStep(grid, 5, "DriverConfigurationTab_Step5_InProgress", "DriverConfigurationTab_Step5_Done", "DriverConfigurationTab_Step5_Text");
 
         return tab;
     }
@@ -420,7 +421,7 @@ public partial class MainWindow : Window
     {
         var image = new Image();
         DockPanel.SetDock(image, Dock.Top);
-        image[!ImageBehavior.AnimatedSourceProperty] = new Binding("BusyAnimation");
+        image[!ImageBehavior.AnimatedSourceProperty] = new Binding("AnimatedLoaderResource");
         image.Margin = new Thickness(0, 50, 0, 25);
         image.HorizontalAlignment = HorizontalAlignment.Center;
         image.VerticalAlignment = VerticalAlignment.Center;

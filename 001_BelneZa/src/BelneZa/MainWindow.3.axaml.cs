@@ -21,6 +21,7 @@ using Avalonia.Media.TextFormatting;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Controls.Templates;
 namespace BelneZa;
 
 /// <summary>
@@ -42,7 +43,7 @@ public partial class MainWindow : Window
             }
         };
         // Bound on the grid so hovering anywhere on the entry shows the description.
-        grid.Bind(ToolTip.TipProperty, new Binding("Description"));
+        grid.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // SignID and IsActive columns use shared size groups so widths line up across all entries;
         // this only takes effect under an ancestor with Grid.IsSharedSizeScope set.
@@ -77,7 +78,7 @@ public partial class MainWindow : Window
         signIdText.Bind(TextBlock.TextProperty, new Binding("SignID"));
         // Visibility comes from the window's DataContext, since this entry's DataContext is the
         // printer; when hidden, the Auto column can shrink to zero.
-        signIdText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.ShowSignID")
+        signIdText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsSignIDColumnVisible")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) }
         });
@@ -90,8 +91,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 5, 0)
         };
-        isActiveText.Bind(TextBlock.TextProperty, new Binding("IsActive"));
-        isActiveText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.ShowIsActive")
+        isActiveText.Bind(TextBlock.TextProperty, new Binding("ActiveMark"));
+        isActiveText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsActiveMarkColumnVisible")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) }
         });
@@ -103,7 +104,7 @@ public partial class MainWindow : Window
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("QueueName"));
         Grid.SetColumn(nameText, 3);
         Grid.SetRow(nameText, 0);
         grid.Children.Add(nameText);
@@ -116,11 +117,19 @@ public partial class MainWindow : Window
         };
         // A dynamic resource lets the brush change with the theme at runtime.
         locationText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("LocationBrush"));
-        locationText.Bind(TextBlock.TextProperty, new Binding("Location"));
+        locationText.Bind(TextBlock.TextProperty, new Binding("PrinterLocation"));
         Grid.SetColumn(locationText, 3);
         Grid.SetRow(locationText, 1);
         grid.Children.Add(locationText);
 
         return grid;
+    }
+
+    /// <summary>
+    /// The item template of the printer list: one entry built by BuildPrinterListItem.
+    /// </summary>
+    private static FuncDataTemplate<ObservablePrinterListItem> CreateAvailablePrinterTemplate()
+    {
+        return new FuncDataTemplate<ObservablePrinterListItem>((item, scope) => BuildPrinterListItem());
     }
 }

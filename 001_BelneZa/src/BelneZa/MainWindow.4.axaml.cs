@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -22,7 +23,7 @@ public partial class MainWindow : Window
             rowDefinitions.Add(new RowDefinition(new GridLength(1, GridUnitType.Star)));
             rowDefinitions.Add(new RowDefinition(new GridLength(1, GridUnitType.Star)));
             grid.RowDefinitions = rowDefinitions;
-            grid.Bind(ToolTip.TipProperty, new Binding("ToolTipContent"));
+            grid.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
 
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0, GridUnitType.Auto) });
             // Columns 1 and 2 share their width with every row in the same group, so names and
@@ -55,7 +56,7 @@ public partial class MainWindow : Window
             Grid.SetRowSpan(imageResultOk, 2);
             // Both icons occupy the same cell. Their visibility bindings are opposites, so exactly
             // one shows at a time.
-            imageResultOk.Bind(Visual.IsVisibleProperty, new Binding("!IsProcessing"));
+            imageResultOk.Bind(Visual.IsVisibleProperty, new Binding("!IsFailed"));
             // A resource observable swaps the image when the resource changes, for example on a
             // theme change.
             imageResultOk.Bind(Image.SourceProperty, imageResultOk.GetResourceObservable("ImageResultOK"));
@@ -72,7 +73,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(imageResultNok, 0);
             Grid.SetRow(imageResultNok, 0);
             Grid.SetRowSpan(imageResultNok, 2);
-            imageResultNok.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
+            imageResultNok.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             imageResultNok.Bind(Image.SourceProperty, imageResultNok.GetResourceObservable("ImageResultNOK"));
 
             var activeProfileText = new TextBlock
@@ -80,14 +81,14 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.SemiBold
             };
             grid.Children.Add(activeProfileText);
-            activeProfileText.Bind(TextBlock.TextProperty, new Binding("ActiveProfile"));
+            activeProfileText.Bind(TextBlock.TextProperty, new Binding("SignID"));
             activeProfileText.VerticalAlignment = VerticalAlignment.Center;
             activeProfileText.Margin = new Thickness(0, 0, 5, 0);
             // Profile names and driver lists appear only when the window's own view model allows.
             // The row's DataContext is the profile item, so the binding reaches the window through
             // the element named "OwnerWindow" in this name scope. The scope is held weakly so the
             // row does not keep it alive.
-            activeProfileText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.IsProcessed")
+            activeProfileText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsSignIDColumnVisible")
             {
                 ElementName = "OwnerWindow",
                 NameScope = new WeakReference<INameScope>(nameScope)
@@ -97,10 +98,10 @@ public partial class MainWindow : Window
 
             var allocatedDriversText = new TextBlock();
             grid.Children.Add(allocatedDriversText);
-            allocatedDriversText.Bind(TextBlock.TextProperty, new Binding("AllocatedDrivers"));
+            allocatedDriversText.Bind(TextBlock.TextProperty, new Binding("ActiveMark"));
             allocatedDriversText.VerticalAlignment = VerticalAlignment.Center;
             allocatedDriversText.Margin = new Thickness(0, 0, 5, 0);
-            allocatedDriversText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.ShowAllocatedDrivers")
+            allocatedDriversText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsActiveMarkColumnVisible")
             {
                 ElementName = "OwnerWindow",
                 NameScope = new WeakReference<INameScope>(nameScope)
@@ -125,11 +126,25 @@ public partial class MainWindow : Window
             grid.Children.Add(locationText);
             locationText.Bind(TextBlock.ForegroundProperty, locationText.GetResourceObservable("LocationBrush"));
             locationText.VerticalAlignment = VerticalAlignment.Center;
-            locationText.Bind(TextBlock.TextProperty, new Binding("Location"));
+            locationText.Bind(TextBlock.TextProperty, new Binding("PrinterLocation"));
             Grid.SetColumn(locationText, 3);
             Grid.SetRow(locationText, 1);
 
             return grid;
         }
+    }
+
+    /// <summary>
+    /// The item template of the installation results: one entry built by XamlClosure_5.Build_2,
+    /// whose "OwnerWindow" bindings find this window in the window's name scope.
+    /// </summary>
+    private FuncDataTemplate<ObservablePrinterListItem> CreateInstalledPrinterTemplate()
+    {
+        return new FuncDataTemplate<ObservablePrinterListItem>((item, scope) =>
+        {
+            var services = new System.ComponentModel.Design.ServiceContainer();
+            services.AddService(typeof(INameScope), NameScope.GetNameScope(this));
+            return (Control)XamlClosure_5.Build_2(services);
+        });
     }
 }

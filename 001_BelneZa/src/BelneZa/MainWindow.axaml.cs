@@ -15,7 +15,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using StateController;
 using ServerCommunication;
-using DriverProfileInfo;
 using UICommunication;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.CompilerServices;
@@ -24,7 +23,7 @@ using System.Threading.Tasks;
 using AnimatedImage.Avalonia;
 using CaptionInformation;
 using SimpleLog;
-using UICommunication.UIComm;
+using static UICommunication.UIComm;
 using UserInformation;
 using PrinterInformation;
 

@@ -157,8 +157,8 @@ public partial class PrintMethodSelectionWindow : Window
         rsp.printLater = isPrintLater;
 
         // The response carries the request's session so the background service can match it to the
-        // job; the task is not awaited, so the window closes without waiting for delivery.
-        _ = Program.CreateUITask(new UIComm.UIEvent(UIComm.UItasks.UI_TASK_PRINTLATER, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rsp))), false);
+        // job; the event is only queued, so the window closes without waiting for delivery.
+        Program.CreateUITask(new UIComm.UIEvent(UIComm.UItasks.UI_TASK_PRINTLATER, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(rsp))), false);
 
         Close();
     }

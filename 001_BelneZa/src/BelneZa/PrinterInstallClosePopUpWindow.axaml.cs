@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia;
-using CaptionInfo;
 
 namespace BelneZa;
 

@@ -260,7 +260,7 @@ public static class Program
             return true;
         }, null);
 
-        if (OperatingSystem.IsMacOS())
+        if (!OperatingSystem.IsWindows())
         {
             PlatformSpecificCalls.SubscribeToSleepModeChanges(
                 () =>
@@ -360,6 +360,14 @@ public static class Program
 
     /********** "Events" **********/
 
+    /// <summary>
+    /// The delays (ms) FireOnce is called with by name.
+    /// </summary>
+    public enum FireOnceIDs
+    {
+        OnPropertyChanged = 1
+    }
+
     public static void FireOnce(int msecs, Action onElapsed)
     {
         Action? detach = null;
@@ -419,9 +427,10 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        WinPlatformSupportForClient.WinPlatformSupportForClient.Initialize();
+        if (OperatingSystem.IsWindows())
+            WinPlatformSupportForClient.WinPlatformSupportForClient.Initialize();
 
-        IPlatformSpecificCalls platformSpecificCalls = new WinSpecificCalls();
+        IPlatformSpecificCalls platformSpecificCalls = OperatingSystem.IsWindows() ? new WinSpecificCalls() : new UnixSpecificCalls();
         return PlatformIndependentMain(args, platformSpecificCalls);
     }
 } //class Program

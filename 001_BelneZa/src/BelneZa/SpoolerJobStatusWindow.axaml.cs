@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System.Collections.Generic;
-using static SpoolerInformation;
+using SpoolerInformation;
 using Avalonia.Threading;
 using System;
 using UICommunication;

@@ -19,7 +19,6 @@ using ZalneRen;
 using SimpleLog;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
-using static InstallerUtils.PIPEServer_InternalData;
 using static SimpleLog.Log;
 using static StateController.WsPrintSrvComm;
 

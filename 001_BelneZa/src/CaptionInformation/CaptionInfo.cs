@@ -161,6 +161,14 @@ namespace CaptionInformation
     {
         public static CaptionInfoAll translations = new CaptionInfoAll();
 
+        /// <summary>
+        /// True once captions are loaded, by the same test LanguageManager.GetTranslation uses.
+        /// </summary>
+        public static bool hasCaptions()
+        {
+            return translations != null && translations.Captions != null && translations.Captions.Count() >= 2;
+        }
+
         public static void WriteCaptionInfo(string JSONinfo, bool toDisk=false)
         {
             CaptionInfoAll translationsNew = JsonConvert.DeserializeObject<CaptionInfoAll>(JSONinfo);
@@ -232,6 +240,15 @@ namespace CaptionInformation
                 }
             }
 
+        }
+
+        /// <summary>
+        /// Caption texts mark line breaks as the two characters \n; this makes them real line
+        /// breaks.
+        /// </summary>
+        public static string ConvertToMultiline(string text)
+        {
+            return text.Replace("\\n", "\n");
         }
 
         public static string GetSelectedLanguage()

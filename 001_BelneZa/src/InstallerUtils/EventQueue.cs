@@ -11,6 +11,40 @@ namespace InstallerUtils
         private EventWaitHandle _wh = new AutoResetEvent(false);
         private readonly object _lock = new object();
         private Queue<T> _events = new Queue<T>();
+        private readonly Func<T, T, bool> _comparer = null;
+
+        public EventQueue()
+        {
+        }
+
+        /// <summary>
+        /// comparer(newEvent, queuedEvent) tells when a new event is the same as one still queued.
+        /// </summary>
+        public EventQueue(Func<T, T, bool> comparer)
+        {
+            _comparer = comparer;
+        }
+
+        /// <summary>
+        /// With onlyOneInstance the event is dropped when the comparer finds the same event still
+        /// waiting in the queue.
+        /// </summary>
+        public void EnqEvent(T evt, bool onlyOneInstance)
+        {
+            lock (_lock)
+            {
+                if (onlyOneInstance && _comparer != null)
+                {
+                    foreach (T queued in _events)
+                    {
+                        if (_comparer(evt, queued))
+                            return;
+                    }
+                }
+                _events.Enqueue(evt);
+            }
+            _wh.Set();
+        }
 
         public void EnqEvent(T evt)
         {

@@ -232,6 +232,10 @@ namespace PrinterInformation
         NO_DRIVERS = 17,
         ALREADY_INSTALLED_NATIVE = 18,
         UNKNOWN = 19,
+        // BelneZa's names: a queue installed here, and the results of an install that work
+        Installed = INSTALLED,
+        OPERATIONAL = INSTALLED,
+        AVAILABLE = ALREADY_INSTALLED,
     }
 }
 

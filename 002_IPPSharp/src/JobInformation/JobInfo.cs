@@ -41,6 +41,10 @@ namespace JobInformation
         public bool? duplex;
         public bool? color;
         public JobPDL pdl;
+        /// <summary>
+        /// Size of the print file in bytes.
+        /// </summary>
+        public long printJobSize;
 
         /// <summary>
         /// Mode defaults to LATER and the workstation list starts empty, never null.
@@ -70,6 +74,19 @@ namespace JobInformation
         {
             mode = ModeType.LATER;
         }
+    }
+
+    /// <summary>
+    /// A managed job as the UI lists it: the printer and queue it is for, its job info and its
+    /// states.
+    /// </summary>
+    public class JobDataForUI
+    {
+        public string PrinterName { get; set; }
+        public string QueueName { get; set; }
+        public JobInfo jobinfo { get; set; }
+        public JobServerState serverState { get; set; }
+        public PrintJobStatus printJobStatus { get; set; }
     }
 
     /// <summary>

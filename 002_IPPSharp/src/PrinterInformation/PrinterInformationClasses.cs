@@ -34,6 +34,10 @@ namespace PrinterInformation
         [JsonConverter(typeof(StringEnumConverter))]
         public PrinterStatus status;
         public bool selected;
+        /// <summary>
+        /// The queue's resource ID when the entry is built from a queue.
+        /// </summary>
+        public string resId;
 
         /// <summary>
         /// Returns the name, so a printer shows by its name wherever it is turned into text, such
@@ -91,6 +95,18 @@ namespace PrinterInformation
             // Entries built from a PrinterInfo start unselected; the description constructor below
             // starts them selected.
             this.selected = false;
+        }
+
+        /// <summary>
+        /// This constructor builds from a queue: its printer's details under the queue's name,
+        /// state and resource ID.
+        /// </summary>
+        public PrinterDetails(QueueInfo queue, bool useIpAddress = false) : this(queue.printer ?? new PrinterInfo(), useIpAddress)
+        {
+            this.name = queue.name;
+            this.active = queue.active;
+            this.status = queue.status;
+            this.resId = queue.resId;
         }
 
         /// <summary>

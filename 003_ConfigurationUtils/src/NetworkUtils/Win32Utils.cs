@@ -173,6 +173,15 @@ namespace NetworkUtils
             return name + bits;
         }
 
+        /// <summary>
+        /// Runs a printui command line (PrintUIEntry's arguments, e.g. /y /n"printer" makes the
+        /// printer the default one); 0 when it succeeded.
+        /// </summary>
+        public static int doCommand(string cmd)
+        {
+            return Windowsspool.Natives.PrintUIEntryW(IntPtr.Zero, IntPtr.Zero, cmd, 0);
+        }
+
         public static bool Wow64EnableWow64FsRedirection(ref IntPtr oldValue)
         {
             return Wow64RevertWow64FsRedirection(oldValue);

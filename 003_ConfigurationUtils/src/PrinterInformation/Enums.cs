@@ -44,6 +44,7 @@ namespace PrinterInformation
     {
         NETWORK = 1,
         VIRTUAL = 2,
-        FREEDOM = 3
+        FREEDOM = 3,
+        OFFLINE_PRINT_ANYWHERE_HOTFOLDER = 4
     }
 }
