@@ -84,8 +84,8 @@ public partial class MainWindow : Window
             activeProfileText.Bind(TextBlock.TextProperty, new Binding("SignID"));
             activeProfileText.VerticalAlignment = VerticalAlignment.Center;
             activeProfileText.Margin = new Thickness(0, 0, 5, 0);
-            // Profile names and driver lists appear only when the window's own view model allows.
-            // The row's DataContext is the profile item, so the binding reaches the window through
+            // Sign ID and active mark appear only when the window's own view model allows.
+            // The row's DataContext is the result item, so the binding reaches the window through
             // the element named "OwnerWindow" in this name scope. The scope is held weakly so the
             // row does not keep it alive.
             activeProfileText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsSignIDColumnVisible")

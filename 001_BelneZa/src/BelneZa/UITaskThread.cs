@@ -1925,7 +1925,7 @@ namespace BelneZa
                 {
                     // Send message back to the service that ui is closed
                     var confirm = new DriverConfigurationInfo.DriverConfigurationUIDone(msg.profileID, result);
-                    var confirmStr = Newtonsoft.Json.JsonConvert.SerializeObject(msg);
+                    var confirmStr = Newtonsoft.Json.JsonConvert.SerializeObject(confirm);
                     sendMessage(UICommunication.UIComm.UItasks.LaunchDriverConfigUI_result, Encoding.UTF8.GetBytes(confirmStr));
                 }
             };
