@@ -242,17 +242,10 @@ namespace PixRegistryAccess
                 win.DeleteSubKey(subkey, throwOnMissingSubKey);
                 return;
             }
-            CheckWritable();
             string path = Resolve(subkey, false);
-            if (path == null)
-            {
-                if (throwOnMissingSubKey)
-                    throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist: " + subkey);
-                return;
-            }
-            if (Directory.GetDirectories(path).Length > 0)
+            if (path != null && Directory.GetDirectories(path).Length > 0)
                 throw new InvalidOperationException("Registry key has subkeys and recursive removes are not supported by this method.");
-            Directory.Delete(path, true);
+            DeleteSubKeyTree(subkey, throwOnMissingSubKey);
         }
 
         public void DeleteSubKeyTree(string subkey)
