@@ -263,7 +263,7 @@ namespace ProxyConnection{
             if (newClient) {
                 proxyClients.Add(ws);
                 new Thread(ClientTask) {
-                    Name = "Proxy task Thread"
+                    Name = "Proxy task Thread", IsBackground = true    // ends with the service
                 }.Start(ws);
                 SimpleLog.Log.Info("Proxy[{0}]: New client Started, ws: {1}", proxyClients.Count(), ws.wsID);
             }

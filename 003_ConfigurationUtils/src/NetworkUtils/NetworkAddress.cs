@@ -139,11 +139,17 @@ namespace NetworkUtils
             return na;
         }
 
+        /// <summary>
+        /// As below, but a missing print or SNMP port is the default one (9100, 161).
+        /// </summary>
         public static string parseIPWithPorts(string address, out int port, out int snmpPort)
         {
             string lprQueue;
             printProtocol protocol;
-            return parseIPWithPorts(address, out port, out snmpPort, out lprQueue, out protocol);
+            string host = parseIPWithPorts(address, out port, out snmpPort, out lprQueue, out protocol);
+            port = port > 0 ? port : ZalneRen.DefaultValues.printPort;
+            snmpPort = snmpPort > 0 ? snmpPort : ZalneRen.DefaultValues.snmpPort;
+            return host;
         }
 
         /// <summary>
