@@ -8,6 +8,7 @@ using UICommunication;
 using Xunit;
 using ZalneRen;
 
+[Collection("service state")]
 public class CompCommTests
 {
     internal static int FreePort()

@@ -35,6 +35,22 @@ public class ServiceStartTests
             Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
             Assert.True(client.Read(out int cmd, out byte[] payload));
             Assert.Equal((int)UIComm.UItasks.Init, cmd);
+            // then what BelneZa waits for
+            Assert.True(client.Read(out cmd, out payload));
+            Assert.Equal((int)UIComm.UItasks.TenantID, cmd);
+            Assert.Equal(tenantId, System.Text.Encoding.UTF8.GetString(payload));
+            foreach (var task in new[] { UIComm.UItasks.AuthCbURL, UIComm.UItasks.Config, UIComm.UItasks.CaptionInfo, UIComm.UItasks.StateUpdated })
+            {
+                Assert.True(client.Read(out cmd, out payload));
+                Assert.Equal((int)task, cmd);
+            }
+            Assert.Equal(StateController.stateManager.stateValue.online, StateController.stateManager.getState(payload));
+            Assert.Equal(1, StateController.stateManager.getStateValues(payload));
+            Assert.True(client.Read(out cmd, out payload));
+            Assert.Equal((int)UIComm.UItasks.DoQuit, cmd);
+            // BelneZa's answer to DoQuit ends with HideUIAfterInstall, which the service returns
+            client.SendMessage((int)UIComm.UItasks.HideUIAfterInstall, null);
+            do { Assert.True(client.Read(out cmd, out payload)); } while (cmd != (int)UIComm.UItasks.HideUIAfterInstall);
 
             using (var http = new HttpClient())
             {
@@ -46,6 +62,11 @@ public class ServiceStartTests
         finally
         {
             DorbeDexCore.StopWorkers();
+            // the service stops its socket server (whose running flag is static) on its own thread: wait for that
+            for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
+            {
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
+            }
         }
     }
 }

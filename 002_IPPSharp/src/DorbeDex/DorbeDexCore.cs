@@ -30,6 +30,7 @@ using ZalnoNix;
 using ProxyConnection;
 using ServerCommunication;
 using SimpleLog;
+using StateController;
 using StatisticalManager;
 using Spooler;
 using TaskManagement;
@@ -258,6 +259,18 @@ namespace DorbeDex
 
         private static Thread ServiceThread = null;
 
+        private const string authCbURL = "http://localhost:21339/oauth/authorize";
+        // BelneZa's sign-in state (LoginResp) -> the user of its connection
+        private static Dictionary<string, string> loginStates = new Dictionary<string, string>();
+
+        /// <summary>
+        /// StateUpdated's data (stateManager): the current state, then the set of states as an int.
+        /// </summary>
+        private static byte[] stateData(stateManager.stateValue state)
+        {
+            return new byte[] { (byte)state }.Concat(BitConverter.GetBytes(1 << (int)state)).ToArray();
+        }
+
         public static void StartService(Boolean _cmdline = false)
         {
             ServiceThread = new Thread(ClientMain);
@@ -368,6 +381,42 @@ namespace DorbeDex
 
                 case UItasks.InstallCancel:
                     EvtQ.EnqEvent(new StartUpEvent(StartUpEvent.StartUpEventID.CancelInstall, handle));
+                    break;
+
+                // BelneZa: the state of its sign-in page comes back in the callback, so it names the user
+                case UItasks.LoginResp:
+                    lock (loginStates) { loginStates[Encoding.UTF8.GetString(data)] = _CompCommServer.getUserName(handle); }
+                    break;
+
+                // BelneZa ends its start (DoQuit) with this; the answer hides its loading page
+                case UItasks.HideUIAfterInstall:
+                    SendMessage(handle, (int)UItasks.HideUIAfterInstall, null);
+                    break;
+
+                case UItasks.ForceConfigurationUpdate:
+                    if (ConfigSync.LoadSetup(true))
+                    {
+                        SendMessage(handle, (int)UItasks.Config, Encoding.UTF8.GetBytes(ConfigInfoUtils.ReadConfigInfo()));
+                    }
+                    break;
+
+                case UItasks.PersistentRegistryData:
+                    PersistentRegistry.serviceReceive(data);
+                    break;
+
+                case UItasks.jobManagerJobStatus:
+                    if (_JobManager != null)
+                    {
+                        SendMessage(handle, (int)UItasks.UpdateJobManagerJobList, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_JobManager.getJobsForUI())));
+                    }
+                    break;
+
+                case UItasks.ComputerIsEnteringSleepMode:
+                    OnSleepModeStart();
+                    break;
+
+                case UItasks.ComputerIsLeavingSleepMode:
+                    OnSleepModeEnd();
                     break;
             }
             return true;
@@ -611,6 +660,16 @@ namespace DorbeDex
                         case StartUpEvent.StartUpEventID.ClientConnect:
                             Log.Debug("Sending Init to Client");
                             SendMessage(evt.handle, (int)UItasks.Init, null);
+                            // BelneZa waits for these (the old UI asks for its data after Init)
+                            SendMessage(evt.handle, (int)UItasks.TenantID, Encoding.UTF8.GetBytes(DefaultValues.TenantID));
+                            SendMessage(evt.handle, (int)UItasks.AuthCbURL, Encoding.UTF8.GetBytes(authCbURL));
+                            SendMessage(evt.handle, (int)UItasks.Config, Encoding.UTF8.GetBytes(ConfigInfoUtils.ReadConfigInfo()));
+                            SendMessage(evt.handle, (int)UItasks.CaptionInfo, Encoding.UTF8.GetBytes(CaptionInfoUtils.ReadCaptionInfo()));
+                            // the configuration is there (the loop runs after it), so the cloud is reached
+                            SendMessage(evt.handle, (int)UItasks.StateUpdated, stateData(stateManager.stateValue.online));
+                            // BelneZa then asks for the user (getUser) and its printers
+                            SendMessage(evt.handle, (int)UItasks.DoQuit, null);
+                            SendMessage(evt.handle, (int)UItasks.NotifyServerClientStartComplete, null);
                             break;
 
                         case StartUpEvent.StartUpEventID.Continue:
@@ -620,12 +679,13 @@ namespace DorbeDex
 
                         case StartUpEvent.StartUpEventID.LoginRsp:
                             info = JsonConvert.DeserializeObject<WebSrv.AuthEventArgs>(evt.JSON);
+                            lock (loginStates) { if (loginStates.Remove(info.user, out string stateUser)) { info.user = stateUser; } }
                             Log.Info("Service: Received login Rsp, user = {0}, token.length = {1}", info.user, info.token.Length);
 
                             Int32 handle = _CompCommServer.getHandle(info.user);
                             try
                             {
-                                if (AuthenticationComm.GetToken(info.token, "http://localhost:21339/oauth/authorize", false, PixAuthHandler.Auth.AuthUser, info.user))
+                                if (AuthenticationComm.GetToken(info.token, authCbURL, false, PixAuthHandler.Auth.AuthUser, info.user))
                                 {
                                     _awaitLogin.Set();
 

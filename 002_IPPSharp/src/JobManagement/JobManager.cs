@@ -1533,6 +1533,16 @@ namespace JobManagement
             EvtQ.EnqEvent(evt);
         }
 
+        /// <summary>
+        /// The managed jobs as the UI lists them (a copy, as the job thread changes the list).
+        /// </summary>
+        public List<JobInformation.JobDataForUI> getJobsForUI()
+        {
+            return AllJobs.ToList().ConvertAll(jd => new JobInformation.JobDataForUI {
+                PrinterName = PrinterInformation.PrinterInfoUtils.GetPrinterInfoBySignId(jd.PrinterSignID)?.name ?? jd.PrinterSignID,
+                QueueName = jd.jobinfo.Printer, jobinfo = jd.jobinfo, serverState = jd.serverState, printJobStatus = jd.jobStatus });
+        }
+
         public DefaultValues.ErrorCodes JobDelete(string JobID)
         {
             // Only PullJobs is checked here. The actual removal happens later on the event loop,
