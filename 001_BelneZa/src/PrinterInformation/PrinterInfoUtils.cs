@@ -490,7 +490,7 @@ namespace PrinterInformation
                     newPrinter.model = printInfo.model;
                 }
                 newPrinter.name = printer.pPrinterName;
-                newPrinter.serverName = printer.pServerName;
+                newPrinter.serverName = printer.pServerName ?? "\\\\" + Environment.MachineName; // local queues have no server name
 
                 newPrinter.portName = printer.pPortName;
                 newPrinter.driverInfo = getDriverInfo(printer.pDriverName);
@@ -534,7 +534,7 @@ namespace PrinterInformation
                     }
 
                     newPrinter.name = printer.pPrinterName;
-                    newPrinter.serverName = printer.pServerName;
+                    newPrinter.serverName = printer.pServerName ?? "\\\\" + Environment.MachineName; // local queues have no server name
 
                     newPrinter.portName = printer.pPortName;
                     newPrinter.driverInfo = getDriverInfo(printer.pDriverName);
