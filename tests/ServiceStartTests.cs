@@ -16,6 +16,8 @@ public class ServiceStartTests
     public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
     {
         string data = Path.Combine(Path.GetTempPath(), "pc-service-" + Guid.NewGuid().ToString("N"));
+        // no stored sign-in: the service then waits for one and starts no workers
+        Registry.LocalMachine.DeleteSubKeyTree(DefaultValues.RegPath + "Users", false);
         RegistryKey cv = Registry.LocalMachine.CreateSubKey(DefaultValues.RegCurrPath);
         cv.SetValue("DataDir", data);
         cv.Close();
