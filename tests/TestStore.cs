@@ -1,13 +1,20 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 static class TestStore
 {
     // Every test run gets its own registry store, before any code opens a registry root.
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
     [ModuleInitializer]
     internal static void Init()
     {
         Environment.SetEnvironmentVariable("TORRARIO_REGISTRY", Path.Combine(Path.GetTempPath(), "pc-registry-" + Guid.NewGuid().ToString("N")));
+        // and its own spooler stand-in state (read by native code, so set in the process environment)
+        if (!OperatingSystem.IsWindows())
+            setenv("WINSPOOL_STATE", Path.Combine(Path.GetTempPath(), "pc-spool-" + Guid.NewGuid().ToString("N")), 1);
     }
 }

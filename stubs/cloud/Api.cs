@@ -340,6 +340,10 @@ static partial class Cloud
         var emb = new JsonObject();
         if (p["model"] != null)
             emb["printerModel"] = p["model"].DeepClone();
+        // The printer's queue (the client cache, 003 PrinterInfoUtils.SavePrinters): the seed's "queues", or one of the printer's own fields.
+        emb["queues"] = p["queues"]?.DeepClone() ?? new JsonArray(new JsonObject { ["name"] = (string)p["name"], ["active"] = (bool?)p["active"] ?? true,
+            ["autoInstall"] = (bool?)p["autoInstall"] ?? false, ["defaultMono"] = (bool?)p["defaultMono"] ?? false, ["defaultDuplex"] = (bool?)p["defaultDuplex"] ?? false,
+            ["_links"] = new JsonObject { ["self"] = Href(Base(c) + "/printers/" + (string)p["id"] + "/queues/" + (string)p["id"]) } });
         if (c.Request.Query["embed"].ToString().Split(',').Contains("drivers"))
         {
             var byOs = new JsonObject();

@@ -945,9 +945,9 @@ namespace PrinterInformation
                 }
             }
 
-            // The file is written before the comparison, so the disk copy always matches the new
-            // list. The result is OK only if the old and new lists are equal.
-            writeToDisk();
+            // The file is written before the comparison, by the client's cache (the printers and
+            // queues BelneZa reads) from the same server JSON. The result is OK only if the old and new lists are equal.
+            ConfigurationUtils.PrinterInfoUtils.SavePrinters(JSON);
             return matchPrinterLists(temp, Printers);
         }
 
@@ -962,7 +962,7 @@ namespace PrinterInformation
                 {
                     // If reading or parsing fails, the in-memory list stays as it was and false is
                     // returned.
-                    Printers = JsonConvert.DeserializeObject<List<PrinterInfo>>(configData);
+                    Printers = JsonConvert.DeserializeObject<ConfigurationUtils.PrinterInfoUtils.QandP>(configData).Printers;
                 }
 
             }

@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using PixAuthenticationHandler;
+using PixConfigSynchronization;
+using PrinterInformation;
+using Xunit;
+using ZalneRen;
+
+[Collection("service state")]
+public class PrinterSyncTests
+{
+    // A printer of the cloud's printer list (HAL) with its queue and, for LINUX_64, its driver.
+    static string Printer(string id, string signId, bool autoInstall, string driverUrl) =>
+        "{\"signId\":\"" + signId + "\",\"name\":\"P" + id + "\",\"type\":\"NETWORK\",\"active\":true,\"autoInstall\":" + autoInstall.ToString().ToLower() +
+        ",\"ipAddress\":\"127.0.0.1\",\"_links\":{\"self\":{\"href\":\"http://x/printers/" + id + "\"},\"px:network\":{\"href\":\"http://x/networks/n1\"}}," +
+        "\"_embedded\":{\"queues\":[{\"name\":\"Q" + id + "\",\"active\":true,\"autoInstall\":" + autoInstall.ToString().ToLower() + ",\"_links\":{\"self\":{\"href\":\"http://x/queues/" + id + "\"}}}]," +
+        "\"drivers\":[{\"LINUX_64\":[{\"name\":\"Torrario Generic PS\",\"downloadUrl\":\"" + driverUrl + "\",\"driverpath\":\"generic-ps.inf\",\"version\":\"1\"}]}]}}";
+
+    static string List(params string[] printers) => "{\"_embedded\":{\"printers\":[" + string.Join(",", printers) + "]}}";
+
+    static void UseTempConfPath() => Directory.CreateDirectory(DefaultValues.ConfPath = Path.Combine(Path.GetTempPath(), "pc-conf-" + System.Guid.NewGuid().ToString("N")));
+
+    [Fact]
+    public void TheServicesPrinterCacheIsReadBackByTheClientAndTheService()
+    {
+        UseTempConfPath();
+        PrinterInfoUtils.SavePrinters(List(Printer("p1", "S1", true, "x"), Printer("p2", "S2", false, "x")));
+
+        Assert.True(ConfigurationUtils.PrinterInfoUtils.LoadPrintersUI(new List<string> { "n1" }));
+        Assert.Equal(new[] { "Qp1:S1", "Qp2:S2" }, ConfigurationUtils.PrinterInfoUtils.getQueues().Select(q => q.name + ":" + q.printer.signId));
+        Assert.True(PrinterInfoUtils.LoadPrinters());
+        Assert.Equal(new[] { "S1", "S2" }, PrinterInfoUtils.getPrinters().Select(p => p.signId));
+    }
+
+    [Fact]
+    public void SyncInstallsAutoInstallPrintersAndRemovesUnlistedOnes()
+    {
+        UseTempConfPath();
+        string zip = Path.Combine(Path.GetTempPath(), "pc-drv-" + System.Guid.NewGuid().ToString("N") + ".zip");
+        ZipFile.CreateFromDirectory(Path.Combine(System.AppContext.BaseDirectory, "../../../../stubs/cloud/downloads/drivers/generic-ps"), zip);
+        int port = CompCommTests.FreePort();
+        string url = "http://127.0.0.1:" + port;
+        string answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p2", "S2", false, url + "/good.zip"), Printer("p3", "S3", true, url + "/good.zip"));
+        var cloud = new HttpListener();
+        cloud.Prefixes.Add(url + "/");
+        cloud.Start();
+        new Thread(() =>
+        {
+            while (cloud.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = cloud.GetContext(); } catch { return; }
+                string path = c.Request.Url.AbsolutePath;
+                byte[] rsp = path == "/printers" ? Encoding.UTF8.GetBytes(answer) : path == "/good.zip" ? File.ReadAllBytes(zip) : null;
+                c.Response.StatusCode = rsp == null ? 404 : 200;
+                if (rsp != null) c.Response.OutputStream.Write(rsp, 0, rsp.Length);
+                c.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+        DefaultValues.PrinterURL = url + "/printers";
+        DefaultValues.WSNetwork = null;
+        PixAuthHandler.SetAT(PixAuthHandler.Auth.AuthClient, "client-at", null);
+        try
+        {
+            Assert.True(ConfigSync.LoadPrinterSetup(false, true, false));
+            Assert.Equal(new[] { "S1", "S3" }, PrinterInfoUtils.getInstalledPrinters().Select(p => p.signId).OrderBy(s => s));
+
+            // S3 is no longer listed, S4's driver download fails
+            answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p4", "S4", true, url + "/missing.zip"));
+            Assert.True(ConfigSync.LoadPrinterSetup(false, true, false));
+            Assert.Equal(new[] { "S1" }, PrinterInfoUtils.getInstalledPrinters().Select(p => p.signId));
+        }
+        finally
+        {
+            cloud.Stop();
+        }
+    }
+}
