@@ -72,8 +72,9 @@ namespace InstallerUtils
                 // The poison is default(T), which is null for reference types, so consumers should
                 // treat it as a stop request.
                 EnqEvent(default(T)); // Poison event
-                // Returns once the count falls back to its size before the poison.
-                while (_events.Count > wait)
+                // Returns once the count falls back to its size before the poison, or after 5 s: a consumer that
+                // ends on its running flag does not take the poison.
+                for (int tries = 100; _events.Count > wait && tries > 0; tries--)
                 {
                     Thread.Sleep(50); // Wait while events were drained
                 }
