@@ -8,6 +8,8 @@ using System.Threading;
 using PixAuthenticationHandler;
 using PixConfigSynchronization;
 using PrinterInformation;
+using PrinterInstaller;
+using Windowsspool;
 using Xunit;
 using ZalneRen;
 
@@ -45,7 +47,8 @@ public class PrinterSyncTests
         ZipFile.CreateFromDirectory(Path.Combine(System.AppContext.BaseDirectory, "../../../../stubs/cloud/downloads/drivers/generic-ps"), zip);
         int port = CompCommTests.FreePort();
         string url = "http://127.0.0.1:" + port;
-        string answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p2", "S2", false, url + "/good.zip"), Printer("p3", "S3", true, url + "/good.zip"));
+        string answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p2", "S2", false, url + "/good.zip"), Printer("p3", "S3", true, url + "/good.zip"),
+            Printer("p5", "S5", false, url + "/good.zip").Replace("127.0.0.1", "10.1.2.3"));
         var cloud = new HttpListener();
         cloud.Prefixes.Add(url + "/");
         cloud.Start();
@@ -69,6 +72,13 @@ public class PrinterSyncTests
         {
             Assert.True(ConfigSync.LoadPrinterSetup(false, true, false));
             Assert.Equal(new[] { "S1", "S3" }, PrinterInfoUtils.getInstalledPrinters().Select(p => p.signId).OrderBy(s => s));
+
+            // a queue of the user's own on S5's address moves to S5's IPP port
+            Assert.Equal(0, Winspool.AddTCPPort("IP_10.1.2.3", "10.1.2.3", 9100));
+            Winspool.AddPrinter(new Winspool.PRINTER_INFO_2W { pPrinterName = "Office", pPortName = "IP_10.1.2.3", pDriverName = "Torrario Generic PS", pPrintProcessor = "winprint" });
+            WindowsMigrate.doMigrate(new List<PrinterDetails> { new PrinterDetails(PrinterInfoUtils.getPrinters().Find(p => p.signId == "S5"), true) }, true);
+            Assert.False(Winspool.isPrinterInstalled("Office"));
+            Assert.Contains("S5", PrinterInfoUtils.getInstalledPrinters().Select(p => p.signId));
 
             // S3 is no longer listed, S4's driver download fails
             answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p4", "S4", true, url + "/missing.zip"));

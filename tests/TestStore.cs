@@ -12,9 +12,13 @@ static class TestStore
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("TORRARIO_REGISTRY", Path.Combine(Path.GetTempPath(), "pc-registry-" + Guid.NewGuid().ToString("N")));
-        // and its own spooler stand-in state (read by native code, so set in the process environment)
+        string registry = Path.Combine(Path.GetTempPath(), "pc-registry-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("TORRARIO_REGISTRY", registry);
+        // and its own spooler stand-in state; the stand-in is native code, so both are set in the process environment
         if (!OperatingSystem.IsWindows())
+        {
+            setenv("TORRARIO_REGISTRY", registry, 1);
             setenv("WINSPOOL_STATE", Path.Combine(Path.GetTempPath(), "pc-spool-" + Guid.NewGuid().ToString("N")), 1);
+        }
     }
 }

@@ -1,6 +1,6 @@
 /* Stand-in for the Windows print spooler on machines without Windows: the winspool.drv entry points that the
  * client's Winspool class (002 Windowsspool/Natives.cs) calls, plus printui.dll PrintUIEntryW, advapi32
- * ConvertStringSecurityDescriptorToSecurityDescriptorW and kernel32 GetLastError. One library, built as libwinspool.drv.so; the other DLL names are
+ * ConvertStringSecurityDescriptorToSecurityDescriptorW and kernel32 GetLastError and the WOW64 redirection calls. One library, built as libwinspool.drv.so; the other DLL names are
  * links to it (Makefile), so that the .NET runtime finds each DllImport name (README "Stand-ins").
  *
  * Printers, ports, drivers and jobs live in tab-separated files in the folder $WINSPOOL_STATE (default
@@ -12,7 +12,8 @@
  *   jobs      id, printer, user, document, datatype, status, size, submitted (Unix time), status text
  *   nextjob   the next job id;  spool/<id>.spl the job's bytes;  DriverStore/ the INF files uploaded.
  * A job is sent to its port by EndDocPrinter; when that works it leaves the queue, else it stays with
- * JOB_STATUS_ERROR and its reason in pStatus. Strings are UTF-16 at the interface and UTF-8 in the files. */
+ * JOB_STATUS_ERROR and its reason in pStatus. An installed driver's registry key goes to the client's registry store
+ * (reg_driver). Strings are UTF-16 at the interface and UTF-8 in the files. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -569,7 +570,8 @@ static void fill_port(Pack *p, St *st, void *item, void *out, DWORD level)
     PORT_INFO_2W *o = out;
     o->pPortName = pstr(p, (*r)[O_NAME]);
     if (level == 2) {
-        o->pMonitorName = pstr(p, (*r)[O_MONITOR]);
+        /* a Standard TCP/IP Port names its monitor's DLL, as on Windows */
+        o->pMonitorName = pstr(p, strcmp((*r)[O_MONITOR], "Standard TCP/IP Port") ? (*r)[O_MONITOR] : "TCPMON.DLL");
         o->pDescription = pstr(p, (*r)[O_MONITOR]);
         o->fPortType = 1 | (strcmp((*r)[O_MONITOR], "Local Port") ? 8 : 0);   /* write, network attached */
     }
@@ -703,6 +705,8 @@ API BOOL GetPrinterDriverW(H *h, const WCHAR *env, DWORD level, void *buf, DWORD
     return done(&st, pack(&st, fill_driver, &d, 1, driver_size(level), level, buf, cb, need ? need : &dummy));
 }
 
+static void reg_driver(const char *name, const char *env, const char *inf);
+
 API BOOL DeletePrinterDriverW(const WCHAR *server, const WCHAR *env, const WCHAR *wname)
 {
     St st;
@@ -711,7 +715,7 @@ API BOOL DeletePrinterDriverW(const WCHAR *server, const WCHAR *env, const WCHAR
     if (!load(&st)) e = E_INVALID_HANDLE;
     else if (!find(&st.t[DRIVERS], D_NAME, name)) e = E_UNKNOWN_PRINTER_DRIVER;
     else if (find(&st.t[PRINTERS], P_DRIVER, name)) e = E_PRINTER_DRIVER_IN_USE;
-    else { row_del(&st.t[DRIVERS], find(&st.t[DRIVERS], D_NAME, name)); st.dirty = 1; }
+    else { Row *r = find(&st.t[DRIVERS], D_NAME, name); reg_driver(name, (*r)[D_ENV], ""); row_del(&st.t[DRIVERS], r); st.dirty = 1; }
     free(name);
     return done(&st, e);
 }
@@ -749,6 +753,30 @@ static int inf_has_model(const char *inf, const char *model)
     return found;
 }
 
+/* The spooler's registry key of a driver, Environments\<env>\Drivers\Version-3\<name> with InfPath and DriverVersion
+ * (the INF's DriverVer), written into the client's registry store ($TORRARIO_REGISTRY, PixRegistryAccess's format);
+ * an empty inf removes its values. */
+static void reg_driver(const char *name, const char *env, const char *inf)
+{
+    const char *root = getenv("TORRARIO_REGISTRY");
+    char *dir = NULL, *file = NULL, *cmd = NULL, *ver = "", *text = NULL;
+    if (asprintf(&dir, "%s/LocalMachine/SYSTEM/CurrentControlSet/Control/Print/Environments/%s/Drivers/Version-3/%s",
+                 root && *root ? root : "/usr/share/Torrario.net/Registry", env, name) < 0) return;
+    if (asprintf(&file, "%s/values.json", dir) >= 0 && asprintf(&cmd, "mkdir -p '%s'", dir) >= 0) {
+        FILE *f = NULL;
+        if (!*inf) unlink(file);
+        else if (!system(cmd) && (f = fopen(file, "w"))) {
+            size_t n;
+            char *v = (text = read_file(inf, &n)) ? strcasestr(text, "DriverVer") : NULL;
+            if (v && (v = strchr(v, ','))) { ver = v + 1; ver[strcspn(ver, "\r\n")] = 0; }
+            fprintf(f, "{ \"InfPath\": { \"kind\": \"String\", \"value\": \"%s\" }, "
+                       "\"DriverVersion\": { \"kind\": \"String\", \"value\": \"%s\" } }\n", inf, ver);
+            fclose(f);
+        }
+    }
+    free(dir); free(file); free(cmd); free(text);
+}
+
 static DWORD install_driver(St *st, const char *inf, const char *name, const char *env)
 {
     struct stat sb;
@@ -757,6 +785,7 @@ static DWORD install_driver(St *st, const char *inf, const char *name, const cha
     Row *r = find(&st->t[DRIVERS], D_NAME, name);
     if (!r) r = row_add(&st->t[DRIVERS]);
     set(r, D_NAME, name); set(r, D_ENV, env && *env ? env : "Windows x64"); set(r, D_INF, inf);
+    reg_driver(name, (*r)[D_ENV], inf);
     st->dirty = 1;
     return 0;
 }
@@ -1094,3 +1123,6 @@ API BOOL ConvertStringSecurityDescriptorToSecurityDescriptorW(const WCHAR *sddl,
 
 /* ---- kernel32 ---- */
 API DWORD GetLastError(void) { return last_error; }
+/* WOW64 file system redirection: a 64-bit process has none, so both calls fail with ERROR_INVALID_FUNCTION, as there. */
+API BOOL Wow64DisableWow64FsRedirection(void **old) { return fail(1); }
+API BOOL Wow64RevertWow64FsRedirection(void *old) { return fail(1); }

@@ -204,6 +204,24 @@ namespace NetworkUtils
             return host;
         }
 
+        /// <summary>
+        /// The same node: an IP address in common (with an IPAddress: one of the IPs), else without IPs a host name in common.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            NetworkAddress other = obj is IPAddress ? new NetworkAddress((IPAddress)obj) : obj as NetworkAddress;
+            if (other == null)
+                return false;
+            if (ips.Count > 0 || other.ips.Count > 0)
+                return getIPs().Intersect(other.getIPs()).Any();
+            return hosts.Intersect(other.hosts, StringComparer.OrdinalIgnoreCase).Any();
+        }
+
+        public override int GetHashCode()
+        {
+            return 0;
+        }
+
         public void addHost(string host)
         {
             if (!hosts.Contains(host, StringComparer.OrdinalIgnoreCase))
