@@ -7,12 +7,11 @@ using System.Drawing;
 using System.Windows.Forms;
 using CaptionInformation;
 using PrinterInformation;
-using Utils;
 using ConfigInformation;
 using Newtonsoft.Json;
 using System.Text;
 using System.Linq;
-using UICommunication.UIComm;
+using static UICommunication.UIComm;
 
 namespace WindowsUI
 {

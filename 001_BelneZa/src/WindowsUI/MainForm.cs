@@ -6,13 +6,11 @@ using System.Drawing;
 using Microsoft.Win32;
 using System.Collections.Generic;
 
-using TorrarioRoot;
 using CaptionInformation;
 using ConfigInformation;
 using UICommunication;
 
-using IPPComunication;
-using UICommunication.UIComm;
+using static UICommunication.UIComm;
 using System.Web;
 using System.Runtime.Serialization.Json;
 using System.Linq;

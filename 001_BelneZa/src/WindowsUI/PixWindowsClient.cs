@@ -16,6 +16,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using System.Net;
 using InstallerUtils;
+using NetworkUtils;
 using ZalneRen;
 using PrinterInformation;
 using SimpleLog;
@@ -410,6 +411,8 @@ namespace WindowsUI
                                 {
                                     mainForm.Text = title;
                                 }));
+                                // the user is signed in: the service starts its workers and answers Continue
+                                sendMessage((int)UItasks.Continue, null);
                                 doGetAndSendAdsInfo();
                                 mainForm.TranslateComponents();
 
@@ -419,7 +422,7 @@ namespace WindowsUI
                         case UItasks.SetUserSettings:
                             {
                                 string JSON = JsonConvert.SerializeObject(Userinfo);
-                                sendMessage((int)UItasks.SetUserSettings, Encoding.UTF8.GetBytes(JSON));
+                                sendMessage((int)UItasks.SetUserSettingsInd, Encoding.UTF8.GetBytes(JSON));
                                 break;
                             }
                         case UItasks.GetConfigurationRsp:
@@ -537,6 +540,7 @@ namespace WindowsUI
                                 mainForm.resetDlgs(true);
                                 mainForm.doHide();
                             }));
+                            sendMessage((int)UItasks.DoneInstall, null);
                             sendMessage((int)UIComm.UItasks.GetInstalledPrintersReq, null);
                             break;
 
@@ -623,7 +627,7 @@ namespace WindowsUI
                             }
                         case UItasks.StatusReq:
                             {
-                                sendMessage((int)UItasks.StatusRsp, null);
+                                sendMessage((int)UItasks.StatusReq, null);
                                 break;
                             }
                         case UItasks.StatusRsp:
@@ -858,6 +862,8 @@ namespace WindowsUI
             // Get AD info from belneza
             SelectQuery query = new SelectQuery("Win32_ComputerSystem");
 
+            try
+            {
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 foreach (ManagementObject computerSystem in searcher.Get())
                 {
@@ -912,6 +918,11 @@ namespace WindowsUI
                         }
                     }
                 }
+            }
+            catch (Exception ex) // no WMI (Mono)
+            {
+                SimpleLog.Log.Error("GetAdInfo: WMI lookup exception", ex);
+            }
             adsInfo.Add(adsInf);
 
             {

@@ -44,10 +44,13 @@ namespace Ghostscript.NET.Processor {
         /// Throws if gs fails.</summary>
         public void StartProcessing(string[] args, GhostscriptStdIO stdIO) {
             ProcessStartInfo psi = new ProcessStartInfo("gs") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            if (!String.IsNullOrEmpty(version.LibPath))
-                psi.ArgumentList.Add("-I" + version.LibPath);
-            foreach (string a in args.Skip(1))
+            string[] argv = (String.IsNullOrEmpty(version.LibPath) ? args.Skip(1) : args.Skip(1).Prepend("-I" + version.LibPath)).ToArray();
+#if NET
+            foreach (string a in argv)
                 psi.ArgumentList.Add(a);
+#else
+            psi.Arguments = String.Join(" ", argv.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""));
+#endif
             using (Process p = Process.Start(psi)) {
                 p.StandardInput.Close();
                 Task o = Task.Run(() => Pump(p.StandardOutput.BaseStream, stdIO.handleStdOut ? stdIO.StdOut : null));
