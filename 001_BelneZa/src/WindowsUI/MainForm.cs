@@ -269,11 +269,12 @@ namespace WindowsUI
                             {
                                 // Left click does not open a NotifyIcon's ContextMenuStrip by
                                 // itself, so the non-public ShowContextMenu is called through
-                                // reflection to give both buttons the same menu. GetMethod returns
-                                // null if NotifyIcon has no such instance member.
+                                // reflection to give both buttons the same menu. Mono's NotifyIcon
+                                // has no such member: the menu is then shown at the pointer.
                                 System.Reflection.MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu",
                                                  System.Reflection.BindingFlags.Instance |
                                                  System.Reflection.BindingFlags.NonPublic);
+                                if (mi == null) contextMenuStrip1.Show(Cursor.Position); else
                                 mi.Invoke(notifyIcon1, null);
                             }
 

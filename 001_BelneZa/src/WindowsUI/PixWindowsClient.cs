@@ -860,10 +860,10 @@ namespace WindowsUI
 
 
             // Get AD info from belneza
-            SelectQuery query = new SelectQuery("Win32_ComputerSystem");
-
             try
             {
+            SelectQuery query = new SelectQuery("Win32_ComputerSystem");
+
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 foreach (ManagementObject computerSystem in searcher.Get())
                 {

@@ -19,13 +19,14 @@ namespace WindowsUI
         public class SignInBrowser : WebBrowser
         {
             /// <summary>
-            /// On Mono without a browser engine nothing loads (Url stays unset): the page then opens in the system browser.
+            /// On Mono without a browser engine nothing loads (Url stays unset): the page then opens in the
+            /// system browser (xdg-open; Mono's shell open of a URL fails).
             /// </summary>
             public new void Navigate(string url)
             {
                 base.Navigate(url);
                 if (Type.GetType("Mono.Runtime") != null && Url == null)
-                    Process.Start(url);
+                    Process.Start("xdg-open", url);
             }
         }
     }
