@@ -188,13 +188,14 @@ namespace NetworkUtils
         }
 
         /// <summary>
-        /// The session of the console user on Windows; elsewhere the session of this process.
+        /// The session of the console user on Windows; elsewhere 0, the one console session, so
+        /// that the service and the UIs (each in its own process session) name the same one.
         /// </summary>
         public static int WTSGetActiveConsoleSessionId()
         {
             if (IsWindows)
                 return NativeWTSGetActiveConsoleSessionId();
-            return Process.GetCurrentProcess().SessionId;
+            return 0;
         }
     }
 }
