@@ -6,6 +6,8 @@ using ZalneRen;
 using Registry = PixRegistryAccess.Registry;
 
 // WindowsUI's launch request: a value written to the LaunchUI key is seen by the running UI's monitor.
+// (the service start test deletes the Users key this one is under)
+[Collection("service state")]
 public class RegistryMonitorTests
 {
     [Fact]
