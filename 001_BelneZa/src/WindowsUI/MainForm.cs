@@ -6,13 +6,11 @@ using System.Drawing;
 using Microsoft.Win32;
 using System.Collections.Generic;
 
-using TorrarioRoot;
 using CaptionInformation;
 using ConfigInformation;
 using UICommunication;
 
-using IPPComunication;
-using UICommunication.UIComm;
+using static UICommunication.UIComm;
 using System.Web;
 using System.Runtime.Serialization.Json;
 using System.Linq;
@@ -271,11 +269,12 @@ namespace WindowsUI
                             {
                                 // Left click does not open a NotifyIcon's ContextMenuStrip by
                                 // itself, so the non-public ShowContextMenu is called through
-                                // reflection to give both buttons the same menu. GetMethod returns
-                                // null if NotifyIcon has no such instance member.
+                                // reflection to give both buttons the same menu. Mono's NotifyIcon
+                                // has no such member: the menu is then shown at the pointer.
                                 System.Reflection.MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu",
                                                  System.Reflection.BindingFlags.Instance |
                                                  System.Reflection.BindingFlags.NonPublic);
+                                if (mi == null) contextMenuStrip1.Show(Cursor.Position); else
                                 mi.Invoke(notifyIcon1, null);
                             }
 
