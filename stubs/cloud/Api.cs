@@ -63,7 +63,11 @@ static partial class Cloud
             var list = new JsonArray();
             foreach (var p in SeedList("printers").Where(p => string.IsNullOrEmpty(net) || p["network"] == null || (string)p["network"] == net))
                 list.Add(PrinterOut(c, p));
-            return J(new JsonObject { ["_links"] = new JsonObject { ["self"] = Href(Base(c) + "/printers") }, ["_embedded"] = new JsonObject { ["printers"] = list } });
+            // the client cache's drivers: each printer's default drivers, listed at the root with the fields that
+            // the service's older parser (which reads every root list as printers) also takes
+            var drivers = new JsonArray(list.SelectMany(p => p["_embedded"]["defaultDrivers"]?.AsArray() ?? new JsonArray()).Select(d => (JsonNode)new JsonObject(
+                d.AsObject().Where(kv => kv.Key is "name" or "downloadUrl" or "driverpath" or "operatingSystem" or "_links").Select(kv => KeyValuePair.Create(kv.Key, kv.Value.DeepClone())))).ToArray());
+            return J(new JsonObject { ["_links"] = new JsonObject { ["self"] = Href(Base(c) + "/printers") }, ["_embedded"] = new JsonObject { ["printers"] = list, ["drivers"] = drivers } });
         });
         api.MapGet("/printers/{id}", (HttpContext c, string id) => SeedItem("printers", id) is JsonObject p ? J(PrinterOut(c, p)) : Err(404, "unknown printer"));
 
@@ -326,7 +330,8 @@ static partial class Cloud
     }
 
     /// <summary>A seed printer as the printer list carries it: its own fields, self and network links, the model
-    /// and, on ?embed=drivers, the drivers of ?os (all systems without it) as [{"OS": [drivers]}].</summary>
+    /// and, on ?embed=drivers, the drivers of ?os (all systems without it) as [{"OS": [drivers]}],
+    /// and the first driver of each OS as a linked `defaultDrivers` entry.</summary>
     static JsonObject PrinterOut(HttpContext c, JsonObject p)
     {
         string os = c.Request.Query["os"];
@@ -357,6 +362,14 @@ static partial class Cloud
                         return (JsonNode)x;
                     }).ToArray());
             emb["drivers"] = new JsonArray(byOs);
+            // the client cache (003 PrinterInfoUtils.SavePrinters): the first driver of each OS as the default, by link
+            emb["defaultDrivers"] = new JsonArray(byOs.Where(kv => kv.Value.AsArray().Count > 0).Select(kv =>
+            {
+                var d = kv.Value[0].DeepClone().AsObject();
+                d["operatingSystem"] = kv.Key;
+                d["_links"] = new JsonObject { ["self"] = Href(Base(c) + "/printerdrivers/" + (string)p["id"] + "-" + kv.Key) };
+                return (JsonNode)d;
+            }).ToArray());
         }
         o["_links"] = links;
         o["_embedded"] = emb;

@@ -747,6 +747,10 @@ namespace BelneZa
 
                         case UICommunication.UIComm.UItasks.SubmitFile:
                         case UICommunication.UIComm.UItasks.SubmitDocument:
+                        // the add printers page's Add, Cancel and Finish go to the service's installer
+                        case UICommunication.UIComm.UItasks.INSTALL_SELECTED_PRINTERS:
+                        case UICommunication.UIComm.UItasks.CANCEL_PRINTER_INSTALLATION:
+                        case UICommunication.UIComm.UItasks.UPDATE_CREDENTIALS_USER_INFORMATION:
                             // Just forward to service immediately.
                             sendMessage(evt.type, evt.data);
                             break;

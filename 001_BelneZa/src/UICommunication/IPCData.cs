@@ -122,8 +122,6 @@ namespace UICommunication
         HidePrinterInstallPage,
         SubmitFile,
         SubmitDocument,
-        UpdateInstallProgress,
-        UpdateInstallResults,
         NotifyPrintRefused,
         NotifyPrintCancelled,
         NotifyPrintStored,
@@ -152,9 +150,6 @@ namespace UICommunication
         InstallQueueDataReq,
         ADSData,
         PrintJobStatus,
-        INSTALL_SELECTED_PRINTERS,
-        CANCEL_PRINTER_INSTALLATION,
-        UPDATE_CREDENTIALS_USER_INFORMATION,
         StartNewVersion = 11111,
         // BelneZa's names for a value above: the same role and data.
         ContinueLogin = LoginContinue,
@@ -182,7 +177,13 @@ namespace UICommunication
         UITASK_SEE_ALL_MANAGED_JOBS_LIST = jobManagerJobStatus,
         GetJobManagerStatusWindowData = jobManagerJobStatus,
         SleepModeUpdate = ComputerIsEnteringSleepMode,
-        WakeUpModeUpdate = ComputerIsLeavingSleepMode
+        WakeUpModeUpdate = ComputerIsLeavingSleepMode,
+        // the add printers page: Add, Cancel, the progress and results, and Finish (done with the page)
+        INSTALL_SELECTED_PRINTERS = BeginInstall,
+        CANCEL_PRINTER_INSTALLATION = InstallCancel,
+        UpdateInstallProgress = InstallProgress,
+        UpdateInstallResults = InstallDone,
+        UPDATE_CREDENTIALS_USER_INFORMATION = DoneInstall
     }
   }
 }

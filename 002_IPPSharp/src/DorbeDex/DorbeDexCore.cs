@@ -271,6 +271,14 @@ namespace DorbeDex
             return new byte[] { (byte)state }.Concat(BitConverter.GetBytes(1 << (int)state)).ToArray();
         }
 
+        /// <summary>
+        /// repopulateQueues' data: the workstation's network IDs, by which BelneZa filters the printer cache.
+        /// </summary>
+        private static byte[] networkIds()
+        {
+            return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(WSConfigurationInfo.WSConfigInfo.nwGetUids()));
+        }
+
         public static void StartService(Boolean _cmdline = false)
         {
             ServiceThread = new Thread(ClientMain);
@@ -418,6 +426,11 @@ namespace DorbeDex
                 case UItasks.ComputerIsLeavingSleepMode:
                     OnSleepModeEnd();
                     break;
+
+                // BelneZa's printer list: it reads the printer cache (Printers.json) for these networks
+                case UItasks.getPrinters:
+                    SendMessage(handle, (int)UItasks.repopulateQueues, networkIds());
+                    break;
             }
             return true;
         }
@@ -448,6 +461,7 @@ namespace DorbeDex
         private static Boolean PrintersChanged()
         {
             SendMessage(-1, (int)UItasks.PrintersChanged, null);
+            SendMessage(-1, (int)UItasks.repopulateQueues, networkIds());
             return true;
         }
 

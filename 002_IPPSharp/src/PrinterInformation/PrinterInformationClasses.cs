@@ -107,6 +107,11 @@ namespace PrinterInformation
             this.active = queue.active;
             this.status = queue.status;
             this.resId = queue.resId;
+            // the client cache keeps the driver (of this OS) on the queue, not on its printer
+            if (queue.driverInfo != null && (this.drivers == null || this.drivers.Count == 0))
+            {
+                this.drivers = new List<PrinterDriverInfo> { new PrinterDriverInfo { operatingSystem = queue.driverInfo.operatingSystem, Drivers = { queue.driverInfo } } };
+            }
         }
 
         /// <summary>
