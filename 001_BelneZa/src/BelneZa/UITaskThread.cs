@@ -247,7 +247,7 @@ namespace BelneZa
                     //  Skip event if there is no connection to service
                     if (!Program.IsConnectedToService())
                     {
-                        if (evt.type == UICommunication.UIComm.UItasks.NotifyServerClientStartComplete)
+                        if (evt.type == UICommunication.UIComm.UItasks.ServiceDisconnected)
                         {
                             ShowLoading("ConnectingToService", "Torrario");
                             UpdateUIByClientState();

@@ -411,6 +411,17 @@ namespace DorbeDex
                     }
                     break;
 
+                case UItasks.spoolerJobStatus:
+                    if (_Spooler != null)
+                    {
+                        SendMessage(handle, (int)UItasks.UpdateSpoolerJobList, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(_Spooler.getJobsForUI())));
+                    }
+                    break;
+
+                case UItasks.directPrintAtOfflinePrintAnywhereAnswer:
+                    _WebServer.directPrintAtOfflinePrintAnywhereDone(data);
+                    break;
+
                 case UItasks.ComputerIsEnteringSleepMode:
                     OnSleepModeStart();
                     break;
@@ -753,6 +764,7 @@ namespace DorbeDex
                                 _DevManager = new DeviceManager();
                                 _Spooler = new Spool();
                                 _JobManager = new JobManager(_Spooler);
+                                _JobManager.JobNotification += JobNotification;
 
                                 _WebServer.setJobManager(_JobManager);
 
@@ -905,6 +917,18 @@ namespace DorbeDex
                 Log.Error("GetCurrentUser: Not able to get data from server");
             }
             return true;
+        }
+
+        /// <summary>
+        /// A job's outcome (JobManager) goes to its user's UI as that UI's notification message.
+        /// </summary>
+        private static void JobNotification(UItasks task, string user, NotifyPrinting.NotifyPrint notice)
+        {
+            Int32 handle = _CompCommServer.getHandle(user);
+            if (handle != -1)
+            {
+                SendMessage(handle, (int)task, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(notice)));
+            }
         }
 
         public static void StopWorkers()

@@ -94,6 +94,19 @@ namespace JobManagement
             this.Spooler = _spooler;
         }
 
+        /// <summary>
+        /// A job's outcome for its user: the UI's notification message (NotifyPrintRefused, NotifyPrintStored,
+        /// NotifyPrintCancelled), the job's user and the notice.
+        /// </summary>
+        public event Action<UICommunication.UIComm.UItasks, string, NotifyPrinting.NotifyPrint> JobNotification;
+
+        private void notify(UICommunication.UIComm.UItasks task, JobInformation.JobData jd, NotifyPrinting.NotifyPrint n)
+        {
+            n.printer = PrinterInformation.PrinterInfoUtils.GetPrinterInfoBySignId(jd.PrinterSignID)?.name ?? jd.PrinterSignID;
+            n.jobName = jd.jobinfo.jobName;
+            JobNotification?.Invoke(task, jd.jobinfo.tenantUserId, n);
+        }
+
         private void JobManagerRun()
         {
             Log.Info("JobManager running");
@@ -183,7 +196,7 @@ namespace JobManagement
 
                         Log.Info("JobManager: Printing job {0}, state: {1}", jd.JobID, jd.serverState);
 
-                        Spooler.PrintJob(jd.JobID, jd.jobLocation, jd.PrinterSignID);
+                        Spooler.PrintJob(jd.JobID, jd.jobLocation, jd.PrinterSignID, jd.jobinfo);
                         ReadyJobs.Remove(jd);
 
                         // Cloned reprints reuse the original job's server ids. They are printed
@@ -832,6 +845,14 @@ namespace JobManagement
 
             doSendJobToServer(jd);
 
+            // A job the cloud refuses (CREATE_JOB dropped on 400/403/404) is deleted, and its user told
+            if (jd.serverState == JobServerState.JOBCREATE_PENDING && !jd.serverActions.Contains(JobServerActions.CREATE_JOB))
+            {
+                notify(UICommunication.UIComm.UItasks.NotifyPrintRefused, jd, new NotifyPrinting.NotifyPrint());
+                JMRemovePrintJob(jd);
+                return;
+            }
+
             // Routing priority: virtual printers are queued; otherwise, if any job server is
             // configured, the job is transferred; otherwise the job's mode decides between held
             // and immediate.
@@ -851,6 +872,11 @@ namespace JobManagement
             {
                 jd.trackinfo.mode = ModeType.LATER;
                 action(PullJobs, jd, String.Empty, actionType.AddJob);
+                // the cloud was not reached: the job is kept here until it is
+                if (jd.serverActions.Contains(JobServerActions.CREATE_JOB))
+                {
+                    notify(UICommunication.UIComm.UItasks.NotifyPrintStored, jd, new NotifyPrinting.NotifyPrint { printLater = true });
+                }
             }
             else
             {
@@ -1370,6 +1396,10 @@ namespace JobManagement
                     // action() is called with a null id, which add ignores.
                     action(PullJobs, jd, null, actionType.AddJob);
                     doSendJobToServer(jd);
+                    if (jd.jobStatus == JobInformation.PrintJobStatus.PRINT_FAILED_SENT_TO_SERVER)
+                    {
+                        notify(UICommunication.UIComm.UItasks.NotifyPrintCancelled, jd, new NotifyPrinting.NotifyPrintCancelled { viaTheCloud = true, stateNoNetwork = true });
+                    }
                 }
                 DoneTransit.Clear();
             }

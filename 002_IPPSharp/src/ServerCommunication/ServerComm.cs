@@ -23,6 +23,7 @@ namespace ServerCommunication
         /// allowed until the first server failure.
         /// </summary>
         private static bool isServerRunning = true;
+        public static bool isOnline { get { return isServerRunning; } }
         private static int testingServerCount = 0;
 
         public static bool srvGetClientRF()

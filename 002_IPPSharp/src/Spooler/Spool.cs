@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using InstallerUtils;
 using PrinterInformation;
 using SimpleLog;
+using SpoolerInformation;
 using Windowsspool;
 using ZalneRen;
 
@@ -42,7 +44,11 @@ namespace Spooler
         private class SpoolJob
         {
             public string jobId, file, signId;
+            public spoolInfo info;
         }
+
+        // The jobs the UI lists: waiting, printing, and those that ended within the last hour
+        private List<spoolInfo> jobs = new List<spoolInfo>();
 
         // JOB_STATUS_* bits the spooler sets on a job it could not send
         private const uint JOB_STATUS_FAILED = 0x2 | 0x20 | 0x40 | 0x200 | 0x400; // error, offline, paper out, blocked, user intervention
@@ -54,9 +60,25 @@ namespace Spooler
 
         public event SpoolerEventHandler SpoolerEvt;
 
-        public void PrintJob(string jobId, string encryptedFile, string printerSignId)
+        public void PrintJob(string jobId, string encryptedFile, string printerSignId, JobInformation.JobInfo ji = null)
         {
-            EvtQ.EnqEvent(new SpoolJob { jobId = jobId, file = encryptedFile, signId = printerSignId });
+            spoolInfo info = new spoolInfo { printerName = PrinterInfoUtils.GetPrinterInfoBySignId(printerSignId)?.name ?? printerSignId,
+                jobName = ji?.jobName ?? Path.GetFileName(encryptedFile), pages = ji?.pageCount ?? 0,
+                size = File.Exists(encryptedFile) ? new FileInfo(encryptedFile).Length : 0, startTime = DateTime.Now, state = spoolState.await };
+            lock (jobs)
+            {
+                jobs.RemoveAll(j => j.state >= spoolState.done && j.startTime < DateTime.Now.AddHours(-1));
+                jobs.Add(info);
+            }
+            EvtQ.EnqEvent(new SpoolJob { jobId = jobId, file = encryptedFile, signId = printerSignId, info = info });
+        }
+
+        /// <summary>
+        /// The spooler's jobs as the UI lists them ("See what's printing").
+        /// </summary>
+        public List<spoolInfo> getJobsForUI()
+        {
+            lock (jobs) { return jobs.ToList(); }
         }
 
         private void SpoolRun()
@@ -76,6 +98,7 @@ namespace Spooler
         {
             string queue = null;
             Winspool.JOB_INFO_2W job2 = null;
+            job.info.state = spoolState.printing;
 
             try
             {
@@ -181,6 +204,7 @@ namespace Spooler
         private void report(SpoolJob job, spoolJobState state)
         {
             Log.Info("Spooler: job {0}, printer {1}: {2}", job.jobId, job.signId, state);
+            job.info.state = state == spoolJobState.JobDone ? spoolState.done : state == spoolJobState.JobInError ? spoolState.error : spoolState.printerError;
             if (SpoolerEvt != null)
             {
                 SpoolerEvt(this, new SpoolerEventArgs(job.jobId, state));

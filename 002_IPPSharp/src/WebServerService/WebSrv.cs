@@ -177,6 +177,30 @@ namespace WebServerService {
                                         }
                                     }
 
+                                    // A print-anywhere job can't be released while the cloud is offline: the user may print it on one of this workstation's queues
+                                    if (prt.type == PrinterInformation.printerType.FREEDOM && !ServerCommunication.ServerComm.isOnline) {
+                                        sessCtx ctx = new sessCtx(ui);
+                                        lock (sessions) {
+                                            sessions[jobSessionId] = ctx;
+                                        }
+                                        NotifyPrinting.directPrintAtOfflinePrintAnywhereReq offlineReq = new NotifyPrinting.directPrintAtOfflinePrintAnywhereReq { sess = jobSessionId, jobName = req2jobinfo.jobName, currentQueueName = prt.name };
+                                        foreach (PrinterInformation.PrinterInfo p in PrinterInformation.PrinterInfoUtils.getPrinters().FindAll(p => p.type != PrinterInformation.printerType.FREEDOM && PrinterInformation.PrinterInfoUtils.isPrinterInstalled(p.signId))) {
+                                            offlineReq.compatibleQueues.Add(new NotifyPrinting.directPrintAtOfflinePrintAnywhereReq.QueueInfo { signID = p.signId, printerLocation = p.location, queueName = p.name, queueResID = p.ID });
+                                        }
+                                        Log.Debug("WebService: Ask user for direct print while offline, sess: {0}", jobSessionId);
+                                        _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), (int)UICommunication.UIComm.UItasks.AskForDirectPrintAtOfflinePrintAnywhere, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(offlineReq)));
+                                        ctx._awaitUI.WaitOne(60000);
+                                        lock (sessions) {
+                                            sessions.Remove(jobSessionId);
+                                        }
+                                        PrinterInformation.PrinterInfo chosen = PrinterInformation.PrinterInfoUtils.getPrinters().Find(p => p.ID == ctx.queueResID && p.type != PrinterInformation.printerType.FREEDOM);
+                                        if (chosen != null) {
+                                            prt = chosen;
+                                            printername = chosen.signId;
+                                            ui.printLater = false;
+                                        }
+                                    }
+
                                     bool doPrintLater = ConfigInformation.ConfigInfoUtils.getConfiguration().enablePrintLater;
                                     req2jobinfo.mode = (doPrintLater && ui.printLater || prt.type == PrinterInformation.printerType.FREEDOM) ? JobInformation.ModeType.LATER : JobInformation.ModeType.NOW;
                                 } else {
@@ -483,6 +507,7 @@ namespace WebServerService {
         private class sessCtx {
             public AutoResetEvent _awaitUI;
             public UserInformation.UserInfo UI;
+            public string queueResID; // the queue chosen for an offline print-anywhere job
 
             public sessCtx(UserInformation.UserInfo _ui) {
                 _awaitUI = new AutoResetEvent(false);
@@ -610,6 +635,22 @@ namespace WebServerService {
             Log.Info("Stopping Webserver");
             _server.Stop(true);
             Log.Info("Webserver stopped");
+        }
+
+        public void directPrintAtOfflinePrintAnywhereDone(byte[] response) {
+            try {
+                NotifyPrinting.directPrintAtOfflinePrintAnywhereRsp rsp = JsonConvert.DeserializeObject<NotifyPrinting.directPrintAtOfflinePrintAnywhereRsp>(System.Text.Encoding.UTF8.GetString(response));
+
+                lock (sessions) {
+                    if (sessions.TryGetValue(rsp.sess, out sessCtx ctx)) {
+                        ctx.queueResID = rsp.selectedResID;
+                        ctx._awaitUI.Set();
+                    }
+                    Log.Debug("WebService: Direct print while offline, session {0} found: {1}, queue: {2}", rsp.sess, ctx != null, rsp.selectedResID);
+                }
+            } catch (Exception e) {
+                Log.Debug("WebService: Direct print while offline, no session. ex: {0}", e.Message);
+            }
         }
 
         public void askForPrintMethodDone(byte[] response) {
