@@ -200,6 +200,9 @@ static partial class Cloud
         {
             if ((await Body(c))?.DeepClone() is not JsonObject job)
                 return Err(400, "job JSON expected");
+            // a user without the PRINT permission may not print
+            if (SeedItem("users", (string)((JsonObject)c.Items["token"])["user"])?["permissions"] is JsonArray perms && !perms.Any(p => (string)p == "PRINT"))
+                return Err(403, "user may not print");
             lock (S)
             {
                 job["id"] = NewId();
