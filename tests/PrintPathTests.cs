@@ -38,7 +38,7 @@ public class PrintPathTests
         spool.Start();
         try
         {
-            spool.PrintJob("job-1", file, "T" + port);
+            spool.PrintJob("job-1", file, "T" + port, new JobInformation.JobInfo { jobName = "report.ps", pageCount = 2 });
             using (TcpClient c = printer.AcceptTcpClient())
             using (var received = new MemoryStream())
             {
@@ -47,6 +47,14 @@ public class PrintPathTests
             }
             Assert.True(done.Wait(10000));
             Assert.Equal(spoolJobState.JobDone, state);
+            // the UI's list of the spooler's jobs ("See what's printing") shows it done
+            SpoolerInformation.spoolInfo row = Assert.Single(spool.getJobsForUI());
+            Assert.Equal(("report.ps", 2, SpoolerInformation.spoolState.done), (row.jobName, row.pages, row.state));
+            // a job for a printer the service doesn't know ends in the list as a printer error
+            done.Reset();
+            spool.PrintJob("job-2", file, "unknown");
+            Assert.True(done.Wait(10000));
+            Assert.Equal(SpoolerInformation.spoolState.printerError, spool.getJobsForUI()[1].state);
         }
         finally
         {

@@ -50,6 +50,10 @@ public class ServiceStartTests
             Assert.Equal(1, StateController.stateManager.getStateValues(payload));
             Assert.True(client.Read(out cmd, out payload));
             Assert.Equal((int)UIComm.UItasks.DoQuit, cmd);
+            // answers to questions the service did not ask (unknown session, no JSON) are dropped
+            client.SendMessage((int)UIComm.UItasks.printLaterAnswer, System.Text.Encoding.UTF8.GetBytes("{\"sess\":\"none\",\"printLater\":true}"));
+            client.SendMessage((int)UIComm.UItasks.directPrintAtOfflinePrintAnywhereAnswer, System.Text.Encoding.UTF8.GetBytes("{\"sess\":\"none\",\"selectedResID\":\"x\"}"));
+            client.SendMessage((int)UIComm.UItasks.directPrintAtOfflinePrintAnywhereAnswer, System.Text.Encoding.UTF8.GetBytes("no json"));
             // BelneZa's answer to DoQuit ends with HideUIAfterInstall, which the service returns
             client.SendMessage((int)UIComm.UItasks.HideUIAfterInstall, null);
             do { Assert.True(client.Read(out cmd, out payload)); } while (cmd != (int)UIComm.UItasks.HideUIAfterInstall);
