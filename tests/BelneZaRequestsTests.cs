@@ -1,11 +1,9 @@
 using System;
-using System.IO;
 using System.Text;
 using CompCommunication;
 using ConfigurationUtils;
 using DorbeDex;
 using Newtonsoft.Json;
-using PixRegistryAccess;
 using PrinterInformation;
 using UICommunication;
 using UserInformation;
@@ -17,38 +15,6 @@ using T = UICommunication.UIComm.UItasks;
 [Collection("service state")]
 public class BelneZaRequestsTests
 {
-    static void Run(Action<CompCommClient> uiJob)
-    {
-        string data = Path.Combine(Path.GetTempPath(), "pc-ui-" + Guid.NewGuid().ToString("N"));
-        Registry.LocalMachine.DeleteSubKeyTree(DefaultValues.RegPath + "Users", false);
-        RegistryKey cv = Registry.LocalMachine.CreateSubKey(DefaultValues.RegCurrPath);
-        cv.SetValue("DataDir", data);
-        cv.Close();
-        DefaultValues.SetRootPath(DefaultValues.getRootDataDir(DefaultValues.RegPath));
-        DorbeDexCore.testPackage(out string tenantId, out string tenantName, true);
-        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), "{\"Printers\":\"https://api.test/v1/tenants/" + tenantId + "/printers\"}");
-        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
-        DefaultValues.pipePort = CompCommTests.FreePort();
-        DefaultValues.IppPrintPort = CompCommTests.FreePort();
-        DefaultValues.CurrentSessName = "carol";
-        DorbeDexCore.StartService();
-        try
-        {
-            var client = new CompCommClient();
-            Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
-            uiJob(client);
-            client.disConnect();
-        }
-        finally
-        {
-            DorbeDexCore.StopWorkers();
-            for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
-            {
-                try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
-            }
-        }
-    }
-
     static string ReadUntil(CompCommClient client, T task)
     {
         int cmd; byte[] payload;
@@ -62,7 +28,7 @@ public class BelneZaRequestsTests
         DorbeDexCore.InstallationDone = false;
         try
         {
-            Run(client =>
+            ServiceStartTests.Run("carol", (client, _) =>
             {
                 // the workstation's network (the service reads it from the registry as it starts)
                 DefaultValues.WSNetwork = "https://api.test/v1/tenants/t/networks/n-7";
@@ -87,7 +53,7 @@ public class BelneZaRequestsTests
     [Fact]
     public void TrayTogglesAreStoredInTheUsersSettings()
     {
-        Run(client =>
+        ServiceStartTests.Run("carol", (client, _) =>
         {
             var user = new UserInfo { printLater = true, askEveryPrint = true, showPrintNotification = false };
             client.SendMessage((int)T.SetUser, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(user)));

@@ -12,29 +12,47 @@ using ZalneRen;
 [Collection("service state")]
 public class ServiceStartTests
 {
-    [Fact]
-    public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
+    // The service with no stored sign-in (it then waits for one and starts no workers) and a cached configuration of
+    // its tenant, which lets it go on without the cloud; a UI of the given user connected to it.
+    internal static void Run(string user, Action<CompCommClient, string> uiJob)
     {
         string data = Path.Combine(Path.GetTempPath(), "pc-service-" + Guid.NewGuid().ToString("N"));
-        // no stored sign-in: the service then waits for one and starts no workers
         Registry.LocalMachine.DeleteSubKeyTree(DefaultValues.RegPath + "Users", false);
         RegistryKey cv = Registry.LocalMachine.CreateSubKey(DefaultValues.RegCurrPath);
         cv.SetValue("DataDir", data);
         cv.Close();
         DefaultValues.SetRootPath(DefaultValues.getRootDataDir(DefaultValues.RegPath));
         DorbeDexCore.testPackage(out string tenantId, out string tenantName, true);
-        // a cached configuration of this tenant lets the service go on without the cloud
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), "{\"Printers\":\"https://api.test/v1/tenants/" + tenantId + "/printers\"}");
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
         DefaultValues.pipePort = CompCommTests.FreePort();
         DefaultValues.IppPrintPort = CompCommTests.FreePort();
-        DefaultValues.CurrentSessName = "bob";
+        DefaultValues.CurrentSessName = user;
 
         DorbeDexCore.StartService();
         try
         {
             var client = new CompCommClient();
             Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
+            uiJob(client, tenantId);
+            client.disConnect();
+        }
+        finally
+        {
+            DorbeDexCore.StopWorkers();
+            // the service stops its socket server (whose running flag is static) on its own thread: wait for that
+            for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
+            {
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
+            }
+        }
+    }
+
+    [Fact]
+    public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
+    {
+        Run("bob", (client, tenantId) =>
+        {
             Assert.True(client.Read(out int cmd, out byte[] payload));
             Assert.Equal((int)UIComm.UItasks.Init, cmd);
             // then what BelneZa waits for
@@ -63,16 +81,6 @@ public class ServiceStartTests
                 var rsp = http.GetAsync("http://127.0.0.1:" + DefaultValues.IppPrintPort + "/oauth/authorize?code=x&state=bob").Result;
                 Assert.Equal(HttpStatusCode.OK, rsp.StatusCode);
             }
-            client.disConnect();
-        }
-        finally
-        {
-            DorbeDexCore.StopWorkers();
-            // the service stops its socket server (whose running flag is static) on its own thread: wait for that
-            for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
-            {
-                try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
-            }
-        }
+        });
     }
 }
