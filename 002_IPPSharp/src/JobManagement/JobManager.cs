@@ -546,6 +546,9 @@ namespace JobManagement
                                 case HttpStatusCode.Forbidden:
                                 case HttpStatusCode.NotFound:
                                     jd.serverActions.RemoveAt(0);
+                                    // 403: the user may not print this job, the cloud refuses it
+                                    if (sr.StatusCode == HttpStatusCode.Forbidden)
+                                        jd.jobStatus = JobInformation.PrintJobStatus.PRINT_CANCELLED;
                                     break;
                             }
                             ret = false;
@@ -845,8 +848,8 @@ namespace JobManagement
 
             doSendJobToServer(jd);
 
-            // A job the cloud refuses (CREATE_JOB dropped on 400/403/404) is deleted, and its user told
-            if (jd.serverState == JobServerState.JOBCREATE_PENDING && !jd.serverActions.Contains(JobServerActions.CREATE_JOB))
+            // A job the cloud refuses (403 to CREATE_JOB) is deleted, and its user told
+            if (jd.jobStatus == JobInformation.PrintJobStatus.PRINT_CANCELLED)
             {
                 notify(UICommunication.UIComm.UItasks.NotifyPrintRefused, jd, new NotifyPrinting.NotifyPrint());
                 JMRemovePrintJob(jd);
