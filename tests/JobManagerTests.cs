@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.IO;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using JobManagement;
@@ -18,21 +17,11 @@ public class JobManagerTests
     public void AJobTheCloudRefusesIsDeletedAndAPrintLaterJobWhileOfflineIsKept()
     {
         var posts = new BlockingCollection<string>();
-        int port = CompCommTests.FreePort();
-        var cloud = new HttpListener();
-        cloud.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        cloud.Start();
-        new Thread(() =>
+        var cloud = TestCloud.Start(out int port, (rq, body) =>
         {
-            while (cloud.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = cloud.GetContext(); } catch { return; }
-                posts.Add(c.Request.HttpMethod + " " + c.Request.Url.AbsolutePath);
-                c.Response.StatusCode = 403;
-                c.Response.Close();
-            }
-        }) { IsBackground = true }.Start();
+            posts.Add(rq.HttpMethod + " " + rq.Url.AbsolutePath);
+            return (403, null);
+        });
 
         string jobPath = DefaultValues.JobPath, jobURL = DefaultValues.JobURL;
         DefaultValues.JobPath = Directory.CreateTempSubdirectory("pc-jobs-").FullName;

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Text;
-using System.Threading;
 using PixAuthenticationHandler;
 using PixConfigSynchronization;
 using PrinterInformation;
@@ -45,26 +43,16 @@ public class PrinterSyncTests
         UseTempConfPath();
         string zip = Path.Combine(Path.GetTempPath(), "pc-drv-" + System.Guid.NewGuid().ToString("N") + ".zip");
         ZipFile.CreateFromDirectory(Path.Combine(System.AppContext.BaseDirectory, "../../../../stubs/cloud/downloads/drivers/generic-ps"), zip);
-        int port = CompCommTests.FreePort();
-        string url = "http://127.0.0.1:" + port;
-        string answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p2", "S2", false, url + "/good.zip"), Printer("p3", "S3", true, url + "/good.zip"),
-            Printer("p5", "S5", false, url + "/good.zip").Replace("127.0.0.1", "10.1.2.3"));
-        var cloud = new HttpListener();
-        cloud.Prefixes.Add(url + "/");
-        cloud.Start();
-        new Thread(() =>
+        string answer = null;
+        var cloud = TestCloud.Start(out int port, (rq, body) =>
         {
-            while (cloud.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = cloud.GetContext(); } catch { return; }
-                string path = c.Request.Url.AbsolutePath;
-                byte[] rsp = path == "/printers" ? Encoding.UTF8.GetBytes(answer) : path == "/good.zip" ? File.ReadAllBytes(zip) : null;
-                c.Response.StatusCode = rsp == null ? 404 : 200;
-                if (rsp != null) c.Response.OutputStream.Write(rsp, 0, rsp.Length);
-                c.Response.Close();
-            }
-        }) { IsBackground = true }.Start();
+            string path = rq.Url.AbsolutePath;
+            byte[] rsp = path == "/printers" ? Encoding.UTF8.GetBytes(answer) : path == "/good.zip" ? File.ReadAllBytes(zip) : null;
+            return (rsp == null ? 404 : 200, rsp);
+        });
+        string url = "http://127.0.0.1:" + port;
+        answer = List(Printer("p1", "S1", true, url + "/good.zip"), Printer("p2", "S2", false, url + "/good.zip"), Printer("p3", "S3", true, url + "/good.zip"),
+            Printer("p5", "S5", false, url + "/good.zip").Replace("127.0.0.1", "10.1.2.3"));
         DefaultValues.PrinterURL = url + "/printers";
         DefaultValues.WSNetwork = null;
         PixAuthHandler.SetAT(PixAuthHandler.Auth.AuthClient, "client-at", null);

@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
 using System.Text;
-using System.Threading;
 using PixAuthenticationHandler;
 using TaskManagement;
 using Xunit;
@@ -23,25 +20,13 @@ public class TaskManagerTests
             "{\"taskId\":\"t3\",\"command\":\"NO_SUCH_TASK\",\"args\":\"{}\"}," +
             "{\"taskId\":\"t4\",\"command\":\"GET_DIAGNOSTICS\",\"args\":\"{}\"}]" });
         var posts = new BlockingCollection<KeyValuePair<string, string>>();
-        int port = CompCommTests.FreePort();
-        var cloud = new HttpListener();
-        cloud.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        cloud.Start();
-        new Thread(() =>
+        var cloud = TestCloud.Start(out int port, (rq, body) =>
         {
-            while (cloud.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = cloud.GetContext(); } catch { return; }
-                string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                string path = c.Request.Url.AbsolutePath;
-                if (c.Request.HttpMethod == "POST")
-                    posts.Add(new KeyValuePair<string, string>(path.Substring(path.LastIndexOf("/internal/")), body));
-                byte[] rsp = Encoding.UTF8.GetBytes(c.Request.HttpMethod == "GET" && path.EndsWith("/internal/tasks") ? (answers.Count > 0 ? answers.Dequeue() : "[]") : "");
-                c.Response.OutputStream.Write(rsp, 0, rsp.Length);
-                c.Response.Close();
-            }
-        }) { IsBackground = true }.Start();
+            string path = rq.Url.AbsolutePath;
+            if (rq.HttpMethod == "POST")
+                posts.Add(new KeyValuePair<string, string>(path.Substring(path.LastIndexOf("/internal/")), body));
+            return (200, Encoding.UTF8.GetBytes(rq.HttpMethod == "GET" && path.EndsWith("/internal/tasks") ? (answers.Count > 0 ? answers.Dequeue() : "[]") : ""));
+        });
 
         string serverURL = DefaultValues.ServerURL;
         int serverPort = DefaultValues.ServerPort, retry = DefaultValues.taskManagerRetry;
