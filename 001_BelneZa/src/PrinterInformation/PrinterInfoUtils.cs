@@ -308,12 +308,79 @@ namespace PrinterInformation
             }
         }
 
-        private static Windowsspool.Winspool.PRINTER_INFO_2W[] getPrinterQueues(bool includeShared = false)
+        private static System.Printing.PrintQueueCollection getPrinterQueues(bool includeShared = false)
         {
-            // The spooler's own list (winspool), which answers off Windows too; with includeShared
-            // the printer connections are listed as well.
+            System.Printing.LocalPrintServer server = null;
+            System.Printing.PrintQueueCollection printQueuesOnLocalServer = null;
+
+            // This retries every 2 seconds with no limit, so the caller blocks until the spooler
+            // answers.
+            while (true)
+            {
+                try
+                {
+                    server = new System.Printing.LocalPrintServer();
+                }
+                catch (Exception e)
+                {
+                    Log.Debug("PrinterUtil: Get printserver exception {0}", e.Message);
+                    System.Threading.Thread.Sleep(2000);
+                    continue;
+                }
+                break;
+            }
+
+            // Enumeration retries the same way. A failure while adding shared queues also repeats
+            // the local enumeration.
+            while (true)
+            {
+                try
+                {
+                    System.Printing.EnumeratedPrintQueueTypes[] enumerationFlags = { System.Printing.EnumeratedPrintQueueTypes.Local };
+                    printQueuesOnLocalServer = server.GetPrintQueues(enumerationFlags);
+
+                    if (includeShared)
+                    {
+                        System.Printing.EnumeratedPrintQueueTypes[] enumerationFlags2 = { System.Printing.EnumeratedPrintQueueTypes.Shared };
+                        System.Printing.PrintQueueCollection moreQueues = null;
+                        moreQueues = server.GetPrintQueues(enumerationFlags2);
+                        foreach (var queue in moreQueues)
+                        {
+                            // Shared queues are appended to the local collection, so a queue that
+                            // is both local and shared can appear twice.
+                            printQueuesOnLocalServer.Add(queue);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Debug("PrinterUtil: Get printQueues exception {0}", e.Message);
+                    System.Threading.Thread.Sleep(2000);
+                    continue;
+                }
+                break;
+            }
+
+            return printQueuesOnLocalServer;
+        }
+
+        // The queues as the spooler's PRINTER_INFO_2 entries: on Windows from the listing above, elsewhere from the
+        // spooler (winspool), where includeShared lists the printer connections as well.
+        private static Windowsspool.Winspool.PRINTER_INFO_2W[] getSpoolerQueues(bool includeShared = false)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return getWindowsQueues(includeShared);
             uint flags = (uint)(Windowsspool.Winspool.PRINTER_ENUM_LOCAL | (includeShared ? Windowsspool.Winspool.PRINTER_ENUM_CONNECTIONS : 0));
             return Windowsspool.Winspool.EnumPrinters(flags, string.Empty) ?? new Windowsspool.Winspool.PRINTER_INFO_2W[0];
+        }
+
+        private static Windowsspool.Winspool.PRINTER_INFO_2W[] getWindowsQueues(bool includeShared)
+        {
+            var ret = new List<Windowsspool.Winspool.PRINTER_INFO_2W>();
+            foreach (System.Printing.PrintQueue printer in getPrinterQueues(includeShared))
+                ret.Add(new Windowsspool.Winspool.PRINTER_INFO_2W { pPrinterName = printer.FullName, pServerName = printer.HostingPrintServer.Name,
+                    pPortName = printer.QueuePort.Name, pDriverName = printer.QueueDriver.Name, pLocation = printer.Location });
+            return ret.ToArray();
         }
 
         public static void getPrintersCount(out int conf, out int total, out int torrario)
@@ -324,7 +391,7 @@ namespace PrinterInformation
 
             try
             {
-                var printQueuesOnLocalServer = getPrinterQueues();
+                var printQueuesOnLocalServer = getSpoolerQueues();
 
                 foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
                 {
@@ -474,7 +541,7 @@ namespace PrinterInformation
         {
             List<PrinterInfo> ret = new List<PrinterInfo>();
 
-            var printQueuesOnLocalServer = getPrinterQueues(includeShared);
+            var printQueuesOnLocalServer = getSpoolerQueues(includeShared);
 
             foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
             {
@@ -508,7 +575,7 @@ namespace PrinterInformation
         {
             List<PrinterInfo> ret = new List<PrinterInfo>();
 
-            var printQueuesOnLocalServer = getPrinterQueues();
+            var printQueuesOnLocalServer = getSpoolerQueues();
 
             foreach (Windowsspool.Winspool.PRINTER_INFO_2W printer in printQueuesOnLocalServer)
             {

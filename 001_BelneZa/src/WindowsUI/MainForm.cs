@@ -274,8 +274,14 @@ namespace WindowsUI
                                 System.Reflection.MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu",
                                                  System.Reflection.BindingFlags.Instance |
                                                  System.Reflection.BindingFlags.NonPublic);
-                                if (mi == null) contextMenuStrip1.Show(Cursor.Position); else
-                                mi.Invoke(notifyIcon1, null);
+                                if (mi == null)
+                                {
+                                    contextMenuStrip1.Show(Cursor.Position);
+                                }
+                                else
+                                {
+                                    mi.Invoke(notifyIcon1, null);
+                                }
                             }
 
                             break;

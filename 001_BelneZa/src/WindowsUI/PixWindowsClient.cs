@@ -860,10 +860,17 @@ namespace WindowsUI
 
 
             // Get AD info from belneza
+            SelectQuery query = null;
             try
             {
-            SelectQuery query = new SelectQuery("Win32_ComputerSystem");
+                query = new SelectQuery("Win32_ComputerSystem");
+            }
+            catch (Exception ex) // no WMI (Mono)
+            {
+                SimpleLog.Log.Error("GetAdInfo: WMI lookup exception", ex);
+            }
 
+            if (query != null)
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 foreach (ManagementObject computerSystem in searcher.Get())
                 {
@@ -918,11 +925,6 @@ namespace WindowsUI
                         }
                     }
                 }
-            }
-            catch (Exception ex) // no WMI (Mono)
-            {
-                SimpleLog.Log.Error("GetAdInfo: WMI lookup exception", ex);
-            }
             adsInfo.Add(adsInf);
 
             {

@@ -684,7 +684,7 @@ namespace DeviceManagement
 
                 Dictionary<string, string> Results = (Dictionary<string, string>)e.Result;
 
-                var nn = from o in Results where !String.IsNullOrEmpty(o.Value) && o.Key != CollectData.COLLECT_TIME.ToString() select o;   // the collect time is no device data
+                var nn = from o in Results where !String.IsNullOrEmpty(o.Value) select o;
                 if (nn.Count() == 0)
                 {
                     taskCB(taskID, Results, ErrorCodes.UNKNOWN_PARAMETERS);
@@ -870,8 +870,8 @@ namespace DeviceManagement
 
                     else
                     {
-                        // A device that answers no SNMP gives an empty walk, reported as not found.
-                        // A failure mid-walk shows up as an entry under emptyOID whose text starts
+                        // Walk never returns null, so a reachable device always reports OK. A
+                        // failure mid-walk shows up as an entry under emptyOID whose text starts
                         // with "Error: ".
                         eventArgs.Result = Walk(V1, ip, startOid, "all", snmpPort, timeOut, retryCount);
                         break;
@@ -889,7 +889,7 @@ namespace DeviceManagement
                     return;
                 }
 
-                if (e.Result == null || ((Dictionary<string, snmpData>)e.Result).Count == 0)
+                if (e.Result == null)
                 {
                     taskCB(taskID, null, ErrorCodes.DEVICE_NOT_FOUND);
                     return;

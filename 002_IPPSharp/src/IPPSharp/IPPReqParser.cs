@@ -139,7 +139,7 @@ namespace IPPSharp
                 {
                     response.ippResponse = new IPPResponse(
                         request.RequestID,
-                        IPPStatus.ServerErrorOperationNotSupported,
+                        IPPStatus.ClientErrorBadRequest,
                         new List<IPPGroup>() {
                             new IPPGroup(
                                 IPPGroupType.OperationAttributes,
@@ -324,7 +324,7 @@ namespace IPPSharp
                 var dataaccepted = (List<String>)value;
                 if (!dataaccepted.Contains(dataformat))
                 {
-                    response.Status = IPPStatus.ClientErrorDocumentFormatNotSupported;
+                    response.Status = IPPStatus.ClientErrorDocumentFormatError;
                     return response;
                 }
             }            
@@ -440,7 +440,7 @@ namespace IPPSharp
             //      "pdl-override-supported"
 	        //		"compression-supported"
             var attr = request.Groups.Find(x => x.Type == IPPGroupType.OperationAttributes)
-                    .Attributes.Find(x => x.Name == "requested-attributes");
+                    .Attributes.Find(x => x.Name.Equals("requested-attributes"));
             // Requested names that are not in SupportedAttributes are returned in the unsupported
             // group. They are only listed; they do not change the status.
             if(attr != null)

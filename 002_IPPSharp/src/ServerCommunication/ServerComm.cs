@@ -327,10 +327,6 @@ namespace ServerCommunication
         }
 
         /// <summary>
-        /// Unlike srvComm, this does not check the server-running flag, does not retry on 401 and
-        /// never starts the availability wait. The token is read with an empty user name.
-        /// </summary>
-        /// <summary>
         /// The named-parameter form: posts content with the client's token.
         /// </summary>
         public static srvResponse srvCommMultiPart(string URL, Dictionary<string, object> content, bool traceActive = false)
@@ -343,6 +339,10 @@ namespace ServerCommunication
             return rsp;
         }
 
+        /// <summary>
+        /// Unlike srvComm, this does not check the server-running flag, does not retry on 401 and
+        /// never starts the availability wait. The token is read with an empty user name.
+        /// </summary>
         public static srvResponse srvCommMultiPart(string URL, bool isUser, Dictionary<string, object> parameters, string method = "POST")
         {
             srvResponse status;
