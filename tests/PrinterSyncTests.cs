@@ -17,8 +17,10 @@ public class PrinterSyncTests
     // A printer of the cloud's printer list (HAL) with its queue and, for LINUX_64, its driver.
     static string Printer(string id, string signId, bool autoInstall, string driverUrl) =>
         "{\"signId\":\"" + signId + "\",\"name\":\"P" + id + "\",\"type\":\"NETWORK\",\"active\":true,\"autoInstall\":" + autoInstall.ToString().ToLower() +
+        ",\"defaultDuplex\":true,\"colorSupport\":true,\"duplexSupport\":true" +
         ",\"ipAddress\":\"127.0.0.1\",\"_links\":{\"self\":{\"href\":\"http://x/printers/" + id + "\"},\"px:network\":{\"href\":\"http://x/networks/n1\"}}," +
-        "\"_embedded\":{\"queues\":[{\"name\":\"Q" + id + "\",\"active\":true,\"autoInstall\":" + autoInstall.ToString().ToLower() + ",\"_links\":{\"self\":{\"href\":\"http://x/queues/" + id + "\"}}}]," +
+        "\"_embedded\":{\"printerModel\":{\"colorSupport\":true,\"duplexSupport\":true},\"queues\":[{\"name\":\"Q" + id + "\",\"active\":true,\"autoInstall\":" + autoInstall.ToString().ToLower() +
+        ",\"defaultDuplex\":true,\"_links\":{\"self\":{\"href\":\"http://x/queues/" + id + "\"}}}]," +
         "\"drivers\":[{\"LINUX_64\":[{\"name\":\"Torrario Generic PS\",\"downloadUrl\":\"" + driverUrl + "\",\"driverpath\":\"generic-ps.inf\",\"version\":\"1\"}]}]}}";
 
     static string List(params string[] printers) => "{\"_embedded\":{\"printers\":[" + string.Join(",", printers) + "]}}";
@@ -29,13 +31,19 @@ public class PrinterSyncTests
     public void TheServicesPrinterCacheIsReadBackByTheClientAndTheService()
     {
         UseTempConfPath();
-        PrinterInfoUtils.SavePrinters(List(Printer("p1", "S1", true, "x"), Printer("p2", "S2", false, "x")));
+        PrinterInfoUtils.SavePrinters(List(Printer("p1", "S1", true, "x").Replace("\"127.0.0.1\"", "\"127.0.0.1:9101:1161\""), Printer("p2", "S2", false, "x")));
+        var fromCloud = PrinterInfoUtils.getPrinters().Select(Fields).ToList();
 
         Assert.True(ConfigurationUtils.PrinterInfoUtils.LoadPrintersUI(new List<string> { "n1" }));
         Assert.Equal(new[] { "Qp1:S1", "Qp2:S2" }, ConfigurationUtils.PrinterInfoUtils.getQueues().Select(q => q.name + ":" + q.printer.signId));
+        // the service's read-back (at its start, while the cloud is unreachable) has the printers as read from the cloud
         Assert.True(PrinterInfoUtils.LoadPrinters());
-        Assert.Equal(new[] { "S1", "S2" }, PrinterInfoUtils.getPrinters().Select(p => p.signId));
+        Assert.Equal(fromCloud, PrinterInfoUtils.getPrinters().Select(Fields));
+        Assert.Contains("127.0.0.1:9101:1161", fromCloud[0]);
     }
+
+    static string Fields(PrinterInfo p) => string.Join(" ", p.signId, p.name, p.type, p.ipAddress + ":" + p.printPort + ":" + p.snmpPort,
+        p.active, p.autoInstall, p.colorSupport, p.duplexSupport, p.defaultMono, p.defaultDuplex);
 
     [Fact]
     public void SyncInstallsAutoInstallPrintersAndRemovesUnlistedOnes()

@@ -342,6 +342,10 @@ static partial class Cloud
         foreach (var kv in p)
             if (kv.Key is not ("id" or "network" or "model" or "drivers"))
                 o[kv.Key] = kv.Value?.DeepClone();
+        // the model's support flags also on the printer, where the client cache (003 PrinterInfoUtils) reads them
+        foreach (string flag in new[] { "colorSupport", "duplexSupport", "a3Support", "scanSupport" })
+            if (p["model"]?[flag] != null)
+                o[flag] = p["model"][flag].DeepClone();
         var links = new JsonObject { ["self"] = Href(Base(c) + "/printers/" + (string)p["id"]) };
         if (p["network"] != null)
             links["px:network"] = Href(Base(c) + "/networks/" + (string)p["network"]);

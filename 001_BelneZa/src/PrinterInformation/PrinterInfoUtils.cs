@@ -962,7 +962,23 @@ namespace PrinterInformation
                 {
                     // If reading or parsing fails, the in-memory list stays as it was and false is
                     // returned.
-                    Printers = JsonConvert.DeserializeObject<ConfigurationUtils.PrinterInfoUtils.QandP>(configData).Printers;
+                    var cache = JsonConvert.DeserializeObject<ConfigurationUtils.PrinterInfoUtils.QandP>(configData);
+                    foreach (var prt in cache.Printers)
+                    {
+                        // The client's format keeps the raw ports under port (0 when the address gave none, as
+                        // in SavePrinters' defaults) and the printer's use on its queue.
+                        prt.printPort = prt.port.printPort > 0 ? prt.port.printPort : DefaultValues.printPort;
+                        prt.snmpPort = prt.port.snmpPort > 0 ? prt.port.snmpPort : DefaultValues.snmpPort;
+                        var queue = cache.Queues.Find(q => q.printerID == prt.ID);
+                        if (queue != null)
+                        {
+                            prt.active = queue.active;
+                            prt.autoInstall = queue.autoInstall;
+                            prt.defaultMono = queue.defaultMono;
+                            prt.defaultDuplex = queue.defaultDuplex;
+                        }
+                    }
+                    Printers = cache.Printers;
                 }
 
             }
