@@ -272,6 +272,14 @@ namespace DorbeDex
         }
 
         /// <summary>
+        /// StateUpdated's data for the service's view of the cloud (ServerComm.isOnline).
+        /// </summary>
+        private static byte[] cloudState()
+        {
+            return stateData(ServerComm.isOnline ? stateManager.stateValue.online : stateManager.stateValue.cloudOffline);
+        }
+
+        /// <summary>
         /// repopulateQueues' data: the workstation's network IDs, by which BelneZa filters the printer cache.
         /// </summary>
         private static byte[] networkIds()
@@ -604,6 +612,8 @@ namespace DorbeDex
 
             // Check for login response from UI
             WebSrv.AuthEvent += LoginResponse;
+            // the UIs learn when the cloud goes offline and comes back
+            ServerComm.OnlineChanged = online => SendMessage(-1, (int)UItasks.StateUpdated, cloudState());
 
             PixAuthHandler.AuthHandlerInit();
 
@@ -690,8 +700,7 @@ namespace DorbeDex
                             SendMessage(evt.handle, (int)UItasks.AuthCbURL, Encoding.UTF8.GetBytes(authCbURL));
                             SendMessage(evt.handle, (int)UItasks.Config, Encoding.UTF8.GetBytes(ConfigInfoUtils.ReadConfigInfo()));
                             SendMessage(evt.handle, (int)UItasks.CaptionInfo, Encoding.UTF8.GetBytes(CaptionInfoUtils.ReadCaptionInfo()));
-                            // the configuration is there (the loop runs after it), so the cloud is reached
-                            SendMessage(evt.handle, (int)UItasks.StateUpdated, stateData(stateManager.stateValue.online));
+                            SendMessage(evt.handle, (int)UItasks.StateUpdated, cloudState());
                             // BelneZa then asks for the user (getUser) and its printers
                             SendMessage(evt.handle, (int)UItasks.DoQuit, null);
                             SendMessage(evt.handle, (int)UItasks.NotifyServerClientStartComplete, null);

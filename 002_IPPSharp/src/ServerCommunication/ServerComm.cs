@@ -58,9 +58,19 @@ namespace ServerCommunication
         /// </summary>
         private static bool serverAvailableCB(bool status)
         {
+            bool changed = isServerRunning != status;
             isServerRunning = status;
+            if (changed && OnlineChanged != null)
+            {
+                OnlineChanged(status);
+            }
             return true;
         }
+
+        /// <summary>
+        /// Told isOnline's new value when it changes.
+        /// </summary>
+        public static Action<bool> OnlineChanged;
 
         /// <summary>
         /// The named-parameter form: a relative URL ("/internal/...") goes to the tenant's API
