@@ -207,6 +207,8 @@ namespace WebServerService {
                                     req2jobinfo.mode = JobInformation.ModeType.LATER;
                                 }
 
+                                // the document's bytes as received, after the IPP request's attributes
+                                req2jobinfo.printJobSize = body.Length - body.Position;
                                 try {
                                     using (FileStream fs = new FileStream(dataFilePath, FileMode.Create)) {
                                         Stream ofs = Crypt.AES_PrepareEncrypt(fs, ZalneRen.DefaultValues.TenantID);
@@ -353,6 +355,7 @@ namespace WebServerService {
                     try {
                         using (FileStream fs = new FileStream(jd.jobLocation, FileMode.Create)) {
                             CopyStream(data, fs);
+                            jd.jobinfo.printJobSize = fs.Length;
                         }
                     } catch (Exception e) {
                         Log.Error("Failed to copy print job (id: {0}) to spool foder: {1}\n{2}", fp.FileName, e.Message, e.StackTrace);
