@@ -13,8 +13,9 @@ using ZalneRen;
 public class ServiceStartTests
 {
     // The service with no stored sign-in (it then waits for one and starts no workers) and a cached configuration of
-    // its tenant, which lets it go on without the cloud; a UI of the given user connected to it.
-    internal static void Run(string user, Action<CompCommClient, string> uiJob)
+    // its tenant, which lets it go on without the cloud; a UI of the given user connected to it. beforeStart runs in its
+    // data folder's settings, before the service starts.
+    internal static void Run(string user, Action<CompCommClient, string> uiJob, Action beforeStart = null)
     {
         string data = Path.Combine(Path.GetTempPath(), "pc-service-" + Guid.NewGuid().ToString("N"));
         Registry.LocalMachine.DeleteSubKeyTree(DefaultValues.RegPath + "Users", false);
@@ -27,6 +28,7 @@ public class ServiceStartTests
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
         DefaultValues.pipePort = CompCommTests.FreePort();
         DefaultValues.IppPrintPort = CompCommTests.FreePort();
+        beforeStart?.Invoke();
         DefaultValues.CurrentSessName = user;
 
         DorbeDexCore.StartService();
@@ -82,5 +84,29 @@ public class ServiceStartTests
                 Assert.Equal(HttpStatusCode.OK, rsp.StatusCode);
             }
         });
+    }
+
+    [Fact]
+    public void TheProxyStoredWithPCarriesTheServicesRequests()
+    {
+        string seen = null;
+        var proxy = TestCloud.Start(out int port, (rq, body) => { seen = rq.RawUrl; return (200, System.Text.Encoding.UTF8.GetBytes("{\"via\":\"proxy\"}")); });
+        IWebProxy before = WebRequest.DefaultWebProxy;
+        try
+        {
+            Run("bob", (client, tenantId) =>
+            {
+                // the proxy is asked for the whole URL (a direct request names only its path)
+                string url = "http://127.0.0.1:" + port + "/v1/x";
+                Assert.Equal("{\"via\":\"proxy\"}", ServerCommunication.ServerComm.srvComm(url, checkOnline: false).JSON);
+                Assert.Equal(url, seen);
+            }, () => Assert.Equal(0, DorbeDexApp.PlatformIndependentMain(new[] { "-p", "http://127.0.0.1:" + port })));
+        }
+        finally
+        {
+            File.Delete(HttpProxyInformation.HttpProxyInfoUtils.HttpProxyInfoFile);
+            WebRequest.DefaultWebProxy = before;
+            proxy.Stop();
+        }
     }
 }

@@ -559,6 +559,9 @@ namespace DorbeDex
             Log.Info("                  Service version: [{0}]", productVersion);
             Log.Info("-------------------------------------------------------------------------");
 
+            // the HTTP proxy stored with DorbeDex -p
+            HttpProxyInformation.HttpProxyInfoUtils.UseHttpProxyInfo();
+
             string executablePath = Process.GetCurrentProcess().MainModule.FileName;
             string execPath = Path.GetDirectoryName(executablePath);
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Newtonsoft.Json;
 
 namespace HttpProxyInformation
@@ -39,6 +40,27 @@ namespace HttpProxyInformation
             Directory.CreateDirectory(Path.GetDirectoryName(HttpProxyInfoFile));
             File.WriteAllText(HttpProxyInfoFile, JsonConvert.SerializeObject(proxy, Formatting.Indented));
             SimpleLog.Log.Info("HttpProxyInfo: stored in {0}", HttpProxyInfoFile);
+        }
+
+        /// <summary>
+        /// Makes the stored proxy the default of the service's web requests (WebRequest, WebClient); no file or no
+        /// URL leaves them without it.
+        /// </summary>
+        public static void UseHttpProxyInfo()
+        {
+            HttpProxyInfo info = File.Exists(HttpProxyInfoFile) ? JsonConvert.DeserializeObject<HttpProxyInfo>(File.ReadAllText(HttpProxyInfoFile)) : null;
+            if (info == null || string.IsNullOrEmpty(info.ProxyServerUrl))
+            {
+                return;
+            }
+            WebProxy proxy = new WebProxy(info.ProxyServerUrl, info.BypassProxyOnLocal, info.BypassList);
+            proxy.UseDefaultCredentials = info.UseDefaultCredentials;
+            if (!info.UseDefaultCredentials)
+            {
+                proxy.Credentials = new NetworkCredential(info.CustomCredential.UserName, info.CustomCredential.Password, info.CustomCredential.Domain);
+            }
+            WebRequest.DefaultWebProxy = proxy;
+            SimpleLog.Log.Info("HttpProxyInfo: using proxy {0}", info.ProxyServerUrl);
         }
     }
 }
