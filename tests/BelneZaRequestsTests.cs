@@ -15,7 +15,7 @@ using T = UICommunication.UIComm.UItasks;
 [Collection("service state")]
 public class BelneZaRequestsTests
 {
-    static string ReadUntil(CompCommClient client, T task)
+    internal static string ReadUntil(CompCommClient client, T task)
     {
         int cmd; byte[] payload;
         do { Assert.True(client.Read(out cmd, out payload)); } while (cmd != (int)task);

@@ -27,6 +27,14 @@ public class PrinterSyncTests
 
     static void UseTempConfPath() => Directory.CreateDirectory(DefaultValues.ConfPath = Path.Combine(Path.GetTempPath(), "pc-conf-" + System.Guid.NewGuid().ToString("N")));
 
+    // the stand-in cloud's driver, zipped as the cloud serves it
+    static string DriverZip()
+    {
+        string zip = Path.Combine(Path.GetTempPath(), "pc-drv-" + System.Guid.NewGuid().ToString("N") + ".zip");
+        ZipFile.CreateFromDirectory(Path.Combine(System.AppContext.BaseDirectory, "../../../../stubs/cloud/downloads/drivers/generic-ps"), zip);
+        return zip;
+    }
+
     [Fact]
     public void TheServicesPrinterCacheIsReadBackByTheClientAndTheService()
     {
@@ -49,8 +57,7 @@ public class PrinterSyncTests
     public void SyncInstallsAutoInstallPrintersAndRemovesUnlistedOnes()
     {
         UseTempConfPath();
-        string zip = Path.Combine(Path.GetTempPath(), "pc-drv-" + System.Guid.NewGuid().ToString("N") + ".zip");
-        ZipFile.CreateFromDirectory(Path.Combine(System.AppContext.BaseDirectory, "../../../../stubs/cloud/downloads/drivers/generic-ps"), zip);
+        string zip = DriverZip();
         string answer = null;
         var cloud = TestCloud.Start(out int port, (rq, body) =>
         {
@@ -85,5 +92,37 @@ public class PrinterSyncTests
         {
             cloud.Stop();
         }
+    }
+
+    [Fact]
+    public void APrinterInstalledHereIsMarkedInTheCacheAndListedToTheUIs()
+    {
+        byte[] zip = File.ReadAllBytes(DriverZip());
+        ServiceStartTests.Run("alice", (client, _) =>
+        {
+            string url = null;
+            var cloud = TestCloud.Start(out int port, (rq, body) => (200, rq.Url.AbsolutePath == "/printers" ?
+                Encoding.UTF8.GetBytes(List(Printer("p7", "S7", true, url + "/good.zip"), Printer("p8", "S8", false, url + "/good.zip"))) : zip));
+            url = "http://127.0.0.1:" + port;
+            DefaultValues.PrinterURL = url + "/printers";
+            DefaultValues.WSNetwork = null;
+            PixAuthHandler.SetAT(PixAuthHandler.Auth.AuthClient, "client-at", null);
+            try
+            {
+                // the sync auto-installs S7
+                Assert.True(ConfigSync.LoadPrinterSetup(false, true, false));
+                // BelneZa's page leaves out the queues its printer cache marks installed
+                Assert.True(ConfigurationUtils.PrinterInfoUtils.LoadPrintersUI(new List<string> { "n1" }));
+                Assert.Equal(new[] { "S7:INSTALLED", "S8:NOT_INSTALLED" }, ConfigurationUtils.PrinterInfoUtils.getQueues().Select(q => q.printer.signId + ":" + q.status));
+                // WindowsUI's page leaves out the printers the service lists installed
+                client.SendMessage((int)UICommunication.UIComm.UItasks.GetInstalledPrintersReq, null);
+                var installed = Newtonsoft.Json.JsonConvert.DeserializeObject<PrinterInfo[]>(BelneZaRequestsTests.ReadUntil(client, UICommunication.UIComm.UItasks.GetInstalledPrintersRsp));
+                Assert.Equal("S7", Assert.Single(installed).signId);
+            }
+            finally
+            {
+                cloud.Stop();
+            }
+        });
     }
 }

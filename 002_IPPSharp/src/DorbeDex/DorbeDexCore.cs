@@ -361,7 +361,7 @@ namespace DorbeDex
                     foreach (PrinterInfo printer in PrinterInfoUtils.getInstalledPrinters())
                     {
                         PrinterInfo info = null;
-                        if ((info = PrinterInfoUtils.GetPrinterInfoBySignId(printer.ID)) != null)
+                        if ((info = PrinterInfoUtils.GetPrinterInfoBySignId(printer.signId)) != null)
                         {
                             answer.Add(info);
                         }
@@ -858,6 +858,8 @@ namespace DorbeDex
 
                         case StartUpEvent.StartUpEventID.InstallerDone:
                             SendMessage(evt.handle, (int)UItasks.InstallDone, Encoding.UTF8.GetBytes(evt.JSON));
+                            // the UIs' add printers pages no longer offer what was installed
+                            PrintersChanged();
                             if (PrinterSetup != null)
                             {
                                 PrinterSetup.ProgressMessage -= Progress;

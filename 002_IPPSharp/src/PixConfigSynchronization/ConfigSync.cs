@@ -339,6 +339,9 @@ namespace PixConfigSynchronization {
                     PrinterInstaller.Installer myInstaller = new PrinterInstaller.Installer(-1);
                     myInstaller.InstallPrinters(PrtDetails.ToArray(), null);
                 }
+                if (PrinterChange != null) {
+                    PrinterChange();
+                }
             }
             PrtDetails = new List<PrinterDetails>();
             // Read again after installing, so the new printers are not treated as unlisted and
@@ -365,6 +368,9 @@ namespace PixConfigSynchronization {
             if (PrtDetails.Count > 0) {
                 PrinterInstaller.Installer myInstaller = new PrinterInstaller.Installer(-1);
                 myInstaller.RemovePrinters(PrtDetails.ToArray(), null);
+                if (PrinterChange != null) {
+                    PrinterChange();
+                }
             }
 
             detectedPrinters = PrinterInfoUtils.getInstalledPrinters();

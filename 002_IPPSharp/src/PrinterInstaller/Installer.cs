@@ -562,6 +562,8 @@ namespace PrinterInstaller
             // close off the install process and return the details
             ReportProgress(self, 99, "Done");
             InstallerUtilities.RestartSpooler();
+            // the printer cache, read back, is written again with the printers installed now marked
+            if (ConfigurationUtils.PrinterInfoUtils.LoadPrinters()) ConfigurationUtils.PrinterInfoUtils.writeToDisk();
             return installDetails;
         }
 
@@ -752,6 +754,7 @@ namespace PrinterInstaller
 
                 p.status = PrinterStatus.NOT_INSTALLED;
             }
+            if (ConfigurationUtils.PrinterInfoUtils.LoadPrinters()) ConfigurationUtils.PrinterInfoUtils.writeToDisk();
             return Details;
         }
 

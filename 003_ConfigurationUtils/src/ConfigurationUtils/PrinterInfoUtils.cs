@@ -1906,6 +1906,8 @@ namespace ConfigurationUtils
         #region Manager Client operations
         public static void writeToDisk()
         {
+            // the printers installed here (their queue's port names the sign ID), whose queues are marked below
+            var installed = PrinterInformation.PrinterInfoUtils.getInstalledPrinters().Select(p => p.signId).ToList();
             // Up to 29 attempts, one second apart, for a total of about half a minute. Other
             // readers may hold the file open at the same time.
             int fail = 1;
@@ -1921,6 +1923,8 @@ namespace ConfigurationUtils
                     {
                         lock (resources)
                         {
+                            // The UIs' add printers pages leave out the queues marked installed.
+                            resources.Queues.ForEach(q => q.status = q.printer != null && installed.Contains(q.printer.signId) ? PrinterStatus.INSTALLED : PrinterStatus.NOT_INSTALLED);
                             // UTF8Encoding(true) only enables the BOM for GetPreamble. GetBytes
                             // does not write a BOM.
                             byte[] info = new UTF8Encoding(true).GetBytes(JsonConvert.SerializeObject(resources));
