@@ -460,6 +460,7 @@ namespace WindowsUI
                         case UItasks.PrintersChanged:
                             {
                                 sendMessage((int)UItasks.GetInstalledPrintersReq, null);
+                                sendMessage((int)UItasks.GetPrinterReq, null);
                                 break;
                             }
                         case UItasks.LoginReq:
@@ -530,6 +531,7 @@ namespace WindowsUI
                                 {
                                     details.Add(new PrinterDetails(pi, false));
                                 }
+                                installDetails = details.ToArray();
                                 break;
                             }
 
@@ -848,6 +850,8 @@ namespace WindowsUI
                 SimpleLog.Log.Info("User is not admin");
                 printers.RemoveAll(p => p.active.Equals(false));
             }
+            // the printers installed on this machine are not offered again
+            printers.RemoveAll(p => installDetails != null && installDetails.Any(d => d.signId == p.signId));
             SimpleLog.Log.Info("PrepareInstallation: {0} printers are accessible for this user", printers.Count);
             mainForm.installControl.doPrinters(mainForm,printers);
         }
