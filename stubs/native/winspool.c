@@ -209,6 +209,7 @@ static int load(St *st)
     mkdir(state_dir(), 0777);
     char *lp = state_path("lock");
     st->lock = open(lp, O_RDWR | O_CREAT, 0666);
+    if (st->lock < 0) st->lock = open(lp, O_RDONLY);   /* a user who may not change the spooler still lists it */
     free(lp);
     if (st->lock < 0 || flock(st->lock, LOCK_EX)) return 0;
     for (int t = 0; t < NTAB; t++) {
