@@ -270,10 +270,12 @@ namespace ZalneRen
 
         /// <summary>
         /// Returns the DNS host name of this machine, falling back to Environment.MachineName when
-        /// the native call fails twice.
+        /// the native call fails twice. Off Windows (no kernel32) it is Environment.MachineName, the host name.
         /// </summary>
         public static string MachineName()
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return Environment.MachineName;
             // 260 characters is the first buffer size tried. On failure, GetComputerNameEx writes
             // the size it needs into sizemachinename, and the second call uses that size.
             uint sizemachinename = 260;
