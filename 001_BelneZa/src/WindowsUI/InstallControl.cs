@@ -332,7 +332,7 @@ namespace WindowsUI
                             // Nothing opens when the manual URL translation is empty. The page
                             // path is appended to the base.
                             if (!string.IsNullOrEmpty(baseUrl)) {
-                                Process.Start(baseUrl + pageUrl);
+                                WebDlg.OpenPage(baseUrl + pageUrl);
                             }
                         }
                     }
@@ -414,7 +414,7 @@ namespace WindowsUI
                 baseUrl = LanguageManager.GetTranslation("UrlUserManual");
             }
             if (!string.IsNullOrEmpty(baseUrl)) {
-                Process.Start(baseUrl);
+                WebDlg.OpenPage(baseUrl);
             }
         }
 

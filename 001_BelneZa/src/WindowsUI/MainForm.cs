@@ -415,7 +415,7 @@ namespace WindowsUI
                 && (ConfigInfoUtils.getConfiguration().hostingDomains.Count() > 0))
             {
                 string uri = string.Format("https://{0}", ConfigInfoUtils.getConfiguration().hostingDomains[0]);
-                Process.Start(uri);
+                WebDlg.OpenPage(uri);
             }
 
         }
@@ -433,7 +433,7 @@ namespace WindowsUI
                 && (ConfigInfoUtils.getConfiguration().hostingDomains.Count() > 0))
             {
                 string uri = string.Format("https://{0}/admin", ConfigInfoUtils.getConfiguration().hostingDomains[0]);
-                Process.Start(uri);
+                WebDlg.OpenPage(uri);
             }
         }
 
@@ -484,7 +484,7 @@ namespace WindowsUI
             // same product-specific manual URL, but without the client printing chapter.
             if (!string.IsNullOrEmpty(helpChapter))
             {
-                Process.Start(helpChapter);
+                WebDlg.OpenPage(helpChapter);
             }
             else
             {
@@ -500,7 +500,7 @@ namespace WindowsUI
                 }
 
                 SimpleLog.Log.Info("Mainform: Manual default request {0}", helpUrl);
-                Process.Start(helpUrl);
+                WebDlg.OpenPage(helpUrl);
             }
         }
 

@@ -26,8 +26,19 @@ namespace WindowsUI
             {
                 base.Navigate(url);
                 if (Type.GetType("Mono.Runtime") != null && Url == null)
-                    Process.Start("xdg-open", url);
+                    OpenPage(url);
             }
+        }
+
+        /// <summary>
+        /// Opens a web page in the system browser; off Windows with xdg-open, as Mono's shell open of a URL fails.
+        /// </summary>
+        public static void OpenPage(string url)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                Process.Start("xdg-open", url);
+            else
+                Process.Start(url);
         }
     }
 }
