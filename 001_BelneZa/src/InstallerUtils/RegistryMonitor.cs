@@ -8,7 +8,8 @@ namespace InstallerUtils
 {
     /// <summary>
     /// Raises RegChanged when the values of a registry key change (a value added, removed or set).
-    /// It compares the key's values once a second, so it works with every PixRegistryAccess store.
+    /// It compares the key's values once a second, so it works with every PixRegistryAccess store; a change made
+    /// while RegChanged's handlers run is raised after they return.
     /// </summary>
     public class RegistryMonitor
     {
@@ -18,6 +19,7 @@ namespace InstallerUtils
         private readonly string subKey;
         private Timer timer;
         private string last;
+        private readonly object polling = new object();
 
         public RegistryMonitor(RegistryHive hive, string subKey)
         {
@@ -36,11 +38,21 @@ namespace InstallerUtils
             last = Snapshot();
             timer = new Timer(_ =>
             {
-                string now = Snapshot();
-                if (now == last)
+                // one poll at a time: a handler that is still running (a dialog) holds back the next
+                if (!Monitor.TryEnter(polling))
                     return;
-                last = now;
-                RegChanged?.Invoke(this, EventArgs.Empty);
+                try
+                {
+                    string now = Snapshot();
+                    if (now == last)
+                        return;
+                    last = now;
+                    RegChanged?.Invoke(this, EventArgs.Empty);
+                }
+                finally
+                {
+                    Monitor.Exit(polling);
+                }
             }, null, 1000, 1000);
         }
 
