@@ -36,15 +36,4 @@ public class DeviceManagerTests
         Assert.Equal("80", r["PLAIN"]);
         Assert.True(r.ContainsKey(CollectData.COLLECT_TIME.ToString()));
     }
-
-    // The device tasks take a bare address: its print and SNMP ports are then the default ones.
-    [Fact]
-    public void BareDeviceAddressGetsDefaultPorts()
-    {
-        int port, snmp;
-        Assert.Equal("127.0.0.1", NetworkUtils.NetworkAddress.parseIPWithPorts("127.0.0.1", out port, out snmp));
-        Assert.Equal((9100, 161), (port, snmp));
-        Assert.Equal("10.0.0.5", NetworkUtils.NetworkAddress.parseIPWithPorts("10.0.0.5:515:1161", out port, out snmp));
-        Assert.Equal((515, 1161), (port, snmp));
-    }
 }

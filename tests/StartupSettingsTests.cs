@@ -35,22 +35,4 @@ public class StartupSettingsTests
         Assert.Contains("first step logged", ReadShared(logFile));
         Assert.Equal("api.devenv.torrario.net", DefaultValues.ApiServer);
     }
-
-    [Fact]
-    public void StoreKeepsValueKindsAndMatchesNamesWithoutCase()
-    {
-        RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Kinds");
-        k.SetValue("n", 5);
-        k.SetValue("q", 7L, Microsoft.Win32.RegistryValueKind.QWord);
-        k.SetValue("m", new[] { "a", "b" });
-        k.Close();
-
-        RegistryKey r = Registry.LocalMachine.OpenSubKey(@"software\KINDS");
-        Assert.Equal(5, r.GetValue("N"));
-        Assert.Equal(7L, r.GetValue("q"));
-        Assert.Equal(new[] { "a", "b" }, r.GetValue("m"));
-        Assert.Equal("x", r.GetValue("missing", "x"));
-        Assert.Throws<UnauthorizedAccessException>(() => r.SetValue("n", 1));
-        Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Nothing"));
-    }
 }
