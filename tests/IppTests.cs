@@ -8,7 +8,7 @@ using Xunit;
 public class IppTests
 {
     // One attribute as RFC 8010 3.1.4 lays it out: value tag, name length, name, value length, value.
-    static void Attr(Stream m, byte tag, string name, byte[] value)
+    internal static void Attr(Stream m, byte tag, string name, byte[] value)
     {
         byte[] n = Encoding.ASCII.GetBytes(name);
         m.Write(new byte[] { tag, (byte)(n.Length >> 8), (byte)n.Length });
@@ -17,7 +17,7 @@ public class IppTests
         m.Write(value);
     }
 
-    static byte[] A(string s) => Encoding.ASCII.GetBytes(s);
+    internal static byte[] A(string s) => Encoding.ASCII.GetBytes(s);
 
     static bool Has(byte[] msg, byte tag, string name, byte[] value)
     {
@@ -28,7 +28,7 @@ public class IppTests
     }
 
     // version 1.1, operation, request-id, then the operation-attributes-tag
-    static MemoryStream Request(byte op, int id)
+    internal static MemoryStream Request(byte op, int id)
     {
         var m = new MemoryStream();
         m.Write(new byte[] { 1, 1, 0, op, 0, 0, 0, (byte)id, 0x01 });

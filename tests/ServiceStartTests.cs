@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Http;
 using CompCommunication;
 using DorbeDex;
 using PixRegistryAccess;
@@ -13,8 +11,9 @@ using ZalneRen;
 public class ServiceStartTests
 {
     // The service with no stored sign-in (it then waits for one and starts no workers) and a cached configuration of
-    // its tenant, which lets it go on without the cloud; a UI of the given user connected to it.
-    internal static void Run(string user, Action<CompCommClient, string> uiJob)
+    // its tenant (config, {T} standing for the tenant id), which lets it go on without the cloud; a UI of the given user
+    // connected to it. Stop ends both.
+    internal static CompCommClient Start(string user, out string tenantId, string config = "{\"Printers\":\"https://api.test/v1/tenants/{T}/printers\"}")
     {
         string data = Path.Combine(Path.GetTempPath(), "pc-service-" + Guid.NewGuid().ToString("N"));
         Registry.LocalMachine.DeleteSubKeyTree(DefaultValues.RegPath + "Users", false);
@@ -22,34 +21,46 @@ public class ServiceStartTests
         cv.SetValue("DataDir", data);
         cv.Close();
         DefaultValues.SetRootPath(DefaultValues.getRootDataDir(DefaultValues.RegPath));
-        DorbeDexCore.testPackage(out string tenantId, out string tenantName, true);
-        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), "{\"Printers\":\"https://api.test/v1/tenants/" + tenantId + "/printers\"}");
+        DorbeDexCore.testPackage(out tenantId, out string tenantName, true);
+        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Config.json"), config.Replace("{T}", tenantId));
         File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{}");
         DefaultValues.pipePort = CompCommTests.FreePort();
         DefaultValues.IppPrintPort = CompCommTests.FreePort();
         DefaultValues.CurrentSessName = user;
 
         DorbeDexCore.StartService();
+        var client = new CompCommClient();
+        Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
+        return client;
+    }
+
+    internal static void Stop(CompCommClient client)
+    {
+        client?.disConnect();
+        DorbeDexCore.StopWorkers();
+        // the service stops its socket server (whose running flag is static) on its own thread: wait for that
+        for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
+        {
+            try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
+        }
+    }
+
+    internal static void Run(string user, Action<CompCommClient, string> uiJob)
+    {
+        CompCommClient client = null;
         try
         {
-            var client = new CompCommClient();
-            Assert.True(client.Connect("127.0.0.1", DefaultValues.pipePort, 40, 250));
+            client = Start(user, out string tenantId);
             uiJob(client, tenantId);
-            client.disConnect();
         }
         finally
         {
-            DorbeDexCore.StopWorkers();
-            // the service stops its socket server (whose running flag is static) on its own thread: wait for that
-            for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
-            {
-                try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
-            }
+            Stop(client);
         }
     }
 
     [Fact]
-    public void ServiceStartsItsSocketAndWebServerAndGreetsAUI()
+    public void ServiceStartsItsSocketAndGreetsAUI()
     {
         Run("bob", (client, tenantId) =>
         {
@@ -68,19 +79,9 @@ public class ServiceStartTests
             Assert.Equal(1, StateController.stateManager.getStateValues(payload));
             Assert.True(client.Read(out cmd, out payload));
             Assert.Equal((int)UIComm.UItasks.DoQuit, cmd);
-            // answers to questions the service did not ask (unknown session, no JSON) are dropped
-            client.SendMessage((int)UIComm.UItasks.printLaterAnswer, System.Text.Encoding.UTF8.GetBytes("{\"sess\":\"none\",\"printLater\":true}"));
-            client.SendMessage((int)UIComm.UItasks.directPrintAtOfflinePrintAnywhereAnswer, System.Text.Encoding.UTF8.GetBytes("{\"sess\":\"none\",\"selectedResID\":\"x\"}"));
-            client.SendMessage((int)UIComm.UItasks.directPrintAtOfflinePrintAnywhereAnswer, System.Text.Encoding.UTF8.GetBytes("no json"));
             // BelneZa's answer to DoQuit ends with HideUIAfterInstall, which the service returns
             client.SendMessage((int)UIComm.UItasks.HideUIAfterInstall, null);
             do { Assert.True(client.Read(out cmd, out payload)); } while (cmd != (int)UIComm.UItasks.HideUIAfterInstall);
-
-            using (var http = new HttpClient())
-            {
-                var rsp = http.GetAsync("http://127.0.0.1:" + DefaultValues.IppPrintPort + "/oauth/authorize?code=x&state=bob").Result;
-                Assert.Equal(HttpStatusCode.OK, rsp.StatusCode);
-            }
         });
     }
 }
