@@ -22,7 +22,7 @@ namespace BelneZa
     {
         #region Private Data
         private Thread _UITaskThread = null;
-        ManualResetEvent _UITaskThreadStopRequest = new ManualResetEvent(false);
+        ManualResetEventSlim _UITaskThreadStopRequest = new ManualResetEventSlim(false);
         System.Timers.Timer loginTimer = new System.Timers.Timer();
         System.Timers.Timer checkServerCertificateTrustTimer = new System.Timers.Timer();
         bool azurePrtAvailable = false;
@@ -1090,7 +1090,7 @@ namespace BelneZa
                 {
                     SimpleLog.Log.Error("UI: Exception main pump", e);
                 }
-            } while (!_UITaskThreadStopRequest.WaitOne(0));
+            } while (!_UITaskThreadStopRequest.IsSet);     // no wait here: a pending interrupt would throw outside the try
 
             // The handlers are detached before stopping, so a timer that fires during shutdown
             // does not enqueue into a queue that nobody reads. Failures are ignored so that the
