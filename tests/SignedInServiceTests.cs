@@ -217,10 +217,9 @@ public class SignedInServiceTests : IClassFixture<SignedInService>
             Assert.Equal(HttpStatusCode.OK, rsp.Result.StatusCode);
         }
         Assert.Equal(PostScript, SignedInService.Received(s.N2));
-        // the UI's list of the service's jobs shows it held, once the job manager has it (the list is asked for only
-        // then: the job manager adds to it without a lock)
+        // the UI's list of the service's jobs shows it held, once the job manager has it
         Assert.True(SpinWait.SpinUntil(() => s.Jobs.ContainsKey("later.ps"), 10000));
-        Thread.Sleep(500);
+        Thread.Sleep(500);   // it is added to the list after it is sent to the cloud
         s.Send(T.jobManagerJobStatus, "");
         var held = JsonConvert.DeserializeObject<JobInformation.JobDataForUI[]>(s.FromService(T.UpdateJobManagerJobList)).Single(j => j.jobinfo.jobName == "later.ps");
         Assert.Equal((JobInformation.ModeType.LATER, JobInformation.JobState.AWAIT_PRINT), (held.jobinfo.mode, held.jobinfo.jobState));

@@ -331,7 +331,8 @@ namespace JobManagement
             JobInformation.JobData ret = null;
 
             // The list itself is the lock object, so all callers that go through here serialize on
-            // the same list. Direct Add or Remove elsewhere bypasses this.
+            // the same list (as do AllJobs' removal of a pulled job and its copy for the UI). The
+            // startup rebuild adds directly.
             lock (queue)
             {
                 // AddJob ignores JobID and always returns the job passed in. getJob and removeJob
@@ -887,7 +888,7 @@ namespace JobManagement
                 action(ReadyJobs, jd, String.Empty, actionType.AddJob);
                 StatisticalManager.StatMgr.setJobsDirectly(1);
             }
-            AllJobs.Add(jd);
+            action(AllJobs, jd, String.Empty, actionType.AddJob);
 
             StatisticalManager.StatMgr.setJobsAdded(1);
 
@@ -935,7 +936,7 @@ namespace JobManagement
             doSendJobToServer(jd);
 
             action(PullJobs, jd, String.Empty, actionType.AddJob);
-            AllJobs.Add(jd);
+            action(AllJobs, jd, String.Empty, actionType.AddJob);
 
             StatisticalManager.StatMgr.setJobsAdded(1);
 
@@ -975,7 +976,7 @@ namespace JobManagement
             jd = action(PullJobs, null, evt.JobID, actionType.removeJob);
             if (jd != null)
             {
-                AllJobs.Remove(jd);
+                lock (AllJobs) AllJobs.Remove(jd);
                 JMRemovePrintJob(jd);
             }
         }
@@ -1567,11 +1568,13 @@ namespace JobManagement
         }
 
         /// <summary>
-        /// The managed jobs as the UI lists them (a copy, as the job thread changes the list).
+        /// The managed jobs as the UI lists them (a copy, taken under the list's lock, as the job thread changes it).
         /// </summary>
         public List<JobInformation.JobDataForUI> getJobsForUI()
         {
-            return AllJobs.ToList().ConvertAll(jd => new JobInformation.JobDataForUI {
+            List<JobInformation.JobData> jobs;
+            lock (AllJobs) jobs = AllJobs.ToList();
+            return jobs.ConvertAll(jd => new JobInformation.JobDataForUI {
                 PrinterName = PrinterInformation.PrinterInfoUtils.GetPrinterInfoBySignId(jd.PrinterSignID)?.name ?? jd.PrinterSignID,
                 QueueName = jd.jobinfo.Printer, jobinfo = jd.jobinfo, serverState = jd.serverState, printJobStatus = jd.jobStatus });
         }
