@@ -38,7 +38,7 @@ public class PrintPathTests
         spool.Start();
         try
         {
-            spool.PrintJob("job-1", file, "T" + port, new JobInformation.JobInfo { jobName = "report.ps", pageCount = 2 });
+            spool.PrintJob("job-1", file, "T" + port, new JobInformation.JobInfo { jobName = "report.ps", pageCount = 2, printJobSize = document.Length });
             using (TcpClient c = printer.AcceptTcpClient())
             using (var received = new MemoryStream())
             {
@@ -49,7 +49,7 @@ public class PrintPathTests
             Assert.Equal(spoolJobState.JobDone, state);
             // the UI's list of the spooler's jobs ("See what's printing") shows it done
             SpoolerInformation.spoolInfo row = Assert.Single(spool.getJobsForUI());
-            Assert.Equal(("report.ps", 2, SpoolerInformation.spoolState.done), (row.jobName, row.pages, row.state));
+            Assert.Equal(("report.ps", 2, (long)document.Length, SpoolerInformation.spoolState.done), (row.jobName, row.pages, row.size, row.state));
             // a job for a printer the service doesn't know ends in the list as a printer error
             done.Reset();
             spool.PrintJob("job-2", file, "unknown");

@@ -64,7 +64,7 @@ namespace Spooler
         {
             spoolInfo info = new spoolInfo { printerName = PrinterInfoUtils.GetPrinterInfoBySignId(printerSignId)?.name ?? printerSignId,
                 jobName = ji?.jobName ?? Path.GetFileName(encryptedFile), pages = ji?.pageCount ?? 0,
-                size = File.Exists(encryptedFile) ? new FileInfo(encryptedFile).Length : 0, startTime = DateTime.Now, state = spoolState.await };
+                size = ji?.printJobSize ?? (File.Exists(encryptedFile) ? new FileInfo(encryptedFile).Length : 0), startTime = DateTime.Now, state = spoolState.await };
             lock (jobs)
             {
                 jobs.RemoveAll(j => j.state >= spoolState.done && j.startTime < DateTime.Now.AddHours(-1));

@@ -355,7 +355,6 @@ namespace WebServerService {
                     try {
                         using (FileStream fs = new FileStream(jd.jobLocation, FileMode.Create)) {
                             CopyStream(data, fs);
-                            jd.jobinfo.printJobSize = fs.Length;
                         }
                     } catch (Exception e) {
                         Log.Error("Failed to copy print job (id: {0}) to spool foder: {1}\n{2}", fp.FileName, e.Message, e.StackTrace);
