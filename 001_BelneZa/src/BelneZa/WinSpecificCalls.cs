@@ -147,9 +147,10 @@ public class WinSpecificCalls : IPlatformSpecificCalls
         // raised again.
         SystemEvents.SessionEnding -= new SessionEndingEventHandler(SystemEvents_SessionEnded);
         Error("UI: SESSION Ended, reason = {0}", e.Reason);
-        // The match is by process name only, across every session. The current process has the
-        // same name, so it is part of this set.
-        var allProcesses = Process.GetProcesses().Where(p => p.ProcessName.Equals(Process.GetCurrentProcess().ProcessName));
+        // The match is by process name within the current session only. The current process is
+        // excluded from this set.
+        Process currentProcess = Process.GetCurrentProcess();
+        var allProcesses = Process.GetProcesses().Where(p => p.ProcessName.Equals(currentProcess.ProcessName) && p.SessionId == currentProcess.SessionId && p.Id != currentProcess.Id);
         if ( allProcesses.Count() > 0 )
             {
             foreach (var prcs in allProcesses)
