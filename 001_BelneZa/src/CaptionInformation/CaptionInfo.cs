@@ -166,7 +166,7 @@ namespace CaptionInformation
         /// </summary>
         public static bool hasCaptions()
         {
-            return translations != null && translations.Captions != null && translations.Captions.Count() >= 2;
+            return translations != null && translations.Captions != null && translations.Captions.Count() >= 1;
         }
 
         public static void WriteCaptionInfo(string JSONinfo, bool toDisk=false)
@@ -258,7 +258,7 @@ namespace CaptionInformation
 
         public static string GetTranslation(string key, params string[] args)
         {
-            if (CaptionInfoUtils.translations.Captions.Count() < 2)
+            if (CaptionInfoUtils.translations.Captions.Count() < 1)
             {
                 Log.Debug("LanguageManager: No captions available");
                 return String.Format("??{0}??", key);
