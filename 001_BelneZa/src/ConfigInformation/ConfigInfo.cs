@@ -315,7 +315,12 @@ namespace ConfigInformation
             {
                 JSON = File.ReadAllText(Path.Combine(ZalneRen.DefaultValues.ConfPath, "Config.json"));
 
-                Configuration = JsonConvert.DeserializeObject<ConfigInfo>(JSON);
+                ConfigInfo loaded = JsonConvert.DeserializeObject<ConfigInfo>(JSON);
+                if (loaded == null)
+                {
+                    return JSON;
+                }
+                Configuration = loaded;
 
                 ZalneRen.DefaultValues.PrinterURL = Configuration.Printers != null ? Configuration.Printers.ToString() : null;
                 ZalneRen.DefaultValues.WSURL = Configuration.WS != null ? Configuration.WS.ToString() : null;
