@@ -295,6 +295,7 @@ namespace InstallerUtils
         /// <param name="filename">Backup file to load</param>
         public static NetworkPrinter loadCupsPropertiesBackup(string filename)
         {
+            if (!Directory.Exists(backupDirectory)) return null;
             string[] files = Directory.GetFiles(backupDirectory, filename + "_*");
             int MaxIndex = -1;
             foreach (var file in files)
@@ -365,6 +366,7 @@ namespace InstallerUtils
                 // Parse the file and fill the dictionary
                 foreach (var line in lines)
                 {
+                    if (line.Length < 2) continue;
                     switch (line.Substring(0, 2))
                     {
                         case @"# ":
