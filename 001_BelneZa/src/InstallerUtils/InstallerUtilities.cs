@@ -404,7 +404,8 @@ namespace InstallerUtils
         {
             byte[] bytes = Convert.FromBase64String(base64string);
             Image image = null;
-            using (var ms = new MemoryStream(bytes, 0, bytes.Length))
+            // The stream stays open for the image's lifetime, as GDI+ reads from it lazily.
+            var ms = new MemoryStream(bytes, 0, bytes.Length);
             {
                 ms.Write(bytes, 0, bytes.Length);
                 image = Image.FromStream(ms);
