@@ -157,7 +157,9 @@ namespace InstallerUtils {
             );
             // Clears the list so the receive callback no longer matches replies from this run.
             pingers.Clear();
-            icmpSock.Close();
+            if (icmpSock != null) {
+                icmpSock.Close();
+            }
             return result;
         }
 
@@ -236,8 +238,12 @@ namespace InstallerUtils {
                 icmpSock.BeginSendTo(msgBuffer, 0, msgBuffer.Length, SocketFlags.None, remoteEp, new AsyncCallback(txCb), p);
             } catch (SocketException se) {
                 SimpleLog.Log.Error("Ping: SE " , se);
+                p.result = DefaultValues.ErrorCodes.EXCEPTION;
+                p.pingSent = true;
             } catch (Exception e) {
                 SimpleLog.Log.Error("Ping: Ex ", e);
+                p.result = DefaultValues.ErrorCodes.EXCEPTION;
+                p.pingSent = true;
                 
             }
         }
