@@ -70,6 +70,7 @@ namespace InstallerUtils {
                                 actStatus = HttpStatusCode.InternalServerError;
                             } else {
                                 actStatus = ((HttpWebResponse)(ex.Response)).StatusCode;
+                                ex.Response.Close();
                             }
                             SimpleLog.Log.Debug("ServerTest: testing: {0}, status: {1}", server, actStatus);
                         }
