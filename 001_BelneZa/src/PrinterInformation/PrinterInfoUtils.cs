@@ -39,7 +39,10 @@ namespace PrinterInformation
         {
             // ToList returns a snapshot, so callers can iterate it while the list is being
             // replaced.
-            return getNetworkPrts().ToList();
+            lock (Printers)
+            {
+                return getNetworkPrts().ToList();
+            }
         }
 
         public static void AddPrinter(PrinterInfo info)
@@ -87,7 +90,7 @@ namespace PrinterInformation
             lock (Printers)
             {
                 var TTT = getNetworkPrts();
-                TTT = Printers.Where(p => p.signId.Equals(signID));
+                TTT = TTT.Where(p => p.signId.Equals(signID));
                 if (TTT.Any())
                 {
                     PrinterInfo temp = TTT.First();
@@ -102,7 +105,7 @@ namespace PrinterInformation
             lock (Printers)
             {
                 var TTT = getNetworkPrts();
-                TTT = Printers.Where(p => p.signId.Equals(signID));
+                TTT = TTT.Where(p => p.signId.Equals(signID));
                 if (TTT.Any())
                 {
                     PrinterInfo temp = TTT.First();
@@ -118,7 +121,7 @@ namespace PrinterInformation
             lock (Printers)
             {
                 var TTT = getNetworkPrts();
-                TTT = Printers.Where(p => p.ID.Contains(uri));
+                TTT = TTT.Where(p => p.ID.Contains(uri));
                 if (TTT.Any())
                 {
                     PrinterInfo temp = TTT.First();
@@ -133,7 +136,7 @@ namespace PrinterInformation
             lock (Printers)
             {
                 var TTT = getNetworkPrts();
-                TTT = Printers.Where(p => p.ID.Contains(uri));
+                TTT = TTT.Where(p => p.ID.Contains(uri));
                 if (TTT.Any())
                 {
                     PrinterInfo temp = TTT.First();
@@ -148,7 +151,7 @@ namespace PrinterInformation
             lock (Printers)
             {
                 var TTT = getNetworkPrts();
-                TTT = Printers.Where(p => p.ID.Equals(URL));
+                TTT = TTT.Where(p => p.ID.Equals(URL));
                 if (TTT.Any())
                 {
                     PrinterInfo temp = TTT.First();

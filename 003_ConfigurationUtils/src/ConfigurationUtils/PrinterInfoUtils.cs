@@ -41,7 +41,7 @@ namespace ConfigurationUtils
 
         /// <summary>
         /// The shared cache of server printers and queues. Code that touches the lists locks on
-        /// this object, but LoadPrinters and LoadPrintersUI can replace the instance itself.
+        /// this object; LoadPrinters and LoadPrintersUI replace its lists, not the instance.
         /// </summary>
         static private QandP resources = new QandP();
 
@@ -3225,7 +3225,8 @@ namespace ConfigurationUtils
             catch (Exception e)
             {
                 SimpleLog.Log.Error("LoadPrinter: Failed to load QandP {0}, {1}", content == null ? "--" : content, e.Message );
-                resources = new QandP();
+                resources.Printers = new List<PrinterInfo>();
+                resources.Queues = new List<QueueInfo>();
                 // Content that cannot be parsed is discarded and replaced with an empty set. The
                 // next server sync refills it.
                 if(System.IO.File.Exists(fileName))
@@ -3342,12 +3343,15 @@ namespace ConfigurationUtils
                     if (content.Length > 0)
                     {
                         // Load resources to work on
-                        resources = JsonConvert.DeserializeObject<QandP>(content);
+                        var loaded = JsonConvert.DeserializeObject<QandP>(content);
+                        resources.Printers = loaded.Printers;
+                        resources.Queues = loaded.Queues;
 
                         // Lets test JSON...
                         if (resources.Printers == null || resources.Queues == null)
                         {
-                            resources = new QandP();
+                            resources.Printers = new List<PrinterInfo>();
+                            resources.Queues = new List<QueueInfo>();
                             return true;
                         }
 
@@ -3375,7 +3379,8 @@ namespace ConfigurationUtils
             catch (Exception e)
             {
                 SimpleLog.Log.Error("LoadPrinterUI: Failed to load QandP {0}, {1}", content == null ? "--" : content, e.Message);
-                resources = new QandP();
+                resources.Printers = new List<PrinterInfo>();
+                resources.Queues = new List<QueueInfo>();
             }
        
             return false;
