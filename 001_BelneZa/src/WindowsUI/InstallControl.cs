@@ -83,7 +83,7 @@ namespace WindowsUI
                 dgPrinters.Rows[idx + 1].Cells[printer.Index].Style = style;
                 var printerToolTip = string.Format("{0}: {1}", LanguageManager.GetTranslation("Model"),
                     prt.model);
-                if (prt.drivers != null && prt.drivers.Count() > 0 && prt.drivers[0].Drivers != null)
+                if (prt.drivers != null && prt.drivers.Count() > 0 && prt.drivers[0].Drivers != null && prt.drivers[0].Drivers.Count() > 0)
                 {
                     printerToolTip += string.Format("\n{0}: {1}",
                         LanguageManager.GetTranslation("PrinterDriver"),
@@ -209,6 +209,7 @@ namespace WindowsUI
                 if (result == DialogResult.Cancel)
                 {
                     prt.selected = false;
+                    dgPrinters.Rows[e.RowIndex].Cells[chkBox.Index].Value = Properties.Resources.checkbox_off_18_18;
                 }
             }
 
