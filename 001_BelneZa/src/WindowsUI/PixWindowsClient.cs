@@ -103,7 +103,7 @@ namespace WindowsUI
             SimpleLog.Log.Info("                  Client version: [{0}]", Application.ProductVersion);
             SimpleLog.Log.Info("-------------------------------------------------------------------------");
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
             // Start GUI
             try
             {
