@@ -266,7 +266,7 @@ namespace ConfigInformation
             try
             {
                 localConfig = File.ReadAllText(Path.Combine(ZalneRen.DefaultValues.ConfPath, "Config.json"));
-                Configuration = JsonConvert.DeserializeObject<ConfigInfo>(localConfig);
+                Configuration = JsonConvert.DeserializeObject<ConfigInfo>(localConfig) ?? Configuration;
 
                 ZalneRen.DefaultValues.PrinterURL = Configuration.Printers != null ? Configuration.Printers.ToString() : null;
                 ZalneRen.DefaultValues.WSURL = Configuration.WS != null ? Configuration.WS.ToString() : null;
