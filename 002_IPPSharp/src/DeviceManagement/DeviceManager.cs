@@ -1079,7 +1079,7 @@ namespace DeviceManagement
                 }
                 else if (param.version == VersionCode.V2)
                 {
-                    Messenger.BulkWalk(param.version, target, new OctetString(param.community), start, result, timeout, 0, mode, null, null);
+                    Messenger.BulkWalk(param.version, target, new OctetString(param.community), start, result, timeout, 1, mode, null, null);
                 }
 
                 else
@@ -1101,7 +1101,7 @@ namespace DeviceManagement
 
                     Discovery discovery = Messenger.GetNextDiscovery(SnmpType.GetBulkRequestPdu);
                     ReportMessage report = discovery.GetResponse(timeout, target);
-                    Messenger.BulkWalk(param.version, target, new OctetString(param.user), start, result, timeout, 0, mode, privacy, report);
+                    Messenger.BulkWalk(param.version, target, new OctetString(param.user), start, result, timeout, 1, mode, privacy, report);
                     #endregion
                 }
                 foreach (Variable v in result)
