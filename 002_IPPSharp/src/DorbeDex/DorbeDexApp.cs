@@ -24,7 +24,7 @@ namespace DorbeDex
     /// Shared entry logic. It parses switches, elevates, prepares paths and logging, then either
     /// stores proxy settings, installs or uninstalls the Windows service, or runs the service until
     /// stopped. Return codes: 0 handled, -1 elevation declined or already running, 255 install
-    /// threw, -17 unhandled exception.
+    /// failed, -17 unhandled exception.
     /// </summary>
     internal static class DorbeDexApp
     {
@@ -293,9 +293,13 @@ namespace DorbeDex
                             try
                             {
                                 Log.Info("Installing service");
-                                // The bool result is not used; 255 is returned only if an
+                                // 255 is returned when the install reports failure or an
                                 // exception escapes.
-                                InstallWindowsService();
+                                if (!InstallWindowsService())
+                                {
+                                    Log.Info("Installation failed");
+                                    return 255;
+                                }
                                 Log.Info("Installed Service");
                             }
                             catch (Exception ex)
