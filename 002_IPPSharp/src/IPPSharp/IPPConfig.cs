@@ -21,6 +21,8 @@ namespace IPPSharp
         /// </summary>
         public Dictionary<string, object> values = new Dictionary<string, object>() {
             { "operations-supported", new List<IPPOperation>() {
+                IPPOperation.PrintJob,
+                IPPOperation.ValidateJob,
                 IPPOperation.GetPrinterAttributes,
                 IPPOperation.GetJobs,
             } },
