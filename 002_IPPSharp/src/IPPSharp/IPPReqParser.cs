@@ -171,8 +171,8 @@ namespace IPPSharp
                 }
                 else
                 { 
-                    // The reply carries the exception message and stack trace in
-                    // "detailed-status-message".
+                    // The reply carries the exception message; the stack trace is only logged.
+                    Log.Debug("IPP internal error: {0}", ex);
                     response.ippResponse = new IPPResponse(0, IPPStatus.ServerErrorInternalError, new List<IPPGroup>() {
                             new IPPGroup(
                                 IPPGroupType.OperationAttributes,
@@ -180,7 +180,7 @@ namespace IPPSharp
                                     new IPPAttribute("attributes-charset", "utf-8"),
                                     new IPPAttribute("attributes-natural-language", "en-us"),
                                     new IPPAttribute("status-message", ex.Message),
-                                    new IPPAttribute("detailed-status-message", ex.StackTrace),
+                                    new IPPAttribute("detailed-status-message", ex.Message),
                                 }
                             )
                         });
