@@ -14,7 +14,8 @@ namespace Novell.Directory.Ldap
 					System.Object[] obj = new object[Count];
 					Array.Copy(ToArray(), 0, obj, 0, Count);
 					for (int i = 0; i < Count; i++)
-						ToArray()[i] = null;
+						this[i] = null;
+					Clear();
 					return obj;
 				}
 			}
