@@ -339,15 +339,15 @@ namespace PixAuthenticationComm
                 {
                     Log.Debug("AuthComm: Refresh Token, ID: {0}", ID);
                     format = "grant_type=refresh_token&refresh_token={0}&client_id=YOUR_CLIENT_ID&client_secret=YOUR_CLIENT_SECRET";
-                    content = String.Format(format, token);
+                    content = String.Format(format, Uri.EscapeDataString(token));
                 }
                 else
                 {
                     Log.Debug("AuthComm: Authorization Token, ID: {0}", ID);
                     format = "grant_type=authorization_code&code={0}&redirect_uri={1}&client_id=YOUR_CLIENT_ID&client_secret=YOUR_CLIENT_SECRET";
-                    // Neither value is URL-encoded here, so a code or URI with reserved characters
+                    // The code is URL-encoded; the URI is not, so a URI with reserved characters
                     // reaches the server as it stands.
-                    content = String.Format(format, token, URI);
+                    content = String.Format(format, Uri.EscapeDataString(token), URI);
                 }
 
                 byte[] post_data = Encoding.UTF8.GetBytes(content);
