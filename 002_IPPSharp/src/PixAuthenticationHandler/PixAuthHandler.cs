@@ -186,7 +186,7 @@ namespace PixAuthenticationHandler
         static public string getAnyUserAT() {
             string newUser = string.Empty;
 
-            foreach (KeyValuePair<string, string> kvp in userAT) {
+            lock (userAT) foreach (KeyValuePair<string, string> kvp in userAT) {
                 if (kvp.Key != string.Empty && kvp.Value != string.Empty) {
                     newUser = kvp.Key;
                     break;
@@ -336,7 +336,7 @@ namespace PixAuthenticationHandler
             }
             else {
                 try {
-                    result = userAT[userName];
+                    lock (userAT) { result = userAT[userName]; }
                 }
                 catch (KeyNotFoundException) { Log.Error("AuthHandler:getAT Username not found {0}", userName); }
             }
@@ -363,6 +363,9 @@ namespace PixAuthenticationHandler
             }
             try {
                 string md5 = string.Empty;
+                if (token == null) {
+                    token = string.Empty;
+                }
 
                 mutex.WaitOne();
                 if (!string.IsNullOrEmpty(token)) {
@@ -425,7 +428,7 @@ namespace PixAuthenticationHandler
                 clientAT = token;
             }
             else {
-                userAT[userName] = token;
+                lock (userAT) { userAT[userName] = token; }
             }
             if (ID == Auth.AuthClient) {
                 Log.Info("AuthHandler:setAT: ID: AuthClient, token: {0}", string.IsNullOrEmpty(token) ? 0 : token.Length);
