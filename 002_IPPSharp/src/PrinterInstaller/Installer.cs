@@ -252,7 +252,7 @@ namespace PrinterInstaller
 
                 bool isBuiltInInf = true;
 
-                if (p.driverIndex > p.drivers.Count) p.driverIndex = 0;
+                if (p.drivers.Count > 0 && p.driverIndex >= p.drivers[0].Drivers.Count()) p.driverIndex = 0;
 
                 if (p.drivers.Count == 0)
                 {
@@ -313,6 +313,7 @@ namespace PrinterInstaller
                                 string fn = System.IO.Path.Combine(DRIVERCACHE, filePath);
                                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(fn));
 
+                                var statusBeforeDownload = p.status;
                                 for (int i = 0; i < 3; i++)
                                 {
                                     if (!File.Exists(fn))
@@ -337,6 +338,7 @@ namespace PrinterInstaller
                                             InstallerUtilities.DownloadToFile(url, fn + ".tmp", showProgressAction);
                                             File.Move(fn + ".tmp", fn);
                                             localPath.Add(fn);
+                                            p.status = statusBeforeDownload;
                                             break;
                                         }
                                         catch (System.Exception e)
