@@ -259,7 +259,16 @@ namespace PrinterInstaller
                 if (prts[0].status != PrinterStatus.INSTALLED)
                 {
                     SimpleLog.Log.Error("MigratePrinters: Printer is not installed, skipping");
+                    if (wQ.isDefaultPrinter)
+                    {
+                        Winspool.setDefaultPrinter(wQ.name);
+                    }
                     return false;
+                }
+
+                if (isShare && wQ.isDefaultPrinter)
+                {
+                    Winspool.setDefaultPrinter(newName);
                 }
 
                 // Settings are saved from the old queue and restored onto the new one only for
@@ -288,6 +297,10 @@ namespace PrinterInstaller
             catch (Exception ex)
             {
                 SimpleLog.Log.Error("MigratePrinters: Exception in cloning printer {0}", ex.Message);
+                if (wQ.isDefaultPrinter)
+                {
+                    Winspool.setDefaultPrinter(wQ.name);
+                }
                 return false;
             }
             // The old queue is deleted only after the clone succeeded. "dn" removes a shared
