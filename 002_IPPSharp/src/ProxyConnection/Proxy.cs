@@ -117,7 +117,13 @@ namespace ProxyConnection{
 
                     switch ((proxyEvent.eventID)) {
                         case ProxyEvent.ProxyEventID.Connect:
-                            var error = proxyConnect(proxyEvent);
+                            ZalneRen.DefaultValues.ErrorCodes error;
+                            try {
+                                error = proxyConnect(proxyEvent);
+                            } catch (Exception ex) {
+                                SimpleLog.Log.Error("Proxy: Exception when connecting", ex);
+                                error = ZalneRen.DefaultValues.ErrorCodes.CONNECTION_FAILED;
+                            }
                             // The connect result reaches the caller only through this callback,
                             // because startProxy returns before the attempt runs.
                             if (proxyEvent.taskCallBack != null) {
