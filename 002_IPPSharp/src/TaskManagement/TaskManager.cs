@@ -543,7 +543,7 @@ namespace TaskManagement
                                         if (prt != null)
                                         {
                                             if (prt.type == printerType.VIRTUAL)
-                                                doVirtualDeviceStatus_V2(task.taskId, dev.method, prt.manufacturer, prt.ipAddress);
+                                                cc = doVirtualDeviceStatus_V2(task.taskId, dev.method, prt.manufacturer, prt.ipAddress);
                                             else
                                             {
                                                 int timeout = 2000;
@@ -557,7 +557,8 @@ namespace TaskManagement
                                                 _DevManager.getDeviceStatus_V2(task.taskId, dev.method, prt.manufacturer, prt.ipAddress, prt.snmpPort, timeout, retries, !prt.colorSupport,
                                                                                     devMgrStatusResult);
                                             }
-                                            return;
+                                            if (cc == DefaultValues.ErrorCodes.OK)
+                                                return;
                                         }
                                         else
                                             cc = DefaultValues.ErrorCodes.PRINTER_NOT_FOUND;
@@ -793,7 +794,7 @@ namespace TaskManagement
                                     {
                                         if (pt == printerType.VIRTUAL)
                                         {
-                                            doVirtualDeviceStatus_V2(task.taskId, dev.method, vendor, printerIP);
+                                            cc = doVirtualDeviceStatus_V2(task.taskId, dev.method, vendor, printerIP);
                                         }
                                         else
                                         {
@@ -805,7 +806,8 @@ namespace TaskManagement
 
                                             _DevManager.getDeviceStatus_V2(task.taskId, dev.method, vendor, printerIP, port, timeout, retries, mono, devMgrStatusResult);
                                         }
-                                        return true;
+                                        if (cc == DefaultValues.ErrorCodes.OK)
+                                            return true;
                                     }
                                     cc = DefaultValues.ErrorCodes.UNKNOWN_PARAMETERS;
                                 }
