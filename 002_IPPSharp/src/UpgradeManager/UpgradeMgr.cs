@@ -454,6 +454,7 @@ namespace UpgradeManager
 				catch (Exception e)
 				{
 					Log.Error("UpgradeManager: Exception: {0}", e.Message);
+					return;
 				}
 				eventArgs.Result = localfile;
 			};
