@@ -313,7 +313,7 @@ namespace UploadDrivers
         {
             IntPtr OldValue = IntPtr.Zero;
             // Turns off WOW64 file-system redirection so a 32-bit process reaches the real
-            // system32 dism.exe. It is not turned back on in this method.
+            // system32 dism.exe. It is turned back on before this method returns.
             Win32Utils.Wow64DisableWow64FsRedirection(ref OldValue);
             infInfo inf = new infInfo();
 
@@ -341,6 +341,10 @@ namespace UploadDrivers
                 }
             }
             catch (Exception e) { }
+            finally
+            {
+                Win32Utils.Wow64EnableWow64FsRedirection(ref OldValue);
+            }
             return inf;
         }
 
