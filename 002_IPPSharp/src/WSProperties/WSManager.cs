@@ -654,14 +654,12 @@ namespace WSProperties
             {
                 lock (_data)
                 {
-                    // Change power state in WS data if battery powered
-                    if (_data.powerState == WSData.PowerState.POWER)
+                    // Set power state in WS data from the power line if laptop
+                    if (_data.type == WSData.WSType.LAPTOP)
                     {
-                        _data.powerState = WSData.PowerState.BATTERY;
-                    }
-                    else
-                    {
-                        _data.powerState = WSData.PowerState.POWER;
+                        bool onPowerLine, hasBattery;
+                        Win32Utils.GetPowerStatus(out onPowerLine, out hasBattery);
+                        _data.powerState = onPowerLine ? WSData.PowerState.POWER : WSData.PowerState.BATTERY;
                     }
                 }
                 // Restarts the timer without marking an IP change, so a power change alone does
