@@ -171,9 +171,11 @@ namespace WebServerService {
                                         Log.Debug("WebService: Ask user for PrintLater, sess: {0}", jobSessionId);
                                         _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), 28, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(printLaterReq)));
                                         ctx._awaitUI.WaitOne(60000); // 1 minute timeout
-                                        if (sessions.ContainsKey(jobSessionId)) {
-                                            ui = sessions[jobSessionId].UI;
-                                            sessions.Remove(jobSessionId);
+                                        lock (sessions) {
+                                            if (sessions.ContainsKey(jobSessionId)) {
+                                                ui = sessions[jobSessionId].UI;
+                                                sessions.Remove(jobSessionId);
+                                            }
                                         }
                                     }
 
@@ -409,7 +411,7 @@ namespace WebServerService {
                     }
                     pxParser.Stop(jobinfo);
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
             public static void CopyStream(Stream src, Stream dest) {
                 try {
@@ -418,7 +420,7 @@ namespace WebServerService {
                     while ((bout = src.Read(data, 0, data.Length)) != 0) {
                         dest.Write(data, 0, bout);
                     }
-                } catch (Exception) { }
+                } catch (Exception) { throw; }
             }
 
 
