@@ -95,6 +95,8 @@ namespace WebServerService
             string ps  = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
 
             Log.Debug("Webservice: PDF converter, PS: {0}, PDF: {1}", ps, pdf);
+            try
+            {
 
             // The spool file must be closed before Ghostscript opens it.
             using (Stream psfile = new FileStream(ps, FileMode.Create))
@@ -151,11 +153,18 @@ namespace WebServerService
                             while ((total = pdffile.Read(buffer, 0, buffer.Length)) != 0)
                                 crypto.Write(buffer, 0, total);
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
-
+                            Log.Error("WebService: PDF Converter copy failed. ex: {0}", e.Message);
+                            throw;
                         }
                 }
+            }
+            }
+            finally
+            {
+                File.Delete(ps);
+                File.Delete(pdf);
             }
 
         }
