@@ -407,8 +407,13 @@ API BOOL OpenPrinterW(const WCHAR *wname, H **ph, PRINTER_DEFAULTSW *pd)
 {
     St st;
     DWORD e = 0;
-    char *name = w2u(wname);
+    char *full = w2u(wname), *name = full, host[256] = "";
     H *h = calloc(1, sizeof *h);
+    /* "\\<this machine>\<name>" is the same handle as "<name>", as on Windows */
+    gethostname(host, sizeof host);
+    host[strcspn(host, ".")] = 0;
+    size_t hl = strlen(host);
+    if (name && !strncmp(name, "\\\\", 2) && !strncasecmp(name + 2, host, hl) && name[2 + hl] == '\\') name += 3 + hl;
     if (!load(&st)) e = E_INVALID_HANDLE;
     else if (!name || !*name) h->kind = H_SERVER;
     else if (!strncmp(name, ",XcvMonitor ", 12)) {
@@ -425,7 +430,7 @@ API BOOL OpenPrinterW(const WCHAR *wname, H **ph, PRINTER_DEFAULTSW *pd)
         if (r) h->name = strdup((*r)[P_NAME]);
         else e = E_INVALID_PRINTER_NAME;
     }
-    free(name);
+    free(full);
     if (e) { free(h->name); free(h); h = NULL; }
     if (ph) *ph = h;
     return done(&st, e);

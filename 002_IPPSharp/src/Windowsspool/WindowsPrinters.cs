@@ -43,6 +43,7 @@ namespace Windowsspool
         public List<NetworkPrinter> findWindowsPrinters()
         {
             List<NetworkPrinter> df = new List<NetworkPrinter>();
+            Servers.Clear();
             String defPrinter = Winspool.getDefaultPrinter();
             List<PrinterInfo> pinfoArr = PrinterInfoUtils.getAllPrinters(false);
             if (pinfoArr != null)
@@ -102,7 +103,7 @@ namespace Windowsspool
                             netPrt.serverName = y.serverName;
                             netPrt.model = String.Empty;
                             netPrt.shareName = String.Empty;
-                            netPrt.serverName = String.Empty;
+
                             if (y.driverInfo.Count() > 0)
                             {
                                 // Only the first driver of the first driver-info entry is used.
@@ -124,7 +125,7 @@ namespace Windowsspool
                                 string ipAdress = null;
                                 try
                                 {
-                                    ipAdress = Winspool.getIPAdress(netPrt.serverName, p.pPortName);
+                                    ipAdress = Winspool.getIPAdress(y.serverName, p.pPortName);
                                     netPrt.address = NetworkAddress.Parse(ipAdress);
                                     netPrt.discard = false;
                                     SimpleLog.Log.Debug("WindowPrinters: Name: {0}, Port name: {1}, IP: {2}", netPrt.name, p.pPortName, netPrt.address.ToString(false));
@@ -138,7 +139,7 @@ namespace Windowsspool
                                 string ipAdress = null;
                                 try
                                 {
-                                    ipAdress = Winspool.getIPAdress(netPrt.serverName, p.pPortName);
+                                    ipAdress = Winspool.getIPAdress(y.serverName, p.pPortName);
                                     netPrt.address = NetworkAddress.Parse(ipAdress);
                                     netPrt.discard = false;
                                     SimpleLog.Log.Debug("WindowPrinters: Name: {0}, Port name: {1}, IP: {2}", netPrt.name, p.pPortName, netPrt.address.ToString(false));
