@@ -592,14 +592,14 @@ namespace Windowsspool
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct SYSTEMTIME
         {
-            public ushort wDay;
-            public ushort wDayOfWeek;
-            public ushort wHour;
-            public ushort wMilliseconds;
-            public ushort wMinute;
-            public ushort wMonth;
-            public ushort wSecond;
             public ushort wYear;
+            public ushort wMonth;
+            public ushort wDayOfWeek;
+            public ushort wDay;
+            public ushort wHour;
+            public ushort wMinute;
+            public ushort wSecond;
+            public ushort wMilliseconds;
         }
 
 #endregion
@@ -1388,11 +1388,23 @@ namespace Windowsspool
                 destination.pDatatype = source.pDatatype;
                 // The clone reuses the source's port-independent settings but takes the given
                 // port; priority is fixed at 1.
-                destination.pSecurityDescriptor = source.pSecurityDescriptor;
-
                 try
                 {
-                    AddPrinter(destination);
+                    IntPtr hSource = OpenPrinter(sourceprintername, new PRINTER_DEFAULTS(IntPtr.Zero, IntPtr.Zero, (uint)Printer_Access_Rights.PRINTER_ACCESS_USE));
+                    IntPtr pSourceInfo = IntPtr.Zero;
+                    try
+                    {
+                        destination.pSecurityDescriptor = GetPrinter(hSource, out pSourceInfo).pSecurityDescriptor;
+                        AddPrinter(destination);
+                    }
+                    finally
+                    {
+                        if (pSourceInfo != IntPtr.Zero)
+                        {
+                            Marshal.FreeHGlobal(pSourceInfo);
+                        }
+                        Natives.ClosePrinter(hSource);
+                    }
                     // The configuration is saved from the source into a temporary file with /Ss
                     // and restored onto the new queue with /Sr. The c, d and u flags select what
                     // is copied, and the file is deleted afterwards.
@@ -1733,7 +1745,7 @@ namespace Windowsspool
             using (Process process = new Process())
             {
                 process.StartInfo.FileName = "rundll32";
-                process.StartInfo.Arguments = "printui.dll,PrintUIEntry/ia " + "/f \"" + infpath + "\" " + "/l \"" + infDir + "\" " + "/m \"" + drivername + "\"";
+                process.StartInfo.Arguments = "printui.dll,PrintUIEntry /ia " + "/f \"" + infpath + "\" " + "/l \"" + infDir + "\" " + "/m \"" + drivername + "\"";
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
@@ -2239,6 +2251,8 @@ namespace Windowsspool
                 // The position is left unspecified so that SetJob changes only the owner's user
                 // name and not the job's place in the queue.
                 jobinfo2.Position = Winspool.JOB_POSITION_UNSPECIFIED;
+                jobinfo2.pDevMode = IntPtr.Zero;
+                jobinfo2.pSecurityDescriptor = IntPtr.Zero;
                 jobinfo2.pUserName = pUserName;
                 SetJob(hPrinter, jobid, jobinfo2, 0);
 
