@@ -666,9 +666,9 @@ namespace ZalnoNix
                 {
                     if (NP.address.Equals(SP.realIP))
                     {
-                        // A missing or malformed MAC makes PhysicalAddress.Parse throw, which ends
-                        // the whole scan.
-                        NP.MACaddress = PhysicalAddress.Parse(SP.MAC);
+                        // A MAC that PhysicalAddress.Parse cannot read is stored as
+                        // PhysicalAddress.None.
+                        NP.MACaddress = parseMAC(SP.MAC);
                         NP.serialNumber = SP.SN;
                         foreach (var pdl in SP.PDLs)
                         {
@@ -700,7 +700,7 @@ namespace ZalnoNix
                 if (!found)
                 {
                     NetworkPrinter NP = new NetworkPrinter(SP.vendor, SP.model, SP.realIP);
-                    NP.MACaddress = PhysicalAddress.Parse(SP.MAC);
+                    NP.MACaddress = parseMAC(SP.MAC);
                     NP.serialNumber = SP.SN;
                     foreach (var pdl in SP.PDLs)
                     {
@@ -715,6 +715,21 @@ namespace ZalnoNix
                 }
             }
             return;
+        }
+
+        /// <summary>
+        /// Parses a MAC string, giving PhysicalAddress.None when the format is not accepted.
+        /// </summary>
+        private static PhysicalAddress parseMAC(string mac)
+        {
+            try
+            {
+                return PhysicalAddress.Parse(mac);
+            }
+            catch (FormatException)
+            {
+                return PhysicalAddress.None;
+            }
         }
 
         /// <summary>
