@@ -1957,7 +1957,7 @@ namespace ConfigurationUtils
                     // Only NETWORK queues are reported, as resIds. The callback runs while
                     // resources is locked, so a listener that blocks on another thread using
                     // resources would stall.
-                    var networkQueues = PrinterInfoUtils.resources.Queues.Where(q => q.printer.type == printerType.NETWORK).Select(q => q.resId).ToList();
+                    var networkQueues = PrinterInfoUtils.resources.Queues.Where(q => q.printer != null && q.printer.type == printerType.NETWORK).Select(q => q.resId).ToList();
                     SimpleLog.Log.Debug("NotifyPrintQueueListChanged: NumNetworkQueues={0}", networkQueues.Count.ToString());
                     OnPrintQueueListChanged(networkQueues);
                 }
@@ -2107,7 +2107,8 @@ namespace ConfigurationUtils
                         if (!String.IsNullOrEmpty(srvPrt.defaultDriverID))
                         {
                             srvPrt.defaultDriverInfo = srvDrv.Find(d => d.drvID.Equals(srvPrt.defaultDriverID));
-                            srvPrt.defaultDriverInfo.operatingSystem = OS;
+                            if (srvPrt.defaultDriverInfo != null)
+                                srvPrt.defaultDriverInfo.operatingSystem = OS;
                         }
                     }
                     else
@@ -2229,7 +2230,8 @@ namespace ConfigurationUtils
                     if (!String.IsNullOrEmpty(srvQ.driverID))
                     {
                         srvQ.driverInfo = srvDrv.Find(d => d.drvID.Equals(srvQ.driverID));
-                        srvQ.driverInfo.operatingSystem = OS;
+                        if (srvQ.driverInfo != null)
+                            srvQ.driverInfo.operatingSystem = OS;
                     }
 
                     srvQ.configID = getLink(OSConfDriver, "px:driverConfig");
@@ -2389,6 +2391,7 @@ namespace ConfigurationUtils
             catch (Exception e)
             {
                 SimpleLog.Log.Error("PrinterInfoUtils: getServerPrinter, exception: {0}", e.Message);
+                ret = null;
             }
 
             return ret;
@@ -3150,7 +3153,9 @@ namespace ConfigurationUtils
                     if (content.Length > 0)
                     {
                         // Load resources to work on
-                        resources = JsonConvert.DeserializeObject<QandP>(content);
+                        var loaded = JsonConvert.DeserializeObject<QandP>(content);
+                        resources.Printers = loaded.Printers;
+                        resources.Queues = loaded.Queues;
 
                         // Lets test JSON...
                         if (resources.Printers != null)
@@ -3216,7 +3221,8 @@ namespace ConfigurationUtils
                     // An empty or missing file is replaced by an empty list set, so the next load
                     // finds valid JSON.
                     SimpleLog.Log.Error("LoadPrinter: File Not found or no content: {0}", content == null ? "--" : content);
-                    resources = new QandP();
+                    resources.Printers = new List<PrinterInfo>();
+                    resources.Queues = new List<QueueInfo>();
                     content = JsonConvert.SerializeObject(resources);
                     System.IO.File.WriteAllText(fileName, content);
                     NotifyPrintQueueListChanged();
