@@ -102,6 +102,9 @@ namespace InstallerUtils {
 		public static void clientReceive(byte[] dataBytes) {
 			//Convert the incoming data
 			PersistentRegistryData curData = convertData(dataBytes);
+			if (curData == null) {
+				return;
+			}
 			try {
 				//Check if valid command
 				switch (curData.cmd) {
@@ -247,6 +250,9 @@ namespace InstallerUtils {
 			RegistryKey _key = null;
 			//Convert the incoming data
 			PersistentRegistryData curData = convertData(dataBytes);
+			if (curData == null) {
+				return;
+			}
 			try {
 				if (curData.cmd == PersistentRegistryCmds.RestoreData) {
 					if (curData.registryData.Length < 2) {
