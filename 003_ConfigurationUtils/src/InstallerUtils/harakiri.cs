@@ -22,8 +22,11 @@ namespace InstallerUtils {
 			var processes = Process.GetProcesses().Where(p => p.ProcessName.Equals(Process.GetCurrentProcess().ProcessName));
 			if (processes.Count() > 0) {
 				foreach (Process _process in processes) {
-					_process.Kill();
+					if (_process.Id != Process.GetCurrentProcess().Id) {
+						_process.Kill();
+					}
 				}
+				Process.GetCurrentProcess().Kill();
 			}
 		}
 	}
