@@ -210,6 +210,7 @@ namespace NetworkUtils
                         continue;
                     }
                     el.Value.names.Remove(args.Service.Name);
+                    el.Value.names.RemoveAll(n => n.StartsWith(args.Service.Name + "."));
                     if (el.Value.names.Count > 0)
                     {
                         tmpCache.Add(el.Key, el.Value);
@@ -284,10 +285,16 @@ namespace NetworkUtils
                 {
                     // The same substring rule is applied to browsed service names; only the first
                     // interface's browse result is resolved.
-                    SvcService svc = services.Find(s => hostname.Contains(s.name));
+                    SvcService svc;
+                    ServiceBrowseEventArgs args = null;
+                    lock (syncRoot)
+                    {
+                        svc = services.Find(s => hostname.Contains(s.name));
+                        if (svc != null)
+                            args = svc.args.First();
+                    }
                     if (svc != null)
                     {
-                        ServiceBrowseEventArgs args = svc.args.First();
                         
                         // The handler is attached before Resolve so a fast reply is not missed,
                         // and detached afterwards so repeated lookups do not stack handlers on the
@@ -426,8 +433,7 @@ namespace NetworkUtils
             String fileName = "cmd";
 
             // The path is quoted to survive spaces, and /quiet suppresses the installer UI. It
-            // runs through cmd /C because with UseShellExecute off an .msi cannot be started
-            // directly.
+            // runs through cmd /C, with shell execute on so the runas verb takes effect.
             String arguments = string.Format("/C \"{0}\" /quiet", pixInstallPath);
 
             using (Process p = new Process())
@@ -435,7 +441,7 @@ namespace NetworkUtils
                 p.StartInfo = new ProcessStartInfo(fileName, arguments);
                 p.StartInfo.RedirectStandardOutput = false;
                 p.StartInfo.RedirectStandardError = false;
-                p.StartInfo.UseShellExecute = false;
+                p.StartInfo.UseShellExecute = true;
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.Verb = "runas";
                 SimpleLog.Log.Debug("Bonjour: run mDNS installer");
