@@ -176,7 +176,7 @@ namespace SimpleLog
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 return;
             FileInfo FI = new FileInfo(logfile);
-            var SID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var SID = WindowsIdentity.GetCurrent().User;
             NTAccount NT = SID.Translate(typeof(NTAccount)) as NTAccount;
             FileSystemAccessRule ACL = new FileSystemAccessRule(NT.ToString(), FileSystemRights.FullControl, AccessControlType.Allow);
             FileSecurity FS = FI.GetAccessControl();
@@ -464,6 +464,7 @@ namespace SimpleLog
                         if (type == LogLevel.SWAP || (instance.LogFileMaxSize != 0 && instance.LogFileSize > 0 && instance.LogFileSize + s.Length + 2 >= instance.LogFileMaxSize))
                         {
                             instance.FileListener.Close();
+                            instance.FileListener = null;
 
                             RotateLogfile();
 
