@@ -95,8 +95,8 @@ namespace Windowsspool
                 // \\localhost\<name> instead of an IP, and every other queue is left out of the
                 // list entirely.
                 if (onlyUSB) {
-                    if (pd.portName.Contains("USB0") || pd.portName.Contains("DOT4_0") ||
-                        (pd.portName.StartsWith("COM") && pd.portName.EndsWith(":"))) {
+                    if (pd.portName != null && (pd.portName.Contains("USB0") || pd.portName.Contains("DOT4_0") ||
+                        (pd.portName.StartsWith("COM") && pd.portName.EndsWith(":")))) {
                         string hst = string.Format(@"\\localhost\{0}", pd.name);
                         pd.ipAddress = new NetworkAddress();
                         pd.ipAddress.addHost(hst);
@@ -242,7 +242,7 @@ namespace Windowsspool
         private static NetworkAddress getHTTP(PrinterDetails print)
         {
             NetworkAddress address = null;
-            if (print.portName.StartsWith("http://") || print.portName.StartsWith("https://")) {
+            if (print.portName != null && (print.portName.StartsWith("http://") || print.portName.StartsWith("https://"))) {
                 if (print.portName.Contains("localhost")) {
                     address = new NetworkAddress("127.0.0.1");
                 }
