@@ -79,14 +79,14 @@ namespace Windowsspool
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct SYSTEMTIME
         {
-            public UInt16 wDay;
-            public UInt16 wDayOfWeek;
-            public UInt16 wHour;
-            public UInt16 wMilliseconds;
-            public UInt16 wMinute;
-            public UInt16 wMonth;
-            public UInt16 wSecond;
             public UInt16 wYear;
+            public UInt16 wMonth;
+            public UInt16 wDayOfWeek;
+            public UInt16 wDay;
+            public UInt16 wHour;
+            public UInt16 wMinute;
+            public UInt16 wSecond;
+            public UInt16 wMilliseconds;
         }
 
         public struct PRINTER_INFO_1W
@@ -1285,8 +1285,12 @@ namespace Windowsspool
             uint count = 0;
             nativeMem = IntPtr.Zero;
 
-            var pDest = Marshal.AllocHGlobal(name.Length + 1);
-            Marshal.Copy(Encoding.UTF8.GetBytes(name), 0, pDest, name.Length);
+            var pDest = IntPtr.Zero;
+            if (name != null)
+            {
+                pDest = Marshal.AllocHGlobal(name.Length + 1);
+                Marshal.Copy(Encoding.UTF8.GetBytes(name), 0, pDest, name.Length);
+            }
 
             if (Natives.EnumPrintersW(printerEnum, name, 2, IntPtr.Zero, 0, ref needed, ref count))
             {
@@ -2211,6 +2215,8 @@ namespace Windowsspool
                     // Position 0 is JOB_POSITION_UNSPECIFIED, so changing the owner does not move
                     // the job in the queue.
                     jobInfo.Position = 0;
+                    jobInfo.pDevMode = IntPtr.Zero;
+                    jobInfo.pSecurityDescriptor = IntPtr.Zero;
                     jobInfo.pUserName = pUserName;
                     SetJob(hPrinter, jobHandle, jobInfo, 0);
                     jobInfo = GetJob(hPrinter, jobHandle);
