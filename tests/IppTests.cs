@@ -76,6 +76,7 @@ public class IppTests
         var m = Request(0x0B, 5);
         Attr(m, 0x44, "requested-attributes", A("copies-supported"));
         Attr(m, 0x44, "", A("printer-state"));
+        Attr(m, 0x44, "", A("operations-supported"));
         Attr(m, 0x45, "requesting-user-uri", A("urn:uuid:0"));   // not in the attribute table
         m.WriteByte(0x03);
 
@@ -84,6 +85,8 @@ public class IppTests
         Assert.Equal(new byte[] { 0x00, 0x01, 0, 0, 0, 5 }, rsp.Skip(2).Take(6));
         Assert.True(Has(rsp, 0x33, "copies-supported", new byte[] { 0, 0, 0, 1, 0, 0, 0x27, 0x0F }));
         Assert.True(Has(rsp, 0x23, "printer-state", new byte[] { 0, 0, 0, 3 }));
+        // the first operation advertised is Print-Job
+        Assert.True(Has(rsp, 0x23, "operations-supported", new byte[] { 0, 0, 0, 2 }));
         var s = new MemoryStream(rsp);
         new IPPResponse(s);
         Assert.Equal(s.Length, s.Position);   // nothing after the end-of-attributes-tag

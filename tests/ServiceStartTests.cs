@@ -76,6 +76,12 @@ public class ServiceStartTests
             {
                 Assert.True(client.Read(out cmd, out payload));
                 Assert.Equal((int)task, cmd);
+                // the UI takes the captions as they are sent, here those of a tenant with one language
+                if (task == UIComm.UItasks.CaptionInfo)
+                {
+                    CaptionInformation.CaptionInfoUtils.WriteCaptionInfo(System.Text.Encoding.UTF8.GetString(payload));
+                    Assert.Equal("Hello", CaptionInformation.LanguageManager.GetTranslation("Greeting"));
+                }
             }
             Assert.Equal(StateController.stateManager.stateValue.online, StateController.stateManager.getState(payload));
             Assert.Equal(1, StateController.stateManager.getStateValues(payload));
@@ -84,7 +90,7 @@ public class ServiceStartTests
             // BelneZa's answer to DoQuit ends with HideUIAfterInstall, which the service returns
             client.SendMessage((int)UIComm.UItasks.HideUIAfterInstall, null);
             do { Assert.True(client.Read(out cmd, out payload)); } while (cmd != (int)UIComm.UItasks.HideUIAfterInstall);
-        });
+        }, () => File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "CaptionInfo.json"), "{\"Captions\":[{\"LanguageCode\":\"en\",\"messages\":{\"Greeting\":\"Hello\"}}]}"));
     }
 
     [Fact]

@@ -106,7 +106,7 @@ public sealed class SignedInService : IDisposable
             Send(T.HideUIAfterInstall, "");
             FromService(T.HideUIAfterInstall);
             using (var http = new HttpClient())
-                Assert.Equal(HttpStatusCode.OK, http.GetAsync("http://127.0.0.1:" + DefaultValues.IppPrintPort + "/oauth/authorize?code=c-1&state=s-1").Result.StatusCode);
+                Assert.Equal(HttpStatusCode.OK, http.GetAsync("http://127.0.0.1:" + DefaultValues.IppPrintPort + "/oauth/authorize?code=c%2B1&state=s-1").Result.StatusCode);
             FromService(T.LoginContinue);
             // the workers poll their tasks and get the printers
             Assert.True(TasksPolled.Wait(30000) && PrintersPolled.Wait(30000));
@@ -186,7 +186,8 @@ public class SignedInServiceTests : IClassFixture<SignedInService>
     [Fact]
     public void SignInExchangesTheCodeStoresTheUsersTokenRegistersTheWorkstationAndStartsTheWorkers()
     {
-        Assert.Contains(s.Requests, r => r.StartsWith("POST /oauth/token grant_type=authorization_code&code=c-1&"));
+        // the code the callback got (c+1) goes to the token endpoint form-encoded
+        Assert.Contains(s.Requests, r => r.StartsWith("POST /oauth/token grant_type=authorization_code&code=c%2B1&"));
         Assert.Equal("rt-" + SignedInService.User, PixAuthHandler.GetRT(PixAuthHandler.Auth.AuthUser, SignedInService.User));
         Assert.EndsWith("/workstations/ws-1", DefaultValues.getWSinRegistry());
         Assert.Equal("rt-client", PixAuthHandler.GetRT(PixAuthHandler.Auth.AuthClient, null));
