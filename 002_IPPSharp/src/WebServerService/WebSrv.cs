@@ -169,7 +169,7 @@ namespace WebServerService {
                                         printLaterReq.sess = jobSessionId;
 
                                         Log.Debug("WebService: Ask user for PrintLater, sess: {0}", jobSessionId);
-                                        _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), 28, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(printLaterReq)));
+                                        _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), (int)UICommunication.UIComm.UItasks.AskForPrintMethod, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(printLaterReq)));
                                         ctx._awaitUI.WaitOne(60000); // 1 minute timeout
                                         lock (sessions) {
                                             if (sessions.ContainsKey(jobSessionId)) {
@@ -260,7 +260,7 @@ namespace WebServerService {
                                     }
                                      
                                     if (doNote) {
-                                        _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), 27, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(notints)));
+                                        _CompServer.SendMessage(_CompServer.getHandle(req2jobinfo.tenantUserId), (int)UICommunication.UIComm.UItasks.NewPrintjobNotification, System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(notints)));
                                     }
                                 }
 
