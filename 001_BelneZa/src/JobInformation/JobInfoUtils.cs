@@ -1,134 +1,77 @@
 using Newtonsoft.Json;
+using SimpleLog;
 using System;
+using System.IO;
+using System.Text;
 using System.Collections.Generic;
-using System.Dynamic;
+using HalClient.Net.Parser;
 
 namespace JobInformation
 {
-    /// <summary>
-    /// Printer and jobType are kept out of the saved record. All other public fields are serialized
-    /// under their own names.
-    /// </summary>
-    public class JobInfo
+    public class JobInfoUtils
     {
-        [JsonIgnore]
-        public string Printer;
-
-        [JsonIgnore]
-        public JobType jobType;
-
-        public string printerId;
-        public ModeType mode;
-
-        public List<string> workstationIds;
-
-        public JobState jobState;
-        public DateTime submitTime;
-        public DateTime restoreTime;
-
-        public string jobName;
-        public string documentName;
-
-        public string tenantUserId;
-        public string orientation;
-        public string compression;
-
-        public int? pageCount;
-        public int? copies;
-        public PaperSize? paperSize;
-        public bool? duplex;
-        public bool? color;
-
-        public JobPDL pdl;
-
-        /// <summary>
-        /// mode defaults to LATER, and workstationIds starts empty rather than null.
-        /// </summary>
-        public JobInfo()
+        public static void WriteJobData(JobData jd)
         {
-            mode = ModeType.LATER;
-            workstationIds = new List<string>();
+            // FileMode.Create truncates an existing file, so the record is replaced in full.
+            // GetBytes writes UTF-8 without a BOM.
+            using (var fs = File.Open(jd.JSONfilename, FileMode.Create, FileAccess.Write))
+            {
+                byte[] filedata = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jd));
+                fs.Write(filedata, 0, filedata.Length);
+            }
         }
-    }
 
-    public class TrackingInfo
-    {
-        public string printerId;
-        public DateTime printTime;
-        public int? pageCount;
-        public int? copies;
-        public PaperSize? paperSize;
-        public bool? duplex;
-        public bool? color;
-        public PageCountStatus? pageCountStatus;
-        public PrintJobStatus printJobStatus;
-        public ModeType mode;
-
-        public TrackingInfo()
+        public static JobData ReadJobData(string filepath)
         {
-            mode = ModeType.LATER;
-        }
-    }
+            JobData jd = null;
+            string json = null;
+            try
+            {
+                json = File.ReadAllText(filepath);
+                jd = JsonConvert.DeserializeObject<JobData>(json);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("JobManager: Read JobData Error: {0}", json);
+                Log.Error("JobManager: Read JobData Exception", ex);
+            }
 
-    public class JobData
-    {
-        /// <summary>
-        /// AllowNull: the key must be present in the JSON but may be null. If the key is missing,
-        /// deserialization throws.
-        /// </summary>
-        [JsonProperty(Required = Required.AllowNull)]
-        public string JobID { get; set; }
-
-        [JsonProperty(Required = Required.AllowNull)]
-        public string JobTrkID { get; set; }
-
-        [JsonProperty(Required = Required.AllowNull)]
-        public string PrinterID { get; set; }
-
-        /// <summary>
-        /// Always: the key must be present and non-null, or deserialization throws, and ReadJobData
-        /// then deletes the file.
-        /// </summary>
-        [JsonProperty(Required = Required.Always)]
-        public string PrinterSignID { get; set; }
-
-        [JsonProperty(Required = Required.Always)]
-        public string JSONfilename { get; set; }
-
-        [JsonProperty(Required = Required.Always)]
-        public string jobLocation { get; set; }
-
-        /// <summary>
-        /// This has no Required setting, so it keeps string.Empty when the key is absent.
-        /// </summary>
-        public String unpackedJobLocation { get; set; }
-
-        [JsonProperty(Required = Required.Always)]
-        public JobInfo jobinfo { get; set; }
-
-        [JsonProperty(Required = Required.Always)]
-        public TrackingInfo trackinfo { get; set; }
-
-        [JsonProperty(Required = Required.Always)]
-        public PrintJobStatus jobStatus { get; set; }
-        
-        /// <summary>
-        /// Presetting trackinfo does not satisfy Required.Always on read; the JSON must still carry
-        /// it.
-        /// </summary>
-        public JobData()
-        {
-            unpackedJobLocation = string.Empty;
-            serverActions = new List<JobServerActions>();
-            trackinfo = new TrackingInfo();
+            // A read error, a parse error or a file holding just "null" all lead here. The file is
+            // deleted and the caller gets null. json is still null if the read itself failed.
+            if (jd == null)
+            {
+                Log.Error("JobManager: Read JobData Error: {0}, path: {1}", json, filepath);
+                File.Delete(filepath);
+            }
+            return jd;
         }
 
         /// <summary>
-        /// These public fields are serialized along with the properties.
+        /// Returns the href of the first link under the relation whose key equals refType (ordinal,
+        /// case-sensitive). Returns an empty string when no key matches.
         /// </summary>
-        public JobServerState serverState;
-        public List<JobServerActions> serverActions;
-        public bool isDuplicate;
-        public bool remove;
+        public static string getReference(string JSON, string refType)
+        {
+            var jsonParser = new HalJsonParser();
+            RootResourceObject rob = (RootResourceObject)jsonParser
+                    .ParseResource(JSON);
+
+            foreach (KeyValuePair<string, IEnumerable<LinkObject>> kv in rob.Links)
+            {
+                string key = kv.Key;
+                KeyValuePair<string, IEnumerable<LinkObject>> match = kv;
+                Uri u;
+                using (IEnumerator<LinkObject> e = match.Value.GetEnumerator())
+                {
+                    e.MoveNext();
+                    u = e.Current.Href;
+                }
+                if (key.Equals(refType))
+                {
+                    return u.ToString();
+                }
+            }
+            return string.Empty;
+        }
     }
 }
