@@ -107,14 +107,14 @@ namespace DeviceManagement
             Dictionary<string, snmpData> tempResults = new Dictionary<string, snmpData>();
             string[] result = null;
             string getID = oid.Value;
-            string zzz;
+            string derivedValue;
 
             // do arithmetics on a collected data
             if (oid.Value.IndexOfAny(operators, 0) > 0)
             {
-                zzz = doMath(cmds, oid);
+                derivedValue = doMath(cmds, oid);
                 snmpData S = new snmpData();
-                S.objString = zzz;
+                S.objString = derivedValue;
                 S.objBytes = new byte[0];
                 S.objType = SnmpType.OctetString;
                 // Derived values are stored as OctetString with no raw bytes, so a later :x
@@ -126,9 +126,9 @@ namespace DeviceManagement
             // do double-or on previously collected data
             if (oid.Value.IndexOfAny(or, 0) > 0)
             {
-                zzz = doLogic(cmds, oid);
+                derivedValue = doLogic(cmds, oid);
                 snmpData S = new snmpData();
-                S.objString = zzz;
+                S.objString = derivedValue;
                 S.objBytes = new byte[0];
                 S.objType = SnmpType.OctetString;
                 tempResults[oid.Value] = S;
@@ -144,11 +144,11 @@ namespace DeviceManagement
 
                 if ((result.Count() > 1) && (result[1].Length == 2) && result[1].ToLower().Contains('f') && (cmds.ContainsKey(result[0])) && (cmds[result[0]].Count > 0))
                 {
-                    zzz = doFunction(result[1], cmds[result[0]].First().Value);
-                    if (zzz != null)
+                    derivedValue = doFunction(result[1], cmds[result[0]].First().Value);
+                    if (derivedValue != null)
                     {
                         snmpData S = new snmpData();
-                        S.objString = zzz;
+                        S.objString = derivedValue;
                         S.objBytes = new byte[0];
                         S.objType = SnmpType.OctetString;
                         tempResults[oid.Value] = S;
@@ -318,15 +318,14 @@ namespace DeviceManagement
                     default:
                         if (oid.Value.IndexOfAny(operators, 0) > 0)
                         {
-                            string zzz = doMath(cmds, oid);
-                            Results[oid.Key] = zzz;
+                            Results[oid.Key] = doMath(cmds, oid);
                         }
                         else
                         {
                             if (oid.Value.IndexOfAny(or, 0) > 0)
                             {
-                                string zzz = doLogic(cmds, oid);
-                                Results[oid.Key] = zzz;
+                                Results[oid.Key] = doLogic(cmds, oid);
+
                             }
                             else
                             {
@@ -361,33 +360,33 @@ namespace DeviceManagement
                                     if (oid.Value.Contains('$'))
                                     {
                                         // got an internal reference
-                                        bool doX = false;
+                                        bool asHex = false;
                                         // The :x suffix returns the first value's encoded bytes as
                                         // hex. A two-character suffix containing 'f' runs
                                         // doFunction. Any other suffix returns the plain string.
-                                        bool doF = false;
-                                        string[] KK = oid.Value.Split(colon);
-                                        if (KK.Count() > 1)
+                                        bool applyFunction = false;
+                                        string[] refParts = oid.Value.Split(colon);
+                                        if (refParts.Count() > 1)
                                         {
-                                            if (KK[1].ToLower().Equals("x"))
-                                                doX = true;
-                                            if ((KK[1].Length == 2) && (KK[1].ToLower().Contains('f')))
-                                                doF = true;
+                                            if (refParts[1].ToLower().Equals("x"))
+                                                asHex = true;
+                                            if ((refParts[1].Length == 2) && (refParts[1].ToLower().Contains('f')))
+                                                applyFunction = true;
                                         }
 
-                                        if (cmds.ContainsKey(KK[0])  &&  cmds[KK[0]].Count > 0)
+                                        if (cmds.ContainsKey(refParts[0])  &&  cmds[refParts[0]].Count > 0)
                                         {
-                                            if (doX)
+                                            if (asHex)
                                             {
-                                                Results[oid.Key] = makeHex(cmds[KK[0]].First().Value);
+                                                Results[oid.Key] = makeHex(cmds[refParts[0]].First().Value);
                                             }
                                             else
-                                                if (doF)
+                                                if (applyFunction)
                                                 {
-                                                    Results[oid.Key] = doFunction(KK[1], cmds[KK[0]].First().Value);
+                                                    Results[oid.Key] = doFunction(refParts[1], cmds[refParts[0]].First().Value);
                                                 }
                                                 else
-                                                    Results[oid.Key] = cmds[KK[0]].First().Value.objString;
+                                                    Results[oid.Key] = cmds[refParts[0]].First().Value.objString;
                                         }
                                         else
                                         {
@@ -542,8 +541,8 @@ namespace DeviceManagement
                 {
                     if ((cmds.ContainsKey(str) == true) && (cmds[str].Values.Count > 0))
                     {
-                        KeyValuePair<string, snmpData> KK = cmds[str].First();
-                        string strValue = KK.Value.objString;
+                        KeyValuePair<string, snmpData> firstEntry = cmds[str].First();
+                        string strValue = firstEntry.Value.objString;
                         // A missing reference, or a value that does not parse as int, counts as 0.
                         // A counter above 2147483647 therefore becomes 0.
                         if (int.TryParse(strValue, out operand[opIndex]) == false)
@@ -606,8 +605,8 @@ namespace DeviceManagement
                 string str = item.TrimStart(space).TrimEnd(space);
                 if ((cmds.ContainsKey(str) == true) && (cmds[str].Values.Count > 0))
                 {
-                    KeyValuePair<string, snmpData> KK = cmds[str].First();
-                    return KK.Value.objString;
+                    return cmds[str].First().Value.objString;
+
                 }
             }
             return string.Empty;
