@@ -474,13 +474,13 @@ namespace DorbeDex
 
         private static Boolean ConfigChanged()
         {
-            SendMessage(-1, (int)UItasks.ConfigurationChanged, null);
+            SendMessage(CompCommServer.ALLClients, (int)UItasks.ConfigurationChanged, null);
             return true;
         }
         private static Boolean PrintersChanged()
         {
-            SendMessage(-1, (int)UItasks.PrintersChanged, null);
-            SendMessage(-1, (int)UItasks.repopulateQueues, networkIds());
+            SendMessage(CompCommServer.ALLClients, (int)UItasks.PrintersChanged, null);
+            SendMessage(CompCommServer.ALLClients, (int)UItasks.repopulateQueues, networkIds());
             return true;
         }
 
@@ -616,7 +616,7 @@ namespace DorbeDex
             // Check for login response from UI
             WebSrv.AuthEvent += LoginResponse;
             // the UIs learn when the cloud goes offline and comes back
-            ServerComm.OnlineChanged = online => SendMessage(-1, (int)UItasks.StateUpdated, cloudState());
+            ServerComm.OnlineChanged = online => SendMessage(CompCommServer.ALLClients, (int)UItasks.StateUpdated, cloudState());
 
             PixAuthHandler.AuthHandlerInit();
 
@@ -822,7 +822,7 @@ namespace DorbeDex
                         case StartUpEvent.StartUpEventID.Stopping:
                             loop = false;
 
-                            SendMessage(-1, (int)UItasks.Quit, null);
+                            SendMessage(CompCommServer.ALLClients, (int)UItasks.Quit, null);
                             Thread.Sleep(500);
 
                             if (_CompCommServer != null) { _CompCommServer.Stop(); }

@@ -1222,7 +1222,7 @@ namespace TaskManagement
         private string makeLogZip()
         {
             String loopMark = "****************** logs uploaded *******************";
-            _SendMessage (-1, 30, Encoding.UTF8.GetBytes(loopMark));
+            _SendMessage (CompCommServer.ALLClients, (int)UICommunication.UIComm.UItasks.SwapLogFiles, Encoding.UTF8.GetBytes(loopMark));
             SimpleLog.Log.Rotate(loopMark);
 
             string tmpDir = Path.Combine(Path.GetTempPath(), "Torrario-Logs");
