@@ -2100,7 +2100,7 @@ namespace PixParser
             var list = new byte[][]{ b0, b1, b2, b3 };
 
             // If color is determined already, there is no need to search again
-            if ((pData.Color_scol == DS.colorT.COLOR_UNKNOWN) || (pData.Color_scol == 0))
+            if ((pData.Color_scol == DS.colorT.COLOR_UNKNOWN) || (pData.Color_scol == DS.colorT.COLOR_BW))
             {
                 UInt32 n = pData.PSfifoP;
                 UInt32 k = (n + 1) % 1000;

@@ -576,13 +576,13 @@ namespace PrinterInstaller
             {
                 // WMI is Windows only; elsewhere the spooler's own port monitor makes the same raw port
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                    return Winspool.AddTCPPort(portName, ipAddr, 9100) == 0;
+                    return Winspool.AddTCPPort(portName, ipAddr, DefaultValues.printPort) == 0;
                 ManagementClass portObj = new ManagementClass("Win32_TCPIPPrinterPort");
                 ManagementObject mo = portObj.CreateInstance();
 
                 mo["Name"] = portName;
                 mo["HostAddress"] = ipAddr;
-                mo["PortNumber"] = 9100;
+                mo["PortNumber"] = DefaultValues.printPort;
                 mo["Protocol"] = 1;              // Use raw port for smart devices
                 mo["SNMPCommunity"] = "public";
                 mo["SNMPEnabled"] = false;

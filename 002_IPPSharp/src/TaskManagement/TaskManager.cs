@@ -741,8 +741,8 @@ namespace TaskManagement
                                     if (!string.IsNullOrEmpty(dev.ipAddress))
                                         dev.ipAddress = dev.ipAddress.Replace('/', '\\');       // Handle "wrong" hostnames with // instead of \\
 
-                                    int printPort = 9100;
-                                    int port = 161;
+                                    int printPort = DefaultValues.printPort;
+                                    int port = DefaultValues.snmpPort;
                                     int retries = 1;
                                     string printerIP = string.Empty;
                                     string vendor = string.Empty;
@@ -922,7 +922,7 @@ namespace TaskManagement
                                 dev = JsonConvert.DeserializeObject<argsGetDeviceStatus_V2>(task.args);
                                 if (dev != null)
                                 {
-                                    int port = 161;
+                                    int port = DefaultValues.snmpPort;
                                     int retries = 1;
                                     string vendor = string.Empty;
                                     bool mono = false;

@@ -1630,7 +1630,7 @@ namespace Windowsspool
                 // Flags 0x0004 | 0x0001 are UPDP_CHECK_DRIVERSTORE and UPDP_SILENT_UPLOAD. On
                 // success pNewInfPath2 receives the driver-store copy of the INF, which is then
                 // used for the install.
-                cc2 = Natives.UploadPrinterDriverPackageW(null, infpath, null, (uint)(0x0004 + 0x0001), IntPtr.Zero, pNewInfPath2, pcchInfPath);
+                cc2 = Natives.UploadPrinterDriverPackageW(null, infpath, null, (uint)(UPDP_CHECK_DRIVERSTORE | UPDP_SILENT_UPLOAD), IntPtr.Zero, pNewInfPath2, pcchInfPath);
 
                 SimpleLog.Log.Debug("UploadPrinterDriver: cc = {0}", cc2);
                 installInfPath = Marshal.PtrToStringUni(pNewInfPath2);

@@ -512,7 +512,7 @@ namespace ZalnoNix
                         SimpleLog.Log.Debug("Testing SNMP IP: {0}, inst: {1}", _ip, this.instances);
                                 // SNMP on port 161 with a 2000 ms timeout and 2 retries; a device
                                 // that answers only on other settings is missed.
-                                DeviceQuery _snmp = new DeviceQuery(target, String.Empty, false, 161, 2000, 2);
+                                DeviceQuery _snmp = new DeviceQuery(target, String.Empty, false, DefaultValues.snmpPort, 2000, 2);
                                 
                                 var snmpExists = _snmp.doDeviceQuery("ISPRINTER");
                                 // Devices that say they are not printers are skipped, so they
