@@ -383,7 +383,7 @@ namespace IPPSharp
                 // The id is copied before the increment below, so "job-id" and "job-uri" use the
                 // same number. With nextJobId 5 the job gets 5, its uri is the template filled
                 // with 5, and the next job gets 6.
-                jobid = Convert.ToInt32(nextJobId);
+                jobid = nextJobId;
                 jobattrs.Attributes.Add(new IPPAttribute("job-id", nextJobId++));
                 jobattrs.Attributes.Add(new IPPAttribute("job-uri", String.Format(config.printerjobURItemplate, jobid)));
                 // Reported as processing right away; nothing here tracks the job state afterwards.

@@ -290,8 +290,7 @@ namespace IPPSharp
             mem.Write(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)Status)), 0, 2);
             WriteRequestID(mem);
             WriteAttributes(mem);
-            Byte[] buf = mem.ToArray();
-            return buf;
+            return mem.ToArray();
         }
     }
 
@@ -302,10 +301,8 @@ namespace IPPSharp
 
         public IPPRequest generateIPPRequest()
         {
-            IPPRequest newRequest = new IPPRequest();
+            return new IPPRequest();
 
-
-            return newRequest;
 
 
         }

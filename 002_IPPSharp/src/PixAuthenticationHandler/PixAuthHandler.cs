@@ -144,16 +144,16 @@ namespace PixAuthenticationHandler
         static private string makeMD5(string token, string name) {
             byte[] hash1, hash2;
             using (MD5 md5 = MD5.Create()) {
-                hash1 = md5.ComputeHash(UTF8Encoding.UTF8.GetBytes((string)token));
+                hash1 = md5.ComputeHash(UTF8Encoding.UTF8.GetBytes(token));
             }
             using (MD5 md5 = MD5.Create()) {
-                hash2 = md5.ComputeHash(UTF8Encoding.UTF8.GetBytes((string)name));
+                hash2 = md5.ComputeHash(UTF8Encoding.UTF8.GetBytes(name));
             }
 
             // Joins the two 16-byte digests into 32 bytes before the final hash.
             byte[] hash3 = hash1.Concat(hash2).ToArray();
             using (MD5 md5 = MD5.Create()) {
-                hash3 = md5.ComputeHash((byte[])hash3);
+                hash3 = md5.ComputeHash(hash3);
             }
 
             StringBuilder sBuilder = new StringBuilder();

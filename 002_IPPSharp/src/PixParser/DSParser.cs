@@ -503,8 +503,8 @@ namespace PixParser
                 }
             } while (pData.WriteP == pData.ReadP && pData.state == DS.stateT.PARSER_RUN);
 
-            byte ch = pData.FiFo[pData.ReadP];
-            return ch;
+            return pData.FiFo[pData.ReadP];
+
         }
 
         private DS.paperT FindPaperByName(byte[] PaperName)

@@ -480,7 +480,7 @@ namespace TaskManagement
             if (cc != DefaultValues.ErrorCodes.OK)
             {
                 url = string.Format(DefaultValues.TaskErrorURL, task.taskId);
-                ServerComm.ErrorContent ec = new ServerComm.ErrorContent("TaskService", HttpStatusCode.BadRequest, cc, ((DefaultValues.ErrorCodes)cc).ToString());
+                ServerComm.ErrorContent ec = new ServerComm.ErrorContent("TaskService", HttpStatusCode.BadRequest, cc, cc.ToString());
                 json = ec.makeJSON();
             }
             else
@@ -622,7 +622,7 @@ namespace TaskManagement
                         case "PROXY_START":
                             {
                                 argsStartProxy strt = null;
-                                strt = JsonConvert.DeserializeObject<argsStartProxy>(task.args.ToString());
+                                strt = JsonConvert.DeserializeObject<argsStartProxy>(task.args);
                                 if (strt != null)
                                 {
                                     cc = _Proxy.startProxy(strt.proxyEndpoint, task.taskId, proxyResult);

@@ -488,7 +488,7 @@ namespace ZalnoNix
             SimpleLog.Log.Info("Probe: TestingDevices for SNMP: {0}", snmpTotal.ToString());
             for (int j = 0; j < snmpTotal; j++)
             {
-                string ip = (string)IPs[j];
+                string ip = IPs[j];
                 if (taskProgress != null && (j % s1 == 0))
                 {
                     taskProgress(this.taskID, "IDENTIFY_DEVICES", j + 1, snmpTotal);
