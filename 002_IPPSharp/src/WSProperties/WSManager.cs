@@ -434,25 +434,25 @@ namespace WSProperties
             // networkValues.
             if (coll.GetType() == typeof(System.Net.NetworkInformation.IPAddressCollection))
             {
-                var ipv4 = ((System.Net.NetworkInformation.IPAddressCollection)coll).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
-                if (ipv4 != null) IPv4 = ipv4.ToList();
-                ipv4 = ((System.Net.NetworkInformation.IPAddressCollection)coll).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
-                if (ipv4 != null) IPv6 = ipv4.ToList();
+                var matches = ((System.Net.NetworkInformation.IPAddressCollection)coll).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                if (matches != null) IPv4 = matches.ToList();
+                matches = ((System.Net.NetworkInformation.IPAddressCollection)coll).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
+                if (matches != null) IPv6 = matches.ToList();
             }
             if (coll.GetType() == typeof(System.Net.NetworkInformation.GatewayIPAddressInformationCollection))
             {
-                var gtwv4 = ((System.Net.NetworkInformation.GatewayIPAddressInformationCollection)coll).Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
-                if (gtwv4 != null)
+                var gateways = ((System.Net.NetworkInformation.GatewayIPAddressInformationCollection)coll).Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                if (gateways != null)
                 {
-                    foreach (var gtw in gtwv4)
+                    foreach (var gtw in gateways)
                     {
                         IPv4.Add(gtw.Address);
                     }
                 }
-                gtwv4 = ((System.Net.NetworkInformation.GatewayIPAddressInformationCollection)coll).Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
-                if (gtwv4 != null)
+                gateways = ((System.Net.NetworkInformation.GatewayIPAddressInformationCollection)coll).Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6);
+                if (gateways != null)
                 {
-                    foreach (var gtw in gtwv4)
+                    foreach (var gtw in gateways)
                     {
                         IPv6.Add(gtw.Address);
                     }
@@ -808,7 +808,7 @@ namespace WSProperties
         private void SendWSNotification(WSEvent evt)
         {
             ServerCommunication.ServerComm.srvResponse srvRsp = null;
-            string jLD = string.Empty;
+            string patchJson = string.Empty;
 
             lock (_data)
             {
@@ -843,13 +843,13 @@ namespace WSProperties
                 _data.clientVersion = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location).ProductVersion;
                 if (!string.IsNullOrEmpty(DefaultValues.WSId))
                 {
-                    jLD = WSData.WSDataPatchJSON(_data);
+                    patchJson = WSData.WSDataPatchJSON(_data);
                 }
             }
             if (!string.IsNullOrEmpty(DefaultValues.WSId))
             {
                 Log.Info("WSManager: Update WS resource: newConfig: {0}, onNetwork: {1}", evt.newIPConfig, _data.onTenantNetwork);
-                srvRsp = ServerCommunication.ServerComm.srvComm(DefaultValues.WSId, false, false, string.Empty, jLD, true, "PATCH", false);
+                srvRsp = ServerCommunication.ServerComm.srvComm(DefaultValues.WSId, false, false, string.Empty, patchJson, true, "PATCH", false);
                 switch (srvRsp.StatusCode)
                 {
                     case HttpStatusCode.OK:
@@ -909,7 +909,7 @@ namespace WSProperties
                             break;
                         }
                         // Try update WS again
-                        srvRsp = ServerCommunication.ServerComm.srvComm(DefaultValues.WSId, false, false, string.Empty, jLD, true, "PATCH", false);
+                        srvRsp = ServerCommunication.ServerComm.srvComm(DefaultValues.WSId, false, false, string.Empty, patchJson, true, "PATCH", false);
                         break;
                 }
             }

@@ -470,10 +470,10 @@ namespace WebServerService {
                     state = (string)tmp.Value;
                 }
 
-                if (sw != null) {
-                    if (sw.GetInvocationList().Length > 0) {
+                if (authEventHandlers != null) {
+                    if (authEventHandlers.GetInvocationList().Length > 0) {
                         AuthEventArgs e = new AuthEventArgs(code, state,String.IsNullOrEmpty(state) ?Environment.UserName : state);
-                        sw.Invoke(this, e);
+                        authEventHandlers.Invoke(this, e);
                     }
                 }
                 rsp.Status = HttpStatusCode.OK;
@@ -481,26 +481,26 @@ namespace WebServerService {
         }
 
         public delegate void AuthEventHandler(object sender, AuthEventArgs e);
-        private static AuthEventHandler sw;
+        private static AuthEventHandler authEventHandlers;
         public static event AuthEventHandler AuthEvent {
             add {
                 AuthEventHandler original;
                 AuthEventHandler knownValue;
                 do {
-                    original = sw;
+                    original = authEventHandlers;
                     AuthEventHandler newValue = (AuthEventHandler)Delegate.Combine(original, value);
 
-                    knownValue = System.Threading.Interlocked.CompareExchange<AuthEventHandler>(ref sw, newValue, original);
+                    knownValue = System.Threading.Interlocked.CompareExchange<AuthEventHandler>(ref authEventHandlers, newValue, original);
                 } while (original != knownValue);
             }
             remove {
                 AuthEventHandler original;
                 AuthEventHandler knownValue;
                 do {
-                    original = sw;
+                    original = authEventHandlers;
                     AuthEventHandler newValue = (AuthEventHandler)Delegate.Remove(original, value);
 
-                    knownValue = System.Threading.Interlocked.CompareExchange<AuthEventHandler>(ref sw, newValue, original);
+                    knownValue = System.Threading.Interlocked.CompareExchange<AuthEventHandler>(ref authEventHandlers, newValue, original);
                 } while (original != knownValue);
             }
         }

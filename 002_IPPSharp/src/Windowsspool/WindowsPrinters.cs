@@ -216,9 +216,9 @@ namespace Windowsspool
             // FIND registry HKLM/SYSTEM/CurrentControlSet/Control/Print/Printers/(printer name)
             // QueueInstanceId
 
-            string PharseA = string.Format(@"SYSTEM\CurrentControlSet\Control\Print\Printers\{0}", prtName);
+            string regKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Control\Print\Printers\{0}", prtName);
 
-            RegistryKey keyA = Registry.LocalMachine.OpenSubKey(PharseA, false);
+            RegistryKey keyA = Registry.LocalMachine.OpenSubKey(regKeyPath, false);
             if (keyA == null)
             {
                 return ipAdress;
@@ -234,8 +234,8 @@ namespace Windowsspool
             // FIND registry HKLM/SYSTEM/CurrentControlSet/Enum/SWD/PRINTENUM/(QueueInstanceId)
             // ContainerID
 
-            PharseA = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\PRINTENUM\{0}", queueInstanceId);
-            keyA = Registry.LocalMachine.OpenSubKey(PharseA, false);
+            regKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\PRINTENUM\{0}", queueInstanceId);
+            keyA = Registry.LocalMachine.OpenSubKey(regKeyPath, false);
             if (keyA == null)
             {
                 return ipAdress;
@@ -254,13 +254,13 @@ namespace Windowsspool
 
             string uuid = string.Format("urn:uuid:{0}", containerId.Substring(1, containerId.Length - 2));
             string uuidFormat2 = string.Format("uuid:{0}", containerId.Substring(1, containerId.Length - 2));
-            PharseA = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\DAFWSDProvider\{0}", uuid);
-            keyA = Registry.LocalMachine.OpenSubKey(PharseA, false);
+            regKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\DAFWSDProvider\{0}", uuid);
+            keyA = Registry.LocalMachine.OpenSubKey(regKeyPath, false);
             // The device key is tried first with the "urn:uuid:" prefix, then with "uuid:".
             if (keyA == null)
             {
-                PharseA = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\DAFWSDProvider\{0}", uuidFormat2);
-                keyA = Registry.LocalMachine.OpenSubKey(PharseA, false);
+                regKeyPath = string.Format(@"SYSTEM\CurrentControlSet\Enum\SWD\DAFWSDProvider\{0}", uuidFormat2);
+                keyA = Registry.LocalMachine.OpenSubKey(regKeyPath, false);
             }
             if (keyA == null)
             {

@@ -923,8 +923,8 @@ namespace Windowsspool
             string retVal = string.Empty;
             // 1000 is a byte count; at two bytes per UTF-16 character it leaves room for 499
             // characters plus the terminator.
-            const int cchBuf = 1000;
-            IntPtr pszBuf = Marshal.AllocHGlobal(cchBuf);
+            const int cbBuf = 1000;
+            IntPtr pszBuf = Marshal.AllocHGlobal(cbBuf);
 
             try
             {
@@ -933,7 +933,7 @@ namespace Windowsspool
 
                 // Asks the port monitor for the port's IP address. On failure, or if the open
                 // throws, the method returns an empty string.
-                bool result = Natives.XcvDataW(hPrinter, "IPAddress", IntPtr.Zero, 0, pszBuf, cchBuf, out pcbNeeded, out pdwStatus);
+                bool result = Natives.XcvDataW(hPrinter, "IPAddress", IntPtr.Zero, 0, pszBuf, cbBuf, out pcbNeeded, out pdwStatus);
                 if (result)
                 {
                     retVal = Marshal.PtrToStringUni(pszBuf);
@@ -2515,7 +2515,7 @@ namespace Windowsspool
 
                 if (pInfo.pDevMode != IntPtr.Zero)
                 {
-                    uint UpdatePrinter;
+                    uint lastError;
 
                     newDevMode = (DEVMODEW)Marshal.PtrToStructure(pInfo.pDevMode, typeof(Winspool.DEVMODEW));
 
@@ -2542,8 +2542,8 @@ namespace Windowsspool
                     // and the method can still return true.
                     if (!Natives.SetPrinterW(ptrHandle, 2, ptrPrinterInfo, 0))
                     {
-                        UpdatePrinter = Natives.GetLastError();
-                        SimpleLog.Log.Debug("SetDEVMODE: Error: {0}", UpdatePrinter);
+                        lastError = Natives.GetLastError();
+                        SimpleLog.Log.Debug("SetDEVMODE: Error: {0}", lastError);
                     }
                     
                 }
