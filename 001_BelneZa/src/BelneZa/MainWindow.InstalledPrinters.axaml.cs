@@ -10,9 +10,9 @@ namespace BelneZa;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_5
+    private partial class InstalledPrinterItem
     {
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // The lookup yields null when no service provider or name scope is supplied. The
             // "OwnerWindow" element-name bindings below depend on this scope.
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The item template of the installation results: one entry built by XamlClosure_5.Build_2,
+    /// The item template of the installation results: one entry built by InstalledPrinterItem.Build,
     /// whose "OwnerWindow" bindings find this window in the window's name scope.
     /// </summary>
     private FuncDataTemplate<ObservablePrinterListItem> CreateInstalledPrinterTemplate()
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         {
             var services = new System.ComponentModel.Design.ServiceContainer();
             services.AddService(typeof(INameScope), NameScope.GetNameScope(this));
-            return (Control)XamlClosure_5.Build_2(services);
+            return (Control)InstalledPrinterItem.Build(services);
         });
     }
 }
