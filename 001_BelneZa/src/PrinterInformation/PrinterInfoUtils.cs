@@ -59,11 +59,10 @@ namespace PrinterInformation
             {
                 // Only a printer already present by ID is replaced, and the replacement moves it
                 // to the end. An unknown ID is ignored.
-                var TTT = Printers.Where(p => p.ID.Equals(info.ID));
-                if (TTT.Any())
+                var matches = Printers.Where(p => p.ID.Equals(info.ID));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    Printers.Remove(temp);
+                    Printers.Remove(matches.First());
                     Printers.Add(info);
                 }
             }
@@ -75,11 +74,10 @@ namespace PrinterInformation
             {
                 // Matching is by ID only, so the passed object does not have to be the stored
                 // instance.
-                var TTT = Printers.Where(p => p.ID.Equals(info.ID));
-                if (TTT.Any())
+                var matches = Printers.Where(p => p.ID.Equals(info.ID));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    Printers.Remove(temp);
+                    Printers.Remove(matches.First());
                 }
             }
         }
@@ -89,12 +87,11 @@ namespace PrinterInformation
         {
             lock (Printers)
             {
-                var TTT = getNetworkPrts();
-                TTT = TTT.Where(p => p.signId.Equals(signID));
-                if (TTT.Any())
+                var matches = getNetworkPrts();
+                matches = matches.Where(p => p.signId.Equals(signID));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    return temp.ID;
+                    return matches.First().ID;
                 }
             }
             return null;
@@ -104,12 +101,11 @@ namespace PrinterInformation
         {
             lock (Printers)
             {
-                var TTT = getNetworkPrts();
-                TTT = TTT.Where(p => p.signId.Equals(signID));
-                if (TTT.Any())
+                var matches = getNetworkPrts();
+                matches = matches.Where(p => p.signId.Equals(signID));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    return temp;
+                    return matches.First();
                 }
             }
             return null;
@@ -120,12 +116,11 @@ namespace PrinterInformation
         {
             lock (Printers)
             {
-                var TTT = getNetworkPrts();
-                TTT = TTT.Where(p => p.ID.Contains(uri));
-                if (TTT.Any())
+                var matches = getNetworkPrts();
+                matches = matches.Where(p => p.ID.Contains(uri));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    return temp.ID;
+                    return matches.First().ID;
                 }
             }
             return null;
@@ -135,12 +130,11 @@ namespace PrinterInformation
         {
             lock (Printers)
             {
-                var TTT = getNetworkPrts();
-                TTT = TTT.Where(p => p.ID.Contains(uri));
-                if (TTT.Any())
+                var matches = getNetworkPrts();
+                matches = matches.Where(p => p.ID.Contains(uri));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    return temp;
+                    return matches.First();
                 }
             }
             return null;
@@ -150,12 +144,11 @@ namespace PrinterInformation
         {
             lock (Printers)
             {
-                var TTT = getNetworkPrts();
-                TTT = TTT.Where(p => p.ID.Equals(URL));
-                if (TTT.Any())
+                var matches = getNetworkPrts();
+                matches = matches.Where(p => p.ID.Equals(URL));
+                if (matches.Any())
                 {
-                    PrinterInfo temp = TTT.First();
-                    return temp;
+                    return matches.First();
                 }
             }
             return null;
@@ -915,7 +908,7 @@ namespace PrinterInformation
 
             // The previous list is snapshotted before Clear so the return value can report whether
             // anything changed.
-            var temp = InstallerUtils.InstallerUtilities.DeepClone(Printers);
+            var previousPrinters = InstallerUtils.InstallerUtilities.DeepClone(Printers);
 
             lock (Printers)
             {
@@ -932,9 +925,9 @@ namespace PrinterInformation
                     prt.networkID = printer.networkID;
                     // These are the default raw print port and SNMP port. Only NETWORK printers
                     // with an address overwrite them with the ports parsed from that address.
-                    prt.printPort = 9100;
+                    prt.printPort = DefaultValues.printPort;
          
-                    prt.snmpPort = 161;
+                    prt.snmpPort = DefaultValues.snmpPort;
                     prt.ipAddress = String.Empty;
                     prt.type = printer.type;
                     if (!String.IsNullOrEmpty(printer.ipAddress))
@@ -1018,7 +1011,7 @@ namespace PrinterInformation
             // The file is written before the comparison, by the client's cache (the printers and
             // queues BelneZa reads) from the same server JSON. The result is OK only if the old and new lists are equal.
             ConfigurationUtils.PrinterInfoUtils.SavePrinters(JSON);
-            return matchPrinterLists(temp, Printers);
+            return matchPrinterLists(previousPrinters, Printers);
         }
 
         public static bool LoadPrinters()
