@@ -117,7 +117,7 @@ namespace BelneZa
             var classicDesktopStyleApplicationLifetime = (Current.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)!;
             // A click does nothing when the main window already shows the first tab with no info
             // for the user.
-            if (classicDesktopStyleApplicationLifetime.MainWindow is MainWindow && Program.CurrMainWindowDataContext.SelectedTab == 0 && !Program.CurrMainWindowDataContext.StatusTab_HasInfoForUser) {
+            if (classicDesktopStyleApplicationLifetime.MainWindow is MainWindow && Program.CurrMainWindowDataContext.SelectedTab == (int)MainWindowDataContext.SelectedTabEnum.StatusTab && !Program.CurrMainWindowDataContext.StatusTab_HasInfoForUser) {
                 return;
             }
             if (classicDesktopStyleApplicationLifetime.MainWindow is MainWindow) {

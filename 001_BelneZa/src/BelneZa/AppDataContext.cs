@@ -411,7 +411,7 @@ namespace BelneZa
             {
                 // Print directly, print later, ask at every print and show notification all share
                 // UITASK_USERINFO_CHANGED and differ only in the byte payload: 0, 1, 2 and 3.
-                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)0));
+                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)UICommunication.UIComm.UserCtrlAction.SetNoPrintLater));
             }
             return true;
         }
@@ -421,7 +421,7 @@ namespace BelneZa
             SimpleLog.Log.Info("OnMenuItem: UserInfo, PrintLater");
             if (Program.IsConnectedToService())
             {
-                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)1));
+                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)UICommunication.UIComm.UserCtrlAction.SetPrintLater));
             }
             return true;
         }
@@ -431,7 +431,7 @@ namespace BelneZa
             SimpleLog.Log.Info("OnMenuItem: UserInfo, AskAtEveryPrint");
             if (Program.IsConnectedToService())
             {
-                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)2));
+                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)UICommunication.UIComm.UserCtrlAction.ToggleAskAtEveryPrint));
             }
             return true;
         }
@@ -441,7 +441,7 @@ namespace BelneZa
             SimpleLog.Log.Info("OnMenuItem: UserInfo, ShowPrintNotification");
             if (Program.IsConnectedToService())
             {
-                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)3));
+                Program.CreateUITask(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.UITASK_USERINFO_CHANGED, (byte)UICommunication.UIComm.UserCtrlAction.ToggleShowPrintNotification));
             }
             return true;
         }

@@ -70,7 +70,7 @@ namespace BelneZa
                     {
                         // Any minimized or maximized state is set back to Normal, keeping the
                         // countdown and list visible.
-                        Program.FireOnce(1, () =>
+                        Program.FireOnce((int)Program.FireOnceIDs.OnPropertyChanged, () =>
                         {
                             this.WindowState = WindowState.Normal;
                         });

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
 						SetVisibility(false);
 						
 						// If Install-Tab selected and not Finish/Cancel-Button
-						if( Program.CurrMainWindowDataContext.SelectedTab == 1 ) // Tab 1 == InstallTab
+						if( Program.CurrMainWindowDataContext.SelectedTab == (int)MainWindowDataContext.SelectedTabEnum.InstallTab )
 						{
 								// Leaving the Install tab for the Status tab only when no
 								// installation is running (printer list shown and not started) or
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
 										
 								{
 										// set back to Status-Tab
-										Program.CurrMainWindowDataContext.SelectedTab = 0; // Tab 0 == StatusTab
+										Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.StatusTab;
 								}
 						}
 				}
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
 								
 								if( Program.CurrPrinterInstallClosePopUpWindowDataContext.ResultDoNotShowAgain )
 								{
-										Program.CreateUITask(new UIEvent(UItasks.SET_RADIO_BTN_SHOW_PRINTER_INSTALL_CLOSE_DIALOG, (byte)4));
+										Program.CreateUITask(new UIEvent(UItasks.SET_RADIO_BTN_SHOW_PRINTER_INSTALL_CLOSE_DIALOG, (byte)UserCtrlAction.DismissCloseDialog));
 								}
 								
 								if( Program.CurrPrinterInstallClosePopUpWindowDataContext.ResultOpenUserManual )
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 				Program.CurrMainWindowDataContext.InstallTab_ProgressPercentage = 0;
 				
 				this.SetVisibility(false);
-				Program.CurrMainWindowDataContext.SelectedTab = 0;//set back to status tab
+				Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.StatusTab;//set back to status tab
 				// Requested after every finish, whether or not any printer was installed.
 				Program.CreateUITask(new UIEvent(UItasks.UPDATE_CREDENTIALS_USER_INFORMATION, (byte[])null));
 		}

@@ -509,7 +509,7 @@ namespace BelneZa
                                 // tab is rebuilt with the new queues.
                                 if (populated == true)
                                 {
-                                    if ((Program.CurrMainWindowDataContext.SelectedTab == 1) && (Program.CurrMainWindowDataContext.InstallTab_ShowNoPrinters == true))
+                                    if ((Program.CurrMainWindowDataContext.SelectedTab == (int)MainWindowDataContext.SelectedTabEnum.InstallTab) && (Program.CurrMainWindowDataContext.InstallTab_ShowNoPrinters == true))
                                     {
                                         EvtQ.EnqEvent(new UICommunication.UIComm.UIEvent(UICommunication.UIComm.UItasks.StartInstallQueue), false);
                                     }
@@ -739,7 +739,7 @@ namespace BelneZa
 
                         case UICommunication.UIComm.UItasks.HidePrinterInstallPage:
                             Program.CurrMainWindow.SetVisibility(false);
-                            Program.CurrMainWindowDataContext.SelectedTab = 0;
+                            Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.StatusTab;
                             // The window is hidden and reset to tab 0 locally before the service
                             // is told.
                             sendMessage(UICommunication.UIComm.UItasks.HidePrinterInstallPage);
@@ -1191,7 +1191,7 @@ namespace BelneZa
         /// </summary>
         private void ShowLoading(String informationalTextKey, String informationalTextParam)
         {
-            Program.CurrMainWindowDataContext.SelectedTab = 0;
+            Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.StatusTab;
 
             Program.CurrMainWindowDataContext.StatusTab_InformationalText_CaptionKey = informationalTextKey;
             Program.CurrMainWindowDataContext.StatusTab_InformationalText_CaptionParam = informationalTextParam;
@@ -1664,8 +1664,8 @@ namespace BelneZa
                 // The tab is rebuilt only when another tab is showing, when the printer list is
                 // open but no installation has started, or when "no printers" is shown. A running
                 // installation or a results view is left as it is, but the window is still shown.
-                if ((Program.CurrMainWindowDataContext.SelectedTab != 1) ||
-                    ((Program.CurrMainWindowDataContext.SelectedTab == 1) &&
+                if ((Program.CurrMainWindowDataContext.SelectedTab != (int)MainWindowDataContext.SelectedTabEnum.InstallTab) ||
+                    ((Program.CurrMainWindowDataContext.SelectedTab == (int)MainWindowDataContext.SelectedTabEnum.InstallTab) &&
                      ((Program.CurrMainWindowDataContext.InstallTab_ShowPrinterList && (Program.CurrMainWindowDataContext.InstallTab_IsInstallationStarted == false)) ||
                       (Program.CurrMainWindowDataContext.InstallTab_ShowNoPrinters == true)
                      )
@@ -1738,7 +1738,7 @@ namespace BelneZa
                         Program.CurrMainWindow.InstallTab_SearchTextBox.Text = "";
                     }
 
-                    Program.CurrMainWindowDataContext.SelectedTab = 1;
+                    Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.InstallTab;
                 }
 
                 Program.CurrMainWindow.SetVisibility(true);
@@ -1752,7 +1752,7 @@ namespace BelneZa
                 Program.CurrMainWindowDataContext.InstallTab_ProgressPercentage = prog.StatusValue;
 
                 // Set to installation page
-                Program.CurrMainWindowDataContext.SelectedTab = 1;
+                Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.InstallTab;
                 Program.CurrMainWindowDataContext.InstallTab_ShowNoPrinters = false;
                 Program.CurrMainWindowDataContext.InstallTab_ShowPrinterList = true;
                 Program.CurrMainWindowDataContext.InstallTab_IsInstallationStarted = true;
@@ -1767,7 +1767,7 @@ namespace BelneZa
             Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
             {
                 // Set to installation page
-                Program.CurrMainWindowDataContext.SelectedTab = 1;
+                Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.InstallTab;
                 Program.CurrMainWindowDataContext.InstallTab_ShowNoPrinters = false;
                 Program.CurrMainWindowDataContext.InstallTab_ShowPrinterList = false;
                 Program.CurrMainWindowDataContext.InstallTab_IsInstallationStarted = false;
@@ -1805,7 +1805,7 @@ namespace BelneZa
             Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
             {
                 // Change view to driver configuration progress
-                Program.CurrMainWindowDataContext.SelectedTab = 2;
+                Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.DriverConfigTab;
 
                 Program.CurrMainWindowDataContext.DriverConfigurationTab_Header = CaptionInformation.LanguageManager.GetTranslation("CONFIGURATION_STARTED");
                 Program.CurrMainWindowDataContext.DriverConfigurationTab_Step1_Text = CaptionInformation.LanguageManager.GetTranslation("DOWNLOADING_DRIVER");
@@ -1847,7 +1847,7 @@ namespace BelneZa
                                 // Return back to original page
                                 Program.CurrMainWindow.SetVisibility(false);
                                 Program.CurrMainWindowDataContext.DriverConfigurationTab_CurrentStep = 0;
-                                Program.CurrMainWindowDataContext.SelectedTab = 0;
+                                Program.CurrMainWindowDataContext.SelectedTab = (int)MainWindowDataContext.SelectedTabEnum.StatusTab;
                             });
                         });
                         break;

@@ -275,7 +275,7 @@ namespace WindowsUI
 
             switch (btn) {
                 case buttonType.cancel:
-                    PixWindowsClient.sendMessage(34, null);
+                    PixWindowsClient.sendMessage((int)UItasks.InstallCancel, null);
                     btnInstall.Enabled = false;
                     btn = buttonType.add;
                     break;
@@ -303,7 +303,7 @@ namespace WindowsUI
                     // The request carries the selected printers as UTF-8 JSON of the
                     // PrinterDetails array.
                     var json = JsonConvert.SerializeObject(prts);
-                    PixWindowsClient.sendMessage(32, Encoding.UTF8.GetBytes(json));
+                    PixWindowsClient.sendMessage((int)UItasks.BeginInstall, Encoding.UTF8.GetBytes(json));
                     break;
                 }
                 case buttonType.installDone: {
