@@ -480,8 +480,8 @@ namespace BelneZa
                             break;
 
                         case UICommunication.UIComm.UItasks.StateUpdated:
-                            state = (stateManager.stateValue)stateManager.getState(evt.data);
-                            stateValues = (int)stateManager.getStateValues(evt.data);
+                            state = stateManager.getState(evt.data);
+                            stateValues = stateManager.getStateValues(evt.data);
                             SimpleLog.Log.Debug("setClientState: state = {0}, stateValues = {1}", state, stateValues);
 
                             if (stateValues < 0)

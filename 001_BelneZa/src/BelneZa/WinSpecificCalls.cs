@@ -293,7 +293,7 @@ public void StartInAllSessions() {
         foreach ( int sess in sessions ) {
             // The own session is skipped. Only sessions with a logged-in user get a new instance,
             // one launch per session.
-            if ( (int) sess != sessionID ) {
+            if ( sess != sessionID ) {
                 //
                 // Get the current process path and with it the current installation directory
                 //

@@ -86,8 +86,8 @@ namespace CompCommunication
 				certData = cert.Export( X509ContentType.Pfx,"" );
 			}
 			{
-				X509Certificate2 cert2 = new X509Certificate2( certData, "" );
-				return cert2;
+				return new X509Certificate2( certData, "" );
+
 			}
 		}
 

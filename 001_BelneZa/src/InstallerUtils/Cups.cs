@@ -90,8 +90,8 @@ namespace InstallerUtils
             {
                 if (cupsPrts.ContainsKey(ID))
                 {
-                    var updateRequired = cupsPrts.Remove(ID);
-                    return updateRequired;
+                    return cupsPrts.Remove(ID);
+
                 }
             }
             return false;

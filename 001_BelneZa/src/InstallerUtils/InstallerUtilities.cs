@@ -280,8 +280,8 @@ namespace InstallerUtils
                 // inffile is a search pattern, so wildcards in it match too.
                 foreach (var _filepath in Directory.GetFiles(dir, inffile))
                 {
-                    string root = dir;
-                    return root;
+                    return dir;
+
                 }
             }
             catch (Exception ex)
