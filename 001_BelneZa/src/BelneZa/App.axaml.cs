@@ -51,12 +51,12 @@ namespace BelneZa
 
         private void OnAltMenuKeyPressed()
         {
-            bool flag = Program.IsConnectedToService();
-            Program.CurrAppDataContext.IsVisibleSeparator7 = flag;
-            Program.CurrAppDataContext.IsVisibleDiagnostics = flag;
+            bool isConnected = Program.IsConnectedToService();
+            Program.CurrAppDataContext.IsVisibleSeparator7 = isConnected;
+            Program.CurrAppDataContext.IsVisibleDiagnostics = isConnected;
             // The uninstall item is only shown on macOS, so on Windows this line always leaves it
             // hidden.
-            Program.CurrAppDataContext.IsVisibleUninstall = (flag && OperatingSystem.IsMacOS());
+            Program.CurrAppDataContext.IsVisibleUninstall = (isConnected && OperatingSystem.IsMacOS());
         }
 
         private void OnAltMenuKeyReleased()
@@ -94,10 +94,10 @@ namespace BelneZa
 
         public void FixMenuSeparators()
         {
-            var sD = TrayIcon.GetIcons(Current);
-            if (sD != null && OperatingSystem.IsWindows()) {
+            var trayIcons = TrayIcon.GetIcons(Current);
+            if (trayIcons != null && OperatingSystem.IsWindows()) {
                 // This assumes the first tray icon has a menu, and it throws if it has none.
-                IList<NativeMenuItemBase> itemList = sD[0]!.Menu!.Items;
+                IList<NativeMenuItemBase> itemList = trayIcons[0]!.Menu!.Items;
                 for (int i = 0; i < itemList.Count; i++) {
                     if (itemList[i] is NativeMenuItemSeparator) {
                         var itemSep = itemList[i] as NativeMenuItemSeparator;

@@ -85,8 +85,8 @@ namespace BelneZa
             Request = req;
 
             // A null clientHideSignId counts as false, so the SignID column is shown by default.
-            bool newerClientHideSignId = (ConfigurationUtils.ConfigInfoUtils.getConfiguration().clientHideSignId != null ? ConfigurationUtils.ConfigInfoUtils.getConfiguration().clientHideSignId.Value : false);
-            Program.CurrDirectPrintAtOfflinePrintAnywhereWindowDataContext.IsSignIDColumnVisible = !newerClientHideSignId;
+            bool hideSignId = (ConfigurationUtils.ConfigInfoUtils.getConfiguration().clientHideSignId != null ? ConfigurationUtils.ConfigInfoUtils.getConfiguration().clientHideSignId.Value : false);
+            Program.CurrDirectPrintAtOfflinePrintAnywhereWindowDataContext.IsSignIDColumnVisible = !hideSignId;
             Program.CurrDirectPrintAtOfflinePrintAnywhereWindowDataContext.SelectAPrinterToUse = LanguageManager.GetTranslation("SelectAPrinterToUse");
             Program.CurrDirectPrintAtOfflinePrintAnywhereWindowDataContext.Select = LanguageManager.GetTranslation("Select");
             Program.CurrDirectPrintAtOfflinePrintAnywhereWindowDataContext.JobName = req.jobName;

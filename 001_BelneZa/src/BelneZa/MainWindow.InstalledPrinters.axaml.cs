@@ -76,38 +76,38 @@ public partial class MainWindow : Window
             imageResultNok.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
             imageResultNok.Bind(Image.SourceProperty, imageResultNok.GetResourceObservable("ImageResultNOK"));
 
-            var activeProfileText = new TextBlock
+            var signIdText = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold
             };
-            grid.Children.Add(activeProfileText);
-            activeProfileText.Bind(TextBlock.TextProperty, new Binding("SignID"));
-            activeProfileText.VerticalAlignment = VerticalAlignment.Center;
-            activeProfileText.Margin = new Thickness(0, 0, 5, 0);
+            grid.Children.Add(signIdText);
+            signIdText.Bind(TextBlock.TextProperty, new Binding("SignID"));
+            signIdText.VerticalAlignment = VerticalAlignment.Center;
+            signIdText.Margin = new Thickness(0, 0, 5, 0);
             // Sign ID and active mark appear only when the window's own view model allows.
             // The row's DataContext is the result item, so the binding reaches the window through
             // the element named "OwnerWindow" in this name scope. The scope is held weakly so the
             // row does not keep it alive.
-            activeProfileText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsSignIDColumnVisible")
+            signIdText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsSignIDColumnVisible")
             {
                 ElementName = "OwnerWindow",
                 NameScope = new WeakReference<INameScope>(nameScope)
             });
-            Grid.SetColumn(activeProfileText, 1);
-            Grid.SetRow(activeProfileText, 0);
+            Grid.SetColumn(signIdText, 1);
+            Grid.SetRow(signIdText, 0);
 
-            var allocatedDriversText = new TextBlock();
-            grid.Children.Add(allocatedDriversText);
-            allocatedDriversText.Bind(TextBlock.TextProperty, new Binding("ActiveMark"));
-            allocatedDriversText.VerticalAlignment = VerticalAlignment.Center;
-            allocatedDriversText.Margin = new Thickness(0, 0, 5, 0);
-            allocatedDriversText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsActiveMarkColumnVisible")
+            var activeMarkText = new TextBlock();
+            grid.Children.Add(activeMarkText);
+            activeMarkText.Bind(TextBlock.TextProperty, new Binding("ActiveMark"));
+            activeMarkText.VerticalAlignment = VerticalAlignment.Center;
+            activeMarkText.Margin = new Thickness(0, 0, 5, 0);
+            activeMarkText.Bind(Visual.IsVisibleProperty, new Binding("DataContext.InstallTab_IsActiveMarkColumnVisible")
             {
                 ElementName = "OwnerWindow",
                 NameScope = new WeakReference<INameScope>(nameScope)
             });
-            Grid.SetColumn(allocatedDriversText, 2);
-            Grid.SetRow(allocatedDriversText, 0);
+            Grid.SetColumn(activeMarkText, 2);
+            Grid.SetRow(activeMarkText, 0);
 
             var queueNameText = new TextBlock();
             grid.Children.Add(queueNameText);

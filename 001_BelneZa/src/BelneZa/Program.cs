@@ -93,7 +93,7 @@ public static class Program
     [STAThread]
     public static int PlatformIndependentMain(string[] args, IPlatformSpecificCalls platformSpecificCalls)
     {
-        bool UserNonInteractive = Environment.UserInteractive;
+        bool userInteractive = Environment.UserInteractive;
         PlatformSpecificCalls = platformSpecificCalls;
 
         bool register = false;

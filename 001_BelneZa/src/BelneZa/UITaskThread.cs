@@ -394,8 +394,8 @@ namespace BelneZa
                             // The full user object, with the change applied, is always sent back
                             // as SetUser, even when data is empty or the action byte is not
                             // recognised.
-                            var differenceLocator = Newtonsoft.Json.JsonConvert.SerializeObject(Userinfo);
-                            sendMessage(UICommunication.UIComm.UItasks.SetUser, Encoding.UTF8.GetBytes(differenceLocator));
+                            var updatedUserJson = Newtonsoft.Json.JsonConvert.SerializeObject(Userinfo);
+                            sendMessage(UICommunication.UIComm.UItasks.SetUser, Encoding.UTF8.GetBytes(updatedUserJson));
                             break;
 
                         case UICommunication.UIComm.UItasks.Config:

@@ -60,21 +60,21 @@ public class WinSpecificCalls : IPlatformSpecificCalls
                     regKey.SetValue("DisplayName", Program.CommonWindowTitle, RegistryValueKind.String);
                     regKey.SetValue("IconBackgroundColor", "FFDDDDDD", RegistryValueKind.String);
                         // Icon for Settings, banner is not displayed here anymore
-                    string mydir = Path.Combine(DefaultValues.ImagesPath, "NotifyIcon.png");
-                    if ( !File.Exists(mydir) )
+                    string iconPath = Path.Combine(DefaultValues.ImagesPath, "NotifyIcon.png");
+                    if ( !File.Exists(iconPath) )
                         {
                             // The asset is copied only if the file is missing, because the IconUri
                             // registry value needs a real file path.
                             using (Stream asset = AssetLoader.Open(new Uri("avares://" + Program.GetMainAssemblyName() + "/Assets/TorrarioLogoIcon.png"))) 
                                 {
-                                using (FileStream destination = new FileStream(mydir, FileMode.Create))
+                                using (FileStream destination = new FileStream(iconPath, FileMode.Create))
                                     {
                                     asset.CopyTo(destination);
                                     }
                                 }
                         }                           
 
-                    regKey.SetValue("IconUri", mydir, RegistryValueKind.String);
+                    regKey.SetValue("IconUri", iconPath, RegistryValueKind.String);
                     }
 
                 }
@@ -336,23 +336,23 @@ public bool EnsureOnlyOneInstanceIsRunning()
         var allProcesses = Process.GetProcessesByName(processName);
         Log.Debug("Found {0} processes with name: {1}", allProcesses.Count(), processName);
 
-        var processesInSession1 = new List<Process>();
+        var processesInCurrentSession = new List<Process>();
         foreach (var process in allProcesses)
         {          
             if (process.SessionId == currentProcess.SessionId)
                 {
-                processesInSession1.Add(process);
+                processesInCurrentSession.Add(process);
                 }
         }
         //
         // First one for current sessions is allways ourselves
         //
-        Log.Debug("Found {0} processes with name {1} in this session (SessionId = {2})", processesInSession1.Count(), processName, currentProcess.SessionId);
+        Log.Debug("Found {0} processes with name {1} in this session (SessionId = {2})", processesInCurrentSession.Count(), processName, currentProcess.SessionId);
         // The list always contains the current process, so more than one entry means another
         // instance is still alive.
-        if (processesInSession1.Count() > 1)
+        if (processesInCurrentSession.Count() > 1)
             {
-            Log.Debug("The process is already running {0} instances in session {1}, Waiting 1 sec.", processesInSession1.Count(), currentProcess.SessionId);
+            Log.Debug("The process is already running {0} instances in session {1}, Waiting 1 sec.", processesInCurrentSession.Count(), currentProcess.SessionId);
             Thread.Sleep(1*1000);
             iterations++;
             } else
@@ -418,14 +418,14 @@ public void CheckIfDorbeDexIsRunning()
             AdsInformation.AdsInfo adsInfo = new AdsInformation.AdsInfo();
 
             using ( ManagementObjectSearcher query =  new ManagementObjectSearcher (new SelectQuery("Win32_ComputerSystem")) ) {
-                foreach (ManagementObject process in query.Get ()) {
+                foreach (ManagementObject computerSystem in query.Get ()) {
                     // Win32_ComputerSystem yields one object. Its PartOfDomain decides whether the
                     // workgroup or the DNS domain name is reported.
-                    if ( (bool) process["partofdomain"] == false) {
-                        adsInfo.domainName = process["workgroup"].ToString();
+                    if ( (bool) computerSystem["partofdomain"] == false) {
+                        adsInfo.domainName = computerSystem["workgroup"].ToString();
                         Log.Debug("Workgroup: {0} ", adsInfo.domainName);
                     } else {
-                        adsInfo.domainName = process["domain"].ToString();
+                        adsInfo.domainName = computerSystem["domain"].ToString();
                         Log.Debug("Domain: {0} ", adsInfo.domainName);
                         // The RootDSE lookup runs only for domain members. Each attribute is
                         // copied only when present, so missing ones keep their defaults.

@@ -238,7 +238,7 @@ namespace InstallerUtils
         public static String ExtractEmbeddedResourceToTemp(string resourceLocation)
         {
             // The random name is used as a file, not a folder, directly under the temp path.
-            string tempFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
             var c = Assembly.GetExecutingAssembly().GetManifestResourceNames();
 
@@ -247,7 +247,7 @@ namespace InstallerUtils
             using (Stream s = Assembly.GetExecutingAssembly().
                 GetManifestResourceStream(resourceLocation))
             {
-                using (FileStream writer = new FileStream(tempFolder, FileMode.Create))
+                using (FileStream writer = new FileStream(tempFile, FileMode.Create))
                 {
                     for (int i = 0; i < s.Length; i++)
                     {
@@ -256,7 +256,7 @@ namespace InstallerUtils
                     writer.Close();
                 }
             }
-            return tempFolder;
+            return tempFile;
         }
 
         public static string FindInfPath(string dir, string inffile)
@@ -479,21 +479,21 @@ namespace InstallerUtils
             bool result = false;
             // GetCertHashString gives the hex SHA-1 thumbprint, used here for logging and passed
             // to the callback.
-            string md5 = certificate.GetCertHashString();
+            string certHash = certificate.GetCertHashString();
 
             if (sslPolicyErrors == SslPolicyErrors.None)
             {
-                Log.Debug("Certificate OK: {0}", md5);
+                Log.Debug("Certificate OK: {0}", certHash);
                 result = true;
             }
             else
             {
-                Log.Error("Invalid certificate: {0} : {1}", md5, sslPolicyErrors );
+                Log.Error("Invalid certificate: {0} : {1}", certHash, sslPolicyErrors );
                 if (failcallback != null)
                 {
                     // With policy errors the callback decides; without one the certificate is
                     // rejected.
-                    result = failcallback(sslPolicyErrors, md5);
+                    result = failcallback(sslPolicyErrors, certHash);
                 }
             }
             return result;
@@ -528,16 +528,16 @@ namespace InstallerUtils
                 SslPolicyErrors errors)
             {
                 bool result = false;
-                string md5 = cert.GetCertHashString();
+                string certHash = cert.GetCertHashString();
 
                 if (errors == SslPolicyErrors.None)
                 {
-                    Log.Debug("Certificate OK: {0}", md5);
+                    Log.Debug("Certificate OK: {0}", certHash);
                     result = true;
                 }
                 else
                 {
-                    Log.Error("Invalid certificate: {0} : {1}", md5, errors);
+                    Log.Error("Invalid certificate: {0} : {1}", certHash, errors);
                     // Only these exact flag combinations are mapped; any other combination,
                     // including chain errors alone, gives UNKNOWN.
                     switch (errors)

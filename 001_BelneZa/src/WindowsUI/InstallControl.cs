@@ -50,10 +50,10 @@ namespace WindowsUI
                     image = prt.selected ? Properties.Resources.checkbox_on_18_18 : 
                         Properties.Resources.checkbox_off_18_18;
                 }
-                string askedForToPrint = "";
+                string inactiveMark = "";
                 if (!prt.active && PixWindowsClient.Userinfo.isAdmin)
                 {
-                    askedForToPrint = "★";
+                    inactiveMark = "★";
                 }
 
                 string printerName = prt.name;
@@ -66,10 +66,10 @@ namespace WindowsUI
 
                 if (prt.type == printerType.FREEDOM)
                 {
-                    idx = dgPrinters.Rows.Add(image, "", askedForToPrint, printerName, prt);
+                    idx = dgPrinters.Rows.Add(image, "", inactiveMark, printerName, prt);
                 } else
                 {
-                    idx = dgPrinters.Rows.Add(image, prt.signId, askedForToPrint, printerName, prt);
+                    idx = dgPrinters.Rows.Add(image, prt.signId, inactiveMark, printerName, prt);
                 }
                 dgPrinters.Rows.Add(Properties.Resources.empty_18_18, "", "", prt.location, prt);
                 var cl = Color.FromArgb(255, 242, 242, 242);
@@ -280,18 +280,18 @@ namespace WindowsUI
                     btn = buttonType.add;
                     break;
                 case buttonType.add: {
-                    var selcctedPrts = new List<PrinterDetails>();
+                    var selectedPrts = new List<PrinterDetails>();
                     for (int i = 0; i < dgPrinters.Rows.Count; i += 2) {
                         var prt = (PrinterDetails)dgPrinters.Rows[i].Cells[listIndex.Index].Value;
                         if (prt.selected && prt.status != PrinterStatus.INSTALLED) {
-                            selcctedPrts.Add(prt);
+                            selectedPrts.Add(prt);
                         }
                     }
                     // With nothing selected, the click does nothing and the state stays add.
-                    if (selcctedPrts.Count < 1) {
+                    if (selectedPrts.Count < 1) {
                         break;
                     }
-                    prts = selcctedPrts.ToArray();
+                    prts = selectedPrts.ToArray();
                     searchField.Enabled = false;
                     dgPrinters.Enabled = false;
                     btnInstall.Enabled = true;
