@@ -1253,21 +1253,21 @@ namespace ConfigurationUtils
         /// <param name="to"></param>
         private static void RenameProvider(string value, string from, string to)
         {
-            RegistryKey regPath = null;
+            RegistryKey providersKey = null;
             string regKeyPath = DefaultValues.RegWinProviders;
             try
             {
-                regPath = Registry.LocalMachine.OpenSubKey(regKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+                providersKey = Registry.LocalMachine.OpenSubKey(regKeyPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
                 // Provider subkeys are named after the port, so the key is renamed to match the
                 // converted port string.
                 var newValue = value.Replace(from, to);
-                RenameSubKey(regPath, value, newValue);
+                RenameSubKey(providersKey, value, newValue);
             }
             finally
             {
-                if (regPath != null)
+                if (providersKey != null)
                 {
-                    regPath.Close();
+                    providersKey.Close();
                 }
             }
         }
@@ -1496,8 +1496,8 @@ namespace ConfigurationUtils
                         {
                             // Registry key names are case-insensitive, so the signId is compared
                             // ignoring case.
-                            var prt = resources.Printers.Exists(p => p.signId.Equals(signId, StringComparison.OrdinalIgnoreCase));
-                            if (prt == true)
+                            var printerKnown = resources.Printers.Exists(p => p.signId.Equals(signId, StringComparison.OrdinalIgnoreCase));
+                            if (printerKnown == true)
                             {
                                 regPqKey.Close();
                                 regPqKey = null;
@@ -1999,10 +1999,10 @@ namespace ConfigurationUtils
                     var groupUri = link.Href.ToString();
                     if (!String.IsNullOrEmpty(groupUri))
                     {
-                        string groid = DefaultValues.getResourceID(groupUri);
-                        if (!retVal.Contains(groid))
+                        string groupId = DefaultValues.getResourceID(groupUri);
+                        if (!retVal.Contains(groupId))
                         {
-                            retVal.Add(groid);
+                            retVal.Add(groupId);
                         }
                     }
                 }
@@ -3440,7 +3440,7 @@ namespace ConfigurationUtils
                                 // PrinterUtils.filterQueuesByExclusiveGroups
                                 // But this code must be evaluated within the lock(resource) 
                                 // because q.printer may change underway
-                                bool freeQueue = true;
+                                bool accessDenied = true;
                                 if (q.groups != null && q.groups.Count > 0)
                                 {
                                     // The queue has groups, check if user have groups
@@ -3448,7 +3448,7 @@ namespace ConfigurationUtils
                                     {
                                         if (ui.groups.Contains(group))
                                         {
-                                            freeQueue = false;
+                                            accessDenied = false;
                                             break;
                                         }
                                     }
@@ -3456,10 +3456,10 @@ namespace ConfigurationUtils
                                 else
                                 {
                                     // The queue is free for all
-                                    freeQueue = false;
+                                    accessDenied = false;
                                 }
 
-                                if (!freeQueue)
+                                if (!accessDenied)
                                 {
                                     // Queue group check SUCCESS
                                     if (job.pdl != JobPDL.PDF && job.pdl != JobPDL.IMAGE)

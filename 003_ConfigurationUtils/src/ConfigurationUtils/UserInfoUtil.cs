@@ -331,7 +331,7 @@ namespace ConfigurationUtils
         /// </summary>
         public static UserInfo formatUserInfoFromServer(String JSON, String Username)
         {
-            Int64 fau = -1;
+            Int64 unknownVersion = -1;
             UserInfo UI = getUserInfo(Username);
 
             // Stored versions above Int32.MaxValue are reset to 0.
@@ -352,7 +352,7 @@ namespace ConfigurationUtils
                 Log.Debug("UserInfoUtil: formatUserInfoFromServer, user: {0}, length: {1}", Username, JSON.Length);
 
                 //Get version
-                UI.version = fau;
+                UI.version = unknownVersion;
 
                 UI.name = Rot.Embedded["user"].First().State["name"].Value;
 
@@ -375,10 +375,10 @@ namespace ConfigurationUtils
                 UI.Uri = Rot.Links["self"].First().Href.ToString();
 
                 {
-                    String dd = Rot.Embedded["permissions"].First().State["permissions"].Value;
+                    String permissions = Rot.Embedded["permissions"].First().State["permissions"].Value;
                     // Either permission marks the user as admin; this is a substring test on the
                     // permissions value.
-                    if (dd.Contains("INACTIVE_PRINTER_USE_ALLOWED") || dd.Contains("ADMIN_LOGIN"))
+                    if (permissions.Contains("INACTIVE_PRINTER_USE_ALLOWED") || permissions.Contains("ADMIN_LOGIN"))
                     {
                         UI.isAdmin = true;
                     }

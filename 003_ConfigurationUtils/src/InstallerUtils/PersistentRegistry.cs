@@ -425,7 +425,7 @@ namespace InstallerUtils {
 		//----------------------
 		//Signature stuff
 		//----------------------
-		private static string getSingle(string x) {
+		private static string sha256Hex(string x) {
 			//Return prop Hex-Signature
 			try {
 				using (SHA256 SHA256 = System.Security.Cryptography.SHA256.Create()) {
@@ -442,7 +442,7 @@ namespace InstallerUtils {
 			}
 			return string.Empty;
 		}
-		private static string getSingle(byte[] x) {
+		private static string sha256Hex(byte[] x) {
 			//Return prop Hex-Signature
 			try {
 				using (SHA256 SHA256 = System.Security.Cryptography.SHA256.Create()) {
@@ -465,9 +465,9 @@ namespace InstallerUtils {
 			var allData = string.Empty;
 			try {
 				//The order of these are crucial
-				allData = getSingle(DefaultValues.TenantID);
-				allData += getSingle(p.ToLower());
-				allData += getSingle(d);
+				allData = sha256Hex(DefaultValues.TenantID);
+				allData += sha256Hex(p.ToLower());
+				allData += sha256Hex(d);
 				//Return the ComputeHash
 				using (SHA256 sha256 = SHA256.Create()) {
 					var bytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(allData));

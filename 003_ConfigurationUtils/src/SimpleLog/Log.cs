@@ -211,9 +211,9 @@ namespace SimpleLog
             AppDomain app = AppDomain.CurrentDomain;
             if (status)
             {
-                instance.UnhandledExceptionDelegate = (object obj, UnhandledExceptionEventArgs tar) =>
+                instance.UnhandledExceptionDelegate = (object obj, UnhandledExceptionEventArgs eventArgs) =>
                 {
-                    Exception e = (Exception)tar.ExceptionObject;
+                    Exception e = (Exception)eventArgs.ExceptionObject;
                     Log.Error(e.ToString());
                 };
                 app.UnhandledException += instance.UnhandledExceptionDelegate;
@@ -468,8 +468,8 @@ namespace SimpleLog
 
                             RotateLogfile();
 
-                            var listner = obtainStream(instance.LogFilePath);
-                            instance.FileListener = listner;
+                            instance.FileListener = obtainStream(instance.LogFilePath);
+
                         }
 
                         if (instance.FileListener != null)
