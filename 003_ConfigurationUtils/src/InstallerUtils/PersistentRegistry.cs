@@ -45,8 +45,8 @@ namespace InstallerUtils {
 			//The virtual client generates different PATH_Names depending on type
 			var path = string.Empty;
 			switch (VDIType) {
-				case 1:
-				case 2:
+				case (int)DefaultValues.VDITypes.VDI_ENABLED:
+				case (int)DefaultValues.VDITypes.VDI_ENABLED_UPGRADE:
 					//Working directory is user's %APPDATA%
 					path = Environment.ExpandEnvironmentVariables("%appdata%");
 					break;

@@ -2214,7 +2214,7 @@ namespace Windowsspool
                 {
                     // Position 0 is JOB_POSITION_UNSPECIFIED, so changing the owner does not move
                     // the job in the queue.
-                    jobInfo.Position = 0;
+                    jobInfo.Position = JOB_POSITION_UNSPECIFIED;
                     jobInfo.pDevMode = IntPtr.Zero;
                     jobInfo.pSecurityDescriptor = IntPtr.Zero;
                     jobInfo.pUserName = pUserName;
@@ -2504,7 +2504,7 @@ namespace Windowsspool
                     int atts = (int)registry.GetValue("Attributes", 0);
                     // Only the bidi bit is cleared in the stored Attributes. Every other attribute
                     // bit is kept, and a missing value reads as 0.
-                    atts &= ~0x00000800; // = 0x00000800 == PRINTER_ATTRIBUTE_ENABLE_BIDI   PRINTER_ATTRIBUTES
+                    atts &= ~PRINTER_ATTRIBUTE_ENABLE_BIDI;
                     registry.SetValue("Attributes", atts, RegistryValueKind.DWord);
                 }
             }
@@ -2601,7 +2601,7 @@ namespace Windowsspool
                     offset = (int)Marshal.OffsetOf(typeof(DEVMODEW), "dmColor");
                     // Only the low byte of the little-endian short dmColor is written. The value 1
                     // matches DMCOLOR_MONOCHROME. The high byte keeps whatever the blob held.
-                    devMode[offset] = 1; // Or 16 for early XP clients  Monochrome = 0x00000001 , Color = 0x00000002
+                    devMode[offset] = (byte)DMCOLOR.DMCOLOR_MONOCHROME; // Or 16 for early XP clients  Monochrome = 0x00000001 , Color = 0x00000002
                 }
 
                 if (forceDuplex)
@@ -2611,7 +2611,7 @@ namespace Windowsspool
                     // Only the low byte of dmDuplex is written. The value 2 matches DMDUP_VERTICAL
                     // in the DMDUPLEX enum. The dmFields bits are not touched, so the driver still
                     // decides whether it honours the field.
-                    devMode[offset] = 2; //SHORT   (VERTICAL = 0x2, HORIZONTAL = 0x3) or (Vertical = 2, Horizontal = 3) for XP client??
+                    devMode[offset] = (byte)DMDUPLEX.DMDUP_VERTICAL; //SHORT   (VERTICAL = 0x2, HORIZONTAL = 0x3) or (Vertical = 2, Horizontal = 3) for XP client??
                 }
 
                 keyToChange.SetValue(keyWord, devMode);

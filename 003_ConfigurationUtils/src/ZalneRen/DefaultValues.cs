@@ -833,13 +833,13 @@ namespace ZalneRen
                 val = (int)setting;
             switch (val)
             {
-                case 0:
+                case (int)VDITypes.VDI_DISABLED:
                     VDIType = VDITypes.VDI_DISABLED;
                     break;
-                case 1:
+                case (int)VDITypes.VDI_ENABLED:
                     VDIType = VDITypes.VDI_ENABLED;
                     break;
-                case 2:
+                case (int)VDITypes.VDI_ENABLED_UPGRADE:
                     VDIType = VDITypes.VDI_ENABLED_UPGRADE;
                     break;
                 default:
