@@ -327,8 +327,7 @@ namespace ConfigurationUtils
                     var prts = PrinterInfoUtils.getPrinters();
                     if (prts != null && prts.Any())
                     {
-                        var prt = prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.signId) && p.signId.Equals(signId));
-                        return prt;
+                        return prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.signId) && p.signId.Equals(signId));
                     }
                 }
             }
@@ -342,8 +341,7 @@ namespace ConfigurationUtils
                 var prts = PrinterInfoUtils.getPrinters();
                 if (prts != null && prts.Any())
                 {
-                    var prt = prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.ipAddress) && p.ipAddress == IP);
-                    return prt;
+                    return prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.ipAddress) && p.ipAddress == IP);
                 }
             }
             return null;
@@ -358,8 +356,7 @@ namespace ConfigurationUtils
                     var queues = PrinterInfoUtils.getQueues();
                     if (queues != null && queues.Any())
                     {
-                        var queue = queues.FirstOrDefault(q => !String.IsNullOrEmpty(q.resId) && q.resId.Equals(resId));
-                        return queue;
+                        return queues.FirstOrDefault(q => !String.IsNullOrEmpty(q.resId) && q.resId.Equals(resId));
                     }
                 }
             }
@@ -397,8 +394,7 @@ namespace ConfigurationUtils
                     var prts = PrinterInfoUtils.getPrinters();
                     if (prts != null && prts.Any())
                     {
-                        var prt = prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.ID) && p.ID.Contains(uri));
-                        return prt;
+                        return prts.FirstOrDefault(p => !String.IsNullOrEmpty(p.ID) && p.ID.Contains(uri));
                     }
                 }
             }
@@ -414,8 +410,7 @@ namespace ConfigurationUtils
                     var queues = PrinterInfoUtils.getQueues();
                     if (queues != null && queues.Any())
                     {
-                        var queue = queues.FirstOrDefault(q => !String.IsNullOrEmpty(q.ID) && q.ID.Contains(uri));
-                        return queue;
+                        return queues.FirstOrDefault(q => !String.IsNullOrEmpty(q.ID) && q.ID.Contains(uri));
                     }
                 }
             }
@@ -462,8 +457,7 @@ namespace ConfigurationUtils
                     var queues = PrinterInfoUtils.getQueues();
                     if (queues != null)
                     {
-                        var queue = queues.FirstOrDefault(q => q.printer != null && q.printer.signId.Equals(signId));
-                        return queue;
+                        return queues.FirstOrDefault(q => q.printer != null && q.printer.signId.Equals(signId));
                     }
                 }
             }
