@@ -1,5 +1,5 @@
 // Stand-in for the rest of the HalClient.Net HAL parser (the library is not served here; two of its
-// files are in 003_ConfigurationUtils/src/HalClient). Compiled into the library beside those files.
+// files are in ConfigurationUtils/src/HalClient). Compiled into the library beside those files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
