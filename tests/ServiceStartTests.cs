@@ -40,9 +40,12 @@ public class ServiceStartTests
     {
         client?.disConnect();
         DorbeDexCore.StopWorkers();
-        // the service stops its socket server (whose running flag is static) on its own thread: wait for that
+        // the service stops its socket server (whose running flag is static) on its own thread: wait for that, so that
+        // its stop does not clear the flag of the next test's server
+        for (int i = 0; i < 40 && CompCommServer.running; i++) System.Threading.Thread.Sleep(250);
         for (int i = 0; i < 40; i++, System.Threading.Thread.Sleep(250))
         {
+
             try { new System.Net.Sockets.TcpClient("127.0.0.1", DefaultValues.pipePort).Dispose(); } catch (System.Net.Sockets.SocketException) { break; }
         }
     }
