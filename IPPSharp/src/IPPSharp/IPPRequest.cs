@@ -43,18 +43,9 @@ namespace IPPSharp
             ReadVersion(aStream);
 
             byte[] buffer = new byte[2];
-            // The operation is a big-endian 16-bit value that follows the version; a stream that
-            // ends early leaves zero bytes in the buffer.
-            int read = 0;
-            while (read < buffer.Length)
-            {
-                int count = aStream.Read(buffer, read, buffer.Length - read);
-                if (count <= 0)
-                {
-                    break;
-                }
-                read += count;
-            }
+            // The operation is a big-endian 16-bit value that follows the version.
+            ReadFully(aStream, buffer);
+
             Operation = (IPPOperation)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(buffer, 0));
             if (!Enum.IsDefined(typeof(IPPOperation), Operation))
             {

@@ -72,7 +72,7 @@ namespace IPPSharp
         /// Stream.Read may return fewer bytes than asked, so this loops until the buffer is full
         /// and throws EndOfStreamException if the stream ends first.
         /// </summary>
-        private static void ReadFully(Stream aStream, Byte[] buffer)
+        protected static void ReadFully(Stream aStream, Byte[] buffer)
         {
             int offset = 0;
             while (offset < buffer.Length)
@@ -257,17 +257,8 @@ namespace IPPSharp
 
             // Read Status
             Byte[] bytes = new Byte[2];
-            // This repeats the ReadFully loop because that helper is private to IPPBase.
-            int offset = 0;
-            while (offset < bytes.Length)
-            {
-                int read = aStream.Read(bytes, offset, bytes.Length - offset);
-                if (read <= 0)
-                {
-                    throw new EndOfStreamException("Unexpected end of IPP message");
-                }
-                offset += read;
-            }
+            ReadFully(aStream, bytes);
+
             // The status code is a big-endian 16-bit value, so bytes 04 00 give 0x0400.
             Status = (IPPStatus)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(bytes, 0));
 
