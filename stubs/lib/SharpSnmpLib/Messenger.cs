@@ -71,14 +71,14 @@ namespace Lextm.SharpSnmpLib.Messaging
             }
         }
 
-        /// <summary>GetBulk from table on (v2c); a maxRepetitions of 0 or less asks for 10 rows a request.</summary>
+        /// <summary>GetBulk from table on (v2c), maxRepetitions rows a request (0 asks for none, so the walk ends empty).</summary>
         public static int BulkWalk(VersionCode version, IPEndPoint endpoint, OctetString community, ObjectIdentifier table, IList<Variable> list, int timeout, int maxRepetitions, WalkMode mode, IPrivacyProvider privacy, ISnmpMessage report)
         {
             if (version == VersionCode.V3 || privacy != null)
                 throw new SnmpException(NoV3);
             for (ObjectIdentifier next = table; ; )
             {
-                CommunityMessage r = Send(endpoint, new CommunityMessage(version, community, SnmpType.GetBulkRequestPdu, NextRequestId, 0, maxRepetitions > 0 ? maxRepetitions : 10, new List<Variable> { new Variable(next) }), timeout, 0);
+                CommunityMessage r = Send(endpoint, new CommunityMessage(version, community, SnmpType.GetBulkRequestPdu, NextRequestId, 0, maxRepetitions, new List<Variable> { new Variable(next) }), timeout, 0);
                 if (r.Status != 0)
                     throw ErrorException.Create("error in response", endpoint.Address, r);
                 foreach (Variable v in r.Variables)
