@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -62,6 +63,37 @@ public class JobManagerTests
             PixAuthHandler.SetAT(PixAuthHandler.Auth.AuthUser, string.Empty, "jobs-user");
             DefaultValues.JobPath = jobPath;
             DefaultValues.JobURL = jobURL;
+        }
+    }
+
+    [Fact]
+    public void AReprintOfAReleasedPdfJobTakesOverThatJobAlone()
+    {
+        string jobPath = DefaultValues.JobPath;
+        DefaultValues.JobPath = Directory.CreateTempSubdirectory("pc-jobs-").FullName;
+        PrinterInfoUtils.StorePrinters("[{\"signId\":\"R1\",\"name\":\"Hall\",\"type\":\"NETWORK\",\"ipAddress\":\"127.0.0.1\",\"printPort\":9100}]");
+        // a held job on disk: once it is listed, the start-up reload (which empties every list) is done
+        JobInformation.JobInfoUtils.WriteJobData(new JobInformation.JobData { JobID = "p0", JobTrkID = "t0", PrinterSignID = "R1",
+            JSONfilename = Path.Combine(DefaultValues.JobPath, "held.json"), jobLocation = "held.ipps", jobinfo = new JobInformation.JobInfo { mode = JobInformation.ModeType.LATER } });
+        var jm = new JobManager(new Spooler.Spool());
+        var pdfJobs = (List<JobInformation.JobData>)typeof(JobManager).GetField("PDFJobs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(jm);
+        jm.Start();
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => jm.getJobsForUI().Count == 1, 5000));
+            // two released PDF jobs; the viewer's print of the second comes back as a job named like it
+            pdfJobs.Add(new JobInformation.JobData { JobID = "p1", jobLocation = Path.Combine(DefaultValues.JobPath, "first.ipps") });
+            pdfJobs.Add(new JobInformation.JobData { JobID = "p2", jobLocation = Path.Combine(DefaultValues.JobPath, "Report.ipps"), jobinfo = new JobInformation.JobInfo() });
+            string job = Path.Combine(DefaultValues.JobPath, "reprint");
+            File.WriteAllText(job + ".ipps", "data");
+            jm.AddJob("R1", job + ".ipps", job + ".json", new JobInformation.JobInfo { jobName = "Report.pdf", tenantUserId = "jobs-user" });
+            Assert.True(SpinWait.SpinUntil(() => { lock (pdfJobs) return pdfJobs.Count == 1; }, 5000));
+            Assert.Equal("p1", pdfJobs[0].JobID);
+        }
+        finally
+        {
+            jm.Stop();
+            DefaultValues.JobPath = jobPath;
         }
     }
 }

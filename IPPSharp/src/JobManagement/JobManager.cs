@@ -814,7 +814,7 @@ namespace JobManagement
                             action(ReadyJobs, jd, String.Empty, actionType.AddJob);
                             // The original leaves PDFJobs and goes back to PullJobs, so it can be
                             // released again and its temporary clear-text PDF is deleted.
-                            action(PDFJobs, orgJob, String.Empty, actionType.removeJob);
+                            action(PDFJobs, null, orgJob.JobID, actionType.removeJob);
                             action(PullJobs, orgJob, String.Empty, actionType.AddJob);
 
                             try
@@ -1127,6 +1127,14 @@ namespace JobManagement
                 catch (Exception e)
                 {
                     Log.Error("JobManager: PDF print, exception {0}", e.Message);
+                }
+            };
+            // An exception before the print (decryption, file access) ends the worker; it is logged here
+            bgw.RunWorkerCompleted += (sender, eventArgs) =>
+            {
+                if (eventArgs.Error != null)
+                {
+                    Log.Error("JobManager: PDF print of {0} failed: {1}", jd.JobID, eventArgs.Error.Message);
                 }
             };
             bgw.RunWorkerAsync();
