@@ -62,4 +62,13 @@ public class BelneZaRequestsTests
             Assert.True(stored.printLater && stored.askEveryPrint && !stored.showPrintNotification);
         });
     }
+
+    [Fact]
+    public void AUserResourceWithoutItsPermissionsPartIsNotStored()
+    {
+        UserInfoUtil.setUserInfo("dave", new UserInfo { name = "Dave", Uri = "https://api.example/tenantusers/d" });
+        string resource = "{\"_links\":{\"self\":{\"href\":\"https://api.example/tenantusers/d\"}},\"_embedded\":{\"user\":{\"name\":\"David\",\"email\":\"d@example\",\"language\":\"en\"}}}";
+        Assert.False(UserInfoUtil.updateUser(resource, out string _, out string _));
+        Assert.Equal("Dave", UserInfoUtil.getUserInfo("dave").name);
+    }
 }

@@ -327,7 +327,7 @@ namespace ConfigurationUtils
 
         /// <summary>
         /// Builds a profile from the stored copy, then overlays fields from the server's resource
-        /// and persists it; on a parse error the partly updated object is still returned.
+        /// and persists it; on a parse error nothing is persisted and null is returned.
         /// </summary>
         public static UserInfo formatUserInfoFromServer(String JSON, String Username)
         {
@@ -405,6 +405,7 @@ namespace ConfigurationUtils
             catch (Exception ex)
             {
                 Log.Error("UserInfoUtil: formatUserInfoFromServer, Ex: {0}, json: {1}", ex.Message, JSON);
+                return null;
             }
             return UI;
         }
