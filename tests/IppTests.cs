@@ -46,6 +46,28 @@ public class IppTests
     }
 
     [Fact]
+    public void RangeResolutionAndDateTimeValuesAreReadAsTheirBinaryFieldsAndWrittenBack()
+    {
+        byte[] pages = { 0, 0, 0, 1, 0, 0, 0, 3 }, dpi1200 = { 0, 0, 4, 0xB0, 0, 0, 4, 0xB0, 3 }, created = { 0x07, 0xEA, 12, 17, 10, 30, 5, 2, (byte)'+', 1, 0 };
+        var m = Request(0x02, 43);
+        m.WriteByte(0x02);
+        Attr(m, 0x33, "page-ranges", pages);
+        Attr(m, 0x32, "printer-resolution", dpi1200);
+        m.WriteByte(0x03);
+        var job = Serve(m).ippRequest.Groups.Single(g => g.Type == IPPGroupType.JobAttributes).Attributes;
+        Assert.Equal(new object[] { 1, 3 }, job[0].Value);
+        Assert.Equal(System.Tuple.Create(1200, 1200, (byte)3), job[1].Value.Single());
+        var date = new IPPAttribute("date-time-at-creation", created);
+        Assert.Equal(new System.DateTimeOffset(2026, 12, 17, 10, 30, 5, 200, System.TimeSpan.FromHours(1)), date.Value.Single());
+        foreach ((IPPAttribute a, byte tag, byte[] value) in new[] { (job[0], (byte)0x33, pages), (job[1], (byte)0x32, dpi1200), (date, (byte)0x31, created) })
+        {
+            var wire = new MemoryStream();
+            Attr(wire, tag, a.Name, value);
+            Assert.Equal(wire.ToArray(), a.ToBytes());
+        }
+    }
+
+    [Fact]
     public void PrintJobIsAcceptedWithAJobId()
     {
         var m = Request(0x02, 42);

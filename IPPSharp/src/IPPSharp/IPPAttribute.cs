@@ -163,15 +163,17 @@ namespace IPPSharp
                     return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(aBytes, 0));
 
                 case IPPAttributeType.DateTime:
-                    return Encoding.ASCII.GetString(aBytes);
+                    // Year (2 bytes), month, day, hour, minute, second, deci-second, '+' or '-', hours and minutes from UTC
+                    TimeSpan fromUtc = new TimeSpan(aBytes[9], aBytes[10], 0);
+                    return new DateTimeOffset((aBytes[0] << 8) | aBytes[1], aBytes[2], aBytes[3], aBytes[4], aBytes[5], aBytes[6], aBytes[7] * 100, aBytes[8] == '-' ? -fromUtc : fromUtc);
 
                 case IPPAttributeType.Resolution:
-                    // Z.B. 300x300dpi
-                    return Encoding.ASCII.GetString(aBytes);
+                    // Z.B. 300x300dpi: cross feed and feed (4 bytes each) and the unit (3 = dpi)
+                    return Tuple.Create(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(aBytes, 0)), IPAddress.NetworkToHostOrder(BitConverter.ToInt32(aBytes, 4)), aBytes[8]);
 
                 case IPPAttributeType.RangeOfInteger:
-                    // Z.B. 0-65535
-                    return Encoding.ASCII.GetString(aBytes);
+                    // Z.B. 0-65535: lower and upper bound, 4 bytes each, as the encoder writes them
+                    return new int[] { IPAddress.NetworkToHostOrder(BitConverter.ToInt32(aBytes, 0)), IPAddress.NetworkToHostOrder(BitConverter.ToInt32(aBytes, 4)) };
 
                 case IPPAttributeType.OctetString:
                     // Nothing to do
@@ -230,13 +232,17 @@ namespace IPPSharp
                         break;
 
                     case IPPAttributeType.DateTime:
-                        // Z.B. 3.2.2015
-                        encodedValue = Encoding.ASCII.GetBytes((string)Value);
+                        // Z.B. 3.2.2015, as the 11 bytes the decoder reads
+                        DateTimeOffset date = (DateTimeOffset)Value;
+                        TimeSpan fromUtc = date.Offset.Duration();
+                        encodedValue = new byte[] { (byte)(date.Year >> 8), (byte)date.Year, (byte)date.Month, (byte)date.Day, (byte)date.Hour, (byte)date.Minute, (byte)date.Second,
+                            (byte)(date.Millisecond / 100), (byte)(date.Offset < TimeSpan.Zero ? '-' : '+'), (byte)fromUtc.Hours, (byte)fromUtc.Minutes };
                         break;
 
                     case IPPAttributeType.Resolution:
-                        // Z.B. 300x300dpi
-                        encodedValue = Encoding.ASCII.GetBytes((string)Value);
+                        // Z.B. 300x300dpi, as the 9 bytes the decoder reads
+                        Tuple<int, int, byte> resolution = (Tuple<int, int, byte>)Value;
+                        encodedValue = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(resolution.Item1)).Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(resolution.Item2))).Concat(new[] { resolution.Item3 }).ToArray();
                         break;
 
                     case IPPAttributeType.RangeOfInteger:
@@ -519,13 +525,13 @@ namespace IPPSharp
                     return IPPAttributeType.Integer;
 
                 case "date-time-at-creation":
-                    return IPPAttributeType.Integer;
+                    return IPPAttributeType.DateTime;
 
                 case "date-time-at-processing":
-                    return IPPAttributeType.Integer;
+                    return IPPAttributeType.DateTime;
 
                 case "date-time-at-completed":
-                    return IPPAttributeType.Integer;
+                    return IPPAttributeType.DateTime;
 
                 case "number-of-intervening-jobs":
                     return IPPAttributeType.Integer;
@@ -625,7 +631,7 @@ namespace IPPSharp
                     return IPPAttributeType.Integer;
 
                 case "printer-current-time":
-                    return IPPAttributeType.Integer;
+                    return IPPAttributeType.DateTime;
 
                 case "multiple-operation-time-out":
                     return IPPAttributeType.Integer;
