@@ -494,8 +494,9 @@ namespace PixParser
 
             do
             {
-                // Peeks at the next byte without advancing ReadP, waiting while the ring is empty.
-                if (pData.WriteP == pData.ReadP)
+                // Peeks at the next byte without advancing ReadP, waiting while the ring is empty
+                // and the parser runs (after Stop the next GetFifo ends the parse).
+                if (pData.WriteP == pData.ReadP && pData.state == DS.stateT.PARSER_RUN)
                 {
                     pData.ReadWait = 1;
                     pData.ReadEvent.WaitOne();
@@ -605,18 +606,18 @@ namespace PixParser
 
 
         /// <summary>
-        /// Always consumes Count bytes. Only the first 10 are kept, and byte 10 holds the last byte
-        /// read once more than 10 arrive.
+        /// Always consumes Count bytes. Only the first 11 are kept, and byte 11 holds the last byte
+        /// read once more than 11 arrive.
         /// </summary>
         private byte[] GetFifoCnt(UInt32 Count)
         {
             int n = 0;
-            byte[] Data = newbyte(11);
+            byte[] Data = newbyte(12);
 
             while (Count-- > 0)
             {
                 Data[n] = GetFifo();
-                if (n < 10)
+                if (n < 11)
                 {
                     n++;
                 }
@@ -1824,7 +1825,7 @@ namespace PixParser
                         i++;
                     }
                     int F = 0;
-                    while ((data[i] >= 48 && data[i] <= 57 || data[i] == '.') && i < data.Length && F < dat1.Length)
+                    while ((data[i] >= 48 && data[i] <= 57 || data[i] == '.') && i < data.Length && F < dat1.Length - 1)
                     {
                         dat1[F] = data[i];
                         i++;
@@ -1836,7 +1837,7 @@ namespace PixParser
                         i++;
                     }
                     F = 0;
-                    while ((data[i] >= 48 && data[i] <= 57 || data[i] == '.') && i < data.Length && F < dat2.Length)
+                    while ((data[i] >= 48 && data[i] <= 57 || data[i] == '.') && i < data.Length && F < dat2.Length - 1)
                     {
                         dat2[F] = data[i];
                         i++;
@@ -2161,13 +2162,13 @@ namespace PixParser
                     // the token buffer. These are turned into decimal text so the same comparisons
                     // apply.
                     n2 = buffer[5] + (buffer[6] << 8) + (buffer[7] << 16) + (buffer[8] << 24);
-                    strcpy(b0, Encoding.UTF8.GetBytes(Convert.ToString(n2,10)));
+                    strcpy(b0, Encoding.UTF8.GetBytes(Convert.ToString(n2,10) + "\0"));
                     n2 = buffer[10] + (buffer[11] << 8) + (buffer[12] << 16) + (buffer[13] << 24);
-                    strcpy(b1, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10)));
+                    strcpy(b1, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10) + "\0"));
                     n2 = buffer[15] + (buffer[16] << 8) + (buffer[17] << 16) + (buffer[18] << 24);
-                    strcpy(b2, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10)));
+                    strcpy(b2, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10) + "\0"));
                     n2 = buffer[20] + (buffer[21] << 8) + (buffer[22] << 16) + (buffer[23] << 24);
-                    strcpy(b3, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10)));
+                    strcpy(b3, Encoding.UTF8.GetBytes(Convert.ToString(n2, 10) + "\0"));
                     count = 4;
                 }
                 else
@@ -2499,7 +2500,7 @@ namespace PixParser
                         case 192: // 0xC0 Ubyte
                             ch = GetFifo();
                             Count = ch;
-                            // GetFifoCnt keeps at most the first 10 bytes in an 11-byte array,
+                            // GetFifoCnt keeps at most the first 11 bytes in a 12-byte array,
                             // however many it reads. That is enough for the 3-entry palette checks
                             // below.
                             Data = GetFifoCnt(ch);
@@ -3492,8 +3493,9 @@ namespace PixParser
             int bSize = (int)pSize;
             int rCnt = 0;
             int resSize = 0;
-            int attr = 0;
-            int length = 0;
+            // A record left open by the previous call goes on with the header still held.
+            int attr = pData.CanonHeader[4] + (pData.CanonHeader[5] << 8);
+            int length = pData.CanonMissingSize;
 
             Array.Copy(Buffer, b, bSize);
 
@@ -3527,9 +3529,10 @@ namespace PixParser
                     Log.Debug("Canon CPCA header. length {0}, Operation {1:X4}", length, attr);
                 }
 
-                // A payload that spans several Data calls is continued here. CanonMissingSize
-                // carries the bytes still owed from the previous buffer.
-                if (pData.CanonMissingSize != 0)
+                // A pass-through payload that spans several Data calls is continued here.
+                // CanonMissingSize carries the bytes still owed from the previous buffer; the other
+                // records go on in their own branches below.
+                if (pData.CanonMissingSize != 0 && attr == 0x1A00)
                 {
                     if (pData.CanonMissingSize > bSize)
                     {
