@@ -71,8 +71,8 @@ namespace ZalneRen
         public static string UpgradeURL             = "https://downloads.vendor.example/tenants/{0}/clients/{1}";  // tenant, zipname
         public const string  AppURL                 = "http://app.vendor.example";
         public const string  CaptionInfoURL         = "http://assets.vendor.example/captions/Caption_Client_ALL.json";
-        public const string  GhostScriptURL         = "http://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json";
-        public const string  SumatraPDFURL          = "http://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json";
+        public const string  GhostScriptURL         = "https://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json";
+        public const string  SumatraPDFURL          = "https://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json";
 
         /// <summary>
         /// This starting value is overwritten by buildURLs. {0} is the port and {1} the tenant.

@@ -95,11 +95,11 @@ namespace UpgradeManager
 				{
 					try
 					{
-						json = client.DownloadData("http://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json");
+						json = client.DownloadData("https://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json");
 					}
 					catch (WebException e)
 					{
-						Log.Error("UpgradeManager(gs): Could not get version file from: {0}, error: {1}", "http://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json", e.Message);
+						Log.Error("UpgradeManager(gs): Could not get version file from: {0}, error: {1}", "https://assets.vendor.example/3rdpartysoftware/GhostScript/WindowsVersion.json", e.Message);
 						return;
 					}
 				}
@@ -136,6 +136,13 @@ namespace UpgradeManager
 					url = versioninfo.Winx86;
 				}
 
+
+				// The installer is taken over https only, as the version file is
+				if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+				{
+					Log.Error("UpgradeManager(gs): Not an https download: {0}", url);
+					return;
+				}
 
 				localfile = Path.Combine(DefaultValues.LogPath, Path.GetTempFileName());
 				Log.Info("UpgradeManager(gs): New version found, downloading binary from: {0}", url);
@@ -230,11 +237,11 @@ namespace UpgradeManager
 				{
 					try
 					{
-						json = client.DownloadData("http://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json");
+						json = client.DownloadData("https://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json");
 					}
 					catch (WebException e)
 					{
-						Log.Error("UpgradeManager(sp): Could not get version file from: {0}, error: {1}", "http://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json", e.Message);
+						Log.Error("UpgradeManager(sp): Could not get version file from: {0}, error: {1}", "https://assets.vendor.example/3rdpartysoftware/SumatraPDF/WindowsVersion.json", e.Message);
 						return;
 					}
 				}
@@ -270,6 +277,13 @@ namespace UpgradeManager
 					url = versioninfo.Winx86;
 				}
 
+
+				// The installer is taken over https only, as the version file is
+				if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+				{
+					Log.Error("UpgradeManager(sp): Not an https download: {0}", url);
+					return;
+				}
 
 				localfile = Path.Combine(DefaultValues.LogPath, Path.GetTempFileName());
 				Log.Info("UpgradeManager(sp): New version found, downloading binary from: {0}", url);
