@@ -96,10 +96,10 @@ public class IppTests
     public void GetPrinterAttributesAnswersInRfc8010Encoding()
     {
         var m = Request(0x0B, 5);
+        Attr(m, 0x45, "requesting-user-uri", A("urn:uuid:0"));   // not in the attribute table
         Attr(m, 0x44, "requested-attributes", A("copies-supported"));
         Attr(m, 0x44, "", A("printer-state"));
         Attr(m, 0x44, "", A("operations-supported"));
-        Attr(m, 0x45, "requesting-user-uri", A("urn:uuid:0"));   // not in the attribute table
         m.WriteByte(0x03);
 
         byte[] rsp = Serve(m).ippResponse.ToBytes();

@@ -113,6 +113,8 @@ namespace IPPSharp
             }
             catch (Exception)
             {
+                // An unknown attribute keeps its name, so lookups by name can pass over it
+                _name = aName;
                 IsValid = false;
             }
         }
